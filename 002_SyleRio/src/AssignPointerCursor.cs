@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class AssignPointerCursor : MonoBehaviour
+{
+    void Start()
+    {
+        Singleton<PointerCursor>.Instance.AssignHoverEventsToChildren(transform);
+    }
+}

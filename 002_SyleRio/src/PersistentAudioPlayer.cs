@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class PersistentAudioPlayer : MonoBehaviour
+{
+    public void Play(AudioClip clip)
+    {
+        PersistentAudioHelper.PlayAudio(clip);
+    }
+}
