@@ -67,7 +67,7 @@ public class APIUtils
         return RunRequest<T>(CallTypes.POST, dataManager, dataManager.AccessToken, endPoint, callback, jsonData, null, form, callbackError: callbackError);
     }
 
-    public static IEnumerator DELETE_API_Call<T>(DataManager dataManager, string endPoint, Action<T> callback, Action<UnityWebRequest> callbackError = null)
+    public static IEnumerator DELETE_API_Call<T>(DataManager dataManager, string endPoint, Action<T> callback = null, Action<UnityWebRequest> callbackError = null)
     {
         return RunRequest<T>(CallTypes.DELETE, dataManager, dataManager.AccessToken, endPoint, callback, callbackError: callbackError);
     }

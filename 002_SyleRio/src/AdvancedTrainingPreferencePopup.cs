@@ -167,7 +167,7 @@ public class AdvancedTrainingPreferencePopup : MonoBehaviour
             Time.timeScale = 1;
 
             // Redirect
-            if (DataManager.Instance.PreviousDashPage == DashboardType.OrganizationAdmin)
+            if (DataManager.Instance.PreviousDashPage == DashboardPage.Organization)
             {
                 SceneManager.LoadScene("OrganizationDashBoardScene");
             }

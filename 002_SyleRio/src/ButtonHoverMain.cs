@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using TMPro;
 
-using geniikw.ZMask;
 using geniikw.DataRenderer2D;
 
 #pragma warning disable 0649

@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using Cortex;
 
 /// <summary>
 /// Popup calendar for choosing one date; the chosen date reaches the caller only through the
@@ -83,7 +82,7 @@ public class CalendarPopup : MonoBehaviour
     /// </summary>
     public void Init(Action<DateTime> callback, string startingDate)
     {
-        if (ValidationUtils.ValidateDate(input: startingDate, selectedDate: out DateTime selectedDate))
+        if (ValidationUtils.ValidateDate(value: startingDate, dateTime: out DateTime selectedDate))
         {
             Init(callback: callback, startingDate: selectedDate);
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using Cortex;
 
 /// <summary>
 /// Month grid whose cells are this object's children, reused between months and extended on demand.

@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.Events;
 using TMPro;
-using Cortex;
 
 /// <summary>
 /// One grid cell; subclasses extend SetDate to add behaviour per date.

@@ -1,4 +1,3 @@
-using SyleRio.UI;
 using System.Linq;
 using TMPro;
 using UnityEngine;

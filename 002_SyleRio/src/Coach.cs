@@ -1,4 +1,3 @@
-using ImaginationOverflow.UniversalDeepLinking;
 using SyleRio.Onboarding;
 using SyleRio.Tooltip;
 using System;

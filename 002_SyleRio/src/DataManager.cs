@@ -5,10 +5,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
-using ImaginationOverflow.UniversalDeepLinking;
 using SyleRio.Onboarding;
 using Sentry;
-using Table;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Networking;
@@ -324,8 +322,7 @@ public class DataManager : Singleton<DataManager>
 					_isFetchingGetOrgDetails = false;
 					OrganizationInfo = value.Data;
 					RunCoroutine(PostGetOrgDetails(callback));
-				},
-				isNoRepeat: false));
+				}));
 
 
 		//This is being called because _OrganizationData means different things on different screens
@@ -333,8 +330,7 @@ public class DataManager : Singleton<DataManager>
 		//  LicensesAvailability
 		RunCoroutine(
 			APIUtils.GET_API_Call<GetOrgStatsResponse>(this, "admin/GetOrgStats",
-				value => { OrganizationStats = value.Data; },
-				isNoRepeat: false)); //isNoRepeat needs to be false, or else the dashboard can miss updates from PatchUserTableInfo 
+				value => { OrganizationStats = value.Data; }));
 	}
 
 	IEnumerator WaitForGetOrgDetails(Action onLoad)
@@ -366,8 +362,7 @@ public class DataManager : Singleton<DataManager>
 				{
 					this.Licenses = value.Data;
 					callback?.Invoke();
-				},
-				isNoRepeat: false));
+				}));
 	}
 
 	public IEnumerator GetLoginOrgInfo(Action callback)
@@ -729,7 +724,7 @@ public class DataManager : Singleton<DataManager>
 	public void RunGetCoroutine<T>(string request, Action<T> callback,
 		Action<UnityWebRequest> callbackError = null)
 	{
-		RunCoroutine(APIUtils.GET_API_Call(this, request, callback: callback, callbackError: callbackError, isNoRepeat: false));
+		RunCoroutine(APIUtils.GET_API_Call(this, request, callback: callback, callbackError: callbackError));
 	}
 
 	/// <summary>
@@ -738,7 +733,7 @@ public class DataManager : Singleton<DataManager>
 	public void RunGetCoroutineNonAPI<T>(string request, Action<T> callback,
 		Action<UnityWebRequest> callbackError = null)
 	{
-		RunCoroutine(APIUtils.GET_API_Call(request, callback: callback, callbackError: callbackError, isNoRepeat: false, isNonAPI: true));
+		RunCoroutine(APIUtils.GET_API_Call(request, callback: callback, callbackError: callbackError));
 	}
 
 	public bool IsSuperAdmin()

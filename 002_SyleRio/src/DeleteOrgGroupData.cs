@@ -46,7 +46,7 @@ public class DeleteOrgGroupData : DeleteOrgData
         }
         // The last argument reports whether the request came from the edit-group popup, so the
         // confirm popup can be shown in that context.
-        PopupConfirm.ShowPopup(message, PopupMediumVertical.WarningColor.Red, "DELETE", "No", false, PopupCreateEditGroup != null);
+        PopupConfirm.ShowPopup(message, WarningColor.Red, "DELETE", "No", false, PopupCreateEditGroup != null);
         // The confirm popup is shared, so old listeners are cleared first; otherwise an earlier
         // request's delete would also fire on Continue.
         PopupConfirm.OnContinue.RemoveAllListeners();
@@ -153,7 +153,7 @@ public class DeleteOrgGroupData : DeleteOrgData
             if (defaultGroupName != null) errorMsg = "Cannot delete [" + defaultGroupName + "] as it is your default group.";
             // An info-only popup: the listeners are cleared and none is added, so Ok deletes
             // nothing.
-            PopupConfirm.ShowPopup(errorMsg, PopupMediumVertical.WarningColor.Red, "Ok", "No", true, PopupCreateEditGroup != null);
+            PopupConfirm.ShowPopup(errorMsg, WarningColor.Red, "Ok", "No", true, PopupCreateEditGroup != null);
             PopupConfirm.OnContinue.RemoveAllListeners();
         }
         else
@@ -164,7 +164,7 @@ public class DeleteOrgGroupData : DeleteOrgData
                 string deleteType = "This group contains";
                 if (_nbOfSelectedItems != 1) deleteType = "These groups contain";
                 // Example: 3 users across several groups gives "These groups contain 3 users."
-                PopupConfirm.ShowPopup(string.Format("{0} {1} user{2}. They will be transferred to your default group.", deleteType, nbOfUsers, ((nbOfUsers == 1) ? "" : "s")), PopupMediumVertical.WarningColor.Red, "Continue", "No", false, PopupCreateEditGroup != null);
+                PopupConfirm.ShowPopup(string.Format("{0} {1} user{2}. They will be transferred to your default group.", deleteType, nbOfUsers, ((nbOfUsers == 1) ? "" : "s")), WarningColor.Red, "Continue", "No", false, PopupCreateEditGroup != null);
                 PopupConfirm.OnContinue.RemoveAllListeners();
                 PopupConfirm.OnContinue.AddListener(delegate { DeleteItems(groups, areAllSelected, allSelectedFilters); });
             }

@@ -86,7 +86,7 @@ public class DeleteOrgTrainerData : DeleteOrgData
             NotificationsManager.ShowNotification(NotificationType.ERROR, "No trainers have been selected.");
         }
 
-        PopupConfirm.ShowPopup(message, PopupMediumVertical.WarningColor.Red, buttonYes, buttonNo, false, PopupEditTrainer != null);
+        PopupConfirm.ShowPopup(message, WarningColor.Red, buttonYes, buttonNo, false, PopupEditTrainer != null);
         PopupConfirm.OnContinue.RemoveAllListeners();
         // Runs as a coroutine; CheckDependencies finishes its work synchronously before its one
         // yield.
@@ -159,15 +159,15 @@ public class DeleteOrgTrainerData : DeleteOrgData
                 // assigned to them."
                 if (nbOfUsers > 0 && nbOfGroups > 0)
                 {
-                    PopupConfirm.ShowPopup(string.Format("{0} {1} user{2} and {3} group{4} assigned to them. All users and groups will be transferred to you. You can then assign the users to other trainers, move them to another group, etc.", deleteType, nbOfUsers, ((nbOfUsers == 1) ? "" : "s"), nbOfGroups, ((nbOfGroups == 1) ? "" : "s")), PopupMediumVertical.WarningColor.Red, "DELETE", "Cancel", false, PopupEditTrainer != null);
+                    PopupConfirm.ShowPopup(string.Format("{0} {1} user{2} and {3} group{4} assigned to them. All users and groups will be transferred to you. You can then assign the users to other trainers, move them to another group, etc.", deleteType, nbOfUsers, ((nbOfUsers == 1) ? "" : "s"), nbOfGroups, ((nbOfGroups == 1) ? "" : "s")), WarningColor.Red, "DELETE", "Cancel", false, PopupEditTrainer != null);
                 }
                 else if (nbOfUsers > 0)
                 {
-                    PopupConfirm.ShowPopup(string.Format("{0} {1} user{2} assigned to them. All users and groups will be transferred to you. You can then assign the users to other trainers, move them to another group, etc.", deleteType, nbOfUsers, ((nbOfUsers == 1) ? "" : "s")), PopupMediumVertical.WarningColor.Red, "DELETE", "Cancel", false, PopupEditTrainer != null);
+                    PopupConfirm.ShowPopup(string.Format("{0} {1} user{2} assigned to them. All users and groups will be transferred to you. You can then assign the users to other trainers, move them to another group, etc.", deleteType, nbOfUsers, ((nbOfUsers == 1) ? "" : "s")), WarningColor.Red, "DELETE", "Cancel", false, PopupEditTrainer != null);
                 }
                 else if (nbOfGroups > 0)
                 {
-                    PopupConfirm.ShowPopup(string.Format("{0} {1} group{2} assigned to them. All users and groups will be transferred to you. You can then assign the users to other trainers, move them to another group, etc.", deleteType, nbOfGroups, ((nbOfGroups == 1) ? "" : "s")), PopupMediumVertical.WarningColor.Red, "DELETE", "Cancel", false, PopupEditTrainer != null);
+                    PopupConfirm.ShowPopup(string.Format("{0} {1} group{2} assigned to them. All users and groups will be transferred to you. You can then assign the users to other trainers, move them to another group, etc.", deleteType, nbOfGroups, ((nbOfGroups == 1) ? "" : "s")), WarningColor.Red, "DELETE", "Cancel", false, PopupEditTrainer != null);
                 }
                 PopupConfirm.OnContinue.RemoveAllListeners();
                 PopupConfirm.OnContinue.AddListener(delegate { DeleteItems(admins, areAllSelected, allSelectedFilters); });
@@ -181,7 +181,7 @@ public class DeleteOrgTrainerData : DeleteOrgData
         else
         {
             // Select all
-            PopupConfirm.ShowPopup("All users and groups managed by the trainers will be transferred to you. You can then assign the users to other trainers, move them to another group, etc.", PopupMediumVertical.WarningColor.Red, "DELETE", "Cancel", false, PopupEditTrainer != null);
+            PopupConfirm.ShowPopup("All users and groups managed by the trainers will be transferred to you. You can then assign the users to other trainers, move them to another group, etc.", WarningColor.Red, "DELETE", "Cancel", false, PopupEditTrainer != null);
             PopupConfirm.OnContinue.RemoveAllListeners();
             PopupConfirm.OnContinue.AddListener(delegate { DeleteItems(admins, areAllSelected, allSelectedFilters); });
         }

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using TMPro;
-using Cortex;
 
 /// <summary>
 /// Drives the session graph from the dropdown: preset periods filter directly, while the calendar

@@ -5,7 +5,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using static ProgramManager;
+using ProgramManager;
 
 public class EADBuilder : MonoBehaviour
 {

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using static ProgramManager;
+using ProgramManager;
 
 /// <summary>
 /// Keeps the page tabs, EADBuilder.EADItems and the selected index in step. All three lists must

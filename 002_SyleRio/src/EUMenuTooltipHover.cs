@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
 using SyleRio.Tooltip;
-using SyleRio.Training;
 
 /// <summary>
 /// Shows the tooltip after a one-second hover and hides it at once on exit, unless the hover lock

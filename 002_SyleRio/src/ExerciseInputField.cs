@@ -1,4 +1,4 @@
-using OpenTraining;
+using static OpenTraining;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using TMPro;
 using UnityEngine.SceneManagement;
 using System.Collections;
-using VoiceRecognition;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
@@ -357,7 +356,7 @@ public class ExerciseManager : MonoBehaviour
         _protocol.StopVoiceControl();
         // On the organization path, timeScale is restored only after user data has been fetched,
         // just before the loaded scene is activated. The other path restores it straight away.
-        if (_dataManager.PreviousDashPage == DataManager.DashboardPage.Organization)
+        if (_dataManager.PreviousDashPage == DashboardPage.Organization)
         {
             Singleton<DataManager>.Instance.LoadSceneAsync("OrganizationDashBoardScene", activeScene =>
             {

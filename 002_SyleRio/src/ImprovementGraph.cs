@@ -295,7 +295,7 @@ public class ImprovementGraph : StatsGraph
                 (UnityEngine.Networking.UnityWebRequest req) => 
                 {
                     LoadingObject.SetActive(false);
-                }, onErrorPopup: false));
+                }, overrideErrorMsg: true));
 
     }
 

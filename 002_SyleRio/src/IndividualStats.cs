@@ -691,7 +691,7 @@ public class IndividualStats : MonoBehaviour
         // With no filter selected, highlights are removed and the all-trials average is shown.
         if (!_perfectTrialsToggle.isOn && !_nearMissesToggle.isOn && !_significantMissesToggle.isOn)
         {
-            _graphExerciseResponseTime.ClearHighlightPoints(removePoints: true);
+            _graphExerciseResponseTime.ClearHighlightPoints(isShowPoints: true);
             _graphExerciseResponseTime.ClearHighlights();
             _exerciseAverageResponseText.text = _exerciseAvgResponseStrDefault;
         }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using Cortex;
 
 /// <summary>
 /// Picks one session from the calendar and writes its one-based number into the input field.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Analytics.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

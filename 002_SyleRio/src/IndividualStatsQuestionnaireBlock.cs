@@ -1,5 +1,4 @@
 using System.Linq;
-using SyleRio.Gaze;
 using TMPro;
 using UnityEngine;
 

@@ -229,8 +229,7 @@ public class Leaderboard : MonoBehaviour
 					{
 						_loader.SetActive(false);
 					}
-				},
-				forceWebRequest: false));
+				}));
 	}
 
 	private void DisplayRows(LeaderboardData data, string type)

@@ -93,7 +93,7 @@ public class PointTooltipSession : MonoBehaviour {
 			if (results[i].gameObject.GetComponent<ChartItem>() != null) break;
 		}
 
-		var isBaselineHidden = PopulateGraph.IsBaselineHidden();
+		var isBaselineHidden = PopulateGraph.IsBaselineHidden(0);
 		// Graph x values are 1-based session positions, so x = 3 reads RenderedPoints[2].
 		var pointData = PopulateGraph.RenderedPoints[(int)args.Value.x - 1];
 		FillTooltip(pointData);

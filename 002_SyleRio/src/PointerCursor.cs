@@ -68,7 +68,7 @@ public class PointerCursor : Singleton<PointerCursor>
     /// Assign hover events to selectables
     /// </summary>
     /// <param name="selectables">Selectables to assign hover events on.</param>
-    public void AssignHoverEvent(Selectable[] selectables)
+    public void AssignHoverEvent(params Selectable[] selectables)
     {
         for (int i = 0; i < selectables.Length; i++)
         {

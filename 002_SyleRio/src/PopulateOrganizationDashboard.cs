@@ -274,7 +274,7 @@ public class PopulateOrganizationDashboard : MonoBehaviour {
         dataManager.TrainingSceneType = TrainingSceneType.WarmUp;
 
         dataManager.RunCoroutine(APIUtils.GET_API_Call<ExerciseTipInfo>(dataManager,
-            action: "Account/GetTip",
+            endPoint: "Account/GetTip",
             callback: (ExerciseTipInfo value) => {
                 dataManager.ExerciseTip = value.Data;
                 // Set so returning from the training scene opens the home page.

@@ -5,8 +5,6 @@ using TMPro;
 using System.Collections.Generic;
 using System.Text;
 using ProgramManager;
-using GracesGames.Common.Scripts;
-using Networking.MyAccount;
 
 public class PopupCreateTrainer : PopupCreateUser
 {

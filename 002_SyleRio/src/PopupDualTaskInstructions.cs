@@ -155,14 +155,13 @@ public class PopupDualTaskInstructions : PopupManager
                             DataManager.Instance.RunCoroutine(
                                 _video.PlayVideo(
                                     UnityEngine.Video.VideoSource.Url,
-                                    path, loopVideo: false, fadeOut: true,
-                                    fadeIn: true, mute: true));
+                                    path, loop: false, isEnableAudio: false));
                         }
                         else
                         {
                             Debug.LogError("Error downloading video '" + setup.InstructionMediaUrl + "' from CDN");
                         }
-                    }, disableCollectionDownloading: false);
+                    });
             }
         }
 

@@ -1,6 +1,5 @@
 using System;
 using SyleRio.Tooltip;
-using ds.orgs.client;
 using SyleRio;
 using TMPro;
 using UnityEngine;
@@ -76,7 +75,7 @@ public class PopupEditUser : PopupEditUserBase
         UpdatePasswordButton.onClick.AddListener(() => UpdateUserPassword(editingUser.Instance, editingUser.Email));
 
         ChangeRoleLicenseBtn.onClick.AddListener(() => {
-            PopupChangeRoleLicense.ShowPopup(userData, () => HidePopup(goBack: true));
+            PopupChangeRoleLicense.ShowPopup(userData, () => HidePopup());
         });
 
         FirstNameInput.text = userData.FirstName;
@@ -345,7 +344,7 @@ public class PopupEditUser : PopupEditUserBase
                         {
                             NotificationsManager.ShowNotification(NotificationType.SUCCESS, "User has been updated successfully", 8f);
                         }
-                        HidePopup(goBack: true);
+                        HidePopup();
                     }
                     else if (error.ToLower().Contains("license"))
                     {

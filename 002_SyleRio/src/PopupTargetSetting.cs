@@ -40,7 +40,7 @@ public class PopupTargetSetting : PopupManager
 	/// <param name="theme">The target theme to show</param>
 	/// <param name="isTargetSelected">True if the target is enabled</param>
 	/// <param name="isBackgroundSelected">True if the background is enabled</param>
-	public void ShowPopup(TargetSetting theme, bool isTargetSelected, bool isBackgroundSelected)
+	public void ShowPopup(TargetSetting theme, bool isTargetSelected = true, bool isBackgroundSelected = true)
 	{
 		// Show everything first to fit the popup to content properly when displaying next line
 		base.ShowPopup();

@@ -94,8 +94,7 @@ public class SessionsGraph: StatsGraph {
                 },
                 (UnityEngine.Networking.UnityWebRequest req) => {
                     fetchingAPICalls--;
-                },
-                isRaw: true));
+                }));
             }
         }
 
@@ -389,24 +388,26 @@ public class SessionsGraph: StatsGraph {
                 string parsedDateRun = sessions[j].dDateRun;
 
                 points.Add(new PopulateGraphSession.SessionPointData(
+                    index: j,
+                    sessionId: "",
                     sessionNumber: j+1,
-                    sessionGroup: "",
-                    userGroup: 0,
-                    iDateRunAPI: parsedDateRun,
-                    sDateRunUTCOffset: sessions[j].sDateRunUTCOffset,
-                    sDateRunTimezone: sessions[j].sDateRunTimezone,
-                    normAt4: sessions[j].fNormAt4,
-                    score: sessions[j].fScore,
+                    date: parsedDateRun,
+                    utcOffset: sessions[j].sDateRunUTCOffset,
+                    timezone: sessions[j].sDateRunTimezone,
+                    score: sessions[j].fNormAt4,
+                    origScore: sessions[j].fScore,
                     targets: sessions[j].iTargets,
                     duration: sessions[j].fTrialDuration,
-                    nTE: sessions[j].sNTe,
-                    nTP: sessions[j].sNTP,
-                    nTPPh: sessions[j].sNTPPh,
-                    renderingMode: sessions[j].sRenderingMode,
-                    bOpenTraining: sessions[j].bOpenTraining,
-                    sDualTask: sessions[j].sDualTask,
-                    sTrialMode: sessions[j].sTrialMode,
-                    iTrials: sessions[j].iTrials
+                    exercise: sessions[j].sNTe,
+                    program: sessions[j].sNTP,
+                    programPhase: sessions[j].sNTPPh,
+                    renderMode: sessions[j].sRenderingMode,
+                    isOpenTraining: sessions[j].bOpenTraining,
+                    dualTask: sessions[j].sDualTask,
+                    trialMode: sessions[j].sTrialMode,
+                    trialCount: sessions[j].iTrials,
+                    dynamic: false, selective: false, distribute: false, sustainTrial: false, opticFlow: false,
+                    stroopWordCount: 0, mathOpCount: 0, reactExposure: 0, impulseExposure: 0, memoryCount: 0, distractionExposure: 0
                 ));
             }
 

@@ -5,7 +5,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
-using OpenURL = ImaginationOverflow.UniversalDeepLinking.OpenURL;
 
 /// <summary>
 /// Base class that any user statistics page will inherit from <br/>
@@ -371,7 +370,7 @@ public class StatsGraph : MonoBehaviour
                 NotificationsManager.ShowNotification(NotificationType.SUCCESS, "The report has been saved to your Downloads folder.", 8f);
                 this.DownloadButton.interactable = true;
                 this.DownloadLoader.SetActive(false);
-            }), null);
+            }, null));
     }
     #endregion
 

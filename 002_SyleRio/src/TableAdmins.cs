@@ -344,7 +344,7 @@ public class TableAdmins : Table
             TableColumnStatus.SetProperty(index, status, isActivated);
             TableColumnDateCreated.SetProperty(index, !string.IsNullOrWhiteSpace(adminData.RegDate) ? adminData.RegDate.ToDateStringPretty() : "N/A", isActivated);
             TableColumnRenewalDate.SetProperty(index, renewalDate, isActivated);
-            TableColumnUserButtons.SetProperty(index, adminData);
+            TableColumnUserButtons.SetProperty(index, adminData, true);
         }
         else
         {

@@ -2,7 +2,6 @@ using UnityEngine;
 using TMPro;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using DG.Tweening;
 
 /// <summary>
 /// Row view for one trainer or one pending invitation; the invite flag decides which fields,

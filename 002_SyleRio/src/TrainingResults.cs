@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using SyleRio.Tooltip;
-using SyleRio.Training;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -134,7 +133,7 @@ public class TrainingResults : MonoBehaviour
 		if (postSessionDataCache == null)
 		{
 			// call api for post session data
-			dataManager.RunCoroutine(APIUtils.POST_API_Call(
+			dataManager.RunCoroutine(APIUtils.POST_API_Call<PostSessionData>(
 					dataManager,
 					"Account/GetPostSessionResults",
 					JsonUtility.ToJson(dataManager.Captured_Data),

@@ -6,13 +6,13 @@ public class TrainingResultsData
 {
     public enum ScoreDisplay 
     { 
-        Normal, 
+        ThreeTargets, 
         CorrectSelections,  
         SuccessfulTrials  
     }
 
     //General
-    public ScoreDisplay ScoreDisplayType = ScoreDisplay.Normal;
+    public ScoreDisplay ScoreDisplayType = ScoreDisplay.ThreeTargets;
 
     public string ScoreTitle; 
     public string ScoreDescription; 

@@ -1,11 +1,7 @@
-using Percept.API.Structures.V2;
 using System.Collections.Generic;
 using System.Linq;
 using System;
-using Percept.API.Structures;
 using SyleRio.Tooltip;
-using SyleRio.Api.Methods;
-using SyleRio.Api.Structures.V2;
 using UnityEngine;
 using UnityEngine.UI;
 

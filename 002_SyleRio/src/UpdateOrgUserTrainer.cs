@@ -1,4 +1,3 @@
-using Percept.API.Structures.V2;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

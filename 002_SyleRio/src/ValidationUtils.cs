@@ -17,6 +17,16 @@ public class ValidationUtils : MonoBehaviour
         return email != null && Regex.IsMatch(email, regexEmailValidation);
     }
 
+    /// <summary>
+    /// At least 8 characters, with capital and lowercase letters and either a number or a symbol.
+    /// </summary>
+    public static bool ValidatePassword(string password)
+    {
+        return password != null && password.Length >= 8
+            && password.Any(char.IsUpper) && password.Any(char.IsLower)
+            && password.Any(c => !char.IsLetter(c));
+    }
+
     public static bool ValidateBirthYear(string year)
     {
         int yearInt;

@@ -3,7 +3,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using TrialDataManager;
 
 namespace ProgramManager
 {

@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using static APIManager.ApiCalls;
 
 namespace ProgramManager
 {

@@ -1,4 +1,3 @@
-using Life.VR;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;

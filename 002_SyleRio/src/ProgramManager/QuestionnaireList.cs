@@ -1,4 +1,3 @@
-using CloudMacaca;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

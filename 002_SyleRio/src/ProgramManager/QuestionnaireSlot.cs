@@ -1,4 +1,3 @@
-using Life.VR;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

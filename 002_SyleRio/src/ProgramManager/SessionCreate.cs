@@ -2,11 +2,9 @@ using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using TMPro;
-using TrialDataManager;
 
 namespace ProgramManager
 {

@@ -112,7 +112,7 @@ namespace SyleRio.Assessment
                 SaveSession();
             });
             
-            _recordedDataManager.SaveOpenTraining(false);
+            _recordedDataManager.SaveOpenTraining(false, null);
             _recordedDataManager.FormatCapturedData();
             
             _targetsText.text = targets.ToString();

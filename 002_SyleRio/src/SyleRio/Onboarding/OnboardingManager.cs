@@ -120,9 +120,9 @@ namespace SyleRio.Onboarding
             }
 
             _highlight.ShowHighlight(
-                me: this,
+                onboardingManager: this,
                 sequenceId: sequenceId,
-                step: step,
+                sequenceStep: step,
                 isShowDirectly: isShowDirectly,
                 isBypassCount: isBypassCount,
                 onShowPopup: onShowPopup,
@@ -155,7 +155,7 @@ namespace SyleRio.Onboarding
                     yield break;
             }
 
-            _highlight.ShowHighlightCustom(me: this, sequenceId: sequence.Instance, highlightId: step.HighlightId, () =>
+            _highlight.ShowHighlightCustom(onboardingManager: this, sequenceId: sequence.Instance, highlightId: step.HighlightId, () =>
             {
                 StartCoroutine(ShowSequence(
                     sequence: sequence,

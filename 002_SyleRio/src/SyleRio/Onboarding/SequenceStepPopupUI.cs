@@ -404,7 +404,7 @@ public class SequenceStepPopupUI : SequenceStepUI
             case MediaSource.Local:
             case MediaSource.URL:
                 _video.gameObject.SetActive(true);
-                DataManager.Instance.RunCoroutine(_video.PlayVideo(UnityEngine.Video.VideoSource.Url, URL, () => {
+                DataManager.Instance.RunCoroutine(_video.PlayVideo(UnityEngine.Video.VideoSource.Url, URL, enableControls: true, callback: () => {
                     if(currentRequestCounter == _totalRequestCounter) {
                         callback();
                     }
@@ -416,7 +416,7 @@ public class SequenceStepPopupUI : SequenceStepUI
                 DataManager.Instance.CDNWrapper.GetObject(URL, (success, path) => {
                     if(success) {
                         _video.gameObject.SetActive(true);
-                        DataManager.Instance.RunCoroutine(_video.PlayVideo(UnityEngine.Video.VideoSource.Url, path, () => {
+                        DataManager.Instance.RunCoroutine(_video.PlayVideo(UnityEngine.Video.VideoSource.Url, path, enableControls: true, callback: () => {
                             if(currentRequestCounter == _totalRequestCounter) {
                                 callback();
                             }
