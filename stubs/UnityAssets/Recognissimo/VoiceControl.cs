@@ -1,6 +1,7 @@
 // Stands in for Recognissimo's VoiceControl component. Speech is a device: Hear gives it a phrase as if spoken.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace Recognissimo.Components
@@ -49,7 +50,8 @@ namespace Recognissimo.Components
             bool heard = false;
             foreach (VoiceControlCommand command in new List<VoiceControlCommand>(commands))
             {
-                if (command.phrase != null && string.Equals(command.phrase.Trim(), phrase.Trim(), StringComparison.OrdinalIgnoreCase))
+                // A phrase may list alternatives separated by '|'.
+                if (command.phrase != null && command.phrase.Split('|').Any(p => string.Equals(p.Trim(), phrase.Trim(), StringComparison.OrdinalIgnoreCase)))
                 {
                     command.onSpoken.Invoke();
                     heard = true;

@@ -1,0 +1,53 @@
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace SyleRio.Tests
+{
+    public class LoginTests : AppTest
+    {
+        [Fact]
+        public void AdminLogsInAndReachesTheOrganizationDashboardWithItsData()
+        {
+            DataManager dataManager = Login("admin@example.com");
+
+            Assert.Equal("OrganizationDashBoardScene", SceneManager.GetActiveScene().name);
+            Assert.NotNull(dataManager.AccessToken);
+            Assert.Equal(LoginManager.GetSha1(Password), dataManager.SHA1Password);
+            Assert.Equal(1, dataManager.LoginCount);
+            Assert.Equal("admin@example.com", dataManager.AllUserInfo.Data.sEmail);
+            Assert.NotNull(dataManager.OrganizationInfo);
+        }
+
+        [Fact]
+        public void EndUserLogsInAndReachesTheEndUserDashboard()
+        {
+            Login("user@example.com");
+
+            Assert.Equal("EndUserDashBoardScene", SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
+        public void AWrongPasswordOrAnEmptyFieldIsRefusedOnTheLoginScreen()
+        {
+            SyleRioX.Boot.Start(null);
+            Assert.True(FrameLoop.RunUntil(() => Object.FindObjectOfType<LoginManager>() != null, 10));
+            LoginManager login = Object.FindObjectOfType<LoginManager>();
+            FrameLoop.Run(2);
+            TMP_InputField[] inputs = login.GetComponentsInChildren<TMP_InputField>();
+            TMP_Text error = login.GetComponentsInChildren<TMP_Text>().Single(t => t.name == "Error");
+
+            inputs[0].text = "admin@example.com";
+            login.Login();
+            Assert.Equal("Please enter your e-mail and password.", error.text);
+
+            inputs[1].text = "not-the-password";
+            login.Login();
+            Assert.True(FrameLoop.RunUntil(() => error.text != "", 10));
+            Assert.Equal("The e-mail or password is incorrect.", error.text);
+            Assert.Equal("LoginScene", SceneManager.GetActiveScene().name);
+        }
+    }
+}
