@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using SyleRioServer;
 using Xunit;
 
 namespace SyleRio.Tests
@@ -13,10 +14,17 @@ namespace SyleRio.Tests
     public class LauncherTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "sylerio-launcher", Guid.NewGuid().ToString("N"));
+        private readonly ServerHost _server = ServerHost.Start("http://127.0.0.1:0");
 
+        /// <summary>
+        /// The program folder copied, its config pointed at this test's server, so that a started
+        /// SyleRioX logs in and keeps running.
+        /// </summary>
         public LauncherTests()
         {
             CopyFolder(AppContext.BaseDirectory, _folder);
+            string config = Path.Combine(_folder, "StreamingAssets", "config-local.json");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("http://127.0.0.1:5080", _server.Url.TrimEnd('/')));
         }
 
         public void Dispose()
@@ -27,6 +35,7 @@ namespace SyleRio.Tests
                 process.WaitForExit();
             }
             try { Directory.Delete(_folder, true); } catch (IOException) { }
+            _server.Stop();
         }
 
         [Fact]
@@ -64,10 +73,10 @@ namespace SyleRio.Tests
             {
                 WorkingDirectory = _folder,
                 UseShellExecute = false,
-                // The start, which inherits it, waits at its login prompt while the test runs.
-                RedirectStandardInput = true,
             };
             info.Environment["MONO_IOMAP"] = "all";
+            info.Environment["SYLERIO_EMAIL"] = "user@example.com";
+            info.Environment["SYLERIO_PASSWORD"] = AppTest.Password;
             return Process.Start(info);
         }
 
