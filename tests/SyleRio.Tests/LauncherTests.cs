@@ -74,6 +74,9 @@ namespace SyleRio.Tests
                 WorkingDirectory = _folder,
                 UseShellExecute = false,
             };
+            // The settings other tests of this process left point elsewhere: the program's own apply.
+            info.Environment.Remove("UNITY_PERSISTENT_DATA_PATH");
+            info.Environment.Remove("UNITY_STREAMING_ASSETS_PATH");
             info.Environment["MONO_IOMAP"] = "all";
             info.Environment["SYLERIO_EMAIL"] = "user@example.com";
             info.Environment["SYLERIO_PASSWORD"] = AppTest.Password;
