@@ -21,14 +21,14 @@ public class DeleteOrgGroupData : DeleteOrgData
         if (GroupToDelete != null && GroupToDelete.Instance != "")
         {
             groups.Add(GroupToDelete);
+            _nbOfSelectedItems = 1;
         }
         else
         {
             Dictionary<string, TableItem> dictGroups = TableGroups.GetSelectedItems(out areAllSelected, out allSelectedFilters);   // Check if user is attempting to delete selected groups
             _nbOfSelectedItems = TableGroups.CountSelectedItems();
 
-            // With nothing selected the error is shown, yet the confirm popup below still opens
-            // with an empty group list.
+            // With nothing selected only the error is shown.
             if (_nbOfSelectedItems > 1)
             {
                 message = "Are you sure you want to delete these groups?";
@@ -37,6 +37,7 @@ public class DeleteOrgGroupData : DeleteOrgData
             {
                 NotificationsManager.ShowNotification(NotificationType.ERROR, "No groups have been selected.");
                 Debug.LogError("No groups selected to delete");
+                return;
             }
 
             foreach (KeyValuePair<string, TableItem> kvp in dictGroups)
@@ -85,8 +86,7 @@ public class DeleteOrgGroupData : DeleteOrgData
                 DataManager.Instance.LoadOrganizationInfo(true);
 
                 string successMsg = "Group has been deleted successfully";
-                // The wording follows the count from Submit; a single group passed in directly
-                // leaves that count as set elsewhere.
+                // The wording follows the count from Submit.
                 if (_nbOfSelectedItems != 1) successMsg = "Groups have been deleted successfully";
                 NotificationsManager.ShowNotification(NotificationType.SUCCESS, successMsg);
 

@@ -32,6 +32,7 @@ public class DeleteOrgTrainerData : DeleteOrgData
         if (!isFromMenu)
         {
             admins.Add(TrainerToDelete);
+            _nbOfSelectedItems = 1;
         }
         else
         {
@@ -81,9 +82,9 @@ public class DeleteOrgTrainerData : DeleteOrgData
         }
         else
         {
-            // With no trainers the error is shown, but the popup below still opens with empty text
-            // and buttons.
+            // With no trainers only the error is shown.
             NotificationsManager.ShowNotification(NotificationType.ERROR, "No trainers have been selected.");
+            return;
         }
 
         PopupConfirm.ShowPopup(message, WarningColor.Red, buttonYes, buttonNo, false, PopupEditTrainer != null);

@@ -31,6 +31,7 @@ public class DeleteOrgUserData : DeleteOrgData
         {
             //called from single temp user
             users.Add(UserToDelete);
+            _nbOfSelectedItems = 1;
         }
         else
         {
@@ -73,9 +74,9 @@ public class DeleteOrgUserData : DeleteOrgData
         }
         else
         {
-            // With nothing selected only the error is shown; the popup below still opens with
-            // empty text and Continue would send an empty list.
+            // With nothing selected only the error is shown.
             NotificationsManager.ShowNotification(NotificationType.ERROR, "No users have been selected.");
+            return;
         }
         PopupConfirm.ShowPopup(text, WarningColor.Red, goodname, badname, false, PopupEditUser != null);
         PopupConfirm.OnContinue.RemoveAllListeners();

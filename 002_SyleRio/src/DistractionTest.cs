@@ -188,8 +188,8 @@ public class DistractionTest : DualTaskTest
     {
         _currentTrialData.iTotalExposures = _exposuresPerTrial;
         _currentTrialData.sMode = _mode;
-        // The joined values are the DistractionTypeData items themselves, not their keys.
-        _currentTrialData.sTypes = string.Join(',', _distractionTypes);
+        // The keys of the types this trial could show, e.g. "target_color,target_highlight".
+        _currentTrialData.sTypes = string.Join(',', _distractionTypes.Select(t => t.Key));
         return _currentTrialData;
     }
 

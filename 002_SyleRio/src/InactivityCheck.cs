@@ -94,7 +94,7 @@ public class InactivityCheck : MonoBehaviour
                     if (response.Data)
                         NotificationsManager.ShowNotification(NotificationType.WARNING, "One or more users could not log in due to reaching the maximum concurrent logins.", 8.0f);
                 },
-                null, false, ""));
+                request => { hasActivityRefreshed = false; }, false, ""));
         }
         else
         {
@@ -103,7 +103,7 @@ public class InactivityCheck : MonoBehaviour
                 "account/RefreshActivity",
                 null,
                 response => { hasActivityRefreshed = false; },
-                null, false, ""));
+                request => { hasActivityRefreshed = false; }, false, ""));
         }
     }
 
@@ -127,7 +127,7 @@ public class InactivityCheck : MonoBehaviour
                 dataManager.SetAuthUserData(response);
                 hasTokenRefreshed = false;
             },
-            null, false, false));
+            request => { hasTokenRefreshed = false; }, false, false));
     }
 
     private IEnumerator Logout()

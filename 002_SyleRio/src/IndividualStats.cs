@@ -674,7 +674,11 @@ public class IndividualStats : MonoBehaviour
                 _downloadPdfButton.interactable = true;
                 _downloadPdfLoader.SetActive(false);
             }, 
-            null, 
+            (UnityWebRequest request) =>
+            {
+                _downloadPdfButton.interactable = true;
+                _downloadPdfLoader.SetActive(false);
+            }, 
             false, 
             false));
     }

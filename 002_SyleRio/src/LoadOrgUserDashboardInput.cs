@@ -73,7 +73,7 @@ public class LoadOrgUserDashboardInput : MonoBehaviour, IPointerClickHandler {
 
     lastRequest          = text;
     runRequestOnDebounce = false;
-    var additionalFields = "admin/GetUsers&NumRows=7&Sort_by=asc(FirstName)&fields=FirstName,LastName&Name=" + text;
+    var additionalFields = "admin/GetUsers&NumRows=7&Sort_by=asc(FirstName)&fields=FirstName,LastName&Name=" + UnityEngine.Networking.UnityWebRequest.EscapeURL(text);
 
     dataManager.RunCoroutine(APIUtils.GET_API_Call<OrgUsersDataResult>(dataManager, additionalFields, data => {
       if (data.Result == "Success") {

@@ -11,7 +11,7 @@ public class LocalSessionManager
     /// There is a single save file, so each SaveLocally overwrites any session still waiting to
     /// upload.
     /// </summary>
-    private static string _localSaveFilePath = $"{Application.persistentDataPath}/LocalSessionData.txt";
+    private static string _localSaveFilePath => $"{Application.persistentDataPath}/LocalSessionData.txt";
     private static string _encryptionKey = "ENCRYPTION_KEY_PLACEHOLDER";
 
     public static void SaveLocally(LocalSessionData localSessionData)

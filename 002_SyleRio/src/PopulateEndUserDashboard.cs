@@ -1123,8 +1123,10 @@ public class PopulateEndUserDashboard : MonoBehaviour
             OpenURL.OpenStatic(path);
             NotificationsManager.ShowNotification(NotificationType.SUCCESS, $"The report has been saved to your Downloads folder.", 8f);
 
-            // The button and loader are reset only in the success callback, so a failed request
-            // leaves them unchanged.
+            Home_Download_Button.interactable = true;
+            Home_Download_Loader.SetActive(false);
+        }, (UnityWebRequest request) =>
+        {
             Home_Download_Button.interactable = true;
             Home_Download_Loader.SetActive(false);
         }));
@@ -1168,7 +1170,7 @@ public class PopulateEndUserDashboard : MonoBehaviour
             }
             else if(timeUntilNextSession == secondsInADay)
             {
-                SetStartButtonText($"Start Exercise • {2} days");
+                SetStartButtonText($"Start Exercise • 1 day");
 
                 yield return waitOneSecond;
                 timeUntilNextSession--;

@@ -612,7 +612,7 @@ public abstract class PopupCreateUser : PopupManager
         if (csvPath != null)
         {
             //get file name from path
-            string[] fileNameFromPath = csvPath.Replace("\\\\", "\\").Split('\\');
+            string[] fileNameFromPath = csvPath.Replace("\\\\", "\\").Split('\\', '/');
             _filenameLabel.text = fileNameFromPath[fileNameFromPath.Length - 1];
             _uploadedFileString = csvPath;
         }

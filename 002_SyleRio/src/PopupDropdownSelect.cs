@@ -62,7 +62,9 @@ public class PopupDropdownSelect : PopupManager
         Dropdown.Multiple = multiple;
         Dropdown.DefaultValue = false;
         // Selecting the first tab triggers RefreshList, which builds _filteredList before the
-        // button state is checked below.
+        // button state is checked below; the active tab is let go first, so that reselecting it
+        // still refills the list.
+        TabActionManager.DeselectActiveTab(false);
         if (TabActionManager.Tabs.Length > 0) TabActionManager.Tabs[0].Select();
         TabActionManager.gameObject.SetActive(true);
 

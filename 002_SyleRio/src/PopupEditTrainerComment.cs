@@ -61,7 +61,7 @@ public class PopupEditTrainerComment : PopupManager
             {
                 if (isSuccess)
                 {
-                    NotificationsManager.ShowNotification(NotificationType.SUCCESS, "Comment has been delete.", 8f);
+                    NotificationsManager.ShowNotification(NotificationType.SUCCESS, "Comment has been deleted.", 8f);
                     HidePopup(true);
                     UpdateDictionary(_sessionId, "", false);
                     _onSubmit("", false);

@@ -59,15 +59,13 @@ public class PopupForceResetPassword : PopupManager
                 if (success)
                 {
                     NotificationsManager.ShowNotification(NotificationType.SUCCESS, "Password changed successfully");
+                    Singleton<DataManager>.Instance.AllUserInfo.Data.ForceChangePassword = false;
+                    HidePopup();
                 }
                 else
                 {
                     NotificationsManager.ShowNotification(NotificationType.ERROR, error);
                 }
-
-                Singleton<DataManager>.Instance.AllUserInfo.Data.ForceChangePassword = false;
-                
-                HidePopup();
 
                 PostSubmit();
             }

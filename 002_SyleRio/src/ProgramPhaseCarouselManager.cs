@@ -54,7 +54,7 @@ public class ProgramPhaseCarouselManager : MonoBehaviour
 
         ProgramCarousel.AddSlide(title, 0, 0, description, true);
         // set current program to first
-        if (currentProgramIndex != -1)
+        if (currentProgramIndex == -1)
         {
             SetProgram(0);
         }

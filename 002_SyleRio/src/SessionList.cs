@@ -250,8 +250,23 @@ public class SessionList : MonoBehaviour
     /// </summary>
     public void RenderList()
     {
+        // Rows are pooled, so the selection follows its mode to the row that now shows it; a mode
+        // no longer listed clears the form.
+        string selectedInstance = _selectedSessionRow?.NTe.Instance;
         RenderNTeList(_programCreationManager.Data.NTePreset.ToList(), _defaultContainer, true);
         RenderNTeList(_programCreationManager.Data.NTe.ToList(), _customContainer, false);
+        if (selectedInstance != null)
+        {
+            _selectedSessionRow = _defaultContainer.GetComponentsInChildren<SessionRow>().Concat(_customContainer.GetComponentsInChildren<SessionRow>()).FirstOrDefault(r => r.NTe.Instance == selectedInstance);
+            if (_selectedSessionRow != null)
+            {
+                _selectedSessionRow.Select();
+            }
+            else
+            {
+                ClearEdit();
+            }
+        }
     }
 
     void RenderNTeList(List<GetOrgProgramsResponseNTe> list, Transform container, bool isDefault)

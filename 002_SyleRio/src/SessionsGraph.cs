@@ -261,7 +261,7 @@ public class SessionsGraph: StatsGraph {
 
                 List<double> newX = new List<double>();
                 for(int i = normativeData.Avg.Length; i < maxXSessions; i++) {
-                    newX.Add(i);
+                    newX.Add(i + 1);
                 }
 
                 // The fit uses the band value against the session number (i + 1), so the model is

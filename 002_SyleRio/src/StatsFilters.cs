@@ -299,7 +299,7 @@ public class StatsFilters : MonoBehaviour
     {
         // The option is matched on the toggle's visible label, so renaming a label in the scene
         // breaks the match; an unknown label keeps the current range.
-        string option = newActive.GetComponentInChildren<Text>().text.Trim().ToLower();
+        string option = newActive.GetComponentInChildren<Text>(true).text.Trim().ToLower();
 
         switch (option)
         {
@@ -346,7 +346,7 @@ public class StatsFilters : MonoBehaviour
     /// </summary>
     private void OnGenderToggleChange(Toggle newActive)
     {
-        string gen = newActive.GetComponentInChildren<Text>().text.Trim().ToLower();
+        string gen = newActive.GetComponentInChildren<Text>(true).text.Trim().ToLower();
 
         if (gen == "all")
         {
@@ -372,7 +372,7 @@ public class StatsFilters : MonoBehaviour
     /// </summary>
     private void OnAgeToggleChange(Toggle newActive)
     {
-        string age = newActive.GetComponentInChildren<Text>().text.Trim().ToLower();
+        string age = newActive.GetComponentInChildren<Text>(true).text.Trim().ToLower();
 
         if (age == "all")
         {

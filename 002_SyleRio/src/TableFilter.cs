@@ -68,9 +68,9 @@ public class TableFilter : MonoBehaviour
 
             KeyValuePair<string, string> item = filters.ElementAt(i - 1);
 
-            filter.GetComponentInChildren<TMP_Text>().text = item.Value;
+            filter.GetComponentInChildren<TMP_Text>(true).text = item.Value;
             
-            Toggle toggle = filter.GetComponentInChildren<Toggle>();
+            Toggle toggle = filter.GetComponentInChildren<Toggle>(true);
             // The listeners are removed before isOn is set, so setting the initial state does not
             // call ToggleFilter.
             toggle.onValueChanged.RemoveAllListeners();
@@ -263,7 +263,7 @@ public class TableFilter : MonoBehaviour
         for (int i = 1; i < Content.childCount; i++)
         {
             var child = Content.GetChild(i);
-            Toggle toggle = child.gameObject.GetComponentInChildren<Toggle>();
+            Toggle toggle = child.gameObject.GetComponentInChildren<Toggle>(true);
             toggle.onValueChanged.RemoveAllListeners();
             // The key is copied into a local so that each listener keeps its own value.
             string key = filledFilters.ElementAt(i - 1).Key;

@@ -380,9 +380,7 @@ public class TableUsers : Table
         }
 
         FillFilterContent(FilterGroups, filterGroupsValues, "Groups");
-        // The table key is "AdminId", but GetFiltersAPIParameters reads "Admins", so this filter
-        // never reaches the query.
-        FillFilterContent(FilterAdmins, filterAdminsValues, "AdminId");
+        FillFilterContent(FilterAdmins, filterAdminsValues, "Admins");
         FillFilterContent(FilterPrograms, filterProgramsValues, "Programs");
         FillFilterContent(FilterActivity, filterStatusValues, "Activity");
         FillFilterContent(FilterSessionCount, filterSessionCountValues, "SessionNumber");

@@ -221,7 +221,7 @@ public class TrainingResults : MonoBehaviour
 		if (trainingData.NTTAScoreTotal > 0)
 		{
 			_nttaChart.gameObject.SetActive(true);
-			_nttaLabel.text = GenerateScoreText("NTTA Score", string.Format("{0}/{1}", trainingData.NTTAScoreTotal, trainingData.NTTAScoreTotal));
+			_nttaLabel.text = GenerateScoreText("NTTA Score", string.Format("{0}/{1}", trainingData.NTTAScore, trainingData.NTTAScoreTotal));
 		}
 		else
 		{

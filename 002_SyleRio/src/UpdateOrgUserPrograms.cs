@@ -246,9 +246,8 @@ public class UpdateOrgUserPrograms : MonoBehaviour
             StartCoroutine(
                 Singleton<DataEditManager>.Instance.SetProgramsOfUser( _userId, programs, PopupPrograms.UserCurNTpIndex, PopupPrograms.GuidedProgram.isOn, success =>
                 {
-                    // The callback fires before success is checked, so the caller learns the
-                    // request finished even when it failed.
-                    callback?.Invoke(true);
+                    // The caller learns whether the queue was saved, so a skip waits for the save.
+                    callback?.Invoke(success);
                     if (success)
                     {
                         // Flags the program creation screen to reload, since assignments changed.

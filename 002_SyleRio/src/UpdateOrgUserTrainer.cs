@@ -74,6 +74,7 @@ public class UpdateOrgUserTrainer : MonoBehaviour
             return;
         }
         OrgInfoAdmin curTrainer = listTrainers[index];
+        PopupDropdown.SetAPILoading(true);
 
         StartCoroutine(
             Singleton<DataEditManager>.Instance.AssignUsersToTrainer(

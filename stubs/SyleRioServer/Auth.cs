@@ -62,7 +62,17 @@ namespace SyleRioServer
         /// </summary>
         public static IResult HandleAdmin(HttpContext ctx, Func<Caller, IResult> handler)
         {
-            return Handle(ctx, caller => caller.IsAdmin ? handler(caller) : Json.Forbidden());
+            return Handle(ctx, caller =>
+            {
+                // An admin acting as an end user (AuthenticateAsEndUser) makes these calls as the admin.
+                User admin = caller.Token.AdminUserId != null ? caller.Store.FindUser(caller.Token.AdminUserId) : null;
+                if (admin != null)
+                {
+                    caller.User = admin;
+                    caller.Org = caller.Store.FindOrg(admin.OrgId);
+                }
+                return caller.IsAdmin ? handler(caller) : Json.Forbidden();
+            });
         }
 
         /// <summary>

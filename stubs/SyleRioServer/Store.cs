@@ -37,6 +37,11 @@ namespace SyleRioServer
         public bool IsRestrictAdminTraining;
         public bool IsAdvanced;
         public string TargetSetting;
+        /// <summary>
+        /// The help page's tiles and support e-mail as JSON ({"email": …, "squares": [{"icon", "url",
+        /// "name", "role", "orgPaymentType"}]}), sent to the org's users as UserGuideURL.
+        /// </summary>
+        public string UserGuide;
 
         /// <summary>
         /// Licence pools by kind ("Full", "Baseline", "External", "Admin", "Enduser"); how many are
@@ -151,6 +156,15 @@ namespace SyleRioServer
         public AdvancedTrainingPreference AdvancedTrainingPreference;
         public bool HasAdvancedTrainingPreference;
         public int WeeklyGoalTotal;
+        /// <summary>
+        /// Under the free plan, when (UTC) the user's next session becomes available; empty when it
+        /// already is.
+        /// </summary>
+        public string NextSessionAvailableOn = "";
+        /// <summary>
+        /// The page where the user can upgrade their package (shown when Package.HasUpgrade).
+        /// </summary>
+        public string PackageUpgradeURL = "";
 
         /// <summary>
         /// Onboarding sequences the user has closed.
@@ -557,7 +571,8 @@ namespace SyleRioServer
             }
             data.fScore = (float)posted.fScore;
             data.SessionID = string.IsNullOrEmpty(posted.SessionID) ? NewId() : posted.SessionID;
-            data.SessionNumber = Sessions.Count(s => s.UserId == user.Instance) + 1;
+            // Numbered from 0, as the app reads SessionData.SessionNumber (it shows number + 1).
+            data.SessionNumber = Sessions.Count(s => s.UserId == user.Instance);
             data.dDateRun = string.IsNullOrEmpty(posted.dDateRun) ? Now() : posted.dDateRun;
             data.sDateRunTimezone = string.IsNullOrEmpty(posted.sDateRunTimezone) ? "UTC" : posted.sDateRunTimezone;
             data.sDateRunUTCOffset = "+00:00";

@@ -81,7 +81,9 @@ public class LoginManager : MonoBehaviour
         // The data is loaded on the DataManager, which outlives this scene, and the dashboard
         // scene is activated only once it is in.
         bool isEndUser = authData.role == "END_USER";
-        _dataManager.LoadSceneAsync(isEndUser ? "EndUserDashBoardScene" : "OrganizationDashBoardScene", activateScene =>
+        // A session cached on this device while the server could not be reached is uploaded
+        // first, so the dashboard's data includes it.
+        _dataManager.RunCoroutine(LocalSessionManager.UploadToServer(() => _dataManager.LoadSceneAsync(isEndUser ? "EndUserDashBoardScene" : "OrganizationDashBoardScene", activateScene =>
         {
             _dataManager.RunCoroutine(_dataManager.FetchUserData(isEndUser, () =>
             {
@@ -89,7 +91,7 @@ public class LoginManager : MonoBehaviour
                     ? _dataManager.GetLoginEnduserInfo(activateScene)
                     : _dataManager.GetLoginOrgInfo(activateScene));
             }));
-        });
+        })));
     }
 
     private void OnAuthenticateError(UnityWebRequest request)

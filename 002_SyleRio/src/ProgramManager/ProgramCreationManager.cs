@@ -914,6 +914,11 @@ namespace ProgramManager
             // grid to always have at least one selected item, which CreateProgram sets with
             // SelectFirstItem.
             string purpose = PurposesGrid.GetSelectedItems().First().Instance;
+            // "Other" has no Instance: its typed text is the purpose, as SaveProgram stores it.
+            if (string.IsNullOrWhiteSpace(purpose))
+            {
+                purpose = PurposesGrid.GetOtherFieldValue();
+            }
 
             if (cancelPopup)
             {

@@ -175,7 +175,8 @@ namespace ProgramManager
             NTe thatNTE = GetNTeTemplate();
 
             string[] excludedInstanceList = new string[0];
-            if (!string.IsNullOrWhiteSpace(thatNTE.ExcludeDualTask))
+            // No preset for the session type means nothing is excluded.
+            if (thatNTE != null && !string.IsNullOrWhiteSpace(thatNTE.ExcludeDualTask))
             {
                 excludedInstanceList = thatNTE.ExcludeDualTask.ToLower().Split(',');
             }
@@ -323,7 +324,7 @@ namespace ProgramManager
                 }
 
                 _targetsInput.SetValue(nte.iTargets);
-                _secondsInput.SetValue(nte.iTargets);
+                _secondsInput.SetValue(nte.fTrialDuration);
 
                 _targetSettingSelector.SelectTheme(nte.TargetSetting);
 

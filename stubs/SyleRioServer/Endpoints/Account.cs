@@ -186,7 +186,7 @@ namespace SyleRioServer.Endpoints
                 OrgIsAdvanced = org.IsAdvanced,
                 IsAbleToAddEndusers = user.IsAbleToAddEndusers,
                 UserPackage = user.Package ?? new UserPackageInfo(),
-                PackageUpgradeURL = "",
+                PackageUpgradeURL = user.PackageUpgradeURL ?? "",
                 SubAccountInfo = new SubAccountInfo
                 {
                     Active = user.SubAccountsActive,
@@ -222,12 +222,12 @@ namespace SyleRioServer.Endpoints
                 WeeklyGoalCurrent = SessionsThisWeek(store, user),
                 WeeklyGoalTotal = user.WeeklyGoalTotal,
                 WeeklyGoalStreak = WeeklyGoalStreak(store, user),
-                WeeklyGoalStreakDate = "",
+                WeeklyGoalStreakDate = WeeklyGoalStreakDate(store, user),
                 Gender = user.Gender ?? "",
                 DOB = user.DOB ?? "",
                 Purpose = user.Purpose ?? "",
                 Cognition = user.Cognition ?? "",
-                UserGuideURL = "",
+                UserGuideURL = org.UserGuide ?? "",
             };
         }
 
@@ -268,6 +268,26 @@ namespace SyleRioServer.Endpoints
                 week = week.AddDays(-7);
             }
             return streak + (SessionsThisWeek(store, user) >= user.WeeklyGoalTotal ? 1 : 0);
+        }
+
+        /// <summary>
+        /// When the weekly goal was last met: the last session of the latest week that met it
+        /// (this week or the one before), or "" without a streak.
+        /// </summary>
+        private static string WeeklyGoalStreakDate(Store store, User user)
+        {
+            if (WeeklyGoalStreak(store, user) == 0)
+            {
+                return "";
+            }
+            DateTime week = WeekStart(DateTime.UtcNow);
+            if (SessionsInWeek(store, user, week) < user.WeeklyGoalTotal)
+            {
+                week = week.AddDays(-7);
+            }
+            DateTime last = store.SessionsOf(user.Instance).Select(s => Store.ParseDate(s.Data.dDateRun))
+                .Where(d => d.HasValue && d.Value >= week && d.Value < week.AddDays(7)).Max(d => d.Value);
+            return Store.ToApiDate(last);
         }
 
         private static IResult GetOpenTrainingPrograms(Caller c)
@@ -386,8 +406,11 @@ namespace SyleRioServer.Endpoints
                 inPhase = Math.Max(0, (phases[phaseIndex].Item.SessionGroups ?? new GetOrgProgramsResponseNTPPhGroups[0]).Sum(g => g.NumSessions) - 1);
             }
             List<string> skip = excluded.Concat(user.ExcludedPhases).ToList();
+            // With dual tasks turned off in the advanced-training preference, dual-task phases are
+            // passed over as well.
+            bool isDualTaskOff = user.AdvancedTrainingPreference != null && user.AdvancedTrainingPreference.DualTask != null && user.AdvancedTrainingPreference.DualTask.IsDisable;
             int start = phaseIndex;
-            while (phaseIndex >= 0 && skip.Contains(phases[phaseIndex].Item.Instance))
+            while (phaseIndex >= 0 && (skip.Contains(phases[phaseIndex].Item.Instance) || (isDualTaskOff && IsDualTaskPhase(store, phases[phaseIndex]))))
             {
                 phaseIndex = (phaseIndex + 1) % phases.Count;
                 groupIndex = 0;
@@ -415,9 +438,11 @@ namespace SyleRioServer.Endpoints
 
             CurrentProgramInfo program = new CurrentProgramInfo
             {
+                // Programs keep no questionnaire of their own: the group's are given with the
+                // group below, so the client does not ask them twice.
                 sEADId = "",
-                sEADIdPre = group.sEADIdPre ?? "",
-                sEADIdPost = group.sEADIdPost ?? "",
+                sEADIdPre = "",
+                sEADIdPost = "",
                 sCurrentNTP = ntp.Item.Instance,
                 sCurrentNTPPh = phase.Item.Instance,
                 sCurrentNTSG = phase.Item.Instance + "-" + group.Seq,
@@ -434,7 +459,7 @@ namespace SyleRioServer.Endpoints
                 IsAssessment = isAssessment,
                 IsGuidedProgram = user.IsGuidedProgram,
                 GuidedProgramStage = "",
-                GuidedProgramPhaseType = "",
+                GuidedProgramPhaseType = IsDualTaskPhase(store, phase) ? "dual_task" : "",
                 TargetSetting = string.IsNullOrEmpty(user.UserTargetSetting) ? (org.TargetSetting ?? "") : user.UserTargetSetting,
             };
             CurrentSessionGroup sessionGroup = new CurrentSessionGroup
@@ -448,8 +473,28 @@ namespace SyleRioServer.Endpoints
             return new NextSessionInfo
             {
                 Result = "Success",
-                Data = new CurrentSessionInfo { CurrentProgramInfo = program, TimeUntilNextSession = 0, CurrentSessionGroup = new[] { sessionGroup } },
+                Data = new CurrentSessionInfo { CurrentProgramInfo = program, TimeUntilNextSession = SecondsUntil(user.NextSessionAvailableOn), CurrentSessionGroup = new[] { sessionGroup } },
             };
+        }
+
+        /// <summary>
+        /// Whole seconds from now to a stored UTC date; 0 when it is empty or past.
+        /// </summary>
+        private static int SecondsUntil(string date)
+        {
+            DateTime? until = Store.ParseDate(date);
+            return until == null ? 0 : Math.Max(0, (int)Math.Ceiling((until.Value - DateTime.UtcNow).TotalSeconds));
+        }
+
+        /// <summary>
+        /// A dual-task phase: every session option of its groups runs with a dual task.
+        /// </summary>
+        private static bool IsDualTaskPhase(Store store, StoredPhase phase)
+        {
+            List<StoredNTe> options = (phase.Item.SessionGroups ?? new GetOrgProgramsResponseNTPPhGroups[0])
+                .SelectMany(g => new[] { g.Option1, g.Option2, g.Option3 })
+                .Where(o => !string.IsNullOrEmpty(o)).Select(store.FindNTe).Where(n => n != null).ToList();
+            return options.Count > 0 && options.All(n => !string.IsNullOrEmpty(n.Item.sDualTask));
         }
 
         /// <summary>
@@ -759,9 +804,10 @@ namespace SyleRioServer.Endpoints
                 }
                 c.User.ExcludedPhases.Add(phase.Item.Instance);
                 AdvancedTrainingPreference pref = c.User.AdvancedTrainingPreference ?? new AdvancedTrainingPreference();
-                pref.Varied = pref.Varied ?? new AdvancedTrainingPreferenceData();
-                pref.Varied.Exclude = pref.Varied.Exclude ?? new List<AdvancedTrainingExcludedItem>();
-                pref.Varied.Exclude.Add(new AdvancedTrainingExcludedItem { Instance = phase.Item.Instance, sTitle = phase.Item.sTitle });
+                // Kept with the dual-task exclusions, as PreAdvancedTrainingPopup records it.
+                pref.DualTask = pref.DualTask ?? new AdvancedTrainingPreferenceData();
+                pref.DualTask.Exclude = pref.DualTask.Exclude ?? new List<AdvancedTrainingExcludedItem>();
+                pref.DualTask.Exclude.Add(new AdvancedTrainingExcludedItem { Instance = phase.Item.Instance, sTitle = phase.Item.sTitle });
                 c.User.AdvancedTrainingPreference = pref;
             }
             return Json.Ok(NextSessionOf(c.Store, c.User, once));

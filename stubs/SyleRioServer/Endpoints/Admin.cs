@@ -208,8 +208,8 @@ namespace SyleRioServer.Endpoints
 
             // A milestone for each session count reached in the last 30 days.
             int[] marks = { 1, 5, 10, 20, 50, 100 };
-            List<CoachMilestone> milestones = recent.Where(s => marks.Contains(s.Data.SessionNumber))
-                .GroupBy(s => s.Data.SessionNumber)
+            List<CoachMilestone> milestones = recent.Where(s => marks.Contains(s.Data.SessionNumber + 1))
+                .GroupBy(s => s.Data.SessionNumber + 1)
                 .OrderByDescending(g => g.Max(s => s.Data.dDateRun))
                 .Select(g => new CoachMilestone
                 {
@@ -780,7 +780,8 @@ namespace SyleRioServer.Endpoints
             {
                 return Json.Fail(refusal);
             }
-            List<User> users = Tables.SelectedUsers(c, "Users", false).Where(u => u.Role == "END_USER").ToList();
+            // Users, trainers and the admin themself can be moved to a group.
+            List<User> users = Tables.SelectedUsers(c, "Users", false);
             users.ForEach(u => u.GroupId = body.Group ?? "");
             return Json.Success(users.Count.ToString(CultureInfo.InvariantCulture));
         }
@@ -1013,9 +1014,11 @@ namespace SyleRioServer.Endpoints
         {
             List<Group> groups = Tables.SelectedGroups(c, "ids");
             HashSet<string> ids = new HashSet<string>(groups.Select(g => g.Instance));
+            // The users of a deleted group move to the organisation's default group.
+            string defaultGroup = ids.Contains(c.Org.DefaultGroupId) ? "" : c.Org.DefaultGroupId ?? "";
             foreach (User user in c.Store.Users.Where(u => ids.Contains(u.GroupId)))
             {
-                user.GroupId = "";
+                user.GroupId = defaultGroup;
             }
             if (ids.Contains(c.Org.DefaultGroupId))
             {

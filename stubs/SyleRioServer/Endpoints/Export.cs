@@ -88,7 +88,7 @@ namespace SyleRioServer.Endpoints
                 {
                     sessions.AddRange(store.SessionsOf(r.Instance).Select(s => s.Data).Where(s => inRange(s.dDateRun)).Select(s => new[]
                     {
-                        r.Instance, r.FirstName, r.LastName, s.SessionNumber.ToString(CultureInfo.InvariantCulture), s.dDateRun, s.sNTPTitle, s.sNTPPhTitle, s.sNTeTitle,
+                        r.Instance, r.FirstName, r.LastName, (s.SessionNumber + 1).ToString(CultureInfo.InvariantCulture), s.dDateRun, s.sNTPTitle, s.sNTPPhTitle, s.sNTeTitle,
                         s.iTargets.ToString(CultureInfo.InvariantCulture), s.iTrials.ToString(CultureInfo.InvariantCulture),
                         s.fScore.ToString("0.###", CultureInfo.InvariantCulture), s.fNormAt4.ToString("0.###", CultureInfo.InvariantCulture), s.sDualTask, s.bOpenTraining ? "yes" : "no",
                     }));

@@ -1,4 +1,4 @@
-// Stands in for the fixed outside hosts the app names (*.example): the PDF report service, the terms file, the ping service and the media storage's upload templates.
+// Stands in for the fixed outside hosts the app names (*.example): the PDF report service, the terms file, the ping service, the media storage's upload templates and its public files.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -37,6 +37,24 @@ namespace SyleRioServer.Endpoints
             app.MapPost("/api/report", (HttpContext ctx) => Report(ctx));
             app.MapGet("/terms.txt", (HttpContext ctx) => Terms(ctx.RequestServices.GetRequiredService<Store>()));
             app.MapGet("/UploadTemplates/{file}", (string file) => UploadTemplate(file));
+            app.MapGet("/public/{**path}", (HttpContext ctx, string path) => PublicFile(ctx.RequestServices.GetRequiredService<Store>(), "public/" + path));
+        }
+
+        /// <summary>
+        /// A file of the storage's public part (org logos, news pages and images), stored under
+        /// "public/" in the store's files; no signed link is needed.
+        /// </summary>
+        private static IResult PublicFile(Store store, string path)
+        {
+            lock (store.Lock)
+            {
+                StoredFile file = store.Files.FirstOrDefault(f => string.Equals(f.Path, path, StringComparison.OrdinalIgnoreCase));
+                if (file == null)
+                {
+                    return Json.NotFound("The file " + path);
+                }
+                return Results.Bytes(Convert.FromBase64String(file.Base64 ?? ""), string.IsNullOrEmpty(file.ContentType) ? "application/octet-stream" : file.ContentType);
+            }
         }
 
         private static IResult Terms(Store store)

@@ -110,6 +110,9 @@ namespace SyleRioServer.Endpoints
             // One more than the sessions done, as the tables show SessionNumber - 1.
             row.SessionNumber = user.IsInvite ? 0 : store.SessionsOf(user.Instance).Count + 1;
             row.IsGuidedProgram = user.IsGuidedProgram;
+            // The queue of an accepted member billed by the organisation can be changed; a
+            // baseline package only holds its baseline.
+            row.HasCustomizableProgram = !user.IsInvite && !user.IsB2B2C && !(user.UserPackage ?? "").Contains("baseline");
         }
 
         public static OrgGroup GroupRow(Store store, Group group)

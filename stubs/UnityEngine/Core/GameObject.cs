@@ -162,19 +162,25 @@ namespace UnityEngine
             return result.ToArray();
         }
 
-        // Depth first, this object included; inactive objects only when asked.
+        // Depth first; this object is always searched (as in Unity), inactive children only when asked.
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            if (includeInactive || activeInHierarchy)
-            {
-                T own = GetComponent<T>();
-                if (own != null) return own;
-            }
+            T own = GetComponent<T>();
+            return own != null ? own : FindInChildren<T>(includeInactive);
+        }
+
+        private T FindInChildren<T>(bool includeInactive)
+        {
             foreach (Transform child in transform.children.ToArray())
             {
-                T found = child.gameObject.GetComponentInChildren<T>(includeInactive);
+                if (includeInactive || child.gameObject.activeInHierarchy)
+                {
+                    T own = child.gameObject.GetComponent<T>();
+                    if (own != null) return own;
+                }
+                T found = child.gameObject.FindInChildren<T>(includeInactive);
                 if (found != null) return found;
             }
             return default;
@@ -185,13 +191,14 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             List<T> result = new List<T>();
-            CollectInChildren(includeInactive, result);
+            CollectInChildren(includeInactive, result, true);
             return result.ToArray();
         }
 
-        private void CollectInChildren<T>(bool includeInactive, List<T> result)
+        // This object is always searched (as in Unity), its inactive children only when asked.
+        private void CollectInChildren<T>(bool includeInactive, List<T> result, bool isSearchRoot = false)
         {
-            if (includeInactive || activeInHierarchy)
+            if (isSearchRoot || includeInactive || activeInHierarchy)
             {
                 foreach (Component c in components)
                 {

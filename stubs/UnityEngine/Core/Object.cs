@@ -131,6 +131,13 @@ namespace UnityEngine
             return result.ToArray();
         }
 
-        public static Object[] FindObjectsOfType(Type type) => new List<Object>(EngineState.FindObjects(type, false)).ToArray();
+        // The array is made of the asked type, as Unity makes it, so callers may cast it to T[].
+        public static Object[] FindObjectsOfType(Type type)
+        {
+            List<Object> found = new List<Object>(EngineState.FindObjects(type, false));
+            Object[] result = (Object[])Array.CreateInstance(type, found.Count);
+            found.CopyTo(result);
+            return result;
+        }
     }
 }

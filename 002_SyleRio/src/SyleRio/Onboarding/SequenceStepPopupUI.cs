@@ -218,7 +218,7 @@ public class SequenceStepPopupUI : SequenceStepUI
 
         // Started last so the button states read by ScaleButtonHeight during RenderStart are
         // already final.
-        DataManager.Instance.RunCoroutine(LoadMedia(mediaUrl.Trim(), GetMediaRenderMethod(sequenceStep.MediaRenderMethod)));
+        DataManager.Instance.RunCoroutine(LoadMedia((mediaUrl ?? "").Trim(), GetMediaRenderMethod(sequenceStep.MediaRenderMethod)));
     }
 
     /// <summary>
