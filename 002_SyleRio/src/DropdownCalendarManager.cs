@@ -31,11 +31,6 @@ public class DropdownCalendarManager : MonoBehaviour, IPointerClickHandler
     [HideInInspector]
     public int LastSelectedValue;
 
-    /// <summary>
-    /// The start of week used for the week filters. Defaults to Sunday.
-    /// </summary>
-    DayOfWeek FirstDayWeek;
-
     // Use this for initialization
     void Start()
     {
@@ -76,26 +71,26 @@ public class DropdownCalendarManager : MonoBehaviour, IPointerClickHandler
             }
             else
             {
-                /// 2. Flag This Week as enabled (or grayed out "disabled")
+                /// 2. Flag Week To Date as enabled (or grayed out "disabled")
                 if (index == 2)
                 {
                     toggles[index].interactable = IsAnySessionInDateRange(
-                    from: DateTime.Now.StartOfWeek(startOfWeek: FirstDayWeek),
-                    to: DateTime.Now.EndOfWeek(startOfWeek: FirstDayWeek));
+                    from: DateTime.Today.StartOfWeek(DayOfWeek.Monday),
+                    to: DateTime.Now);
                 }
-                /// 3. Flag Last Week as enabled (or grayed out "disabled")
+                /// 3. Flag Last 14 Days as enabled (or grayed out "disabled")
                 else if (index == 3)
                 {
                     toggles[index].interactable = IsAnySessionInDateRange(
-                    from: DateTime.Now.AddDays(-14).StartOfWeek(startOfWeek: FirstDayWeek),
-                    to: DateTime.Now.AddDays(-7).EndOfWeek(startOfWeek: FirstDayWeek));
+                    from: DateTime.Today.AddDays(-13),
+                    to: DateTime.Now);
                 }
-                /// 4. Flag This Month as enabled (or grayed out "disabled")
+                /// 4. Flag Last 30 Days as enabled (or grayed out "disabled")
                 else if (index == 4)
                 {
                     toggles[index].interactable = IsAnySessionInDateRange(
-                    from: new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1),
-                    to: new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1).AddMonths(1).AddTicks(-1));
+                    from: DateTime.Today.AddDays(-29),
+                    to: DateTime.Now);
                 }
             }
         }

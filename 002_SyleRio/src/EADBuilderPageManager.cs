@@ -188,6 +188,8 @@ public class EADBuilderPageManager : MonoBehaviour
         {
             _selectedIndex = oldIndex;
         }
+        // The section edits the selected page by index, so it follows the page.
+        _eadBuilderSection.RefreshIndex(_selectedIndex);
         RefreshIndexes();
     }
 

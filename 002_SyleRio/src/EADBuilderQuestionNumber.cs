@@ -94,8 +94,8 @@ public class EADBuilderQuestionNumber : EADBuilderQuestionWidget
 	}
 
 	/// <summary>
-	/// Parses as float, then stores the floor as text, so 3.7 becomes "3" and -2.5 becomes "-3".
-	/// resultInt truncates toward zero, so -2.5 gives -2 there.
+	/// Parses as float, then stores the floor as text, so 3.7 becomes "3" and -2.5 becomes "-3";
+	/// resultInt is that same floor.
 	/// </summary>
 	private bool TryValidateValue(string value, out string resultStr, out int resultInt)
 	{
@@ -106,7 +106,7 @@ public class EADBuilderQuestionNumber : EADBuilderQuestionWidget
 		if (float.TryParse(value, out float result))
 		{
 			resultStr = ((int)Mathf.Floor(result)).ToString();
-			resultInt = (int)result;
+			resultInt = (int)Mathf.Floor(result);
 			return true;
 		}
 

@@ -3,8 +3,8 @@ using TMPro;
 using UnityEngine;
 
 /// <summary>
-/// A range picked from dropdowns. The min comes from _minimumValue.._maximumValue and the max from
-/// one above each of those.
+/// A range picked from dropdowns. The min comes from _minimumValue.._maximumValue - 1 and the max
+/// from one above each of those.
 /// </summary>
 public class EADBuilderQuestionRangeInt : EADBuilderQuestionWidget
 {
@@ -31,9 +31,9 @@ public class EADBuilderQuestionRangeInt : EADBuilderQuestionWidget
 		Dictionary<string, int> minimumValuesDict = new Dictionary<string, int>();
 		Dictionary<string, int> maximumValuesDict = new Dictionary<string, int>();
 
-		// With the defaults 0 and 9, min offers 0 to 9 and max offers 1 to 10. SetMaximum then
-		// caps max at 9, so 10 can be chosen but is never kept.
-		for (int i = _minimumValue; i <= _maximumValue; i++)
+		// With the defaults 0 and 9, min offers 0 to 8 and max offers 1 to 9, so every offered value
+		// can be kept with min below max.
+		for (int i = _minimumValue; i < _maximumValue; i++)
 		{
 			minimumValuesDict.Add(i.ToString(), i);
 			maximumValuesDict.Add((i + 1).ToString(), i + 1);

@@ -16,8 +16,9 @@ public class EADQuestionBoolean : EADQuestionWidget
     {
         base.Init(question, isSingle);
 
-        _optionTrue.Init("Yes", null);
-        _optionFalse.Init("No", null);
+        // A choice clears the "Select an option" error, as on the other choice questions.
+        _optionTrue.Init("Yes", HideError);
+        _optionFalse.Init("No", HideError);
     }
 
     public override Selectable GetSelectableInput()

@@ -108,7 +108,8 @@ public class EADQuestionRangeInt : EADQuestionWidget
         if (!Int32.TryParse(answer, out index))
             return;
 
-        if (_options.Count > 0)
+        // A saved index beyond the options (the questionnaire changed since) selects nothing.
+        if (index >= 0 && index < _options.Count)
         {
             _options[index].GetComponentInChildren<Button>().onClick.Invoke();
         }

@@ -70,7 +70,8 @@ public class EADQuestionSelectMulti : EADQuestionWidget
             for (int i = 0; i < answerItems.Length; i++)
             {
                 int idx = 0;
-                if (int.TryParse(answerItems[i], out idx))
+                // A saved index beyond the options (the questionnaire changed since) is skipped.
+                if (int.TryParse(answerItems[i], out idx) && idx >= 0 && idx < _options.Count)
                     _options[idx].GetComponentInChildren<Button>().onClick.Invoke();
             }
         }

@@ -145,7 +145,7 @@ public class MemoryTest : DualTaskTest
         
         // The trial time is split into one more interval than there are exposures. Example: 10 s
         // trial, 0.5 s start delay and 3 exposures give 9.5 / 4 = 2.375 s between shapes.
-        float intervalDurationSec = (_trialDuration - _trialStartDelay) / (_exposuresPerTrial + 1); //+1: First exposure delayed for 500ms
+        float intervalDurationSec = (trialDuration - _trialStartDelay) / (_exposuresPerTrial + 1); //+1: First exposure delayed for 500ms
 
         if (_intervalDelay == null)
             _intervalDelay = new WaitForSeconds(intervalDurationSec);
@@ -350,7 +350,6 @@ public class MemoryTest : DualTaskTest
         for (int i = 0; i < _exposuresPerTrial; i++)
         {
             yield return _intervalDelay;
-            SetupIcon();
 
             // A previous exposure was still waiting for an answer; it is logged as unanswered
             // before the new shape replaces it.
@@ -367,6 +366,7 @@ public class MemoryTest : DualTaskTest
                 _prevResponseTimer = 0f;
             }
 
+            SetupIcon();
             _currentIconRenderer.color = new Color(1f, 1f, 1f, 0f);
             _iconsWrapper.gameObject.SetActive(true);
             yield return StartCoroutine(AnimateIcon(0.75f));
@@ -470,10 +470,12 @@ public class MemoryTest : DualTaskTest
         List<float> inputDelays = new List<float>();
 
         int totalAnswered = 0;
+        int totalCorrect = 0;
 
         foreach (var trial in _allTrialData)
         {
             totalAnswered += trial.iTotalAnswered;
+            totalCorrect += trial.iTotalCorrect;
 
             foreach (var trialData in trial.Data)
             {
@@ -491,9 +493,12 @@ public class MemoryTest : DualTaskTest
 
         _sessionData.fAverageResponseTime = responseTimes.GetMean();
         _sessionData.fAverageInputDelay = inputDelays.GetMean();
+        _sessionData.iShapeCount = _iconCount;
+        _sessionData.iExposureTime = _exposureDuration;
         _sessionData.iShapesPerTrials = _exposuresPerTrial;
         _sessionData.iTotalShapes = _allTrialData.Count * _exposuresPerTrial;
         _sessionData.iTotalAnswered = totalAnswered;
+        _sessionData.iTotalCorrect = totalCorrect;
 
         return _sessionData;
     }

@@ -110,7 +110,7 @@ public class NewsArticle : MonoBehaviour
     content = WebUtility.HtmlDecode(content);
 
     // Group 2 holds the title because group 1 holds the optional " small" suffix.
-    GetContentFromSection("<div class=\"blog-tit.le( small)?\">(.*?)<\\/div>", content, ref title, RegexOptions.Singleline, 2);
+    GetContentFromSection("<div class=\"blog-title( small)?\">(.*?)<\\/div>", content, ref title, RegexOptions.Singleline, 2);
     GetContentFromSection("href=\"(.*?)\"", content, ref url, RegexOptions.Singleline);
     GetContentFromSection("image:url\\(\"(.*?)\"", content, ref mediaURL, RegexOptions.Singleline);
     if (isParseDescription) {

@@ -370,7 +370,11 @@ public class StatsGraph : MonoBehaviour
                 NotificationsManager.ShowNotification(NotificationType.SUCCESS, "The report has been saved to your Downloads folder.", 8f);
                 this.DownloadButton.interactable = true;
                 this.DownloadLoader.SetActive(false);
-            }, null));
+            }, (request) =>
+            {
+                this.DownloadButton.interactable = true;
+                this.DownloadLoader.SetActive(false);
+            }));
     }
     #endregion
 

@@ -18,6 +18,8 @@ namespace SyleRio.Tests
         protected EngineTest()
         {
             FrameLoop.Reset();
+            // Requests an earlier test left in flight are not this test's.
+            APIUtils.RunningAPICallsDict.Clear();
             PersistentDataPath = Path.Combine(Path.GetTempPath(), "sylerio-tests", Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", PersistentDataPath);
             Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));

@@ -869,24 +869,22 @@ namespace ProgramManager
                     OrgEADs.Add(Data.EADPreset[i].Instance, Data.EADPreset[i]);
                 }
             }
-            // Every session group is updated, not only those that referenced this instance. When
-            // isKeepInstance is false, all pre and post questionnaires are cleared. When it is
-            // true, all of them are set to this instance.
+            // Only the session groups that used this instance are touched: when isKeepInstance is
+            // false (the questionnaire was deleted) their pre or post questionnaire is cleared, when
+            // it is true they keep the id, which now names the saved questionnaire.
             if (!string.IsNullOrWhiteSpace(instance) && PhaseManager.Data != null)
             {
                 foreach (KeyValuePair<int, NTPPh> ntpPh in PhaseManager.Data.PhaseDict)
                 {
                     foreach (KeyValuePair<int, NTPPhSG> phSG in ntpPh.Value.SessionGroupDict)
                     {
-                        if (!isKeepInstance)
+                        if (!isKeepInstance && phSG.Value.sEADIdPre == instance)
                         {
                             phSG.Value.sEADIdPre = "";
-                            phSG.Value.sEADIdPost = "";
                         }
-                        else if (OrgEADs.ContainsKey(instance))
+                        if (!isKeepInstance && phSG.Value.sEADIdPost == instance)
                         {
-                            phSG.Value.sEADIdPre = instance;
-                            phSG.Value.sEADIdPost = instance;
+                            phSG.Value.sEADIdPost = "";
                         }
                     }
                 }

@@ -937,13 +937,20 @@ namespace SyleRioServer.Endpoints
             {
                 return Json.Fail("No user given.");
             }
+            // Every answer is checked before any is applied, so a refused answer changes nothing.
+            if (body.Users.Any(a => c.Org.TransferRequests.All(r => r.Instance != a.Instance)))
+            {
+                return Json.Fail("Request not found.");
+            }
+            int accepted = body.Users.Count(a => a.IsTransfer);
+            string refusal = accepted > 0 ? LicenceRefusal(c.Store, c.Org, new User { Role = "END_USER", UserPackage = "external", IsB2B2C = true }, accepted) : null;
+            if (refusal != null)
+            {
+                return Json.Fail(refusal);
+            }
             foreach (PostTransferOrgUsersUser answer in body.Users)
             {
-                B2B2CRequestUser request = c.Org.TransferRequests.FirstOrDefault(r => r.Instance == answer.Instance);
-                if (request == null)
-                {
-                    return Json.Fail("Request not found.");
-                }
+                B2B2CRequestUser request = c.Org.TransferRequests.First(r => r.Instance == answer.Instance);
                 if (answer.IsTransfer)
                 {
                     User user = c.Store.FindUser(request.Instance) ?? NewMember(c, "END_USER", null, c.Org.DefaultGroupId, null);
@@ -951,11 +958,6 @@ namespace SyleRioServer.Endpoints
                     user.Role = "END_USER";
                     user.UserPackage = "external";
                     user.IsB2B2C = true;
-                    string refusal = LicenceRefusal(c.Store, c.Org, user);
-                    if (refusal != null)
-                    {
-                        return Json.Fail(refusal);
-                    }
                     if (c.Store.FindUser(request.Instance) == null)
                     {
                         user.Instance = request.Instance;

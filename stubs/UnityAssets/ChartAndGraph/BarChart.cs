@@ -1,4 +1,4 @@
-// Stands in for Graph and Chart's BarChart (its data, value slides on the frame loop and bar positions).
+// Stands in for Graph and Chart's BarChart (its data, value slides on the frame loop, bar items and positions).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -23,6 +23,11 @@ namespace ChartAndGraph
         }
 
         [SerializeField] private BarData Data = new BarData();
+        // The item each shown bar is made from; its copies are the chart's children, one per
+        // enabled category and group, in that order.
+        [SerializeField] private GameObject barPrefab;
+
+        private readonly List<GameObject> mBars = new List<GameObject>();
 
         public BarData DataSource
         {
@@ -52,6 +57,27 @@ namespace ChartAndGraph
         protected virtual void Update()
         {
             Data.Update(Time.deltaTime);
+            UpdateBars();
+        }
+
+        private void UpdateBars()
+        {
+            if (barPrefab == null)
+            {
+                return;
+            }
+            int count = Data.EnabledCategories().Count * Data.TotalGroups;
+            while (mBars.Count < count)
+            {
+                GameObject bar = Instantiate(barPrefab, transform);
+                bar.SetActive(true);
+                mBars.Add(bar);
+            }
+            while (mBars.Count > count)
+            {
+                Destroy(mBars[mBars.Count - 1]);
+                mBars.RemoveAt(mBars.Count - 1);
+            }
         }
     }
 }

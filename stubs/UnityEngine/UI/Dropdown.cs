@@ -1,11 +1,12 @@
-// Stands in for Unity's legacy Dropdown: its options, the chosen value with onValueChanged, and the caption it shows.
+// Stands in for Unity's legacy Dropdown: its options, the chosen value with onValueChanged, the caption it shows, and the option list a click opens.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class Dropdown : Selectable
+    public class Dropdown : Selectable, IPointerClickHandler
     {
         [Serializable]
         public class OptionData
@@ -54,6 +55,9 @@ namespace UnityEngine.UI
 
         [SerializeField]
         private DropdownEvent m_OnValueChanged = new DropdownEvent();
+
+        // The open option list, or null.
+        private GameObject m_Dropdown;
 
         /// <summary>
         /// The hidden template of the option list.
@@ -166,6 +170,72 @@ namespace UnityEngine.UI
                 this.options.Add(new OptionData(options[i]));
             }
             RefreshShownValue();
+        }
+
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            Show();
+        }
+
+        /// <summary>
+        /// Opens the option list as Unity does: a copy of the template, named "Dropdown List", beside
+        /// it with the Canvas the template is given, holding one copy of the template's item (its
+        /// Toggle and label) per option, the chosen one on; the item template stays in it, hidden.
+        /// Picking an item chooses its option and closes the list.
+        /// </summary>
+        public void Show()
+        {
+            if (!IsActive() || !IsInteractable() || m_Dropdown != null || m_Template == null)
+            {
+                return;
+            }
+            if (m_Template.GetComponent<Canvas>() == null)
+            {
+                m_Template.gameObject.AddComponent<Canvas>();
+            }
+            m_Dropdown = Instantiate(m_Template.gameObject, m_Template.parent, false);
+            m_Dropdown.name = "Dropdown List";
+            m_Dropdown.SetActive(true);
+            Toggle itemTemplate = m_Dropdown.GetComponentInChildren<Toggle>(true);
+            if (itemTemplate == null)
+            {
+                return;
+            }
+            itemTemplate.gameObject.SetActive(true);
+            List<Toggle> items = new List<Toggle>();
+            for (int i = 0; i < options.Count; i++)
+            {
+                Toggle item = Instantiate(itemTemplate.gameObject, itemTemplate.transform.parent, false).GetComponent<Toggle>();
+                item.name = "Item " + i + ": " + (options[i].text ?? "");
+                Text label = item.GetComponentInChildren<Text>(true);
+                if (label != null)
+                {
+                    label.text = options[i].text ?? "";
+                }
+                item.SetIsOnWithoutNotify(i == m_Value);
+                items.Add(item);
+                item.onValueChanged.AddListener(isOn => OnSelectItem(items, item));
+            }
+            itemTemplate.gameObject.SetActive(false);
+        }
+
+        public void Hide()
+        {
+            if (m_Dropdown != null)
+            {
+                Destroy(m_Dropdown);
+                m_Dropdown = null;
+            }
+        }
+
+        private void OnSelectItem(List<Toggle> items, Toggle toggle)
+        {
+            if (!toggle.isOn)
+            {
+                toggle.isOn = true;
+            }
+            value = items.IndexOf(toggle);
+            Hide();
         }
 
         public void ClearOptions()
