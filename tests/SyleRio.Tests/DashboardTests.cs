@@ -33,8 +33,6 @@ namespace SyleRio.Tests
         {
             base.Dispose();
             Console.SetError(_stderr);
-            // A request the reset cut short never leaves the app's static count of running calls.
-            APIUtils.RunningAPICallsDict.Clear();
         }
 
         [Fact]

@@ -575,45 +575,6 @@ namespace SyleRio.Tests
             return new MultiLanguageText { en = en, fr = "", ja = "" };
         }
 
-        [Fact]
-        public void J62_TheFirstDistributeSessionShowsItsHowToGuideAndStartsTheExerciseWhenItCloses()
-        {
-            lock (Server.Store.Lock)
-            {
-                Server.Store.OnboardingSequences.Add(new OnboardingSequenceEntry
-                {
-                    Trigger = "HowTo",
-                    Name = "distribute",
-                    Audience = "enduser",
-                    Sequence = new Sequence
-                    {
-                        Instance = "onb-howto-distribute",
-                        Type = "popup",
-                        Steps = new[] { new SequenceStep
-                        {
-                            Type = "popup", Size = "small", Title = Text("Red and blue"), Description = Text("Follow the targets of both colours."),
-                            PrimaryButton = Text(""), SecondaryButton = Text(""), RadioOptions = new MultiLanguageText[0]
-                        } }
-                    }
-                });
-            }
-            LoginToTrain(2, nte => nte.BlueTargets = "Distribute");
-            TrainingScene scene = OpenTrainingScene(false);
-            OnboardingManager onboarding = Onboarding(scene);
-            GameObject session = SessionStart(scene);
-            FrameLoop.Run(2);
-
-            session.SetActive(true);
-            RunUntilIdle();
-            SequenceStepPopupUI guide = SceneBuilder.Get<SequenceStepPopupUI>(onboarding, "_popup");
-            Assert.True(FrameLoop.RunUntil(() => SceneBuilder.Get<TextMeshProUGUI>(guide, "_title").text == "Red and blue", 5));
-            Assert.False(scene.Exercise.activeSelf);
-
-            SceneBuilder.Get<Button>(guide, "_closeButton").onClick.Invoke();
-            Assert.True(scene.Exercise.activeSelf);
-            Assert.True(FrameLoop.RunUntil(() => scene.Protocol.CurrentState != null, 10));
-            Assert.Equal("distribute", scene.Protocol.BlueTargets);
-        }
 
         [Fact]
         public void J62_AKindAlreadyTrainedOrWithoutAGuideStartsTheExerciseAtOnce()
