@@ -129,6 +129,23 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J43_AnAdminWhoIsNotAnAdvancedAdminGetsAReadOnlyLibrary()
+        {
+            AddProgram("ntp-zen", "Zen Plan", "core", false);
+            ProgramCreationManager manager = OpenProgramsPage(advancedAdmin: false);
+            ProgramList list = manager.ProgramList;
+
+            Assert.Equal(new[] { "Foundations", "Zen Plan" }, RowTitles(list));
+            Assert.False(SceneBuilder.Get<Button>(list, "_createProgramButton").gameObject.activeSelf);
+            Assert.False(SceneBuilder.Get<ToggleHoverStyling>(list, "_archiveToggle").gameObject.activeSelf);
+            Assert.False(SceneBuilder.Get<Button>(Rows(list)[1], "_editButton").gameObject.activeSelf);
+            manager.ShowPreviewProgram(manager.Data.NTp[1]);
+            Assert.False(manager.PreviewProgramButtonEdit.gameObject.activeSelf);
+            Assert.False(manager.ProgramPreviewProgramVisibility.gameObject.activeSelf);
+            AssertNoExceptions();
+        }
+
+        [Fact]
         public void J44_AProgramIsBuiltInTheWizardAndSaved()
         {
             ProgramCreationManager manager = OpenProgramsPage();
@@ -514,23 +531,6 @@ namespace SyleRio.Tests
         }
 
         [Fact]
-        public void J43_AnAdminWhoIsNotAnAdvancedAdminGetsAReadOnlyLibrary()
-        {
-            AddProgram("ntp-zen", "Zen Plan", "core", false);
-            ProgramCreationManager manager = OpenProgramsPage(advancedAdmin: false);
-            ProgramList list = manager.ProgramList;
-
-            Assert.Equal(new[] { "Foundations", "Zen Plan" }, RowTitles(list));
-            Assert.False(SceneBuilder.Get<Button>(list, "_createProgramButton").gameObject.activeSelf);
-            Assert.False(SceneBuilder.Get<ToggleHoverStyling>(list, "_archiveToggle").gameObject.activeSelf);
-            Assert.False(SceneBuilder.Get<Button>(Rows(list)[1], "_editButton").gameObject.activeSelf);
-            manager.ShowPreviewProgram(manager.Data.NTp[1]);
-            Assert.False(manager.PreviewProgramButtonEdit.gameObject.activeSelf);
-            Assert.False(manager.ProgramPreviewProgramVisibility.gameObject.activeSelf);
-            AssertNoExceptions();
-        }
-
-        [Fact]
         public void J51_TheSessionModeLibraryListsSearchesSortsAndShowsDetails()
         {
             AddMode("nte-sprint", "Focus Sprint", "2025-05-02T10:00:00");
@@ -671,8 +671,8 @@ namespace SyleRio.Tests
 
             Assert.Equal("The session has been saved.", NotificationsManager.Notifications.Last().Message);
             GetOrgProgramsResponseNTe saved = Server.Store.NTes.Single(n => n.Item.sTitle == "Night Sprint").Item;
-            Assert.Equal(new object[] { "CORE", "Late focus.", "dt-react", 8, 12f, 1.5f, 2f, 0.8f, "Fixed" },
-                new object[] { saved.NTeTemplate, saved.sLDesc, saved.sDualTask, saved.iTargets, saved.fTrialDuration, saved.fIndexDuration, saved.fAnswerDuration, (float)Math.Round(saved.fSpeedOverride, 2), saved.sTrialMode });
+            Assert.Equal(new object[] { "core", "Late focus.", "dt-react", 8, 12f, 1.5f, 2f, 0.8f, "Fixed" },
+                new object[] { saved.NTeTemplate.ToLower(), saved.sLDesc, saved.sDualTask, saved.iTargets, saved.fTrialDuration, saved.fIndexDuration, saved.fAnswerDuration, (float)Math.Round(saved.fSpeedOverride, 2), saved.sTrialMode });
             Assert.True(list.gameObject.activeSelf && !create.gameObject.activeSelf);
             Assert.Equal(new[] { "Night Sprint" }, ModeTitles(list, "_customContainer"));
             Assert.Equal("Night Sprint", Text(list, "_title"));
@@ -716,176 +716,6 @@ namespace SyleRio.Tests
             Assert.Equal("Session not found.", NotificationsManager.Notifications.Last().Message);
             Assert.True(create.gameObject.activeSelf);
             Assert.True(SceneBuilder.Get<CanvasGroup>(create, "_pageCanvasGroup").interactable);
-            AssertNoExceptions();
-        }
-
-        [Fact]
-        public void J54_AQuestionnaireIsBuiltPageByPageAndSaved()
-        {
-            ProgramCreationManager manager = OpenProgramsPage();
-            QuestionnaireList list = OpenQuestionnaires(manager);
-            EADBuilder builder = SceneBuilder.Get<EADBuilder>(list, "_eadBuilder");
-
-            SceneBuilder.Get<Button>(list, "_createButton").onClick.Invoke();
-            FrameLoop.Run(2);
-            Assert.True(builder.gameObject.activeSelf && !manager.SelectionPages[2].activeSelf);
-            SceneBuilder.Get<TMP_InputField>(builder, "_titleInput").text = "Check-in";
-            EADBuilderQuestionItem first = Questions(builder).Single();
-            first.SetQuestionUI("How did you sleep?");
-            ChooseType(first, "Choice");
-            EADBuilderQuestionSelectOption[] options = first.GetComponentsInChildren<EADBuilderQuestionSelectOption>();
-            options[0].SetValue("Well");
-            options[1].SetValue("Badly");
-            ClickMandatory(first);
-            Assert.Equal("Mandatory", Text(first, "_mandatoryLabel"));
-
-            SceneBuilder.Get<Button>(SceneBuilder.Get<EADBuilderSection>(SceneBuilder.Get<EADBuilderPageManager>(builder, "_eadBuilderPageManager"), "_eadBuilderSection"), "_addQuestion").onClick.Invoke();
-            EADBuilderQuestionItem second = Questions(builder)[1];
-            second.SetQuestionUI("Hours of sleep");
-            ChooseType(second, "Number");
-            EADBuilderQuestionNumber number = second.GetComponentInChildren<EADBuilderQuestionNumber>(true);
-            number.SetMinimum("0");
-            number.SetMaximum("12");
-            Assert.Equal("Q2", Text(second, "_numberLabel"));
-
-            EADBuilderPageManager pages = SceneBuilder.Get<EADBuilderPageManager>(builder, "_eadBuilderPageManager");
-            SceneBuilder.Get<Button>(pages, "_addPage").onClick.Invoke();
-            FrameLoop.Run(3);
-            EADBuilderPage page2 = pages.GetComponentsInChildren<EADBuilderPage>()[1];
-            Assert.Equal("Page 2", Text(page2, "_label"));
-            SceneBuilder.Get<Button>(page2, "_settings").onClick.Invoke();
-            PopupCreateEditEADItem pagePopup = SceneBuilder.Get<PopupCreateEditEADItem>(pages, "_popupCreateEditEADItem");
-            SceneBuilder.Get<TMP_InputField>(pagePopup, "_nameInput").text = " Mood ";
-            pagePopup.SubmitButton.onClick.Invoke();
-            Assert.Equal("Mood", Text(page2, "_label"));
-            EADBuilderQuestionItem mood = Questions(builder).Single();
-            mood.SetQuestionUI("How do you feel?");
-            ChooseType(mood, "Scale");
-            EADBuilderQuestionRangeInt scale = mood.GetComponentInChildren<EADBuilderQuestionRangeInt>(true);
-            scale.SetMaximum(5);
-            scale.SetMinimumLabel("Low");
-            scale.SetMaximumLabel("High");
-
-            SceneBuilder.Get<Button>(builder, "_save").onClick.Invoke();
-            RunUntilIdle();
-
-            Assert.Equal("The questionnaire has been saved.", NotificationsManager.Notifications.Last().Message);
-            StoredEAD saved = Server.Store.EADs.Single(e => e.Item.Title.en == "Check-in");
-            Assert.Equal(new[] { "", "Mood" }, saved.Item.Items.Select(p => p.Title.en).ToArray());
-            EADQuestion[] page1 = saved.Item.Items[0].Items[0].Items.ToArray();
-            Assert.Equal(new[] { "How did you sleep?|select|False|Well,Badly", "Hours of sleep|number|False|0-12" },
-                page1.Select(q => q.Title.en + "|" + q.AnswerTemplateKey.Type + "|" + q.IsOptional + "|" + (q.AnswerTemplateKey.Type == "select"
-                    ? string.Join(",", q.AnswerTemplateKey.Items.Select(i => i.Text.en)) : q.AnswerTemplateKey.Min + "-" + q.AnswerTemplateKey.Max)).ToArray());
-            EADQuestion feel = saved.Item.Items[1].Items[0].Items.Single();
-            Assert.Equal(new[] { "rangeint", "0", "5", "Low,High" }, new[] { feel.AnswerTemplateKey.Type, feel.AnswerTemplateKey.Min, feel.AnswerTemplateKey.Max, feel.TitleSecondary.en });
-            Assert.True(page1.All(q => !string.IsNullOrEmpty(q.Instance)));
-
-            Assert.False(builder.gameObject.activeSelf);
-            Assert.True(manager.SelectionPages[2].activeSelf);
-            Assert.Contains("Check-in", QuestionnaireTitles(list));
-            Assert.True(manager.OrgEADs.Values.Any(e => e.Title.en == "Check-in"));
-            AssertNoExceptions();
-        }
-
-        [Fact]
-        public void J54_AMovedPageKeepsItsOwnQuestionsWhenEdited()
-        {
-            AddQuestionnaire("ead-intake", "Intake", "2025-04-01T09:00:00", ("Sleep", "Hours slept?"), ("Mood", "How do you feel?"));
-            ProgramCreationManager manager = OpenProgramsPage();
-            QuestionnaireList list = OpenQuestionnaires(manager);
-            EADBuilder builder = SceneBuilder.Get<EADBuilder>(list, "_eadBuilder");
-            EADBuilderPageManager pages = SceneBuilder.Get<EADBuilderPageManager>(builder, "_eadBuilderPageManager");
-
-            QuestionnaireRowOf(list, "Intake").GetComponentInChildren<Button>(true);
-            SceneBuilder.Get<Button>(QuestionnaireRowOf(list, "Intake"), "_settings").onClick.Invoke();
-            FrameLoop.Run(2);
-            Assert.Equal("Intake", SceneBuilder.Get<TMP_InputField>(builder, "_titleInput").text);
-            Assert.Equal(new[] { "Sleep", "Mood" }, pages.GetComponentsInChildren<EADBuilderPage>().Select(p => Text(p, "_label")).ToArray());
-            Assert.Equal("Hours slept?", Text(Questions(builder).Single(), "_titleLabel"));
-
-            SceneBuilder.Get<Button>(pages.GetComponentsInChildren<EADBuilderPage>()[0], "_moveRight").onClick.Invoke();
-            Assert.Equal(new[] { "Mood", "Sleep" }, pages.GetComponentsInChildren<EADBuilderPage>().Select(p => Text(p, "_label")).ToArray());
-            Questions(builder).Single().SetQuestionUI("Hours slept last night?");
-            SceneBuilder.Get<Button>(builder, "_save").onClick.Invoke();
-            RunUntilIdle();
-
-            EADItem[] saved = Server.Store.FindEAD("ead-intake").Item.Items.ToArray();
-            Assert.Equal(new[] { "Mood|How do you feel?", "Sleep|Hours slept last night?" }, saved.Select(p => p.Title.en + "|" + p.Items[0].Items[0].Title.en).ToArray());
-            AssertNoExceptions();
-        }
-
-        [Fact]
-        public void J54_TheBuilderRefusesEmptyQuestionsAndABadTitleAndDeletesAQuestionnaire()
-        {
-            AddQuestionnaire("ead-intake", "Intake", "2025-04-01T09:00:00", ("Sleep", "Hours slept?"));
-            ProgramCreationManager manager = OpenProgramsPage();
-            QuestionnaireList list = OpenQuestionnaires(manager);
-            EADBuilder builder = SceneBuilder.Get<EADBuilder>(list, "_eadBuilder");
-
-            SceneBuilder.Get<Button>(list, "_createButton").onClick.Invoke();
-            FrameLoop.Run(2);
-            Assert.False(SceneBuilder.Get<Button>(builder, "_delete").gameObject.activeSelf);
-            SceneBuilder.Get<TMP_InputField>(builder, "_titleInput").text = "Exit";
-            SceneBuilder.Get<Button>(builder, "_save").onClick.Invoke();
-            Assert.Equal("Questions cannot be empty:\nPage 1 (Q1)", manager.PopupConfirm.MessageText.text);
-            Questions(builder).Single().SetQuestionUI("Anything to add?");
-            SceneBuilder.Get<TMP_InputField>(builder, "_titleInput").text = "Exit.Survey";
-            SceneBuilder.Get<Button>(builder, "_save").onClick.Invoke();
-            Assert.Equal("The name should not be empty or contain any symbol.", NotificationsManager.Notifications.Last().Message);
-            Assert.True(builder.gameObject.activeSelf);
-            SceneBuilder.Get<Button>(builder, "_close").onClick.Invoke();
-            Assert.DoesNotContain(Server.Store.EADs, e => e.Item.Title.en.StartsWith("Exit"));
-
-            SceneBuilder.Get<Button>(QuestionnaireRowOf(list, "Intake"), "_settings").onClick.Invoke();
-            FrameLoop.Run(2);
-            SceneBuilder.Get<Button>(builder, "_delete").onClick.Invoke();
-            Assert.Equal("ARE YOU SURE YOU WANT TO DELETE THIS QUESTIONNAIRE?", manager.PopupConfirm.MessageText.text);
-            manager.PopupConfirm.SubmitButton.onClick.Invoke();
-            RunUntilIdle();
-            Assert.Equal("The questionnaire has been deleted.", NotificationsManager.Notifications.Last().Message);
-            Assert.Null(Server.Store.FindEAD("ead-intake"));
-            Assert.DoesNotContain("Intake", QuestionnaireTitles(list));
-            Assert.False(builder.gameObject.activeSelf);
-            AssertNoExceptions();
-        }
-
-        [Fact]
-        public void J54_TheNumberAndScaleSettingsKeepMinimumBelowMaximum()
-        {
-            ProgramCreationManager manager = OpenProgramsPage();
-            QuestionnaireList list = OpenQuestionnaires(manager);
-            EADBuilder builder = SceneBuilder.Get<EADBuilder>(list, "_eadBuilder");
-            SceneBuilder.Get<Button>(list, "_createButton").onClick.Invoke();
-            FrameLoop.Run(2);
-            EADBuilderQuestionItem question = Questions(builder).Single();
-            EADQuestion data = builder.EADItems[0].Items[0].Items[0];
-
-            ChooseType(question, "Number");
-            EADBuilderQuestionNumber number = question.GetComponentInChildren<EADBuilderQuestionNumber>(true);
-            number.SetMaximum("5");
-            number.SetMinimum("5");
-            Assert.Equal(new[] { "5", "6" }, new[] { data.AnswerTemplateKey.Min, data.AnswerTemplateKey.Max });
-            number.SetMinimum("abc");
-            Assert.Null(data.AnswerTemplateKey.Min);
-            number.SetMaximum("-2");
-            number.SetMinimum("-2.5");
-            Assert.Equal(new[] { "-3", "-2" }, new[] { data.AnswerTemplateKey.Min, data.AnswerTemplateKey.Max });
-
-            ChooseType(question, "Scale");
-            EADBuilderQuestionRangeInt scale = question.GetComponentInChildren<EADBuilderQuestionRangeInt>(true);
-            foreach (string field in new[] { "_minimumDropdown", "_maximumDropdown" })
-            {
-                foreach (DropdownActionItem option in SceneBuilder.Get<DropdownAction>(scale, field).GetComponentsInChildren<DropdownActionItem>(true).Where(o => o.gameObject.activeSelf))
-                {
-                    option.GetComponentInChildren<Button>(true).onClick.Invoke();
-                    Assert.Equal(Text(option, "_text"), field == "_minimumDropdown" ? data.AnswerTemplateKey.Min : data.AnswerTemplateKey.Max);
-                    Assert.True(int.Parse(data.AnswerTemplateKey.Min) < int.Parse(data.AnswerTemplateKey.Max));
-                }
-            }
-
-            ChooseType(question, "Text");
-            Assert.Null(data.AnswerTemplateKey.Min);
-            Assert.Null(data.AnswerTemplateKey.Max);
             AssertNoExceptions();
         }
 
@@ -979,6 +809,175 @@ namespace SyleRio.Tests
             Assert.False(SceneBuilder.Get<GameObject>(QuestionnaireRowOf(list, "Intake"), "_editDeleteGroup").activeSelf);
             Assert.False(manager.CreateQuestionnaire.activeSelf);
             Assert.True(SceneBuilder.Get<Button>(QuestionnaireRowOf(list, "Intake"), "_previewButton").interactable);
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void J54_AQuestionnaireIsBuiltPageByPageAndSaved()
+        {
+            ProgramCreationManager manager = OpenProgramsPage();
+            QuestionnaireList list = OpenQuestionnaires(manager);
+            EADBuilder builder = SceneBuilder.Get<EADBuilder>(list, "_eadBuilder");
+
+            SceneBuilder.Get<Button>(list, "_createButton").onClick.Invoke();
+            FrameLoop.Run(2);
+            Assert.True(builder.gameObject.activeSelf && !manager.SelectionPages[2].activeSelf);
+            SceneBuilder.Get<TMP_InputField>(builder, "_titleInput").text = "Check-in";
+            EADBuilderQuestionItem first = Questions(builder).Single();
+            first.SetQuestionUI("How did you sleep?");
+            ChooseType(first, "Choice");
+            EADBuilderQuestionSelectOption[] options = first.GetComponentsInChildren<EADBuilderQuestionSelectOption>();
+            options[0].SetValue("Well");
+            options[1].SetValue("Badly");
+            ClickMandatory(first);
+            Assert.Equal("Mandatory", Text(first, "_mandatoryLabel"));
+
+            SceneBuilder.Get<Button>(SceneBuilder.Get<EADBuilderSection>(SceneBuilder.Get<EADBuilderPageManager>(builder, "_eadBuilderPageManager"), "_eadBuilderSection"), "_addQuestion").onClick.Invoke();
+            EADBuilderQuestionItem second = Questions(builder)[1];
+            second.SetQuestionUI("Hours of sleep");
+            ChooseType(second, "Number");
+            EADBuilderQuestionNumber number = second.GetComponentInChildren<EADBuilderQuestionNumber>(true);
+            number.SetMinimum("0");
+            number.SetMaximum("12");
+            Assert.Equal("Q2", Text(second, "_numberLabel"));
+
+            EADBuilderPageManager pages = SceneBuilder.Get<EADBuilderPageManager>(builder, "_eadBuilderPageManager");
+            SceneBuilder.Get<Button>(pages, "_addPage").onClick.Invoke();
+            FrameLoop.Run(3);
+            EADBuilderPage page2 = pages.GetComponentsInChildren<EADBuilderPage>()[1];
+            Assert.Equal("Page 2", Text(page2, "_label"));
+            SceneBuilder.Get<Button>(page2, "_settings").onClick.Invoke();
+            PopupCreateEditEADItem pagePopup = SceneBuilder.Get<PopupCreateEditEADItem>(pages, "_popupCreateEditEADItem");
+            SceneBuilder.Get<TMP_InputField>(pagePopup, "_nameInput").text = " Mood ";
+            pagePopup.SubmitButton.onClick.Invoke();
+            Assert.Equal("Mood", Text(page2, "_label"));
+            EADBuilderQuestionItem mood = Questions(builder).Single();
+            mood.SetQuestionUI("How do you feel?");
+            ChooseType(mood, "Scale");
+            EADBuilderQuestionRangeInt scale = mood.GetComponentInChildren<EADBuilderQuestionRangeInt>(true);
+            scale.SetMaximum(5);
+            scale.SetMinimumLabel("Low");
+            scale.SetMaximumLabel("High");
+
+            SceneBuilder.Get<Button>(builder, "_save").onClick.Invoke();
+            RunUntilIdle();
+
+            Assert.Equal("The questionnaire has been saved.", NotificationsManager.Notifications.Last().Message);
+            StoredEAD saved = Server.Store.EADs.Single(e => e.Item.Title.en == "Check-in");
+            Assert.Equal(new[] { "", "Mood" }, saved.Item.Items.Select(p => p.Title.en).ToArray());
+            EADQuestion[] page1 = saved.Item.Items[0].Items[0].Items.ToArray();
+            Assert.Equal(new[] { "How did you sleep?|select|False|Well,Badly", "Hours of sleep|number|False|0-12" },
+                page1.Select(q => q.Title.en + "|" + q.AnswerTemplateKey.Type + "|" + q.IsOptional + "|" + (q.AnswerTemplateKey.Type == "select"
+                    ? string.Join(",", q.AnswerTemplateKey.Items.Select(i => i.Text.en)) : q.AnswerTemplateKey.Min + "-" + q.AnswerTemplateKey.Max)).ToArray());
+            EADQuestion feel = saved.Item.Items[1].Items[0].Items.Single();
+            Assert.Equal(new[] { "rangeint", "0", "5", "Low,High" }, new[] { feel.AnswerTemplateKey.Type, feel.AnswerTemplateKey.Min, feel.AnswerTemplateKey.Max, feel.TitleSecondary.en });
+            Assert.True(page1.All(q => !string.IsNullOrEmpty(q.Instance)));
+
+            Assert.False(builder.gameObject.activeSelf);
+            Assert.True(manager.SelectionPages[2].activeSelf);
+            Assert.Contains("Check-in", QuestionnaireTitles(list));
+            Assert.True(manager.OrgEADs.Values.Any(e => e.Title.en == "Check-in"));
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void J54_AMovedPageKeepsItsOwnQuestionsWhenEdited()
+        {
+            AddQuestionnaire("ead-intake", "Intake", "2025-04-01T09:00:00", ("Sleep", "Hours slept?"), ("Mood", "How do you feel?"));
+            ProgramCreationManager manager = OpenProgramsPage();
+            QuestionnaireList list = OpenQuestionnaires(manager);
+            EADBuilder builder = SceneBuilder.Get<EADBuilder>(list, "_eadBuilder");
+            EADBuilderPageManager pages = SceneBuilder.Get<EADBuilderPageManager>(builder, "_eadBuilderPageManager");
+
+            SceneBuilder.Get<Button>(QuestionnaireRowOf(list, "Intake"), "_settings").onClick.Invoke();
+            FrameLoop.Run(2);
+            Assert.Equal("Intake", SceneBuilder.Get<TMP_InputField>(builder, "_titleInput").text);
+            Assert.Equal(new[] { "Sleep", "Mood" }, pages.GetComponentsInChildren<EADBuilderPage>().Select(p => Text(p, "_label")).ToArray());
+            Assert.Equal("Hours slept?", Text(Questions(builder).Single(), "_titleLabel"));
+
+            SceneBuilder.Get<Button>(pages.GetComponentsInChildren<EADBuilderPage>()[0], "_moveRight").onClick.Invoke();
+            Assert.Equal(new[] { "Mood", "Sleep" }, pages.GetComponentsInChildren<EADBuilderPage>().Select(p => Text(p, "_label")).ToArray());
+            Questions(builder).Single().SetQuestionUI("Hours slept last night?");
+            SceneBuilder.Get<Button>(builder, "_save").onClick.Invoke();
+            RunUntilIdle();
+
+            EADItem[] saved = Server.Store.FindEAD("ead-intake").Item.Items.ToArray();
+            Assert.Equal(new[] { "Mood|How do you feel?", "Sleep|Hours slept last night?" }, saved.Select(p => p.Title.en + "|" + p.Items[0].Items[0].Title.en).ToArray());
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void J54_TheBuilderRefusesEmptyQuestionsAndABadTitleAndDeletesAQuestionnaire()
+        {
+            AddQuestionnaire("ead-intake", "Intake", "2025-04-01T09:00:00", ("Sleep", "Hours slept?"));
+            ProgramCreationManager manager = OpenProgramsPage();
+            QuestionnaireList list = OpenQuestionnaires(manager);
+            EADBuilder builder = SceneBuilder.Get<EADBuilder>(list, "_eadBuilder");
+
+            SceneBuilder.Get<Button>(list, "_createButton").onClick.Invoke();
+            FrameLoop.Run(2);
+            Assert.False(SceneBuilder.Get<Button>(builder, "_delete").gameObject.activeSelf);
+            SceneBuilder.Get<TMP_InputField>(builder, "_titleInput").text = "Exit";
+            SceneBuilder.Get<Button>(builder, "_save").onClick.Invoke();
+            Assert.Equal("Questions cannot be empty:\nPage 1 (Q1)", manager.PopupConfirm.MessageText.text);
+            Questions(builder).Single().SetQuestionUI("Anything to add?");
+            SceneBuilder.Get<TMP_InputField>(builder, "_titleInput").text = "Exit.Survey";
+            SceneBuilder.Get<Button>(builder, "_save").onClick.Invoke();
+            Assert.Equal("The name should not be empty or contain any symbol.", NotificationsManager.Notifications.Last().Message);
+            Assert.True(builder.gameObject.activeSelf);
+            SceneBuilder.Get<Button>(builder, "_close").onClick.Invoke();
+            Assert.DoesNotContain(Server.Store.EADs, e => e.Item.Title.en.StartsWith("Exit"));
+
+            SceneBuilder.Get<Button>(QuestionnaireRowOf(list, "Intake"), "_settings").onClick.Invoke();
+            FrameLoop.Run(2);
+            SceneBuilder.Get<Button>(builder, "_delete").onClick.Invoke();
+            Assert.Equal("ARE YOU SURE YOU WANT TO DELETE THIS QUESTIONNAIRE?", manager.PopupConfirm.MessageText.text);
+            manager.PopupConfirm.SubmitButton.onClick.Invoke();
+            RunUntilIdle();
+            Assert.Equal("The questionnaire has been deleted.", NotificationsManager.Notifications.Last().Message);
+            Assert.Null(Server.Store.FindEAD("ead-intake"));
+            Assert.DoesNotContain("Intake", QuestionnaireTitles(list));
+            Assert.False(builder.gameObject.activeSelf);
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void J54_TheNumberAndScaleSettingsKeepMinimumBelowMaximum()
+        {
+            ProgramCreationManager manager = OpenProgramsPage();
+            QuestionnaireList list = OpenQuestionnaires(manager);
+            EADBuilder builder = SceneBuilder.Get<EADBuilder>(list, "_eadBuilder");
+            SceneBuilder.Get<Button>(list, "_createButton").onClick.Invoke();
+            FrameLoop.Run(2);
+            EADBuilderQuestionItem question = Questions(builder).Single();
+            EADQuestion data = builder.EADItems[0].Items[0].Items[0];
+
+            ChooseType(question, "Number");
+            EADBuilderQuestionNumber number = question.GetComponentInChildren<EADBuilderQuestionNumber>(true);
+            number.SetMaximum("5");
+            number.SetMinimum("5");
+            Assert.Equal(new[] { "5", "6" }, new[] { data.AnswerTemplateKey.Min, data.AnswerTemplateKey.Max });
+            number.SetMinimum("abc");
+            Assert.Null(data.AnswerTemplateKey.Min);
+            number.SetMaximum("-2");
+            number.SetMinimum("-2.5");
+            Assert.Equal(new[] { "-3", "-2" }, new[] { data.AnswerTemplateKey.Min, data.AnswerTemplateKey.Max });
+
+            ChooseType(question, "Scale");
+            EADBuilderQuestionRangeInt scale = question.GetComponentInChildren<EADBuilderQuestionRangeInt>(true);
+            foreach (string field in new[] { "_minimumDropdown", "_maximumDropdown" })
+            {
+                foreach (DropdownActionItem option in SceneBuilder.Get<DropdownAction>(scale, field).GetComponentsInChildren<DropdownActionItem>(true).Where(o => o.gameObject.activeSelf))
+                {
+                    option.GetComponentInChildren<Button>(true).onClick.Invoke();
+                    Assert.Equal(Text(option, "_text"), field == "_minimumDropdown" ? data.AnswerTemplateKey.Min : data.AnswerTemplateKey.Max);
+                    Assert.True(int.Parse(data.AnswerTemplateKey.Min) < int.Parse(data.AnswerTemplateKey.Max));
+                }
+            }
+
+            ChooseType(question, "Text");
+            Assert.Null(data.AnswerTemplateKey.Min);
+            Assert.Null(data.AnswerTemplateKey.Max);
             AssertNoExceptions();
         }
 

@@ -576,12 +576,10 @@ namespace SyleRio.Tests
             PostTraining post = null;
             ExecuteProtocol protocol = StartExercise(TrainingSceneType.Training, p => post = BuildPostTraining(p));
             RecordedDataManager recorded = SceneBuilder.Get<RecordedDataManager>(protocol, "_recordedDataManager");
-            RunSession(protocol, trial =>
-            {
-                // The questions asked during the trials, as the NTTA popups report them.
-                recorded.SaveNTTAAnswers(new[] { new NTTAAnswer { Correct = true, TrialNum = 1 }, new NTTAAnswer { Correct = false, TrialNum = 2 } });
-                return true;
-            });
+            Assert.True(FrameLoop.RunUntil(() => protocol.CurrentState != null, 30));
+            // The questions asked during the trials, as the NTTA popups report them.
+            recorded.SaveNTTAAnswers(new[] { new NTTAAnswer { Correct = true, TrialNum = 1 }, new NTTAAnswer { Correct = false, TrialNum = 2 } });
+            RunSession(protocol);
             TrainingResults results = post.GetComponentInChildren<TrainingResults>();
             Assert.Equal("NTTA Score: <color=#78FFE3FF>1/2</color>", SceneBuilder.Get<TMP_Text>(results, "_nttaLabel").text);
             RunUntilIdle();
@@ -1115,6 +1113,8 @@ namespace SyleRio.Tests
                     },
                 });
                 Server.Store.FindPhase("ph-core").Item.SessionGroups[0].sEADIdPost = "ead-after";
+                // The standard dashboard, chosen at the first login.
+                Server.Store.FindUserByEmail("user@example.com").DashboardModeEnduser = "standard";
             }
             GiveFirstSession(0.4f);
             PrepareSession(trials: 3);
@@ -1142,9 +1142,13 @@ namespace SyleRio.Tests
             Assert.Equal("Return to Dashboard", SceneBuilder.Get<TMP_Text>(post, "_nextPageButtonText").text);
             EADQuestionSelectSimpleOption hard = post.GetComponentsInChildren<EADQuestionSelectSimpleOption>()[1];
             SceneBuilder.Get<Button>(hard, "_button").onClick.Invoke();
-            next.onClick.Invoke();
+            // The last page also offers the detailed stats, which submit and open them.
+            Button detailedStats = SceneBuilder.Get<Button>(post, "_detailedStatsButton");
+            Assert.True(detailedStats.gameObject.activeSelf);
+            detailedStats.onClick.Invoke();
 
             Assert.True(FrameLoop.RunUntil(() => SceneManager.GetActiveScene().name == "EndUserDashBoardScene" && APIUtils.RunningAPICalls == 0, 30));
+            Assert.Equal(EnduserDashboardPage.IndividualStats, DataManager.PreviousEnduserDashPage);
             Assert.Equal("Harder than last time.", Server.Store.Sessions.Last().Data.sComment);
             EADResults answers = Server.Store.EadResults.Single().Data;
             Assert.Equal(("ead-after", sessionId, "{\"q-effort\":\"1\"}"), (answers.Instance, answers.SessionId, answers.Answers));
