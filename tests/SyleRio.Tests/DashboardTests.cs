@@ -215,6 +215,29 @@ namespace SyleRio.Tests
             Assert.False(dash.Home_Tab_OpenTraining.activeSelf || dash.Home_Tab_Coach.activeSelf || dash.Header_Menu_Upgrade.gameObject.activeSelf);
         }
 
+        [Fact]
+        public void J88_AnUpgradablePackageOpensItsUpgradePageAndTheAnaglyphSettingsOpen()
+        {
+            AddSession("user@example.com", 1, 2.5f, 2.1f);
+            User user = Server.Store.FindUserByEmail("user@example.com");
+            user.Package.HasUpgrade = true;
+            user.PackageUpgradeURL = "https://store.example/upgrade/user-end";
+            DataManager data = Login("user@example.com");
+            PopulateEndUserDashboard dash = EnduserDashboard();
+            RunUntilIdle();
+
+            Assert.True(dash.Header_Menu_Upgrade.gameObject.activeSelf);
+            dash.Header_Menu_Upgrade.onClick.Invoke();
+            RunUntilIdle();
+            Assert.Contains("https://store.example/upgrade/user-end", Application.OpenedURLs);
+            Assert.True(dash.PopupConfirm.gameObject.activeSelf);
+            // The analytics call is not counted among the running requests, so its arrival is awaited.
+            Assert.True(FrameLoop.RunUntil(() => { lock (Server.Store.Lock) { return Server.Store.LoggedEvents.Any(e => e.UserId == "user-end" && e.Type == "click_upgrade"); } }, 10));
+
+            dash.Header_Menu_AnaglyphSettings.onClick.Invoke();
+            Assert.True(FrameLoop.RunUntil(() => SceneManager.GetActiveScene().name == "TrainingScene", 10));
+            Assert.Equal(TrainingSceneType.AnaglyphSettings, data.TrainingSceneType);
+        }
 
         [Fact]
         public void J89_ExpandingAWidgetCollapsesTheOpenOneAndCollapsingBringsBackTheMainWidget()

@@ -584,6 +584,45 @@ namespace SyleRio.Tests
             return new MultiLanguageText { en = en, fr = "", ja = "" };
         }
 
+        [Fact]
+        public void J62_TheFirstDistributeSessionShowsItsHowToGuideAndStartsTheExerciseWhenItCloses()
+        {
+            lock (Server.Store.Lock)
+            {
+                Server.Store.OnboardingSequences.Add(new OnboardingSequenceEntry
+                {
+                    Trigger = "HowTo",
+                    Name = "distribute",
+                    Audience = "enduser",
+                    Sequence = new Sequence
+                    {
+                        Instance = "onb-howto-distribute",
+                        Type = "popup",
+                        Steps = new[] { new SequenceStep
+                        {
+                            Type = "popup", Size = "small", Title = Text("Red and blue"), Description = Text("Follow the targets of both colours."),
+                            PrimaryButton = Text(""), SecondaryButton = Text(""), RadioOptions = new MultiLanguageText[0]
+                        } }
+                    }
+                });
+            }
+            LoginToTrain(2, nte => nte.BlueTargets = "Distribute");
+            TrainingScene scene = OpenTrainingScene(false);
+            OnboardingManager onboarding = Onboarding(scene);
+            GameObject session = SessionStart(scene);
+            FrameLoop.Run(2);
+
+            session.SetActive(true);
+            RunUntilIdle();
+            SequenceStepPopupUI guide = SceneBuilder.Get<SequenceStepPopupUI>(onboarding, "_popup");
+            Assert.True(FrameLoop.RunUntil(() => SceneBuilder.Get<TextMeshProUGUI>(guide, "_title").text == "Red and blue", 5));
+            Assert.False(scene.Exercise.activeSelf);
+
+            SceneBuilder.Get<Button>(guide, "_closeButton").onClick.Invoke();
+            Assert.True(scene.Exercise.activeSelf);
+            Assert.True(FrameLoop.RunUntil(() => scene.Protocol.CurrentState != null, 10));
+            Assert.Equal("distribute", scene.Protocol.BlueTargets);
+        }
 
         [Fact]
         public void J62_AKindAlreadyTrainedOrWithoutAGuideStartsTheExerciseAtOnce()
@@ -616,9 +655,10 @@ namespace SyleRio.Tests
         /// </summary>
         private static GameObject SessionStart(TrainingScene scene)
         {
-            OnboardingSessionChecker checker = Part<OnboardingSessionChecker>(scene.Root.transform, c => SceneBuilder.Set(c, "_exerciseContent", scene.Exercise));
-            checker.gameObject.SetActive(false);
-            return checker.gameObject;
+            GameObject session = Child(scene.Root.transform, "Session");
+            session.SetActive(false);
+            SceneBuilder.Set(session.AddComponent<OnboardingSessionChecker>(), "_exerciseContent", scene.Exercise);
+            return session;
         }
 
         /// <summary>
@@ -791,7 +831,7 @@ namespace SyleRio.Tests
             LoginToTrain(3);
             TrainingScene scene = OpenTrainingScene();
             ExecuteProtocol protocol = scene.Protocol;
-            Assert.True(FrameLoop.RunUntil(() => protocol.PresentationState != null && protocol.CurrentState == protocol.PresentationState, 10));
+            Assert.True(FrameLoop.RunUntil(() => IsIn(protocol, protocol.PresentationState), 10));
 
             Assert.Equal("0.50", scene.Manager.SpeedText.text);
             Assert.Equal("8s", scene.Manager.DurationText.text);
@@ -859,16 +899,17 @@ namespace SyleRio.Tests
             TrainingScene scene = OpenTrainingScene();
             ExecuteProtocol protocol = scene.Protocol;
 
-            Assert.True(FrameLoop.RunUntil(() => protocol.PresentationState != null && protocol.CurrentState == protocol.PresentationState, 10));
+            Assert.True(FrameLoop.RunUntil(() => IsIn(protocol, protocol.PresentationState), 10));
             FrameLoop.Step();
             Target[] targets = protocol.Targets.Where(t => t.IsTarget).ToArray();
             Assert.Equal(8, protocol.Targets.Length);
             Assert.Equal(4, targets.Length);
             Assert.All(protocol.Targets, t => Assert.Equal(t.IsTarget, Halo(t).gameObject.activeSelf));
 
-            Assert.True(FrameLoop.RunUntil(() => protocol.CurrentState == protocol.MovementState, 10));
+            Assert.True(FrameLoop.RunUntil(() => IsIn(protocol, protocol.MovementState), 10));
             FrameLoop.Step();
             Assert.All(protocol.Targets, t => Assert.False(t.RigBody.isKinematic));
+            Assert.All(protocol.Targets, t => Assert.True(t.RigBody.velocity.sqrMagnitude > 0f));
             Assert.All(protocol.Targets, t => Assert.False(Halo(t).gameObject.activeSelf));
             Assert.Equal(1, protocol.CurrentTrialCount);
 
