@@ -1452,42 +1452,5 @@ namespace SyleRio.Tests
                 Assert.DoesNotContain(blocks, b => b.Contains("at " + name + ".") || b.Contains("at " + name + "+"));
             }
         }
-
-        private class TeeWriter : TextWriter
-        {
-            private readonly TextWriter _a;
-            private readonly TextWriter _b;
-
-            public TeeWriter(TextWriter a, TextWriter b)
-            {
-                _a = a;
-                _b = b;
-            }
-
-            public override Encoding Encoding => Encoding.UTF8;
-
-            public override void Write(char value)
-            {
-                _a.Write(value);
-                lock (_b)
-                {
-                    _b.Write(value);
-                }
-            }
-
-            public override void Write(string value)
-            {
-                _a.Write(value);
-                lock (_b)
-                {
-                    _b.Write(value);
-                }
-            }
-
-            public override void WriteLine(string value)
-            {
-                Write(value + "\n");
-            }
-        }
     }
 }

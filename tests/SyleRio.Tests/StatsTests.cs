@@ -1697,43 +1697,6 @@ namespace SyleRio.Tests
             }
         }
 
-        private class TeeWriter : TextWriter
-        {
-            private readonly TextWriter _a;
-            private readonly TextWriter _b;
-
-            public TeeWriter(TextWriter a, TextWriter b)
-            {
-                _a = a;
-                _b = b;
-            }
-
-            public override Encoding Encoding => Encoding.UTF8;
-
-            public override void Write(char value)
-            {
-                _a.Write(value);
-                lock (_b)
-                {
-                    _b.Write(value);
-                }
-            }
-
-            public override void Write(string value)
-            {
-                _a.Write(value);
-                lock (_b)
-                {
-                    _b.Write(value);
-                }
-            }
-
-            public override void WriteLine(string value)
-            {
-                Write(value + "\n");
-            }
-        }
-
         /// <summary>
         /// Points a reference at the part the scene links it to, in place of the stand-alone one
         /// built for it (that one is removed before it wakes).
