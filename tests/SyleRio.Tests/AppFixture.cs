@@ -20,6 +20,10 @@ namespace SyleRio.Tests
             FrameLoop.Reset();
             // Requests an earlier test left in flight are not this test's.
             APIUtils.RunningAPICallsDict.Clear();
+            // The app's other static counters and lists start as in a fresh process: a count of
+            // onboarding calls left raised would hold every guide back.
+            typeof(APIUtils).Assembly.GetType("SyleRio.Onboarding.EventSequenceManager").GetField("RunningOnboardingCalls").SetValue(null, 0);
+            NotificationsManager.Notifications.Clear();
             PersistentDataPath = Path.Combine(Path.GetTempPath(), "sylerio-tests", Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", PersistentDataPath);
             Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));

@@ -34,8 +34,13 @@ namespace SyleRio.Tests
             UnityWebRequest.OutsideHostsURL = Server.Url;
         }
 
+        /// <summary>
+        /// Requests still in flight (an onboarding event, a refresh) are answered before the server
+        /// stops and the engine is reset.
+        /// </summary>
         public override void Dispose()
         {
+            FrameLoop.RunUntil(() => APIUtils.RunningAPICalls == 0, 10);
             base.Dispose();
             Server.Stop();
         }

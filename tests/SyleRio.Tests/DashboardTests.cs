@@ -834,7 +834,6 @@ namespace SyleRio.Tests
                 d.GroupTableTabSeparator.transform.SetParent(groupsTab.transform, false);
                 SceneBuilder.Set(groupsTab, "_separator", d.GroupTableTabSeparator);
                 beforeAwake?.Invoke(d);
-                Styles(d);
             });
         }
 
@@ -930,7 +929,6 @@ namespace SyleRio.Tests
                 d.Home_GetStartTexts = new TMP_Text[] { Child<TextMeshProUGUI>(d.Home_GetStartButtons[0], "Text") };
                 d.LockStartExercises = new[] { SceneBuilder.Screen<SyleRio.Tooltip.TooltipHoverLock>(l => SceneBuilder.Set(l, "_selectables", new Selectable[] { d.Home_GetStartButtons[0] }), d.transform) };
                 beforeAwake?.Invoke(d);
-                Styles(d);
             });
         }
 
@@ -961,18 +959,6 @@ namespace SyleRio.Tests
         protected static double[] Points(PopulateGraphSession graph, string line)
         {
             return graph.GetComponent<GraphChart>().DataSource.GetCategoryData(line).Data.Select(p => Math.Round(p.y, 2)).ToArray();
-        }
-
-        /// <summary>
-        /// The hover styles that parts require (added with them, not by SceneBuilder) get the
-        /// graphics list the scene file holds.
-        /// </summary>
-        protected static void Styles(Component screen)
-        {
-            foreach (HoverStyling styling in screen.GetComponentsInChildren<HoverStyling>(true).Where(h => h.GraphicsToTransition == null))
-            {
-                styling.GraphicsToTransition = new HoverStyling.GraphicStyling[0];
-            }
         }
 
         /// <summary>

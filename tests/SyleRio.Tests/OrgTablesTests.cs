@@ -21,15 +21,6 @@ namespace SyleRio.Tests
     {
         private const BindingFlags AllFields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-        /// <summary>
-        /// A request an earlier test left running would keep every login here waiting.
-        /// </summary>
-        public OrgTablesTests()
-        {
-            NotificationsManager.Notifications.Clear();
-            APIUtils.RunningAPICallsDict.Clear();
-        }
-
         [Fact]
         public void J30_AnInvitationRowResendsThenDeletesTheInvitation()
         {

@@ -822,11 +822,6 @@ namespace SyleRio.Tests
             {
                 Link(p);
                 beforeAwake?.Invoke(p);
-                // A styling added for a required component holds its empty list, as a saved scene does.
-                foreach (HoverStyling styling in p.GetComponentsInChildren<HoverStyling>(true))
-                {
-                    styling.GraphicsToTransition = styling.GraphicsToTransition ?? new HoverStyling.GraphicStyling[0];
-                }
             }, _popups);
             popup.PopupParent = _popups.gameObject;
             popup.gameObject.SetActive(false);

@@ -25,18 +25,10 @@ namespace SyleRio.Tests
         public ProgramBuilderTests()
         {
             Console.SetError(_log);
-            NotificationsManager.Notifications.Clear();
         }
 
-        /// <summary>
-        /// Requests still in flight (an onboarding event, a refresh) are answered before the server
-        /// stops; the app's static count of running calls would otherwise outlive the test and hold
-        /// up the next login.
-        /// </summary>
         public override void Dispose()
         {
-            FrameLoop.RunUntil(() => APIUtils.RunningAPICalls == 0, 10);
-            APIUtils.RunningAPICallsDict.Clear();
             Console.SetError(_stderr);
             base.Dispose();
         }
@@ -1211,7 +1203,7 @@ namespace SyleRio.Tests
                 m.SessionCreate.gameObject.SetActive(false);
                 m.EADBuilder.gameObject.SetActive(false);
                 m.PopupsParent.SetActive(false);
-                FillSerializedFields(m.gameObject);
+                SceneBuilder.SerializedDefaults(m.gameObject);
                 foreach (DropSlot slot in m.GetComponentsInChildren<DropSlot>(true).Concat(_prefabs.GetComponentsInChildren<DropSlot>(true)))
                 {
                     SceneBuilder.Get<GameObject>(slot, "_hoverImage").SetActive(false);
@@ -1580,7 +1572,6 @@ namespace SyleRio.Tests
                 SceneBuilder.Get<TMP_Dropdown>(s, "_sortByDropdown").options.AddRange(new[] { "Newest", "Oldest", "A - Z", "Z - A" }.Select(o => new TMP_Dropdown.OptionData(o)));
                 TabGroup(SceneBuilder.Get<TabActionItem>(s, "_adaptiveTab"), SceneBuilder.Get<TabActionItem>(s, "_fixedTab"));
                 TabGroup(SceneBuilder.Get<TabActionItem>(s, "_userDefaultTab"), SceneBuilder.Get<TabActionItem>(s, "_numericRangeTab"));
-                FillSerializedFields(s.gameObject);
             }, manager.SelectionPages[1].transform);
             FrameLoop.Run(90);
             return list;
@@ -1607,7 +1598,6 @@ namespace SyleRio.Tests
                 SceneBuilder.Get<TMP_Dropdown>(c, "_dualTaskDropdown").options.Add(new TMP_Dropdown.OptionData("None"));
                 TabGroup(SceneBuilder.Get<TabActionItem>(c, "_adaptiveTab"), SceneBuilder.Get<TabActionItem>(c, "_fixedTab"));
                 SceneBuilder.Get<TabActionItem>(c, "_fixedTab").gameObject.AddComponent<Image>();
-                FillSerializedFields(c.gameObject);
             }, manager.transform);
             create.gameObject.SetActive(false);
             return create;
@@ -1629,7 +1619,6 @@ namespace SyleRio.Tests
                 SceneBuilder.Screen<QuestionnaireRow>(r => DropdownTemplate(SceneBuilder.Get<DropdownAction>(r, "_programsAssignedDropdown")),
                     SceneBuilder.Get<Transform>(q, "_container")).gameObject.SetActive(false);
                 SceneBuilder.Get<TMP_Dropdown>(q, "_sortByDropdown").options.AddRange(new[] { "Newest", "Oldest", "A - Z", "Z - A" }.Select(o => new TMP_Dropdown.OptionData(o)));
-                FillSerializedFields(q.gameObject);
             }, manager.SelectionPages[2].transform);
             FrameLoop.Run(2);
             return list;
@@ -1672,7 +1661,6 @@ namespace SyleRio.Tests
                     PopupCreateEditEADItem popup = SceneBuilder.Get<PopupCreateEditEADItem>(pages, "_popupCreateEditEADItem");
                     Child<TextMeshProUGUI>(popup.SubmitButton.transform, "Label");
                     popup.gameObject.SetActive(false);
-                    FillSerializedFields(pages.gameObject);
                 }, b.transform));
             }, manager.transform);
             builder.gameObject.SetActive(false);
@@ -1788,7 +1776,6 @@ namespace SyleRio.Tests
                 SceneBuilder.Set(p, "_eadSectionPrefab", SectionPrefab().gameObject);
                 SceneBuilder.Set(p, "_stepCirclePrefab", Prefab<StepCircle>().gameObject);
                 SceneBuilder.Get<GameObject>(p, "_loader").SetActive(false);
-                FillSerializedFields(p.gameObject);
             });
             FrameLoop.Run(2);
             return preview;
@@ -1852,43 +1839,6 @@ namespace SyleRio.Tests
                 UnityEngine.Object.DestroyImmediate(made.gameObject);
             }
             SceneBuilder.Set(screen, field, value);
-        }
-
-        /// <summary>
-        /// Components added through [RequireComponent] hold, as in Unity, empty strings,
-        /// collections and serializable objects (events) in their serialized fields rather than null.
-        /// </summary>
-        private static void FillSerializedFields(GameObject root)
-        {
-            foreach (MonoBehaviour component in root.GetComponentsInChildren<MonoBehaviour>(true))
-            {
-                for (Type type = component.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
-                {
-                    foreach (System.Reflection.FieldInfo field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                        | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
-                    {
-                        if (field.GetValue(component) != null || field.IsInitOnly || field.IsNotSerialized
-                            || (!field.IsPublic && !field.IsDefined(typeof(SerializeField), false)))
-                        {
-                            continue;
-                        }
-                        if (field.FieldType == typeof(string))
-                        {
-                            field.SetValue(component, "");
-                        }
-                        else if (field.FieldType.IsArray)
-                        {
-                            field.SetValue(component, Array.CreateInstance(field.FieldType.GetElementType(), 0));
-                        }
-                        else if ((field.FieldType.IsGenericType && field.FieldType.GetGenericTypeDefinition() == typeof(System.Collections.Generic.List<>))
-                            || (field.FieldType.IsClass && !field.FieldType.IsAbstract && !typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType)
-                                && field.FieldType.IsSerializable && field.FieldType.GetConstructor(Type.EmptyTypes) != null))
-                        {
-                            field.SetValue(component, Activator.CreateInstance(field.FieldType));
-                        }
-                    }
-                }
-            }
         }
 
         /// <summary>

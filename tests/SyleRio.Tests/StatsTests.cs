@@ -37,7 +37,6 @@ namespace SyleRio.Tests
             _home = Path.Combine(PersistentDataPath, "home");
             Directory.CreateDirectory(Path.Combine(_home, "Downloads"));
             Environment.SetEnvironmentVariable("HOME", _home);
-            NotificationsManager.Notifications.Clear();
             _stderr = Console.Error;
             Console.SetError(new TeeWriter(_stderr, _log));
         }
@@ -1252,7 +1251,6 @@ namespace SyleRio.Tests
                 graph.DashboardMode = mode;
                 LinkAll(d, graph);
                 LinkAll(d, graph.GetComponent<GraphChart>());
-                SceneDefaults(d);
             });
         }
 
@@ -1276,7 +1274,6 @@ namespace SyleRio.Tests
                 }).ToArray());
                 LinkAll(g, g);
                 LinkAll(g, chart);
-                SceneDefaults(g);
             });
         }
 
@@ -1361,7 +1358,6 @@ namespace SyleRio.Tests
                 g.UsersTitle.transform.SetParent(header, false);
                 Child<Toggle>(g.UsersSubtitle, "Average");
                 setup(g);
-                SceneDefaults(g);
             });
         }
 
@@ -1433,38 +1429,6 @@ namespace SyleRio.Tests
             foreach (string sort in new[] { "Open", "HighToLow", "LowToHigh", "AToZ", "ZToA" })
             {
                 Child<Button>(wrapper, sort);
-            }
-        }
-
-        /// <summary>
-        /// The empty arrays, lists and strings a scene file holds for the serialized fields of
-        /// every script under root, the ones added through RequireComponent too.
-        /// </summary>
-        private static void SceneDefaults(Component root)
-        {
-            foreach (MonoBehaviour script in root.GetComponentsInChildren<MonoBehaviour>(true))
-            {
-                for (Type type = script.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
-                {
-                    foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        if ((field.IsPublic || field.GetCustomAttribute<SerializeField>() != null) && field.GetCustomAttribute<NonSerializedAttribute>() == null && field.GetValue(script) == null)
-                        {
-                            if (field.FieldType.IsArray)
-                            {
-                                field.SetValue(script, Array.CreateInstance(field.FieldType.GetElementType(), 0));
-                            }
-                            else if (field.FieldType == typeof(string))
-                            {
-                                field.SetValue(script, "");
-                            }
-                            else if (typeof(UnityEngine.Events.UnityEventBase).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract)
-                            {
-                                field.SetValue(script, Activator.CreateInstance(field.FieldType));
-                            }
-                        }
-                    }
-                }
             }
         }
 
@@ -1557,7 +1521,6 @@ namespace SyleRio.Tests
                     ScrollRect = Child<ScrollRect>(tooltip, n + "Scroll"),
                 }).ToArray();
                 tabs.Tabs = tooltip.TabSectionItems.Select(t => t.TabItem).ToArray();
-                SceneDefaults(m);
             }, dash.transform);
             GraphTooltipBgBlocker blocker = SceneBuilder.Screen<GraphTooltipBgBlocker>(b =>
             {

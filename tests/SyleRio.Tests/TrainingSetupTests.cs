@@ -22,26 +22,6 @@ namespace SyleRio.Tests
     {
         private const string EndUser = "user@example.com";
 
-        /// <summary>
-        /// The app's own static counters start as in a fresh process: a count of onboarding calls
-        /// left raised by an earlier test would hold every guide back.
-        /// </summary>
-        public TrainingSetupTests()
-        {
-            typeof(OnboardingManager).Assembly.GetType("SyleRio.Onboarding.EventSequenceManager").GetField("RunningOnboardingCalls").SetValue(null, 0);
-        }
-
-        /// <summary>
-        /// Lets the requests a session left running finish before the engine is reset: APIUtils
-        /// counts the requests in flight in a static table, and one dropped by the reset would stay
-        /// counted for the next test's login.
-        /// </summary>
-        public override void Dispose()
-        {
-            FrameLoop.RunUntil(() => APIUtils.RunningAPICalls == 0, 10);
-            base.Dispose();
-        }
-
         [Fact]
         public void J58_TheUpcomingExerciseTakesTheDualTaskDefaultsTheThemeAndTheProgramsTargetsDurationAndSpeed()
         {
