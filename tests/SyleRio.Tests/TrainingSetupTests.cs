@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Recognissimo.Components;
 using SyleRio.Onboarding;
 using SyleRio.Tooltip;
@@ -1594,11 +1593,9 @@ namespace SyleRio.Tests
         private static T Wired<T>(GameObject holder) where T : MonoBehaviour
         {
             T component = holder.GetComponent<T>() ?? holder.AddComponent<T>();
-            WireParts.Invoke(null, new object[] { component, 0 });
+            SceneBuilder.Wire(component, 0);
             return component;
         }
-
-        private static readonly MethodInfo WireParts = typeof(SceneBuilder).GetMethod("Wire", BindingFlags.NonPublic | BindingFlags.Static);
 
         /// <summary>
         /// A component of the scene: the references to other scene objects given first, then
@@ -1611,7 +1608,7 @@ namespace SyleRio.Tests
             holder.SetActive(false);
             T component = holder.AddComponent<T>();
             given?.Invoke(component);
-            WireParts.Invoke(null, new object[] { component, 0 });
+            SceneBuilder.Wire(component, 0);
             holder.SetActive(true);
             return component;
         }
