@@ -23,7 +23,7 @@ namespace UnityEngine
         // name not in the list is added to it.
         public static List<string> SceneNames { get; } = new List<string>();
 
-        // One frame: scene loads asked for before, Start, FixedUpdate, Update, Invoke, coroutines,
+        // One frame: scene loads asked for before, Start, FixedUpdate, Update, playing videos, Invoke, coroutines,
         // LateUpdate, end-of-frame coroutines, then the destroys of the frame.
         public static void Step()
         {
@@ -52,6 +52,7 @@ namespace UnityEngine
                 Time.deltaTime = frameDelta;
 
                 EngineState.RunMessage("Update");
+                Video.VideoPlayer.AdvancePlaying();
                 EngineState.RunInvokes();
                 CoroutineScheduler.RunUpdatePhase();
                 EngineState.RunMessage("LateUpdate");
@@ -132,6 +133,7 @@ namespace UnityEngine
             QualitySettings.Reset();
             Resources.Reset();
             Application.OpenedURLs.Clear();
+            Video.VideoPlayer.ResetAll();
             DeltaTime = 1f / 60f;
             QuitRequested = false;
             quitSent = false;

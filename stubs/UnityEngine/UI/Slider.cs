@@ -1,8 +1,17 @@
 // Stands in for Unity's Slider: a value kept between minValue and maxValue, placing the fill and handle anchors.
+using UnityEngine.Events;
+
 namespace UnityEngine.UI
 {
     public class Slider : Selectable
     {
+        public class SliderEvent : UnityEvent<float>
+        {
+        }
+
+        [SerializeField]
+        private SliderEvent m_OnValueChanged = new SliderEvent();
+
         [SerializeField]
         private RectTransform m_FillRect;
 
@@ -92,6 +101,24 @@ namespace UnityEngine.UI
             }
         }
 
+        // Raised when value changes (a min/max change that clamps it too), not by SetValueWithoutNotify.
+        public SliderEvent onValueChanged
+        {
+            get
+            {
+                return m_OnValueChanged;
+            }
+            set
+            {
+                m_OnValueChanged = value;
+            }
+        }
+
+        public virtual void SetValueWithoutNotify(float input)
+        {
+            Set(input, false);
+        }
+
         private float NormalizedValue
         {
             get
@@ -107,11 +134,11 @@ namespace UnityEngine.UI
         protected override void OnEnable()
         {
             base.OnEnable();
-            Set(m_Value);
+            Set(m_Value, false);
             UpdateVisuals();
         }
 
-        private void Set(float input)
+        private void Set(float input, bool sendCallback = true)
         {
             float newValue = Mathf.Clamp(input, minValue, maxValue);
             if (m_Value == newValue)
@@ -121,6 +148,10 @@ namespace UnityEngine.UI
 
             m_Value = newValue;
             UpdateVisuals();
+            if (sendCallback)
+            {
+                m_OnValueChanged.Invoke(newValue);
+            }
         }
 
         // Left to right: the fill's anchors span 0..value, a filled fill Image takes the value as

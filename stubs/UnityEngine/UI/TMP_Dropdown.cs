@@ -1,4 +1,4 @@
-// Stands in for TextMeshPro's TMP_Dropdown: its options, the chosen value with onValueChanged, and the caption text and image it shows.
+// Stands in for TextMeshPro's TMP_Dropdown: its options, the chosen value with onValueChanged, and the caption text, image and placeholder it shows.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -70,6 +70,9 @@ namespace TMPro
         private Image m_CaptionImage;
 
         [SerializeField]
+        private Graphic m_Placeholder;
+
+        [SerializeField]
         private int m_Value;
 
         [SerializeField]
@@ -106,6 +109,22 @@ namespace TMPro
             set
             {
                 m_CaptionImage = value;
+                RefreshShownValue();
+            }
+        }
+
+        /// <summary>
+        /// Shown while nothing is chosen; with one, the value can be -1 (nothing chosen).
+        /// </summary>
+        public Graphic placeholder
+        {
+            get
+            {
+                return m_Placeholder;
+            }
+            set
+            {
+                m_Placeholder = value;
                 RefreshShownValue();
             }
         }
@@ -157,7 +176,7 @@ namespace TMPro
                 return;
             }
 
-            m_Value = Math.Clamp(value, 0, options.Count - 1);
+            m_Value = Math.Clamp(value, m_Placeholder != null ? -1 : 0, options.Count - 1);
             RefreshShownValue();
             m_OnValueChanged.Invoke(m_Value);
         }
@@ -179,6 +198,10 @@ namespace TMPro
                 m_CaptionImage.sprite = data != null ? data.image : null;
                 m_CaptionImage.enabled = m_CaptionImage.sprite != null;
             }
+            if (m_Placeholder != null)
+            {
+                m_Placeholder.enabled = options.Count == 0 || m_Value == -1;
+            }
         }
 
         public void AddOptions(List<OptionData> options)
@@ -199,7 +222,7 @@ namespace TMPro
         public void ClearOptions()
         {
             options.Clear();
-            m_Value = 0;
+            m_Value = m_Placeholder != null ? -1 : 0;
             RefreshShownValue();
         }
     }
