@@ -140,7 +140,7 @@ public class PopupSupportForm : PopupManager
         if (string.IsNullOrWhiteSpace(_lastName.text))
         {
             fieldErrorCount++;
-            error = "Please enter you last name.";
+            error = "Please enter your last name.";
             _lastName.GetComponent<InputErrorOutline>().ChangeToError();
         }
         if (!ValidationUtils.ValidateEmail(_email.text))
