@@ -537,6 +537,7 @@ public class Billing : MonoBehaviour
             else
             {
                 string downloadFilePath;
+                string savedFolder = "your Downloads folder";
                 // Windows resolves Downloads through KnownFolders. Other platforms build the path
                 // from HOME.
                 if (Application.platform == RuntimePlatform.WindowsEditor || Application.platform == RuntimePlatform.WindowsPlayer)
@@ -558,13 +559,14 @@ public class Billing : MonoBehaviour
                 catch(Exception)
                 {
                     downloadFilePath = Application.persistentDataPath + "/VELVOLIO-Invoice-" + invoice.InvoiceID + ".pdf";
+                    savedFolder = Application.persistentDataPath;
                     File.WriteAllBytes(downloadFilePath, System.Convert.FromBase64String(response.Data));
                 }
 
                 // The saved path is opened so the system viewer shows the PDF. The notification
-                // names Downloads even when the fallback path was used.
+                // names the folder it was saved in.
                 OpenURL.OpenStatic(downloadFilePath);                
-                NotificationsManager.ShowNotification(NotificationType.SUCCESS, "The invoice has been saved to your Downloads folder.", 8);
+                NotificationsManager.ShowNotification(NotificationType.SUCCESS, "The invoice has been saved to " + savedFolder + ".", 8);
             }
         }));
     }
@@ -598,7 +600,7 @@ public class Billing : MonoBehaviour
         invoicePreviewed.SetSelected(true);
 
         var total = "N/A";
-        total = id.InvoiceAmount.ToCurrency("$");
+        total = id.InvoiceAmount.ToCurrency(currency);
 
         TotalValue.text = total;
         var requiredDate = id.InvoiceDate.TryToDateTime(out bool parsed);
@@ -816,10 +818,10 @@ public class Billing : MonoBehaviour
     public void SubmitUpdateAddresses(AddressType type, InvoiceAddress address, bool isBillingSameAsShipping, Action<bool> callback)
     {
         // Contact name and telephone are kept only on the shipping address. They come from the
-        // edited address when billing is edited, otherwise from the stored shipping address.
-        // Billing always has them blanked.
-        var contactName = type == AddressType.Billing?address.ContactName:invoicesList.ShippingAddress.ContactName;
-        var telephone = type == AddressType.Billing?address.Telephone:invoicesList.ShippingAddress.Telephone;
+        // edited address when shipping is edited (its popup asks for them), otherwise from the
+        // stored shipping address. Billing always has them blanked.
+        var contactName = type == AddressType.Shipping?address.ContactName:invoicesList.ShippingAddress.ContactName;
+        var telephone = type == AddressType.Shipping?address.Telephone:invoicesList.ShippingAddress.Telephone;
 
         // When billing equals shipping, both get clones of the edited address. Otherwise the side
         // not being edited keeps a clone of its stored value. Clones keep invoicesList unchanged
@@ -1087,7 +1089,7 @@ public class Billing : MonoBehaviour
 
     private void ReactivateLicense(LicenseStatusData license)
     {
-        PopupConfirm.ShowPopup("Are you sure you want to renew your subscription to " + license.ProductName + "?\n\nYour method of payment will be charged " + license.Amount.ToCurrency("$") + ".", WarningColor.Hidden, "Resubscribe", "No", false, false, null, true);
+        PopupConfirm.ShowPopup("Are you sure you want to renew your subscription to " + license.ProductName + "?\n\nYour method of payment will be charged " + license.Amount.ToCurrency(currency) + ".", WarningColor.Hidden, "Resubscribe", "No", false, false, null, true);
         // OnContinue is cleared before adding, so the shared confirm popup runs only this
         // reactivation.
         PopupConfirm.OnContinue.RemoveAllListeners();

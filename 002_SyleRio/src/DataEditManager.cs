@@ -177,6 +177,10 @@ public class DataEditManager : Singleton<DataEditManager>
            (value) =>
            {
                callback.Invoke(value);
+           },
+           (req) =>
+           {
+               callback.Invoke(new UpdatePaymentInfoResponse { Result = "Fail", Message = req.error });
            }));
     }
 
@@ -194,6 +198,10 @@ public class DataEditManager : Singleton<DataEditManager>
            (value) =>
            {
                callback.Invoke(value.Result == "Success");
+           },
+           (req) =>
+           {
+               callback.Invoke(false);
            }));
     }
 
@@ -212,6 +220,10 @@ public class DataEditManager : Singleton<DataEditManager>
            (value) =>
            {
                callback.Invoke(value);
+           },
+           (req) =>
+           {
+               callback.Invoke(new GenericResponse { Result = "Fail", Message = req.error });
            }));
     }
 

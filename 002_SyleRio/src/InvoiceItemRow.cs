@@ -25,7 +25,7 @@ public class InvoiceItemRow : MonoBehaviour {
     // "15%" and a 100 base totals 85.
     if (itemInfo.DiscountType.ToLower() != "amount") {
       _discount.text = itemInfo.Discount != 0
-          ? (itemInfo.Discount * 100) + "%"
+          ? (itemInfo.Discount * 100).ToString("0.##") + "%"
           : "";
       _total.text = (itemInfo.BaseAmount * (1 - itemInfo.Discount)).ToCurrency(currency);
     } else {

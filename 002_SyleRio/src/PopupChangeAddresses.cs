@@ -63,6 +63,8 @@ public class PopupChangeAddresses : PopupManager
 
         // states and countries
         string currentCountry = address.Country?.Trim();
+        // Submit saves the country code: a stored code is read as its country's name.
+        currentCountry = Utils.CountryHelper.GetCountryByCode(currentCountry)?.CountryName ?? currentCountry;
         Addr_Country.options.Clear();
         List<DropdownPlaceholder.OptionData> items = new List<DropdownPlaceholder.OptionData>();
         int i = 0;
@@ -84,8 +86,8 @@ public class PopupChangeAddresses : PopupManager
         Addr_State.gameObject.SetActive(true);
         Addr_StateInput.gameObject.SetActive(false);
 
-        // Stored addresses are matched by country name here, while OnCountryChanged and Submit use
-        // country codes.
+        // Matched by country name here (a stored code was turned into its name above), while
+        // OnCountryChanged and Submit use country codes.
         if (currentCountry == "Canada")
         {
             FillStates(Utils.CountryHelper.Data.CAStates, address.State?.Trim());
@@ -139,7 +141,8 @@ public class PopupChangeAddresses : PopupManager
     }
 
     /// <summary>
-    /// Selects the first state when selectedState is empty or not found.
+    /// Selects the first state when selectedState is empty or not found. It is matched by name or
+    /// by the code that Submit saves.
     /// </summary>
     private void FillStates(List<Utils.State> states, string selectedState = "")
     {
@@ -149,7 +152,7 @@ public class PopupChangeAddresses : PopupManager
         int i = 0;
         foreach (var state in states)
         {
-            if (state.StateName == selectedState)
+            if (state.StateName == selectedState || state.StateCode == selectedState)
             {
                 ind = i;
             }

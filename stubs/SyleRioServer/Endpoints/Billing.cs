@@ -16,10 +16,12 @@ namespace SyleRioServer.Endpoints
         public static void Map(WebApplication app)
         {
             app.MapGet("/api/admin/GetDetailedLicensingInfo", (HttpContext ctx) => Auth.HandleAdmin(ctx, GetDetailedLicensingInfo));
-            app.MapGet("/api/Admin/GetInvoiceList", (HttpContext ctx) => Auth.HandleAdmin(ctx, c => Json.Ok(new InvoiceList
+            // An end user's billing page reads it too (403 would log them out): no invoices or
+            // addresses of the organisation's for them.
+            app.MapGet("/api/Admin/GetInvoiceList", (HttpContext ctx) => Auth.Handle(ctx, c => Json.Ok(new InvoiceList
             {
                 Result = "Success",
-                Data = new InvoiceListData
+                Data = !c.IsAdmin ? new InvoiceListData { List = new InvoiceListInfo[0], ShippingAddress = new InvoiceAddress(), BillingAddress = new InvoiceAddress(), TaxNumbers = new TaxNumbers() } : new InvoiceListData
                 {
                     List = c.Org.Invoices.ToArray(),
                     ShippingAddress = c.Org.ShippingAddress ?? new InvoiceAddress(),
@@ -39,6 +41,8 @@ namespace SyleRioServer.Endpoints
                 }
                 c.User.IsAutoRenew = true;
                 c.User.LicenseTerminationDate = "";
+                // A new period starts today.
+                c.User.LicenseExpirationDate = Store.ToApiDate(c.Org.PlanFrequency == "Yearly" ? DateTime.UtcNow.AddYears(1) : DateTime.UtcNow.AddMonths(1));
                 return LicenseStatusOf(c);
             }));
             app.MapPut("/api/admin/UpdatePaymentInfo", (HttpContext ctx) => Auth.HandleAdmin(ctx, UpdatePaymentInfo));
