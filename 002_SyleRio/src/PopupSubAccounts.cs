@@ -60,6 +60,7 @@ public class PopupSubAccounts : PopupManager
 
 		// Replenish all fields, since a user might have a new limit now
 		_subAccountFieldsContainer.ClearAllChildren();
+		_tabNavigation.selectables.Clear();
 		// One field per unassigned account, each given its index; with zero accounts the popup
 		// shows only the submit button in the tab order.
 		_subAccountFields = new List<SubAccountField>();

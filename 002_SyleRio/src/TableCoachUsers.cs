@@ -76,8 +76,8 @@ public class TableCoachUsers : Table
         
         pageItems.Clear();
         totalItems = filteredUsers.Length;
-        // Integer division rounds down, e.g. 25 users at 10 per page gives 2.
-        Pagination.TotalPages = totalItems / ItemsPerPage;
+        // Rounded up so a last partial page counts, e.g. 25 users at 10 per page gives 3.
+        Pagination.TotalPages = Mathf.CeilToInt(totalItems / (float)ItemsPerPage);
         
         for (var i = itemIndex; i <= endItemIndex; i++)
         {
