@@ -75,7 +75,7 @@ namespace SyleRio.Onboarding
                     TriggerPopupEventQueue();
                     sequence.OnClose?.Invoke(hasSequence);
                 }
-            }, null, false, false));
+            }, error => RunningOnboardingCalls -= 1, false, false));
         }
         public static void TriggerPopupEventQueue()
         {

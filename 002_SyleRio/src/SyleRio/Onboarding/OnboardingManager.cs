@@ -206,9 +206,7 @@ namespace SyleRio.Onboarding
             OnOptionSelect = index =>
             {
                 _stepSelectedOptionIndex[_currentStep] = index;
-                // Calls onOptionSelect without a null check, so choosing an option needs a
-                // callback passed in.
-                onOptionSelect(index);
+                onOptionSelect?.Invoke(index);
             };
 
             // Starts at -1 so the first GoToNextStep loads step 0.
