@@ -138,15 +138,14 @@ public class AnaglyphTweaker : MonoBehaviour
 
     public void OnAnaglyphTypeChanged(int index)
     {
-        // With the "None" option, index 0 turns the effect off. Any other index goes straight to
-        // ChangeAnaglyphMode, still counting the "None" slot when it is present.
+        // With the "None" option, index 0 turns the effect off and the shaders start at index 1.
         if (_addNoneOption && index == 0)
         {
             Camera.main.GetComponent<AnaglyphEffect>().enabled = false;
         }
         else
         {
-            switchRenderCamera.ChangeAnaglyphMode(index);
+            switchRenderCamera.ChangeAnaglyphMode(_addNoneOption ? index - 1 : index);
         }
     }
 

@@ -26,20 +26,24 @@ public class PopupAnaglyphSetup : PopupManager
         base.Submit();
         // Submitting runs the settings callback instead of the "not right now" one after the
         // preset is saved.
-        NotRightNowCallback = ChangeSettingsCallback;
-        SetDefaultAnaglyphSettings();
+        SetDefaultAnaglyphSettings(ChangeSettingsCallback);
+    }
+
+    public void SetDefaultAnaglyphSettings()
+    {
+        SetDefaultAnaglyphSettings(NotRightNowCallback);
     }
 
     /// <summary>
     /// The cached preset and callback are updated whatever the response contains.
     /// </summary>
-    public void SetDefaultAnaglyphSettings()
+    private void SetDefaultAnaglyphSettings(Action callback)
     {
         string selectedPreset = "VELVOLIO Anaglyph";
         StartCoroutine(DataEditManager.Instance.EditUserAnaglyphPreset(selectedPreset, (GenericResponse result) =>
         {
             DataManager.Instance.AllUserInfo.Data.AnaglyphPreset = selectedPreset;
-            NotRightNowCallback?.Invoke();
+            callback?.Invoke();
         }));
     }
 }
