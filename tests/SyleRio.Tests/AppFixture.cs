@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -14,6 +15,9 @@ namespace SyleRio.Tests
     public abstract class EngineTest : IDisposable
     {
         protected readonly string PersistentDataPath;
+        private readonly TextWriter _stderr = Console.Error;
+        private readonly StringWriter _log = new StringWriter();
+        private string _oldHome;
 
         protected EngineTest()
         {
@@ -27,11 +31,49 @@ namespace SyleRio.Tests
             PersistentDataPath = Path.Combine(Path.GetTempPath(), "sylerio-tests", Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", PersistentDataPath);
             Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
+            // What the engine logs, as Unity's console shows it, is kept for the test to read.
+            Console.SetError(new TeeWriter(_stderr, _log));
+        }
+
+        /// <summary>
+        /// Everything the engine logged during the test.
+        /// </summary>
+        protected string EngineLog
+        {
+            get { return _log.ToString(); }
+        }
+
+        /// <summary>
+        /// The exceptions the engine logged, thrown in the scripts' messages, coroutines and request
+        /// callbacks; given class names, only those thrown from one of them.
+        /// </summary>
+        protected string[] LoggedExceptions(params string[] classNames)
+        {
+            return EngineLog.Split("\n[").Where(e => e.StartsWith("Exception]") || e.Contains("]: System."))
+                .Where(e => classNames.Length == 0 || classNames.Any(n => e.Contains("at " + n + ".") || e.Contains("at " + n + "+"))).ToArray();
+        }
+
+        /// <summary>
+        /// A home folder of the test's own, with the Downloads folder that reports and invoices are
+        /// saved to; the home is given back when the test ends.
+        /// </summary>
+        protected string HomeOfItsOwn()
+        {
+            _oldHome = Environment.GetEnvironmentVariable("HOME");
+            string home = Path.Combine(PersistentDataPath, "home");
+            Directory.CreateDirectory(Path.Combine(home, "Downloads"));
+            Environment.SetEnvironmentVariable("HOME", home);
+            return home;
         }
 
         public virtual void Dispose()
         {
             FrameLoop.Reset();
+            Console.SetError(_stderr);
+            if (_oldHome != null)
+            {
+                Environment.SetEnvironmentVariable("HOME", _oldHome);
+            }
             try { Directory.Delete(PersistentDataPath, true); } catch (IOException) { }
         }
     }

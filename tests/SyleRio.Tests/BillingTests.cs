@@ -20,27 +20,12 @@ namespace SyleRio.Tests
         private const string Admin = "admin@example.com";
         private const string EndUser = "user@example.com";
         private readonly string _home;
-        private readonly string _oldHome;
-        private readonly TextWriter _stderr;
-        private readonly StringWriter _log = new StringWriter();
         private bool? _saved;
 
         public BillingTests()
         {
-            // Invoices are saved to ~/Downloads: a home of this test's own.
-            _oldHome = Environment.GetEnvironmentVariable("HOME");
-            _home = Path.Combine(PersistentDataPath, "home");
-            Directory.CreateDirectory(Path.Combine(_home, "Downloads"));
-            Environment.SetEnvironmentVariable("HOME", _home);
-            _stderr = Console.Error;
-            Console.SetError(new TeeWriter(_stderr, _log));
-        }
-
-        public override void Dispose()
-        {
-            Environment.SetEnvironmentVariable("HOME", _oldHome);
-            base.Dispose();
-            Console.SetError(_stderr);
+            // Invoices are saved to ~/Downloads.
+            _home = HomeOfItsOwn();
         }
 
         // ---- J119: licence usage per plan ----
@@ -689,7 +674,7 @@ namespace SyleRio.Tests
 
         private void AssertNoException()
         {
-            string[] entries = _log.ToString().Split("\n[").Where(e => e.StartsWith("Exception]") || e.Contains("]: System.")).ToArray();
+            string[] entries = LoggedExceptions();
             Assert.True(entries.Length == 0, string.Join("\n", entries));
         }
     }

@@ -18,19 +18,6 @@ namespace SyleRio.Tests
     public class CoachTests : AppTest
     {
         private const string Oops = "Oops, something went wrong. Please try again later.";
-        private readonly TextWriter _stderr = Console.Error;
-        private readonly StringWriter _log = new StringWriter();
-
-        public CoachTests()
-        {
-            Console.SetError(new TeeWriter(_stderr, _log));
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            Console.SetError(_stderr);
-        }
 
         [Fact]
         public void J126_TheFamilyPopupInvitesTheEnteredEmailsAndMarksTheReminderSeen()
@@ -658,7 +645,7 @@ namespace SyleRio.Tests
         private void AssertNoException()
         {
             FrameLoop.Run(2);
-            Assert.DoesNotContain("Exception", _log.ToString());
+            Assert.Empty(LoggedExceptions());
         }
     }
 }

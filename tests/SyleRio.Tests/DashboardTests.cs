@@ -20,21 +20,6 @@ namespace SyleRio.Tests
         /// </summary>
         protected const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==";
 
-        private readonly TextWriter _stderr;
-        private readonly StringWriter _log = new StringWriter();
-
-        public DashboardTests()
-        {
-            _stderr = Console.Error;
-            Console.SetError(new TeeWriter(_stderr, _log));
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            Console.SetError(_stderr);
-        }
-
         [Fact]
         public void J91_AdminDashboardShowsOrgWidgetsNewsAndTransfersAndStartsTheWarmUp()
         {
@@ -1432,11 +1417,7 @@ namespace SyleRio.Tests
         /// </summary>
         protected void AssertNoExceptionIn(params string[] classNames)
         {
-            string[] blocks = _log.ToString().Split("\n[").Where(b => b.StartsWith("Exception]") || b.Contains("]: System.")).ToArray();
-            foreach (string name in classNames)
-            {
-                Assert.DoesNotContain(blocks, b => b.Contains("at " + name + ".") || b.Contains("at " + name + "+"));
-            }
+            Assert.Empty(LoggedExceptions(classNames));
         }
     }
 }

@@ -21,21 +21,12 @@ namespace SyleRio.Tests
     {
         private const string Admin = "admin@example.com";
         private const string EndUser = "user@example.com";
-        private readonly TextWriter _stderr;
-        private readonly StringWriter _log = new StringWriter();
         private readonly List<OnboardingSequenceEntry> _tours = new List<OnboardingSequenceEntry>();
-
-        public OnboardingTests()
-        {
-            _stderr = Console.Error;
-            Console.SetError(new TeeWriter(_stderr, _log));
-        }
 
         public override void Dispose()
         {
             Time.timeScale = 1f;
             base.Dispose();
-            Console.SetError(_stderr);
         }
 
         // ---- J132: server-driven onboarding tours ----
@@ -543,7 +534,7 @@ namespace SyleRio.Tests
         private void AssertNoException()
         {
             string[] classes = { "Onboarding", "EventSequence", "StreamVideo", "VideoSlider", "Analytics", "DebugTrigger", "StatsGraphLock", "RadioGroup", "StepCircle" };
-            Assert.Empty(_log.ToString().Split("\n[").Where(e => (e.StartsWith("Exception]") || e.Contains("]: System.")) && classes.Any(e.Contains)));
+            Assert.Empty(LoggedExceptions().Where(e => classes.Any(e.Contains)));
         }
 
         /// <summary>

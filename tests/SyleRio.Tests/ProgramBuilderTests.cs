@@ -19,20 +19,6 @@ namespace SyleRio.Tests
     /// </summary>
     public class ProgramBuilderTests : AppTest
     {
-        private readonly StringWriter _log = new StringWriter();
-        private readonly TextWriter _stderr = Console.Error;
-
-        public ProgramBuilderTests()
-        {
-            Console.SetError(_log);
-        }
-
-        public override void Dispose()
-        {
-            Console.SetError(_stderr);
-            base.Dispose();
-        }
-
         /// <summary>
         /// What the engine logged: exceptions thrown in the scripts' messages and coroutines land
         /// here, as in Unity's console.
@@ -45,7 +31,7 @@ namespace SyleRio.Tests
 
         private string Exceptions()
         {
-            string log = _log.ToString();
+            string log = EngineLog;
             int start = new[] { log.IndexOf("[Exception]", StringComparison.Ordinal), log.IndexOf("[Error]", StringComparison.Ordinal) }
                 .Where(i => i >= 0).DefaultIfEmpty(-1).Min();
             return start < 0 ? "" : log.Substring(start);

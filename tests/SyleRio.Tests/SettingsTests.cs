@@ -22,14 +22,10 @@ namespace SyleRio.Tests
         private const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==";
         private static readonly string[] ShaderNames = { "Hidden/Anaglyph/VELVOLIO Anaglyph", "Hidden/Anaglyph/Dubois", "Hidden/Anaglyph/Half Colour" };
 
-        private readonly TextWriter _stderr;
-        private readonly StringWriter _log = new StringWriter();
         private readonly string _workingDirectory;
 
         public SettingsTests()
         {
-            _stderr = Console.Error;
-            Console.SetError(new TeeWriter(_stderr, _log));
             // betatester.txt lives in the working directory: each test has its own.
             _workingDirectory = Environment.CurrentDirectory;
             Directory.CreateDirectory(Path.Combine(PersistentDataPath, "cwd"));
@@ -42,7 +38,6 @@ namespace SyleRio.Tests
             base.Dispose();
             Environment.CurrentDirectory = _workingDirectory;
             ResetStatics();
-            Console.SetError(_stderr);
         }
 
         [Fact]
@@ -602,11 +597,7 @@ namespace SyleRio.Tests
 
         private void AssertNoExceptionIn(params string[] classNames)
         {
-            string[] blocks = _log.ToString().Split("\n[").Where(b => b.StartsWith("Exception]") || b.Contains("]: System.")).ToArray();
-            foreach (string name in classNames)
-            {
-                Assert.DoesNotContain(blocks, b => b.Contains("at " + name + ".") || b.Contains("at " + name + "+"));
-            }
+            Assert.Empty(LoggedExceptions(classNames));
         }
     }
 }

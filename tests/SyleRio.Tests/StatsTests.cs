@@ -26,26 +26,11 @@ namespace SyleRio.Tests
         private const string Trainer = "trainer@example.com";
         private const string Admin = "admin@example.com";
         private readonly string _home;
-        private readonly string _oldHome;
-        private readonly TextWriter _stderr;
-        private readonly StringWriter _log = new StringWriter();
 
         public StatsTests()
         {
-            // Reports are saved to ~/Downloads: a home of this test's own.
-            _oldHome = Environment.GetEnvironmentVariable("HOME");
-            _home = Path.Combine(PersistentDataPath, "home");
-            Directory.CreateDirectory(Path.Combine(_home, "Downloads"));
-            Environment.SetEnvironmentVariable("HOME", _home);
-            _stderr = Console.Error;
-            Console.SetError(new TeeWriter(_stderr, _log));
-        }
-
-        public override void Dispose()
-        {
-            Environment.SetEnvironmentVariable("HOME", _oldHome);
-            base.Dispose();
-            Console.SetError(_stderr);
+            // Reports are saved to ~/Downloads.
+            _home = HomeOfItsOwn();
         }
 
         // ---- J101: one session's statistics ----
@@ -1649,15 +1634,7 @@ namespace SyleRio.Tests
         /// </summary>
         private void AssertNoException(params string[] classNames)
         {
-            string[] entries = _log.ToString().Split("\n[").Where(e => e.StartsWith("Exception]") || e.Contains("]: System.")).ToArray();
-            if (classNames.Length == 0)
-            {
-                Assert.Empty(entries);
-            }
-            foreach (string name in classNames)
-            {
-                Assert.DoesNotContain(entries, e => e.Contains("at " + name + ".") || e.Contains("at " + name + "+"));
-            }
+            Assert.Empty(LoggedExceptions(classNames));
         }
 
         /// <summary>
