@@ -63,7 +63,7 @@ namespace SyleRio.Tests
                 Click(_emailPopup.SubmitButton);
                 RunUntilIdle();
                 Assert.Equal(message, LastNotification());
-                Assert.Equal(Color.red, Outline(_emailPopup.EmailInput).color);
+                Assert.Equal(Color.red, SceneBuilder.Outline(_emailPopup.EmailInput).color);
                 Assert.True(_emailPopup.gameObject.activeSelf && _emailPopup.SubmitButton.interactable);
             }
             Assert.Equal(EndUser, StoreUser("user-end").Email);
@@ -79,7 +79,7 @@ namespace SyleRio.Tests
             // Closing clears the field and its error outline.
             Click(_emailPopup.CancelButton);
             Assert.Equal("", _emailPopup.EmailInput.text);
-            Assert.NotEqual(Color.red, Outline(_emailPopup.EmailInput).color);
+            Assert.NotEqual(Color.red, SceneBuilder.Outline(_emailPopup.EmailInput).color);
         }
 
         [Fact]
@@ -91,7 +91,7 @@ namespace SyleRio.Tests
             {
                 foreach (Component field in new Component[] { p.FirstNameInput, p.LastNameInput, p.EmailUpdateInput, p.LicenseFullUserEndOnDates })
                 {
-                    Outlined(field);
+                    SceneBuilder.Outlined(field);
                 }
                 p.LicenseFullUserEndOnDates.gameObject.AddComponent<CanvasGroup>();
                 p.DeleteTrainerButton.gameObject.AddComponent<DeleteOrgTrainerData>();
@@ -163,7 +163,7 @@ namespace SyleRio.Tests
                 Click(_passwordPopup.SubmitButton);
                 RunUntilIdle();
                 Assert.Equal(message, LastNotification());
-                Assert.Equal(Color.red, Outline(outlined).color);
+                Assert.Equal(Color.red, SceneBuilder.Outline(outlined).color);
                 Assert.True(_passwordPopup.gameObject.activeSelf && _passwordPopup.SubmitButton.interactable);
             }
             Assert.Equal(LoginManager.GetSha1(Password), StoreUser("user-trainer").Password);
@@ -363,20 +363,20 @@ namespace SyleRio.Tests
             NotificationsManager.Notifications.Clear();
             _popups = new GameObject("Popups", typeof(RectTransform)).transform;
             // The fade behind the popups, always on while the panel shows.
-            Child<Image>(_popups, "Background");
+            SceneBuilder.Child<Image>(_popups, "Background");
             _emailPopup = Popup<PopupChangeEmail>(p =>
             {
                 Replace(p, "PopupEditUser", null);
                 Replace(p, "PopupEditTrainer", null);
                 Replace(p, "UpdateUserInfo", null);
-                Outlined(p.EmailInput);
+                SceneBuilder.Outlined(p.EmailInput);
             });
             _passwordPopup = Popup<PopupChangePassword>(p =>
             {
                 Replace(p, "UpdateUserInfo", null);
                 foreach (InputField field in new[] { p.CurrentPasswordInput, p.NewPasswordInput, p.NewPasswordConfirmInput })
                 {
-                    Outlined(field);
+                    SceneBuilder.Outlined(field);
                 }
             });
             UpdateUserInfo profile = SceneBuilder.Screen<UpdateUserInfo>(u =>
@@ -409,7 +409,7 @@ namespace SyleRio.Tests
             ProfilePicture picture = SceneBuilder.Screen<ProfilePicture>(p =>
             {
                 p.Image.GetComponent<RectTransform>().sizeDelta = new Vector2(100, 100);
-                Transform header = Child<RectTransform>(p.transform, "Header");
+                Transform header = SceneBuilder.Child<RectTransform>(p.transform, "Header");
                 header.gameObject.SetActive(false);
                 p.HeaderProfilePic.transform.SetParent(header, false);
                 p.HeaderProfilePic.GetComponent<RectTransform>().sizeDelta = new Vector2(40, 40);
@@ -438,14 +438,14 @@ namespace SyleRio.Tests
             {
                 GameObject sales = SceneBuilder.Get<GameObject>(p, "_salesSection");
                 SceneBuilder.Get<TMP_Dropdown>(p, "_purchase").transform.SetParent(sales.transform, false);
-                Transform quantityRow = Child<RectTransform>(sales.transform, "QuantityRow");
+                Transform quantityRow = SceneBuilder.Child<RectTransform>(sales.transform, "QuantityRow");
                 Field(p, "_quantity").transform.SetParent(quantityRow, false);
                 quantityRow.gameObject.SetActive(false);
                 sales.SetActive(false);
                 foreach (string name in new[] { "_inquiry", "_purchase" })
                 {
                     TMP_Dropdown choice = SceneBuilder.Get<TMP_Dropdown>(p, name);
-                    choice.placeholder = Child<TextMeshProUGUI>(choice.transform, "Placeholder");
+                    choice.placeholder = SceneBuilder.Child<TextMeshProUGUI>(choice.transform, "Placeholder");
                 }
                 foreach (string name in new[] { "_firstName", "_lastName", "_email", "_inquiry", "_purchase", "_quantity", "_comment" })
                 {
@@ -478,10 +478,10 @@ namespace SyleRio.Tests
             return SceneBuilder.Screen<HelpSquares>(h =>
             {
                 Replace(h, "PopupSupportForm", form);
-                Transform tile = Child<RectTransform>(h.ContentParent, "Square");
-                Child<Image>(tile, "Icon");
-                Child<TextMeshProUGUI>(tile, "Text");
-                Child<Button>(tile, "Button");
+                Transform tile = SceneBuilder.Child<RectTransform>(h.ContentParent, "Square");
+                SceneBuilder.Child<Image>(tile, "Icon");
+                SceneBuilder.Child<TextMeshProUGUI>(tile, "Text");
+                SceneBuilder.Child<Button>(tile, "Button");
                 h.UserSprite = Icon("user");
                 h.EmailSprite = Icon("email");
                 h.WebsiteSprite = Icon("website");
@@ -527,30 +527,9 @@ namespace SyleRio.Tests
             SceneBuilder.Set(target, field, part);
         }
 
-        private static CustomOutline Outlined(Component field)
-        {
-            CustomOutline outline = field.gameObject.AddComponent<CustomOutline>();
-            SceneBuilder.Set(outline, "_outline", Child<Image>(field.transform, "Outline"));
-            return outline;
-        }
 
-        private static Graphic Outline(Component field)
-        {
-            return SceneBuilder.Get<Graphic>(field.GetComponent<CustomOutline>(), "_outline");
-        }
 
-        private static T Child<T>(Transform parent, string name) where T : Component
-        {
-            GameObject child = new GameObject(name, typeof(RectTransform));
-            child.transform.SetParent(parent, false);
-            return child.GetComponent<T>() ?? child.AddComponent<T>();
-        }
 
-        private static void Click(Button button)
-        {
-            Assert.True(button.gameObject.activeInHierarchy && button.interactable, button.name + " can't be clicked");
-            button.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
-        }
 
         private User StoreUser(string id)
         {
@@ -558,11 +537,6 @@ namespace SyleRio.Tests
             {
                 return Server.Store.FindUser(id);
             }
-        }
-
-        private static string LastNotification()
-        {
-            return NotificationsManager.Notifications.Count > 0 ? NotificationsManager.Notifications.Last().Message : "";
         }
     }
 }

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -64,6 +66,31 @@ namespace SyleRio.Tests
             Directory.CreateDirectory(Path.Combine(home, "Downloads"));
             Environment.SetEnvironmentVariable("HOME", home);
             return home;
+        }
+
+        /// <summary>
+        /// A left click, as the user gives it: a hidden or disabled control can't be clicked.
+        /// </summary>
+        protected static void Click(Selectable control)
+        {
+            Assert.True(control.gameObject.activeInHierarchy && control.interactable, control.name + " cannot be clicked");
+            ((IPointerClickHandler)control).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+        }
+
+        /// <summary>
+        /// The message of the last notification shown, or "" when none was.
+        /// </summary>
+        protected static string LastNotification()
+        {
+            return NotificationsManager.Notifications.Count > 0 ? NotificationsManager.Notifications.Last().Message : "";
+        }
+
+        /// <summary>
+        /// The message of the last notification of that type, or null when none was shown.
+        /// </summary>
+        protected static string LastNotification(NotificationType type)
+        {
+            return NotificationsManager.Notifications.LastOrDefault(n => n.Type == type)?.Message;
         }
 
         public virtual void Dispose()

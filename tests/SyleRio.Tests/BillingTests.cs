@@ -537,21 +537,21 @@ namespace SyleRio.Tests
                 b.ItemDiscountHeader.flexibleWidth = 1;
                 foreach (DropdownPlaceholder dropdown in new[] { b.MonthInputUpdate, b.YearInputUpdate, b.DropdownInvoices, b.UpdateAddressPopup.Addr_Country, b.UpdateAddressPopup.Addr_State })
                 {
-                    Child<TextMeshProUGUI>(dropdown, "Label").gameObject.SetActive(false);
-                    Child<TextMeshProUGUI>(dropdown, "Placeholder");
+                    SceneBuilder.Child<TextMeshProUGUI>(dropdown, "Label").gameObject.SetActive(false);
+                    SceneBuilder.Child<TextMeshProUGUI>(dropdown, "Placeholder");
                 }
                 foreach (Component field in new Component[] { b.FirstNameInputUpdate, b.LastNameInputUpdate, b.CardNumberInputUpdate, b.CVVInputUpdate, b.MonthInputUpdate, b.YearInputUpdate })
                 {
-                    SceneBuilder.Set(field.gameObject.AddComponent<CustomOutline>(), "_outline", Child<Image>(field, "Outline"));
+                    SceneBuilder.Set(field.gameObject.AddComponent<CustomOutline>(), "_outline", SceneBuilder.Child<Image>(field, "Outline"));
                 }
                 b.MonthInputUpdate.options = Enumerable.Range(1, 12).Select(m => new DropdownPlaceholder.OptionData(m.ToString("00"))).ToList();
                 b.YearInputUpdate.options = Enumerable.Range(DateTime.Now.Year, 10).Select(y => new DropdownPlaceholder.OptionData(y.ToString())).ToList();
                 ToggleGroup reasons = b.PopupCancelRenewal.ToggleGroup;
                 foreach (string reason in new[] { "Too expensive", "Not using it enough", "Other" })
                 {
-                    Toggle toggle = Child<Toggle>(reasons, reason);
+                    Toggle toggle = SceneBuilder.Child<Toggle>(reasons, reason);
                     toggle.group = reasons;
-                    Child<TextMeshProUGUI>(toggle, "Label").text = reason;
+                    SceneBuilder.Child<TextMeshProUGUI>(toggle, "Label").text = reason;
                     toggle.onValueChanged.AddListener(b.PopupCancelRenewal.OnToggleSwitched);
                 }
                 beforeAwake?.Invoke(b);
@@ -665,12 +665,6 @@ namespace SyleRio.Tests
             return SceneBuilder.Screen(beforeAwake, assets.transform);
         }
 
-        private static T Child<T>(Component parent, string name) where T : Component
-        {
-            GameObject child = new GameObject(name, typeof(RectTransform));
-            child.transform.SetParent(parent.transform, false);
-            return child.GetComponent<T>() ?? child.AddComponent<T>();
-        }
 
         private void AssertNoException()
         {

@@ -27,10 +27,10 @@ namespace SyleRio.Tests
             PopupSubAccounts popup = FamilyPopup();
             popup.ShowPopup(data.AllUserInfo.Data.SubAccountInfo.UnassignedAccounts, true);
 
-            Assert.Equal("Get Your Family Set-Up", Text(popup, "_title"));
-            Assert.Equal("With the Family Pack you can invite 3 other users to train.", Text(popup, "_description"));
+            Assert.Equal("Get Your Family Set-Up", SceneBuilder.Text(popup, "_title"));
+            Assert.Equal("With the Family Pack you can invite 3 other users to train.", SceneBuilder.Text(popup, "_description"));
             SubAccountField[] fields = Fields(popup);
-            Assert.Equal(new[] { "Invite User #1:", "Invite User #2:", "Invite User #3:" }, fields.Select(f => Text(f, "_label")));
+            Assert.Equal(new[] { "Invite User #1:", "Invite User #2:", "Invite User #3:" }, fields.Select(f => SceneBuilder.Text(f, "_label")));
             Type(fields[0].EmailInput, " kid@example.com ");
             Type(fields[2].EmailInput, "partner@example.com");
             Click(popup.SubmitButton);
@@ -53,8 +53,8 @@ namespace SyleRio.Tests
             Login("user@example.com");
             PopupSubAccounts popup = FamilyPopup();
             popup.ShowPopup(1, false);
-            Assert.Equal("You Have Unassigned Licenses!", Text(popup, "_title"));
-            Assert.Equal("With the Family Pack you can invite 1 other user to train.", Text(popup, "_description"));
+            Assert.Equal("You Have Unassigned Licenses!", SceneBuilder.Text(popup, "_title"));
+            Assert.Equal("With the Family Pack you can invite 1 other user to train.", SceneBuilder.Text(popup, "_description"));
             PopupConfirm confirm = SceneBuilder.Get<PopupConfirm>(popup, "_popupConfirm");
             Button later = SceneBuilder.Get<Button>(popup, "_buttonLater");
 
@@ -143,10 +143,10 @@ namespace SyleRio.Tests
             SubAccountPage page = SeatsPage();
             SubAccount[] rows = page._subAccountsContainer.GetComponentsInChildren<SubAccount>();
 
-            Assert.Equal(new[] { "User 1", "User 2", "User 3" }, rows.Select(r => Text(r, "_label")));
-            Assert.Equal(new[] { "Active", "Pending", "Available" }, rows.Select(r => Text(r, "_statusText")));
+            Assert.Equal(new[] { "User 1", "User 2", "User 3" }, rows.Select(r => SceneBuilder.Text(r, "_label")));
+            Assert.Equal(new[] { "Active", "Pending", "Available" }, rows.Select(r => SceneBuilder.Text(r, "_statusText")));
             Assert.Equal(new[] { "kid@example.com", "partner@example.com", "" }, rows.Select(r => Email(r).text));
-            Assert.Equal(new[] { "Cancel auto-renew", "Cancel Invitation", "Send Invitation" }, rows.Select(r => Text(r, "_buttonOneText")));
+            Assert.Equal(new[] { "Cancel auto-renew", "Cancel Invitation", "Send Invitation" }, rows.Select(r => SceneBuilder.Text(r, "_buttonOneText")));
             Assert.Equal(new[] { false, true, false }, rows.Select(r => Button(r, "_buttonTwo").gameObject.activeSelf));
             Assert.Equal(new[] { false, false, true }, rows.Select(r => Email(r).interactable));
 
@@ -156,7 +156,7 @@ namespace SyleRio.Tests
             RunUntilIdle();
             Assert.Equal("The invitation has been sent.", LastNotification(NotificationType.SUCCESS));
             Assert.False(page._subAccountLoader.activeSelf || page._subAccountBlocker.activeSelf);
-            Assert.Equal("Pending", Text(rows[2], "_statusText"));
+            Assert.Equal("Pending", SceneBuilder.Text(rows[2], "_statusText"));
             Assert.False(Email(rows[2]).interactable);
             Assert.Equal(new[] { "partner@example.com", "grandpa@example.com" }, eve.SubAccountsPending.Select(s => s.Email));
             AssertNoException();
@@ -180,7 +180,7 @@ namespace SyleRio.Tests
             RunUntilIdle();
             Assert.Equal("The invitation has cancelled.", LastNotification(NotificationType.SUCCESS));
             Assert.Empty(eve.SubAccountsPending);
-            Assert.Equal("Available", Text(row, "_statusText"));
+            Assert.Equal("Available", SceneBuilder.Text(row, "_statusText"));
             Assert.Equal("", Email(row).text);
             Assert.True(Email(row).interactable);
             Assert.False(Button(row, "_buttonTwo").gameObject.activeSelf);
@@ -208,14 +208,14 @@ namespace SyleRio.Tests
             DateTime tenth = new DateTime(today.Year, today.Month, 10).AddMonths(today.Day <= 10 ? 0 : 1);
             Assert.Equal("Will be disabled on " + tenth.ToString("MMMM d"), cancelText.text);
             Assert.True(cancelText.gameObject.activeSelf);
-            Assert.Equal("Enable auto-renew", Text(row, "_buttonOneText"));
+            Assert.Equal("Enable auto-renew", SceneBuilder.Text(row, "_buttonOneText"));
 
             Click(Button(row, "_buttonOne"));
             RunUntilIdle();
             Assert.Equal("The user will auto-renew.", LastNotification(NotificationType.SUCCESS));
             Assert.True(eve.SubAccountsActive[0].IsAutoRenew);
             Assert.False(cancelText.gameObject.activeSelf);
-            Assert.Equal("Cancel auto-renew", Text(row, "_buttonOneText"));
+            Assert.Equal("Cancel auto-renew", SceneBuilder.Text(row, "_buttonOneText"));
         }
 
         [Fact]
@@ -245,7 +245,7 @@ namespace SyleRio.Tests
             RunUntilIdle();
             Assert.Equal(Oops, LastNotification(NotificationType.ERROR));
             Assert.False(page._subAccountLoader.activeSelf || page._subAccountBlocker.activeSelf);
-            Assert.Equal("Available", Text(row, "_statusText"));
+            Assert.Equal("Available", SceneBuilder.Text(row, "_statusText"));
             Assert.Empty(eve.SubAccountsPending);
         }
 
@@ -260,7 +260,7 @@ namespace SyleRio.Tests
 
             Assert.True(SceneBuilder.Get<GameObject>(coach, "_formRegular").activeSelf);
             Assert.False(SceneBuilder.Get<GameObject>(coach, "_formCalvalor").activeSelf);
-            Assert.Equal("Grow your network", Text(SceneBuilder.Get<WhatsNewArticles>(coach, "_whatsNewArticles"), "_articleTitle"));
+            Assert.Equal("Grow your network", SceneBuilder.Text(SceneBuilder.Get<WhatsNewArticles>(coach, "_whatsNewArticles"), "_articleTitle"));
             Assert.Equal(new[] { "Ann Active" }, UserRows(SceneBuilder.Get<TableCoachUsers>(coach, "_tableCoachUsers")));
 
             Click(SceneBuilder.Get<Button>(coach, "_referralCopy"));
@@ -380,27 +380,27 @@ namespace SyleRio.Tests
             RunUntilIdle();
 
             Assert.Equal(new[] { "Ann Active", "Bob Idle", "Cid New" }, UserRows(table));
-            Assert.Equal(new[] { "Active", "Idle", "Deleted" }, RowItems(table).Select(r => Text(r, "_statusText")));
-            Assert.Equal("Recent Milestones", Text(table, "_milestoneTitle"));
+            Assert.Equal(new[] { "Active", "Idle", "Deleted" }, RowItems(table).Select(r => SceneBuilder.Text(r, "_statusText")));
+            Assert.Equal("Recent Milestones", SceneBuilder.Text(table, "_milestoneTitle"));
             Assert.Equal(new[] { "users have completed their 1st session", "users have signed up using your referral link!", "<color=#FF5C47><b>Bob Idle</b></color> has been inactive for 12 days", "<color=#6EF2AB><b>Dee Base</b></color> has signed up for a free attention test using your referral link!" },
-                Milestones(table).Select(m => Text(m, "_label")));
+                Milestones(table).Select(m => SceneBuilder.Text(m, "_label")));
 
             Click(Milestones(table)[1].Toggle);
             Assert.Equal(new[] { "Ann Active", "Cid New" }, UserRows(table));
-            Assert.Equal(new[] { "3 days ago", "6 days ago" }, RowItems(table).Select(r => Text(r, "_statusText")));
-            Assert.Equal("users have signed up using your referral link!", Text(table, "_statusFilter"));
+            Assert.Equal(new[] { "3 days ago", "6 days ago" }, RowItems(table).Select(r => SceneBuilder.Text(r, "_statusText")));
+            Assert.Equal("users have signed up using your referral link!", SceneBuilder.Text(table, "_statusFilter"));
             Button clear = SceneBuilder.Get<Button>(table, "_clearMilestoneFilterButton");
             Click(clear);
             Assert.Equal(new[] { "Ann Active", "Bob Idle", "Cid New" }, UserRows(table));
-            Assert.Equal("Status", Text(table, "_statusFilter"));
+            Assert.Equal("Status", SceneBuilder.Text(table, "_statusFilter"));
             Assert.False(clear.gameObject.activeSelf);
 
             Click(RowItems(table)[1].Toggle);
-            Assert.Equal("Bob Idle's Milestones", Text(table, "_milestoneTitle"));
+            Assert.Equal("Bob Idle's Milestones", SceneBuilder.Text(table, "_milestoneTitle"));
             Assert.Equal(new[] { "Bob Idle has been inactive for 12 days", "Bob Idle has completed their 1st session", "Bob Idle has signed up using your referral link!" },
-                Milestones(table).Select(m => Text(m, "_label")));
+                Milestones(table).Select(m => SceneBuilder.Text(m, "_label")));
             Click(SceneBuilder.Get<Button>(table, "_milestoneBackButton"));
-            Assert.Equal("Recent Milestones", Text(table, "_milestoneTitle"));
+            Assert.Equal("Recent Milestones", SceneBuilder.Text(table, "_milestoneTitle"));
             AssertNoException();
         }
 
@@ -436,7 +436,7 @@ namespace SyleRio.Tests
             RunUntilIdle();
             Assert.Empty(UserRows(table));
             Assert.True(SceneBuilder.Get<GameObject>(table, "_noUsers").activeSelf);
-            Assert.Equal("No milestones have been reached recently.", Text(table, "_noMilestones"));
+            Assert.Equal("No milestones have been reached recently.", SceneBuilder.Text(table, "_noMilestones"));
             Assert.Equal("1 / 1", table.Pagination.PageText.text);
 
             Server.Stop();
@@ -455,11 +455,11 @@ namespace SyleRio.Tests
             RunUntilIdle();
             CoachMilestoneItem[] items = Milestones(table);
 
-            Assert.Equal(new[] { "2", "2", "1", "1" }, items.Select(m => Text(m, "_multiUserCount")));
+            Assert.Equal(new[] { "2", "2", "1", "1" }, items.Select(m => SceneBuilder.Text(m, "_multiUserCount")));
             Assert.Equal(new[] { true, true, false, false }, items.Select(m => m.Toggle.interactable));
             // Past a week the date itself is shown.
             string eightDaysAgo = DateTime.UtcNow.AddDays(-8).ToString("MMM dd, yyyy", System.Globalization.CultureInfo.InvariantCulture);
-            Assert.Equal(new[] { "", "", "5 days ago", eightDaysAgo }, items.Select(m => Text(m, "_date")));
+            Assert.Equal(new[] { "", "", "5 days ago", eightDaysAgo }, items.Select(m => SceneBuilder.Text(m, "_date")));
             Color positive = TableCoachUsers.MultiUserMilestoneTypes["positive"];
             Assert.Equal(positive, SceneBuilder.Get<TMP_Text>(items[0], "_multiUserCount").color);
 
@@ -467,7 +467,7 @@ namespace SyleRio.Tests
             Assert.Equal(positive, SceneBuilder.Get<Image>(items[0], "_multiUserBorder").color);
             Assert.Equal(Color.clear, SceneBuilder.Get<Image>(items[1], "_multiUserBorder").color);
             Assert.Equal(new Color(1f, 1f, 1f, 0.5f), SceneBuilder.Get<TMP_Text>(items[1], "_multiUserCount").color);
-            Assert.Equal("<b>Bob Idle</b> has been inactive for 12 days", Text(items[2], "_label"));
+            Assert.Equal("<b>Bob Idle</b> has been inactive for 12 days", SceneBuilder.Text(items[2], "_label"));
             Assert.Equal(new[] { "Ann Active", "Bob Idle" }, UserRows(table));
             Click(items[0].Toggle);
             Assert.Equal(new[] { "Ann Active", "Bob Idle", "Cid New" }, UserRows(table));
@@ -477,7 +477,7 @@ namespace SyleRio.Tests
             Assert.True(SceneBuilder.Get<GameObject>(inactive, "_singleUserView").activeSelf);
             Assert.False(SceneBuilder.Get<GameObject>(inactive, "_multiUserView").activeSelf);
             Assert.False(inactive.Toggle.interactable);
-            Assert.Equal("5 days ago", Text(inactive, "_date"));
+            Assert.Equal("5 days ago", SceneBuilder.Text(inactive, "_date"));
             Image type = SceneBuilder.Get<Image>(inactive, "_singleUserTypeImage");
             Assert.Equal(TableCoachUsers.SingleUserMilestoneTypes["negative"].Color, type.color);
             Assert.Equal(315f, type.transform.localEulerAngles.z, 3);
@@ -532,7 +532,7 @@ namespace SyleRio.Tests
         private PopupSubAccounts FamilyPopup()
         {
             GameObject popups = new GameObject("Popups", typeof(RectTransform));
-            PopupSubAccounts popup = SceneBuilder.Screen<PopupSubAccounts>(p => SceneBuilder.Set(p, "_subAccountFieldPrefab", Prefab<SubAccountField>(p.transform)), popups.transform);
+            PopupSubAccounts popup = SceneBuilder.Screen<PopupSubAccounts>(p => SceneBuilder.Set(p, "_subAccountFieldPrefab", SceneBuilder.Prefab<SubAccountField>(p.transform)), popups.transform);
             FrameLoop.Run(1);
             return popup;
         }
@@ -546,7 +546,7 @@ namespace SyleRio.Tests
         {
             SubAccountPage page = SceneBuilder.Screen<SubAccountPage>(p =>
             {
-                p._subAccountPrefab = Prefab<SubAccount>(p.transform);
+                p._subAccountPrefab = SceneBuilder.Prefab<SubAccount>(p.transform);
                 p._subAccountLoader.SetActive(false);
                 p._subAccountBlocker.SetActive(false);
             });
@@ -602,7 +602,7 @@ namespace SyleRio.Tests
 
         private static string[] UserRows(TableCoachUsers table)
         {
-            return RowItems(table).Select(r => Text(r, "_userName")).ToArray();
+            return RowItems(table).Select(r => SceneBuilder.Text(r, "_userName")).ToArray();
         }
 
         private static CoachMilestoneItem[] Milestones(TableCoachUsers table)
@@ -610,37 +610,14 @@ namespace SyleRio.Tests
             return SceneBuilder.Get<Transform>(table, "_milestonesContainer").GetComponentsInChildren<CoachMilestoneItem>();
         }
 
-        private static GameObject Prefab<T>(Transform parent) where T : MonoBehaviour
-        {
-            GameObject holder = new GameObject("Prefabs", typeof(RectTransform));
-            holder.SetActive(false);
-            holder.transform.SetParent(parent, false);
-            return SceneBuilder.Screen<T>(null, holder.transform).gameObject;
-        }
 
-        private static string Text(Component owner, string field)
-        {
-            return SceneBuilder.Get<TMP_Text>(owner, field).text;
-        }
 
         private static void Type(TMP_InputField input, string text)
         {
             input.text = text;
         }
 
-        /// <summary>
-        /// A left click, as the user gives it: nothing happens on a hidden or disabled control.
-        /// </summary>
-        private static void Click(Selectable control)
-        {
-            Assert.True(control.gameObject.activeInHierarchy && control.interactable, control.name + " cannot be clicked");
-            ((IPointerClickHandler)control).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
-        }
 
-        private static string LastNotification(NotificationType type)
-        {
-            return NotificationsManager.Notifications.LastOrDefault(n => n.Type == type)?.Message;
-        }
 
         private void AssertNoException()
         {

@@ -30,7 +30,7 @@ namespace SyleRio.Tests
             PopulateOrganizationDashboard dash = OrgDashboard(d =>
             {
                 news = d.WhatsNewArticles[0];
-                gradient = Child<UIGradient>(d, "Header");
+                gradient = SceneBuilder.Child<UIGradient>(d, "Header");
             });
             RunUntilIdle();
 
@@ -64,7 +64,7 @@ namespace SyleRio.Tests
             AddSession("user@example.com", 1, 2.9f, 2.4f, s => s.fDifficultySpeed = 3.6);
             DataManager data = Login("user@example.com");
             UIGradient gradient = null;
-            PopulateEndUserDashboard dash = EnduserDashboard(d => gradient = Child<UIGradient>(d, "Background"));
+            PopulateEndUserDashboard dash = EnduserDashboard(d => gradient = SceneBuilder.Child<UIGradient>(d, "Background"));
             RunUntilIdle();
 
             Assert.Equal("Welcome, EVE", dash.Misc_Text_Username.text);
@@ -96,7 +96,7 @@ namespace SyleRio.Tests
             Server.Store.FindUserByEmail("user@example.com").SubAccountSeats = 2;
             DataManager data = Login("user@example.com");
             SyleRio.Onboarding.OnboardingManager onboarding = Onboarding();
-            PopulateEndUserDashboard dash = EnduserDashboard(d => SceneBuilder.Set(d.PopupSubAccounts, "_subAccountFieldPrefab", Prefab<SubAccountField>(d.transform)));
+            PopulateEndUserDashboard dash = EnduserDashboard(d => SceneBuilder.Set(d.PopupSubAccounts, "_subAccountFieldPrefab", SceneBuilder.Prefab<SubAccountField>(d.transform)));
             RunUntilIdle();
             PopupDashboardMode modes = SceneBuilder.Get<PopupDashboardMode>(dash.DashboardMode, "_dashboardModePopup");
             Assert.True(modes.gameObject.activeSelf);
@@ -415,9 +415,9 @@ namespace SyleRio.Tests
             Button submit = null;
             TabNavigation navigation = SceneBuilder.Screen<TabNavigation>(n =>
             {
-                first = Child<TMP_InputField>(n, "FirstName");
-                second = Child<TMP_InputField>(n, "LastName");
-                submit = Child<Button>(n, "Submit");
+                first = SceneBuilder.Child<TMP_InputField>(n, "FirstName");
+                second = SceneBuilder.Child<TMP_InputField>(n, "LastName");
+                submit = SceneBuilder.Child<Button>(n, "Submit");
                 n.selectables = new List<Selectable> { first, second, submit };
             });
             UnityEngine.EventSystems.EventSystem events = UnityEngine.EventSystems.EventSystem.current;
@@ -555,7 +555,7 @@ namespace SyleRio.Tests
                 {
                     t.PopulateGraph = Use(t.PopulateGraph, d.Home_PopulateGraph);
                     t.Graph = chart;
-                    t.QuestionnaireTexts = new TMP_Text[] { Child<TextMeshProUGUI>(t, "Answer1"), Child<TextMeshProUGUI>(t, "Answer2") };
+                    t.QuestionnaireTexts = new TMP_Text[] { SceneBuilder.Child<TextMeshProUGUI>(t, "Answer1"), SceneBuilder.Child<TextMeshProUGUI>(t, "Answer2") };
                 }, d.transform);
                 value = SceneBuilder.Screen<PointTooltipValue>(v => v.Graph = chart, d.transform);
                 chart.PointHovered.AddListener(tooltip.OpenTooltip);
@@ -811,9 +811,9 @@ namespace SyleRio.Tests
                 OrgPages(d.Pages_TabSelector);
                 Tables(d);
                 HelpTiles(d.Help_HelpSquares);
-                d.Menu_OrgNames = new[] { Child<TextMeshProUGUI>(d, "OrgName") };
+                d.Menu_OrgNames = new[] { SceneBuilder.Child<TextMeshProUGUI>(d, "OrgName") };
                 d.WhatsNewArticles = new[] { News(d.transform) };
-                SceneBuilder.Set(d.PopupB2B2CRequest, "_requestPrefab", Prefab<PopupB2B2CRequestItem>(d.transform));
+                SceneBuilder.Set(d.PopupB2B2CRequest, "_requestPrefab", SceneBuilder.Prefab<PopupB2B2CRequestItem>(d.transform));
                 // The groups tab holds its separator.
                 TabActionItem groupsTab = SceneBuilder.Screen<TabActionItem>(null, d.transform);
                 d.GroupTableTabSeparator.transform.SetParent(groupsTab.transform, false);
@@ -833,8 +833,8 @@ namespace SyleRio.Tests
                 SceneBuilder.Set(h, "PagesTabSelector", Use(SceneBuilder.Get<TabSelector>(h, "PagesTabSelector"), dash.Pages_TabSelector));
                 SceneBuilder.Set(h, "OrgTableSelector", Use(SceneBuilder.Get<OrgTableSelector>(h, "OrgTableSelector"), dash.OrgTableSelector));
                 OrgHomeTorus torus = SceneBuilder.Get<OrgHomeTorus>(h, "Torus");
-                SceneBuilder.Set(torus, "_segments", Enumerable.Range(0, 5).Select(i => Child<Image>(torus, "Segment" + i)).ToArray());
-                SceneBuilder.Set(torus, "_counts", Enumerable.Range(0, 5).Select(i => (TMP_Text)Child<TextMeshProUGUI>(torus, "Count" + i)).ToArray());
+                SceneBuilder.Set(torus, "_segments", Enumerable.Range(0, 5).Select(i => SceneBuilder.Child<Image>(torus, "Segment" + i)).ToArray());
+                SceneBuilder.Set(torus, "_counts", Enumerable.Range(0, 5).Select(i => (TMP_Text)SceneBuilder.Child<TextMeshProUGUI>(torus, "Count" + i)).ToArray());
                 SceneBuilder.Set(h, "OrgStatCards", Enumerable.Range(0, 4).Select(i => SceneBuilder.Screen<OrgStatCard>(null, h.transform)).ToArray());
                 OrgHomeMilestones milestones = SceneBuilder.Get<OrgHomeMilestones>(h, "Milestones");
                 GameObject row = SceneBuilder.Get<GameObject>(milestones, "PlaceholderRow");
@@ -908,10 +908,10 @@ namespace SyleRio.Tests
                 // The header's toggles and logo each sit in their own holder, which the dashboard shows or hides.
                 foreach (Component item in new Component[] { d.Header_Menu_Leaderboard, d.Header_Menu_VoiceRecognition, d.Header_Menu_OrgLogo })
                 {
-                    item.transform.SetParent(Child<RectTransform>(d, item.name + "Holder"), false);
+                    item.transform.SetParent(SceneBuilder.Child<RectTransform>(d, item.name + "Holder"), false);
                 }
-                d.Home_GetStartButtons = new[] { Child<Button>(d, "StartButton") };
-                d.Home_GetStartTexts = new TMP_Text[] { Child<TextMeshProUGUI>(d.Home_GetStartButtons[0], "Text") };
+                d.Home_GetStartButtons = new[] { SceneBuilder.Child<Button>(d, "StartButton") };
+                d.Home_GetStartTexts = new TMP_Text[] { SceneBuilder.Child<TextMeshProUGUI>(d.Home_GetStartButtons[0], "Text") };
                 d.LockStartExercises = new[] { SceneBuilder.Screen<SyleRio.Tooltip.TooltipHoverLock>(l => SceneBuilder.Set(l, "_selectables", new Selectable[] { d.Home_GetStartButtons[0] }), d.transform) };
                 beforeAwake?.Invoke(d);
             });
@@ -924,7 +924,7 @@ namespace SyleRio.Tests
         {
             return SceneBuilder.Screen<SyleRio.Onboarding.OnboardingManager>(o =>
             {
-                SceneBuilder.Set(o, "_stepCirclePrefab", Prefab<StepCircle>(o.transform));
+                SceneBuilder.Set(o, "_stepCirclePrefab", SceneBuilder.Prefab<StepCircle>(o.transform));
                 SceneBuilder.Get<Transform>(o, "_stepCircleContainer").gameObject.AddComponent<CanvasGroup>();
                 SyleRio.Onboarding.SequenceStepPopupUI popup = SceneBuilder.Get<SyleRio.Onboarding.SequenceStepPopupUI>(o, "_popup");
                 SceneBuilder.Set(popup, "_radioGroup", SceneBuilder.Screen<RadioGroupText>(null, popup.transform));
@@ -957,8 +957,8 @@ namespace SyleRio.Tests
             {
                 Dropdown dropdown = m.gameObject.AddComponent<Dropdown>();
                 dropdown.options = new[] { "ALL SESSIONS", "WEEK TO DATE", "LAST 14 DAYS", "LAST 30 DAYS", "CUSTOM TIME PERIOD" }.Select(o => new Dropdown.OptionData(o)).ToList();
-                RectTransform template = Child<RectTransform>(m, "Template");
-                Child<Text>(Child<Toggle>(Child<RectTransform>(template, "Content"), "Item"), "Item Label");
+                RectTransform template = SceneBuilder.Child<RectTransform>(m, "Template");
+                SceneBuilder.Child<Text>(SceneBuilder.Child<Toggle>(SceneBuilder.Child<RectTransform>(template, "Content"), "Item"), "Item Label");
                 template.gameObject.SetActive(false);
                 dropdown.template = template;
                 dropdown.onValueChanged.AddListener(value => m.OnDropdownValueChanged());
@@ -974,7 +974,7 @@ namespace SyleRio.Tests
                         c.CalendarID = calendarId;
                         c.Range = Use(c.Range, m.CalendarRange);
                         c.LimitAtSessionDates = true;
-                        c.Item = SceneBuilder.Screen<CalendarDateItem>(Cell, Child<RectTransform>(c, "Days")).gameObject;
+                        c.Item = SceneBuilder.Screen<CalendarDateItem>(Cell, SceneBuilder.Child<RectTransform>(c, "Days")).gameObject;
                     }, m.Calendar.transform);
                 }
                 m.Calendar.SetActive(false);
@@ -1050,10 +1050,10 @@ namespace SyleRio.Tests
             {
                 t.PopulateGraph = Use(t.PopulateGraph, dash.Home_PopulateGraph);
                 t.Graph = chart;
-                t.QuestionnaireTexts = new TMP_Text[] { Child<TextMeshProUGUI>(t, "Answer1") };
+                t.QuestionnaireTexts = new TMP_Text[] { SceneBuilder.Child<TextMeshProUGUI>(t, "Answer1") };
                 TabActionManager manager = SceneBuilder.Screen<TabActionManager>(null, t.TabSection.transform);
                 manager.Tabs = Enumerable.Range(0, 4).Select(i => SceneBuilder.Screen<TabActionItem>(null, manager.transform)).ToArray();
-                t.TabSectionItems = manager.Tabs.Select(tab => new SessionTooltip.TabSectionItem { TabItem = tab, Section = Child<RectTransform>(t, "Section").gameObject, ScrollRect = Child<ScrollRect>(t, "Scroll") }).ToArray();
+                t.TabSectionItems = manager.Tabs.Select(tab => new SessionTooltip.TabSectionItem { TabItem = tab, Section = SceneBuilder.Child<RectTransform>(t, "Section").gameObject, ScrollRect = SceneBuilder.Child<ScrollRect>(t, "Scroll") }).ToArray();
                 t.QuestionnaireTab = manager.Tabs[1].gameObject;
                 t.UserCommentTab = manager.Tabs[2].gameObject;
                 t.TrainerCommentTab = manager.Tabs[3].gameObject;
@@ -1160,11 +1160,11 @@ namespace SyleRio.Tests
                 GraphChart chart = g.gameObject.AddComponent<GraphChart>();
                 chart.DataSource.AddCategory("Baseline0", null, 2, new MaterialTiling(), null, false, null, 10);
                 chart.DataSource.AddCategory("Baseline1", null, 3, new MaterialTiling(), null, false, null, 12);
-                Child<Image>(g.HighlightedPointTemplate.transform, "Circle");
+                SceneBuilder.Child<Image>(g.HighlightedPointTemplate.transform, "Circle");
                 g.GraphEdgeLeft.anchoredPosition = new Vector2(-500f, 0f);
                 g.GraphEdgeRight.anchoredPosition = new Vector2(500f, 0f);
                 // Nothing may cover the graph for its tooltips to open: here a popup overlay.
-                GameObject overlay = Child<RectTransform>(g, "PopupOverlay").gameObject;
+                GameObject overlay = SceneBuilder.Child<RectTransform>(g, "PopupOverlay").gameObject;
                 overlay.SetActive(false);
                 SceneBuilder.Set(g.gameObject.AddComponent<GraphBlocker>(), "_blockersActive", new[] { overlay });
                 SceneBuilder.Set(g.GetComponent<GraphBlocker>(), "_blockersDropdown", new Dropdown[0]);
@@ -1174,12 +1174,12 @@ namespace SyleRio.Tests
                     tooltip.PopulateGraph = g;
                     tooltip.Graph = chart;
                 }
-                GraphHighlight label = Child<GraphHighlight>(g.HighlightQuestionnaireParent, "Answer");
-                label.Value = Child<TextMeshProUGUI>(label, "Value");
+                GraphHighlight label = SceneBuilder.Child<GraphHighlight>(g.HighlightQuestionnaireParent, "Answer");
+                label.Value = SceneBuilder.Child<TextMeshProUGUI>(label, "Value");
                 SceneBuilder.Set(g.HighlightSelector, "_categoryContents", new[] { "Targets", "Exercise", "Phase" }.Select(name =>
                 {
-                    RectTransform column = Child<RectTransform>(g.HighlightSelector, name);
-                    Child<TextMeshProUGUI>(Child<Button>(column, "Item"), "Text");
+                    RectTransform column = SceneBuilder.Child<RectTransform>(g.HighlightSelector, name);
+                    SceneBuilder.Child<TextMeshProUGUI>(SceneBuilder.Child<Button>(column, "Item"), "Text");
                     return (Transform)column;
                 }).ToArray());
             }, parent);
@@ -1199,14 +1199,14 @@ namespace SyleRio.Tests
                 {
                     part.transform.SetParent(parent, false);
                 }
-                RectTransform slide = Child<RectTransform>(c, "Slide");
+                RectTransform slide = SceneBuilder.Child<RectTransform>(c, "Slide");
                 slide.transform.SetSiblingIndex(0);
                 slide.sizeDelta = new Vector2(400f, 100f);
                 slide.gameObject.AddComponent<Canvas>();
-                Child<TextMeshProUGUI>(slide, "Title");
-                Child<TextMeshProUGUI>(slide, "SubTitle");
-                Slider slider = Child<Slider>(slide, "Slider");
-                Child<TextMeshProUGUI>(Child<RectTransform>(Child<RectTransform>(slider, "SliderMask"), "Overlay"), "Text");
+                SceneBuilder.Child<TextMeshProUGUI>(slide, "Title");
+                SceneBuilder.Child<TextMeshProUGUI>(slide, "SubTitle");
+                Slider slider = SceneBuilder.Child<Slider>(slide, "Slider");
+                SceneBuilder.Child<TextMeshProUGUI>(SceneBuilder.Child<RectTransform>(SceneBuilder.Child<RectTransform>(slider, "SliderMask"), "Overlay"), "Text");
             }, parent);
         }
 
@@ -1302,7 +1302,7 @@ namespace SyleRio.Tests
                     }
                     else if (part is TableFilter filter)
                     {
-                        Child<TextMeshProUGUI>(Child<Toggle>(filter.Content, "Row"), "Label");
+                        SceneBuilder.Child<TextMeshProUGUI>(SceneBuilder.Child<Toggle>(filter.Content, "Row"), "Label");
                     }
                     else if (part is TableColumn column)
                     {
@@ -1371,15 +1371,15 @@ namespace SyleRio.Tests
         /// </summary>
         protected static void HelpTiles(HelpSquares help)
         {
-            RectTransform tile = Child<RectTransform>(help.ContentParent, "Square");
-            Child<Image>(tile, "Icon");
-            Child<TextMeshProUGUI>(tile, "Text");
-            Child<Button>(tile, "Button");
+            RectTransform tile = SceneBuilder.Child<RectTransform>(help.ContentParent, "Square");
+            SceneBuilder.Child<Image>(tile, "Icon");
+            SceneBuilder.Child<TextMeshProUGUI>(tile, "Text");
+            SceneBuilder.Child<Button>(tile, "Button");
         }
 
         protected static void Pages(TabSelector tabs, params string[] names)
         {
-            tabs.TabGameObjects = names.Select(n => Child<RectTransform>(tabs, n).gameObject).ToArray();
+            tabs.TabGameObjects = names.Select(n => SceneBuilder.Child<RectTransform>(tabs, n).gameObject).ToArray();
         }
 
         /// <summary>
@@ -1389,28 +1389,11 @@ namespace SyleRio.Tests
         {
             return SceneBuilder.Screen<WhatsNewArticles>(w =>
             {
-                SceneBuilder.Set(w, "_stepCirclePrefab", Prefab<StepCircle>(w.transform));
+                SceneBuilder.Set(w, "_stepCirclePrefab", SceneBuilder.Prefab<StepCircle>(w.transform));
             }, parent);
         }
 
-        /// <summary>
-        /// A prefab the scene refers to: the component built as its prefab holds it, active, kept
-        /// in an inactive holder so that it does not run as a scene object.
-        /// </summary>
-        protected static GameObject Prefab<T>(Transform parent) where T : MonoBehaviour
-        {
-            GameObject holder = new GameObject("Prefabs", typeof(RectTransform));
-            holder.SetActive(false);
-            holder.transform.SetParent(parent, false);
-            return SceneBuilder.Screen<T>(null, holder.transform).gameObject;
-        }
 
-        protected static T Child<T>(Component parent, string name) where T : Component
-        {
-            GameObject child = new GameObject(name, typeof(RectTransform));
-            child.transform.SetParent(parent.transform, false);
-            return child.GetComponent<T>() ?? child.AddComponent<T>();
-        }
 
         /// <summary>
         /// No exception was logged from a frame of the named classes.

@@ -41,8 +41,8 @@ namespace SyleRio.Tests
 
             Assert.True(onboarding.IsSequenceActive);
             SequenceStepPopupUI popup = Popup(onboarding);
-            Assert.Equal("Your users' statistics", Text(popup, "_title"));
-            Assert.Equal("Compare baselines, improvement and sessions of the users you pick.", Text(popup, "_description"));
+            Assert.Equal("Your users' statistics", SceneBuilder.Text(popup, "_title"));
+            Assert.Equal("Compare baselines, improvement and sessions of the users you pick.", SceneBuilder.Text(popup, "_description"));
             Assert.Equal(1f, SceneBuilder.Get<CanvasGroup>(popup, "_canvasGroup").alpha);
             Button close = SceneBuilder.Get<Button>(popup, "_closeButtonContent");
             Assert.True(close.gameObject.activeSelf);
@@ -76,7 +76,7 @@ namespace SyleRio.Tests
             pulse.onClick.Invoke();
             FrameLoop.Run(3);
             SequenceStepHighlight highlight = SceneBuilder.Get<SequenceStepHighlight>(onboarding, "_highlight");
-            Assert.Equal("Pick your users", Text(highlight, "_title"));
+            Assert.Equal("Pick your users", SceneBuilder.Text(highlight, "_title"));
             Assert.True(SceneBuilder.Get<Canvas>(highlight, "_popupCanvas").gameObject.activeSelf);
             Assert.False(pulse.gameObject.activeSelf);
             Assert.Equal(0f, Time.timeScale);
@@ -106,11 +106,11 @@ namespace SyleRio.Tests
             Settle();
             SequenceStepPopupUI popup = Popup(onboarding);
             Assert.True(onboarding.IsSequenceActive);
-            Assert.Equal("Your users", Text(popup, "_title"));
+            Assert.Equal("Your users", SceneBuilder.Text(popup, "_title"));
             Assert.Equal(2, onboarding._stepCircles.Count);
             SceneBuilder.Get<Button>(popup, "_nextButton").onClick.Invoke();
             Settle();
-            Assert.Equal("Their progress", Text(popup, "_title"));
+            Assert.Equal("Their progress", SceneBuilder.Text(popup, "_title"));
             Assert.True(SceneBuilder.Get<Button>(popup, "_previousButton").gameObject.activeSelf);
             SceneBuilder.Get<Button>(popup, "_closeButton").onClick.Invoke();
             Settle();
@@ -147,7 +147,7 @@ namespace SyleRio.Tests
             Settle();
 
             SequenceStepPopupUI popup = Popup(onboarding);
-            Assert.Equal("How do you train?", Text(popup, "_title"));
+            Assert.Equal("How do you train?", SceneBuilder.Text(popup, "_title"));
             Toggle[] options = SceneBuilder.Get<RadioGroupText>(popup, "_radioGroup").GetComponentsInChildren<Toggle>();
             Assert.Equal(new[] { "Alone", "With a coach" }, options.Select(o => o.GetComponentInChildren<TextMeshProUGUI>().text));
             options[1].isOn = true;
@@ -155,12 +155,12 @@ namespace SyleRio.Tests
             Settle();
             SequenceStepPopupUINewFeature news = SceneBuilder.Get<SequenceStepPopupUINewFeature>(onboarding, "_newFeature");
             Assert.True(news.gameObject.activeSelf && !popup.gameObject.activeSelf);
-            Assert.Equal("Leaderboards", Text(news, "_title"));
+            Assert.Equal("Leaderboards", SceneBuilder.Text(news, "_title"));
             Assert.NotNull(SceneBuilder.Get<Image>(news, "_backgroundImage").sprite);
             Assert.Equal(1f, SceneBuilder.Get<CanvasGroup>(news, "_canvasGroup").alpha);
             SceneBuilder.Get<Button>(news, "_closeButton").onClick.Invoke();
             Settle();
-            Assert.Equal("All set", Text(popup, "_title"));
+            Assert.Equal("All set", SceneBuilder.Text(popup, "_title"));
             StreamVideo video = SceneBuilder.Get<StreamVideo>(popup, "_video");
             Assert.True(video.gameObject.activeSelf && !video.isPaused);
             Assert.Equal(3.0, video.GetDuration());
@@ -171,7 +171,7 @@ namespace SyleRio.Tests
 
             onboarding._stepCircles[0].GetComponentInChildren<Button>().onClick.Invoke();
             Settle();
-            Assert.Equal("How do you train?", Text(popup, "_title"));
+            Assert.Equal("How do you train?", SceneBuilder.Text(popup, "_title"));
             Assert.True(SceneBuilder.Get<RadioGroupText>(popup, "_radioGroup").GetComponentsInChildren<Toggle>()[1].isOn);
             onboarding.ClosePopup();
             Settle();
@@ -195,7 +195,7 @@ namespace SyleRio.Tests
             Settle();
 
             SequenceStepPopupUI popup = Popup(onboarding);
-            Assert.Equal("What brings you here?", Text(popup, "_title"));
+            Assert.Equal("What brings you here?", SceneBuilder.Text(popup, "_title"));
             Assert.Equal(1f, SceneBuilder.Get<CanvasGroup>(popup, "_canvasGroup").alpha);
             SceneBuilder.Get<RadioGroupText>(popup, "_radioGroup").GetComponentsInChildren<Toggle>()[1].isOn = true;
             SceneBuilder.Get<Button>(popup, "_closeButton").onClick.Invoke();
@@ -219,7 +219,7 @@ namespace SyleRio.Tests
             DataManager.ConfigData.WebserviceURL = url;
             StatsLock();
             Settle();
-            Assert.Equal("Your users' statistics", Text(Popup(onboarding), "_title"));
+            Assert.Equal("Your users' statistics", SceneBuilder.Text(Popup(onboarding), "_title"));
         }
 
         // ---- J133: the debug panel ----
@@ -242,7 +242,7 @@ namespace SyleRio.Tests
             Settle();
             Assert.False(panel.IsActive);
             Assert.True(SceneBuilder.Get<GameObject>(button, "_statusText").activeSelf);
-            Assert.Equal("Your users' statistics", Text(Popup(onboarding), "_title"));
+            Assert.Equal("Your users' statistics", SceneBuilder.Text(Popup(onboarding), "_title"));
             onboarding.ClosePopup();
 
             Button clear = SceneBuilder.Get<Button>(panel, "_clearUserProgress");
@@ -275,7 +275,7 @@ namespace SyleRio.Tests
             SceneBuilder.Get<Button>(popup, "_primaryButton").onClick.Invoke();
             Settle();
             Assert.True(Server.Store.Orgs.Single(o => o.Instance == "org-1").IsOptInLeaderboard);
-            Assert.Equal("Done", Text(popup, "_title"));
+            Assert.Equal("Done", SceneBuilder.Text(popup, "_title"));
             onboarding.ClosePopup();
 
             button.GetComponent<Button>().onClick.Invoke();
@@ -284,7 +284,7 @@ namespace SyleRio.Tests
             SceneBuilder.Get<Button>(popup, "_secondaryButton").onClick.Invoke();
             Settle();
             Assert.False(Server.Store.Orgs.Single(o => o.Instance == "org-1").IsOptInLeaderboard);
-            Assert.Equal("Done", Text(popup, "_title"));
+            Assert.Equal("Done", SceneBuilder.Text(popup, "_title"));
             Assert.DoesNotContain("leaderboard_admin", Seen(Admin));
         }
 
@@ -392,13 +392,13 @@ namespace SyleRio.Tests
             new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             return SceneBuilder.Screen<OnboardingManager>(o =>
             {
-                SceneBuilder.Set(o, "_stepCirclePrefab", Prefab<StepCircle>(o.transform));
+                SceneBuilder.Set(o, "_stepCirclePrefab", SceneBuilder.Prefab<StepCircle>(o.transform));
                 SceneBuilder.Get<Transform>(o, "_stepCircleContainer").gameObject.AddComponent<CanvasGroup>();
                 SequenceStepPopupUI popup = SceneBuilder.Get<SequenceStepPopupUI>(o, "_popup");
                 // The options are the group's own children, which each step clears.
                 RadioGroupText radio = SceneBuilder.Screen<RadioGroupText>(r =>
                 {
-                    SceneBuilder.Set(r, "_radioGroupOptionPrefab", Prefab<RadioGroupTextOption>(popup.transform));
+                    SceneBuilder.Set(r, "_radioGroupOptionPrefab", SceneBuilder.Prefab<RadioGroupTextOption>(popup.transform));
                     SceneBuilder.Set(r, "_optionContainer", r.transform);
                 }, popup.transform);
                 SceneBuilder.Set(popup, "_radioGroup", radio);
@@ -461,13 +461,6 @@ namespace SyleRio.Tests
             });
         }
 
-        private static GameObject Prefab<T>(Transform parent) where T : MonoBehaviour
-        {
-            GameObject holder = new GameObject("Prefabs", typeof(RectTransform));
-            holder.SetActive(false);
-            holder.transform.SetParent(parent, false);
-            return SceneBuilder.Screen<T>(null, holder.transform).gameObject;
-        }
 
         /// <summary>
         /// A tour the server offers the admins for trigger and name, in place of the seed's ones
@@ -526,10 +519,6 @@ namespace SyleRio.Tests
             }
         }
 
-        private static string Text(Component screen, string field)
-        {
-            return SceneBuilder.Get<TMP_Text>(screen, field).text;
-        }
 
         private void AssertNoException()
         {

@@ -1316,19 +1316,5 @@ namespace SyleRio.Tests
             return new[] { "Dashboard", "Settings", "ResendEmail", "Delete" }.Select(n => (Button)set.GetType().GetField(n).GetValue(set)).ToArray();
         }
 
-        /// <summary>
-        /// A left click, as the user gives it: nothing happens on a hidden or disabled button.
-        /// </summary>
-        private static void Click(Selectable control)
-        {
-            Assert.True(control.gameObject.activeInHierarchy && control.interactable, control.name + " cannot be clicked");
-            ((IPointerClickHandler)control).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
-        }
-
-        private static string LastNotification(NotificationType type)
-        {
-            NotificationsManager.Notification last = NotificationsManager.Notifications.LastOrDefault(n => n.Type == type);
-            return last != null ? last.Message : null;
-        }
     }
 }

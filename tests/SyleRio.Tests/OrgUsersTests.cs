@@ -348,7 +348,7 @@ namespace SyleRio.Tests
             Click(_editUser.SubmitButton);
             RunUntilIdle();
             Assert.Equal("Please enter user's first name", LastNotification());
-            Assert.Equal(_editUser.ErrorColor, Outline(_editUser.FirstNameInput).color);
+            Assert.Equal(_editUser.ErrorColor, SceneBuilder.Outline(_editUser.FirstNameInput).color);
             Assert.Equal("Eve", Server.Store.FindUser("user-end").FirstName);
             Assert.True(_editUser.SubmitButton.interactable);
 
@@ -361,7 +361,7 @@ namespace SyleRio.Tests
             RunUntilIdle();
             Assert.False(changed);
             Assert.Equal("This email is already in use", LastNotification());
-            Assert.Equal(_editUser.ErrorColor, Outline(_editUser.EmailUpdateInput).color);
+            Assert.Equal(_editUser.ErrorColor, SceneBuilder.Outline(_editUser.EmailUpdateInput).color);
             Assert.Equal("user@example.com", Server.Store.FindUser("user-end").Email);
         }
 
@@ -679,8 +679,8 @@ namespace SyleRio.Tests
             _popups = new GameObject("Popups", typeof(RectTransform)).transform;
             _popups.SetParent(canvas.transform, false);
             // The fade behind the popups, always on while the panel shows.
-            Child<Image>(_popups, "Background");
-            _confirm = Popup<PopupConfirm>(p => Child<TextMeshProUGUI>(p.SubmitButton.transform, "Label"));
+            SceneBuilder.Child<Image>(_popups, "Background");
+            _confirm = Popup<PopupConfirm>(p => SceneBuilder.Child<TextMeshProUGUI>(p.SubmitButton.transform, "Label"));
 
             GameObject programsPage = new GameObject("Programs", typeof(RectTransform));
             programsPage.SetActive(false);
@@ -735,8 +735,8 @@ namespace SyleRio.Tests
                         {
                             GameObject template = new GameObject("Row", typeof(RectTransform));
                             template.transform.SetParent(filter.Content, false);
-                            Child<TextMeshProUGUI>(template.transform, "Label");
-                            Child<Toggle>(template.transform, "Toggle");
+                            SceneBuilder.Child<TextMeshProUGUI>(template.transform, "Label");
+                            SceneBuilder.Child<Toggle>(template.transform, "Toggle");
                             template.SetActive(false);
                             filter.gameObject.SetActive(false);
                         }
@@ -786,14 +786,14 @@ namespace SyleRio.Tests
         {
             if (type == typeof(GameObject))
             {
-                return Child<RectTransform>(parent, name).gameObject;
+                return SceneBuilder.Child<RectTransform>(parent, name).gameObject;
             }
             if (typeof(Component).IsAssignableFrom(type))
             {
                 return Child(parent, name, type == typeof(TMP_Text) ? typeof(TextMeshProUGUI) : type);
             }
             object row = Activator.CreateInstance(type);
-            Transform holder = Child<RectTransform>(parent, name);
+            Transform holder = SceneBuilder.Child<RectTransform>(parent, name);
             foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public))
             {
                 field.SetValue(row, RowPart(field.FieldType, field.Name, holder));
@@ -801,10 +801,6 @@ namespace SyleRio.Tests
             return row;
         }
 
-        private static T Child<T>(Transform parent, string name) where T : Component
-        {
-            return (T)Child(parent, name, typeof(T));
-        }
 
         private static Component Child(Transform parent, string name, Type type)
         {
@@ -902,7 +898,7 @@ namespace SyleRio.Tests
         /// </summary>
         private static T InRow<T>(T field) where T : Component
         {
-            Transform row = Child<RectTransform>(field.transform.parent, field.name + "Row");
+            Transform row = SceneBuilder.Child<RectTransform>(field.transform.parent, field.name + "Row");
             field.transform.SetParent(row, false);
             return field;
         }
@@ -921,7 +917,7 @@ namespace SyleRio.Tests
         {
             foreach (InputField field in new[] { popup.FirstNameInput, popup.LastNameInput, popup.EmailUpdateInput })
             {
-                Outlined(field);
+                SceneBuilder.Outlined(field);
             }
             ToggleGroup renewal = popup.LicenseFullUserGroup.AddComponent<ToggleGroup>();
             foreach (Toggle toggle in new[] { popup.LicenseFullUserAutoRenew, popup.LicenseFullUserEndOn })
@@ -931,12 +927,12 @@ namespace SyleRio.Tests
             }
             popup.LicenseFullUserEndOnDates.transform.SetParent(popup.LicenseFullUserGroup.transform, false);
             popup.LicenseFullUserEndOnDates.gameObject.AddComponent<CanvasGroup>();
-            Outlined(popup.LicenseFullUserEndOnDates);
+            SceneBuilder.Outlined(popup.LicenseFullUserEndOnDates);
             popup.LicenseInactiveActivate.transform.SetParent(popup.LicenseInactiveGroup.transform, false);
-            Outlined(popup.ChangeRoleLicenseBtn);
+            SceneBuilder.Outlined(popup.ChangeRoleLicenseBtn);
             popup.ChangeRoleLicenseBtn.gameObject.AddComponent<TooltipHoverItem>();
             popup.ChangeRoleLicenseBtn.gameObject.AddComponent<HoverStyling>();
-            Child<TextMeshProUGUI>(popup.ChangeRoleLicenseBtn.transform, "Label");
+            SceneBuilder.Child<TextMeshProUGUI>(popup.ChangeRoleLicenseBtn.transform, "Label");
             popup.PopupChangeRoleLicense.gameObject.SetActive(false);
             popup.PopupChangeUserPassword.gameObject.SetActive(false);
             if (popup is PopupEditUser user)
@@ -951,7 +947,7 @@ namespace SyleRio.Tests
                 }
                 user.TargetDropdown.AddOptions(new List<string> { "2", "3", "4", "5" });
                 user.DurationDropdown.AddOptions(new List<string> { "6", "8", "10" });
-                Child<TextMeshProUGUI>(user.DeleteUserBtn.transform, "Label");
+                SceneBuilder.Child<TextMeshProUGUI>(user.DeleteUserBtn.transform, "Label");
                 DeleteOrgUserData delete = user.DeleteUserBtn.gameObject.AddComponent<DeleteOrgUserData>();
                 Link(delete);
                 delete.PopupEditUser = user;
@@ -966,17 +962,7 @@ namespace SyleRio.Tests
             }
         }
 
-        private static CustomOutline Outlined(Component field)
-        {
-            CustomOutline outline = field.gameObject.AddComponent<CustomOutline>();
-            SceneBuilder.Set(outline, "_outline", Child<Image>(field.transform, "Outline"));
-            return outline;
-        }
 
-        private static Graphic Outline(Component field)
-        {
-            return SceneBuilder.Get<Graphic>(field.GetComponent<CustomOutline>(), "_outline");
-        }
 
         /// <summary>
         /// A table's action button (activate, delete) with its label, as the table's menu holds it.
@@ -986,7 +972,7 @@ namespace SyleRio.Tests
             GameObject button = new GameObject(typeof(T).Name, typeof(RectTransform));
             button.SetActive(false);
             button.transform.SetParent(table.transform, false);
-            Child<TextMeshProUGUI>(button.transform, "Label");
+            SceneBuilder.Child<TextMeshProUGUI>(button.transform, "Label");
             TableActionButton action = button.AddComponent<TableActionButton>();
             SceneBuilder.Set(action, "_table", table);
             T component = button.AddComponent<T>();
@@ -1035,14 +1021,6 @@ namespace SyleRio.Tests
 
         // ----- What the admin does -----
 
-        /// <summary>
-        /// Clicks a button, which must be shown and enabled.
-        /// </summary>
-        private static void Click(Button button)
-        {
-            Assert.True(button.gameObject.activeInHierarchy && button.interactable, button.name + " can't be clicked");
-            button.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
-        }
 
         private static string Cell(Table table, string column, int row)
         {
@@ -1124,11 +1102,6 @@ namespace SyleRio.Tests
         private User Invite(string email)
         {
             return Server.Store.Users.SingleOrDefault(u => u.IsInvite && u.Email == email);
-        }
-
-        private static string LastNotification()
-        {
-            return NotificationsManager.Notifications.Count > 0 ? NotificationsManager.Notifications.Last().Message : "";
         }
     }
 }

@@ -61,8 +61,8 @@ namespace SyleRio.Tests
             ProgramList list = manager.ProgramList;
 
             Assert.Equal(new[] { "Foundations", "Zen Plan" }, RowTitles(list));
-            Assert.Equal(new[] { "1 User", "0 Users" }, Rows(list).Select(r => Text(r, "_usedByText")).ToArray());
-            Assert.Equal(new[] { "Add-On - SyleRio", "Program - Custom" }, Rows(list).Select(r => Text(r, "_typeText")).ToArray());
+            Assert.Equal(new[] { "1 User", "0 Users" }, Rows(list).Select(r => SceneBuilder.Text(r, "_usedByText")).ToArray());
+            Assert.Equal(new[] { "Add-On - SyleRio", "Program - Custom" }, Rows(list).Select(r => SceneBuilder.Text(r, "_typeText")).ToArray());
 
             SceneBuilder.Get<TMP_InputField>(list, "_programSearch").text = "ZEN";
             Assert.Equal(new[] { "Zen Plan" }, RowTitles(list));
@@ -129,7 +129,7 @@ namespace SyleRio.Tests
             ProgramCreationManager manager = OpenProgramsPage();
             SceneBuilder.Get<Button>(manager.ProgramList, "_createProgramButton").onClick.Invoke();
             Assert.Equal("Create a Program", manager.ProgramPageTitle.text);
-            Assert.Equal(new[] { "Assessment", "Core Training" }, PhaseSlots(manager.ProgramPhaseManager).Select(p => Text(p, "_phaseName")).ToArray());
+            Assert.Equal(new[] { "Assessment", "Core Training" }, PhaseSlots(manager.ProgramPhaseManager).Select(p => SceneBuilder.Text(p, "_phaseName")).ToArray());
 
             manager.ProgramName.text = "Focus Plan";
             manager.ProgramDescription.text = "Four weeks of focus.";
@@ -143,7 +143,7 @@ namespace SyleRio.Tests
             phasePopup.SubmitButton.onClick.Invoke();
             PhaseSlot extra = PhaseSlots(manager.ProgramPhaseManager).Last();
             Drag(Pill(manager.ProgramDefaultSessionList, "Quick Core"), SceneBuilder.Get<AddSessionGroupSlot>(extra, "_sessionGroupSlot"));
-            Assert.Equal("[1 Session]", Text(extra, "_phaseDetail"));
+            Assert.Equal("[1 Session]", SceneBuilder.Text(extra, "_phaseDetail"));
             Drag(Pill(manager.ProgramDefaultQuestionnaireList, "Wellbeing"), manager.QuestionnaireAllSlotPre);
 
             manager.ProgramCreationProgramVisibility.onClick.Invoke();
@@ -173,7 +173,7 @@ namespace SyleRio.Tests
         {
             AddProgram("ntp-zen", "Zen Plan", "core", false);
             ProgramCreationManager manager = OpenProgramsPage();
-            ProgramRow zen = Rows(manager.ProgramList).Single(r => Text(r, "_nameText") == "Zen Plan");
+            ProgramRow zen = Rows(manager.ProgramList).Single(r => SceneBuilder.Text(r, "_nameText") == "Zen Plan");
 
             SceneBuilder.Get<Button>(zen, "_editButton").onClick.Invoke();
             SceneBuilder.Get<Button>(manager.PopupEditProgram, "_editButton").onClick.Invoke();
@@ -188,7 +188,7 @@ namespace SyleRio.Tests
             Assert.Equal(new[] { "Edit Phase", "Core Training" }, new[] { phasePopup.HeaderText.text, phasePopup.NameInput.text });
             phasePopup.NameInput.text = "Core Block";
             phasePopup.SubmitButton.onClick.Invoke();
-            Assert.Equal("Core Block", Text(phase, "_phaseName"));
+            Assert.Equal("Core Block", SceneBuilder.Text(phase, "_phaseName"));
             manager.SaveProgram();
             RunUntilIdle();
 
@@ -199,7 +199,7 @@ namespace SyleRio.Tests
             Assert.Single(Server.Store.PhasesOfProgram(edited).Single().Item.SessionGroups);
             Assert.Equal(2, Server.Store.FindPhase("ph-core").Item.SessionGroups.Length);
 
-            zen = Rows(manager.ProgramList).Single(r => Text(r, "_nameText") == "Zen Plan Two");
+            zen = Rows(manager.ProgramList).Single(r => SceneBuilder.Text(r, "_nameText") == "Zen Plan Two");
             SceneBuilder.Get<Button>(zen, "_editButton").onClick.Invoke();
             SceneBuilder.Get<Button>(manager.PopupEditProgram, "_duplicateButton").onClick.Invoke();
             Assert.Equal("Copy a Program", manager.ProgramPageTitle.text);
@@ -310,7 +310,7 @@ namespace SyleRio.Tests
             core.OnEndDrag(pointer);
             Assert.Null(dragged.Data);
             Assert.False(draggedPill.activeSelf);
-            Assert.Equal(new[] { "Core", "[4T 8S]" }, new[] { Text(options[2], "_textUI"), Text(options[2], "_targetSecondsText") });
+            Assert.Equal(new[] { "Core", "[4T 8S]" }, new[] { SceneBuilder.Text(options[2], "_textUI"), SceneBuilder.Text(options[2], "_targetSecondsText") });
 
             Pill wellbeing = Pill(manager.ProgramDefaultQuestionnaireList, "Wellbeing");
             wellbeing.OnBeginDrag(pointer);
@@ -318,10 +318,10 @@ namespace SyleRio.Tests
             Assert.False(SceneBuilder.Get<GameObject>(options[1], "_hoverImage").activeSelf);
             options[1].OnDrop(pointer);
             wellbeing.OnEndDrag(pointer);
-            Assert.Equal("Quick Core", Text(options[1], "_textUI"));
+            Assert.Equal("Quick Core", SceneBuilder.Text(options[1], "_textUI"));
 
             Drag(wellbeing, SceneBuilder.Get<QuestionnaireSlot>(group, "_questionnaireSlotPost"));
-            Assert.Equal("Wellbeing", Text(SceneBuilder.Get<QuestionnaireSlot>(group, "_questionnaireSlotPost"), "_textUI"));
+            Assert.Equal("Wellbeing", SceneBuilder.Text(SceneBuilder.Get<QuestionnaireSlot>(group, "_questionnaireSlotPost"), "_textUI"));
             Assert.Equal(new[] { "nte-core", "nte-quick", "nte-core", "ead-wellbeing" }, PhaseManager.Data.PhaseDict.Values.ElementAt(1).SessionGroupDict.Values.First()
                 .Options.Select(o => o.Instance).Append(PhaseManager.Data.PhaseDict.Values.ElementAt(1).SessionGroupDict.Values.First().sEADIdPost).ToArray());
             AssertNoExceptions();
@@ -450,7 +450,7 @@ namespace SyleRio.Tests
                 new[] { manager.PreviewProgramTitle.text, manager.PreviewProgramPurpose.text, manager.PreviewProgramDescription.text, manager.PreviewProgramCreatedBy.text });
             Assert.Equal(1f, manager.PreviewCanvasGroup.alpha);
             PhaseSlot phase = PhaseSlots(manager.PreviewPhaseManager).Single();
-            Assert.Equal(new[] { "Core Training", "[10 Sessions]" }, new[] { Text(phase, "_phaseName"), Text(phase, "_phaseDetail") });
+            Assert.Equal(new[] { "Core Training", "[10 Sessions]" }, new[] { SceneBuilder.Text(phase, "_phaseName"), SceneBuilder.Text(phase, "_phaseDetail") });
             Assert.Equal(10, phase.GetComponentsInChildren<ProgramManager.SessionGroup>().Length);
             Assert.False(SceneBuilder.Get<Button>(phase, "_removeButton").gameObject.activeSelf);
             Assert.True(manager.PreviewProgramButtonEdit.gameObject.activeSelf);
@@ -458,7 +458,7 @@ namespace SyleRio.Tests
             manager.ShowPreviewProgram(manager.Data.NTp[0]);
             Assert.Equal("SyleRio", manager.PreviewProgramCreatedBy.text);
             Assert.Equal(PreviewQuestionnaireType.Both, manager.PreviewQuestionnaireType);
-            Assert.Equal(new[] { "[1 Session]", "[10 Sessions]" }, PhaseSlots(manager.PreviewPhaseManager).Select(p => Text(p, "_phaseDetail")).ToArray());
+            Assert.Equal(new[] { "[1 Session]", "[10 Sessions]" }, PhaseSlots(manager.PreviewPhaseManager).Select(p => SceneBuilder.Text(p, "_phaseDetail")).ToArray());
             Assert.False(manager.PreviewProgramButtonEdit.gameObject.activeSelf);
 
             manager.PreviewProgramButtonBack.onClick.Invoke();
@@ -478,7 +478,7 @@ namespace SyleRio.Tests
             manager.ProgramPreviewProgramVisibility.onClick.Invoke();
             FrameLoop.Run(1);
             ProgramVisibilityItem trainer = popup.GetComponentsInChildren<ProgramVisibilityItem>().Single();
-            Assert.Equal("Tom Trainer", Text(trainer, "_label"));
+            Assert.Equal("Tom Trainer", SceneBuilder.Text(trainer, "_label"));
             Assert.True(trainer.GetComponentInChildren<ToggleSwitch>().IsOn);
             SceneBuilder.Get<Button>(trainer.GetComponentInChildren<ToggleSwitch>(), "_toggleButton").onClick.Invoke();
             popup.SubmitButton.onClick.Invoke();
@@ -528,7 +528,7 @@ namespace SyleRio.Tests
             ModeRow(list, "Core").Button.onClick.Invoke();
             Assert.True(SceneBuilder.Get<GameObject>(list, "_form").activeSelf);
             Assert.Equal(new[] { "Core", "CORE", "Track the targets.", "20 Trials", "Used in <b>1</b> Program", "<color=#FFDB99>4</color> Targets", "<color=#FFDB99>8</color> Seconds" },
-                new[] { "_title", "_sessionType", "_sessionTypeDescription", "_trialCount", "_usedInText", "_targets", "_seconds" }.Select(f => Text(list, f)).ToArray());
+                new[] { "_title", "_sessionType", "_sessionTypeDescription", "_trialCount", "_usedInText", "_targets", "_seconds" }.Select(f => SceneBuilder.Text(list, f)).ToArray());
             Assert.True(SceneBuilder.Get<TabActionItem>(list, "_fixedTab").IsSelected);
             Assert.True(SceneBuilder.Get<GameObject>(list, "_fixedView").activeSelf);
             Assert.False(SceneBuilder.Get<Button>(list, "_delete").interactable);
@@ -594,9 +594,9 @@ namespace SyleRio.Tests
 
             ModeRow(list, "Focus Sprint").Button.onClick.Invoke();
             SceneBuilder.Get<TMP_Dropdown>(list, "_sortByDropdown").value = 1;
-            Assert.Equal("Focus Sprint", Text(list, "_title"));
+            Assert.Equal("Focus Sprint", SceneBuilder.Text(list, "_title"));
             ModeRow(list, "Old Sprint").Button.onClick.Invoke();
-            Assert.Equal("Old Sprint", Text(list, "_title"));
+            Assert.Equal("Old Sprint", SceneBuilder.Text(list, "_title"));
 
             SceneBuilder.Get<Button>(list, "_delete").onClick.Invoke();
             manager.PopupConfirm.SubmitButton.onClick.Invoke();
@@ -617,7 +617,7 @@ namespace SyleRio.Tests
             FrameLoop.Run(90);
             Assert.True(create.gameObject.activeSelf && !list.gameObject.activeSelf);
             Assert.Equal(new[] { "4", "8" }, new[] { Number(create, "_targetsInput").Answer.text, Number(create, "_secondsInput").Answer.text });
-            Assert.Equal("Track the targets.", Text(create, "_sessionTypeDescription"));
+            Assert.Equal("Track the targets.", SceneBuilder.Text(create, "_sessionTypeDescription"));
             Assert.True(SceneBuilder.Get<GameObject>(create, "_adaptiveView").activeSelf);
 
             SceneBuilder.Get<TMP_InputField>(create, "_titleField").text = "Night Sprint";
@@ -627,7 +627,7 @@ namespace SyleRio.Tests
             Assert.True(SceneBuilder.Get<GameObject>(create, "_fixedView").activeSelf);
             SceneBuilder.Get<TMP_Dropdown>(create, "_sessionTypeDropdown").value = 0;
             SceneBuilder.Get<TMP_Dropdown>(create, "_dualTaskDropdown").value = 1;
-            Assert.Equal("React to a cue", Text(create, "_dualTaskDescription"));
+            Assert.Equal("React to a cue", SceneBuilder.Text(create, "_dualTaskDescription"));
             Assert.Equal("dt-react", DataManager.ChosenDualTask.Instance);
             SceneBuilder.Get<TabActionItem>(create, "_fixedTab").Select();
             Number(create, "_targetsInput").Answer.text = "20";
@@ -653,8 +653,8 @@ namespace SyleRio.Tests
                 new object[] { saved.NTeTemplate.ToLower(), saved.sLDesc, saved.sDualTask, saved.iTargets, saved.fTrialDuration, saved.fIndexDuration, saved.fAnswerDuration, (float)Math.Round(saved.fSpeedOverride, 2), saved.sTrialMode });
             Assert.True(list.gameObject.activeSelf && !create.gameObject.activeSelf);
             Assert.Equal(new[] { "Night Sprint" }, ModeTitles(list, "_customContainer"));
-            Assert.Equal("Night Sprint", Text(list, "_title"));
-            Assert.Equal("<color=#FFDB99>12</color> Seconds", Text(list, "_seconds"));
+            Assert.Equal("Night Sprint", SceneBuilder.Text(list, "_title"));
+            Assert.Equal("<color=#FFDB99>12</color> Seconds", SceneBuilder.Text(list, "_seconds"));
             AssertNoExceptions();
         }
 
@@ -681,7 +681,7 @@ namespace SyleRio.Tests
             RunUntilIdle();
             GetOrgProgramsResponseNTe saved = Server.Store.FindNTe("nte-sprint").Item;
             Assert.Equal(new object[] { "Focus Sprint Two", 3, 10f }, new object[] { saved.sTitle, saved.iTargets, saved.fTrialDuration });
-            Assert.Equal("Focus Sprint Two", Text(list, "_title"));
+            Assert.Equal("Focus Sprint Two", SceneBuilder.Text(list, "_title"));
 
             SceneBuilder.Get<Button>(list, "_edit").onClick.Invoke();
             FrameLoop.Run(90);
@@ -707,7 +707,7 @@ namespace SyleRio.Tests
 
             Assert.Equal(new[] { "Exit", "Intake", "Wellbeing" }, QuestionnaireTitles(list));
             Assert.Equal(new[] { "2 questions / 2 pages", "Default Questionnaire", "Used in 1 program" },
-                new[] { Text(QuestionnaireRowOf(list, "Intake"), "_details"), Text(QuestionnaireRowOf(list, "Wellbeing"), "_date"), Text(QuestionnaireRowOf(list, "Wellbeing"), "_programsAssignedText") });
+                new[] { SceneBuilder.Text(QuestionnaireRowOf(list, "Intake"), "_details"), SceneBuilder.Text(QuestionnaireRowOf(list, "Wellbeing"), "_date"), SceneBuilder.Text(QuestionnaireRowOf(list, "Wellbeing"), "_programsAssignedText") });
             Assert.False(SceneBuilder.Get<Button>(QuestionnaireRowOf(list, "Wellbeing"), "_settings").interactable);
             Assert.False(SceneBuilder.Get<Button>(QuestionnaireRowOf(list, "Wellbeing"), "_delete").interactable);
             SceneBuilder.Get<TMP_Dropdown>(list, "_sortByDropdown").value = 1;
@@ -750,7 +750,7 @@ namespace SyleRio.Tests
             FrameLoop.Run(2);
 
             SceneBuilder.Get<Button>(pages.GetComponentsInChildren<EADBuilderPage>()[0], "_settings").onClick.Invoke();
-            Assert.Equal(new[] { "Edit Page", "Sleep" }, new[] { Text(popup, "_headerText"), SceneBuilder.Get<TMP_InputField>(popup, "_nameInput").text });
+            Assert.Equal(new[] { "Edit Page", "Sleep" }, new[] { SceneBuilder.Text(popup, "_headerText"), SceneBuilder.Get<TMP_InputField>(popup, "_nameInput").text });
             SceneBuilder.Get<TMP_InputField>(popup, "_nameInput").text = "Rest";
             popup.SubmitButton.onClick.Invoke();
             Assert.Equal("Rest", builder.EADItems[0].Title.en);
@@ -765,9 +765,9 @@ namespace SyleRio.Tests
             SceneBuilder.Get<Button>(pages.GetComponentsInChildren<EADBuilderPage>()[0], "_settings").onClick.Invoke();
             SceneBuilder.Get<Button>(popup, "_delete").onClick.Invoke();
             FrameLoop.Run(1);
-            Assert.Equal(new[] { "Page 1" }, pages.GetComponentsInChildren<EADBuilderPage>().Select(p => Text(p, "_label")).ToArray());
+            Assert.Equal(new[] { "Page 1" }, pages.GetComponentsInChildren<EADBuilderPage>().Select(p => SceneBuilder.Text(p, "_label")).ToArray());
             Assert.Equal("", builder.EADItems.Single().Title.en ?? "");
-            Assert.Equal("<EMPTY QUESTION>", Text(Questions(builder).Single(), "_titleLabel"));
+            Assert.Equal("<EMPTY QUESTION>", SceneBuilder.Text(Questions(builder).Single(), "_titleLabel"));
             AssertNoExceptions();
         }
 
@@ -808,7 +808,7 @@ namespace SyleRio.Tests
             options[0].SetValue("Well");
             options[1].SetValue("Badly");
             ClickMandatory(first);
-            Assert.Equal("Mandatory", Text(first, "_mandatoryLabel"));
+            Assert.Equal("Mandatory", SceneBuilder.Text(first, "_mandatoryLabel"));
 
             SceneBuilder.Get<Button>(SceneBuilder.Get<EADBuilderSection>(SceneBuilder.Get<EADBuilderPageManager>(builder, "_eadBuilderPageManager"), "_eadBuilderSection"), "_addQuestion").onClick.Invoke();
             EADBuilderQuestionItem second = Questions(builder)[1];
@@ -817,18 +817,18 @@ namespace SyleRio.Tests
             EADBuilderQuestionNumber number = second.GetComponentInChildren<EADBuilderQuestionNumber>(true);
             number.SetMinimum("0");
             number.SetMaximum("12");
-            Assert.Equal("Q2", Text(second, "_numberLabel"));
+            Assert.Equal("Q2", SceneBuilder.Text(second, "_numberLabel"));
 
             EADBuilderPageManager pages = SceneBuilder.Get<EADBuilderPageManager>(builder, "_eadBuilderPageManager");
             SceneBuilder.Get<Button>(pages, "_addPage").onClick.Invoke();
             FrameLoop.Run(3);
             EADBuilderPage page2 = pages.GetComponentsInChildren<EADBuilderPage>()[1];
-            Assert.Equal("Page 2", Text(page2, "_label"));
+            Assert.Equal("Page 2", SceneBuilder.Text(page2, "_label"));
             SceneBuilder.Get<Button>(page2, "_settings").onClick.Invoke();
             PopupCreateEditEADItem pagePopup = SceneBuilder.Get<PopupCreateEditEADItem>(pages, "_popupCreateEditEADItem");
             SceneBuilder.Get<TMP_InputField>(pagePopup, "_nameInput").text = " Mood ";
             pagePopup.SubmitButton.onClick.Invoke();
-            Assert.Equal("Mood", Text(page2, "_label"));
+            Assert.Equal("Mood", SceneBuilder.Text(page2, "_label"));
             EADBuilderQuestionItem mood = Questions(builder).Single();
             mood.SetQuestionUI("How do you feel?");
             ChooseType(mood, "Scale");
@@ -870,11 +870,11 @@ namespace SyleRio.Tests
             SceneBuilder.Get<Button>(QuestionnaireRowOf(list, "Intake"), "_settings").onClick.Invoke();
             FrameLoop.Run(2);
             Assert.Equal("Intake", SceneBuilder.Get<TMP_InputField>(builder, "_titleInput").text);
-            Assert.Equal(new[] { "Sleep", "Mood" }, pages.GetComponentsInChildren<EADBuilderPage>().Select(p => Text(p, "_label")).ToArray());
-            Assert.Equal("Hours slept?", Text(Questions(builder).Single(), "_titleLabel"));
+            Assert.Equal(new[] { "Sleep", "Mood" }, pages.GetComponentsInChildren<EADBuilderPage>().Select(p => SceneBuilder.Text(p, "_label")).ToArray());
+            Assert.Equal("Hours slept?", SceneBuilder.Text(Questions(builder).Single(), "_titleLabel"));
 
             SceneBuilder.Get<Button>(pages.GetComponentsInChildren<EADBuilderPage>()[0], "_moveRight").onClick.Invoke();
-            Assert.Equal(new[] { "Mood", "Sleep" }, pages.GetComponentsInChildren<EADBuilderPage>().Select(p => Text(p, "_label")).ToArray());
+            Assert.Equal(new[] { "Mood", "Sleep" }, pages.GetComponentsInChildren<EADBuilderPage>().Select(p => SceneBuilder.Text(p, "_label")).ToArray());
             Questions(builder).Single().SetQuestionUI("Hours slept last night?");
             SceneBuilder.Get<Button>(builder, "_save").onClick.Invoke();
             RunUntilIdle();
@@ -948,7 +948,7 @@ namespace SyleRio.Tests
                 foreach (DropdownActionItem option in SceneBuilder.Get<DropdownAction>(scale, field).GetComponentsInChildren<DropdownActionItem>(true).Where(o => o.gameObject.activeSelf))
                 {
                     option.GetComponentInChildren<Button>(true).onClick.Invoke();
-                    Assert.Equal(Text(option, "_text"), field == "_minimumDropdown" ? data.AnswerTemplateKey.Min : data.AnswerTemplateKey.Max);
+                    Assert.Equal(SceneBuilder.Text(option, "_text"), field == "_minimumDropdown" ? data.AnswerTemplateKey.Min : data.AnswerTemplateKey.Max);
                     Assert.True(int.Parse(data.AnswerTemplateKey.Min) < int.Parse(data.AnswerTemplateKey.Max));
                 }
             }
@@ -1002,23 +1002,23 @@ namespace SyleRio.Tests
             Assert.True(FrameLoop.RunUntil(() => SceneManager.GetSceneByName("Scenes/QuestionnairePreview").isLoaded, 5));
             EadPreview preview = OpenQuestionnairePreview();
 
-            Assert.Equal(new[] { "Sleep", "Next" }, new[] { Text(preview, "_headerText"), Text(preview, "_nextPageButtonText") });
+            Assert.Equal(new[] { "Sleep", "Next" }, new[] { SceneBuilder.Text(preview, "_headerText"), SceneBuilder.Text(preview, "_nextPageButtonText") });
             Assert.False(SceneBuilder.Get<Button>(preview, "_previousPageArrowBtn").gameObject.activeSelf);
             Assert.True(SceneBuilder.Get<Button>(preview, "_skipButton").gameObject.activeSelf);
             Assert.Equal(2, SceneBuilder.Get<Transform>(preview, "_stepNavigator").childCount);
             EADQuestionText answer = preview.GetComponentInChildren<EADQuestionText>();
-            Assert.Equal("Hours slept?<color=#D23C3C>*</color>", Text(answer, "_titleUI"));
+            Assert.Equal("Hours slept?<color=#D23C3C>*</color>", SceneBuilder.Text(answer, "_titleUI"));
             SceneBuilder.Get<TMP_InputField>(answer, "_answer").text = "Seven";
 
             SceneBuilder.Get<Button>(preview, "_nextPageButton").onClick.Invoke();
             FrameLoop.Run(2);
-            Assert.Equal(new[] { "Mood", "End Preview" }, new[] { Text(preview, "_headerText"), Text(preview, "_nextPageButtonText") });
+            Assert.Equal(new[] { "Mood", "End Preview" }, new[] { SceneBuilder.Text(preview, "_headerText"), SceneBuilder.Text(preview, "_nextPageButtonText") });
             Assert.False(SceneBuilder.Get<Button>(preview, "_nextPageArrowBtn").gameObject.activeSelf);
             Assert.True(SceneBuilder.Get<Button>(preview, "_previousPageArrowBtn").gameObject.activeSelf);
 
             SceneBuilder.Get<Button>(preview, "_previousPageArrowBtn").onClick.Invoke();
             FrameLoop.Run(2);
-            Assert.Equal("Sleep", Text(preview, "_headerText"));
+            Assert.Equal("Sleep", SceneBuilder.Text(preview, "_headerText"));
             Assert.Equal("Seven", SceneBuilder.Get<TMP_InputField>(preview.GetComponentInChildren<EADQuestionText>(), "_answer").text);
 
             SceneBuilder.Get<Button>(preview, "_nextPageButton").onClick.Invoke();
@@ -1039,12 +1039,12 @@ namespace SyleRio.Tests
             System.Collections.Generic.List<EADQuestionWidget> widgets = section.QuestionWidgets;
 
             Assert.Equal(questions.Items.Count, widgets.Count);
-            Assert.Equal("Any comments?", Text(widgets[11], "_titleUI"));
-            Assert.Equal("Hours slept?<color=#D23C3C>*</color>", Text(widgets[1], "_titleUI"));
+            Assert.Equal("Any comments?", SceneBuilder.Text(widgets[11], "_titleUI"));
+            Assert.Equal("Hours slept?<color=#D23C3C>*</color>", SceneBuilder.Text(widgets[1], "_titleUI"));
             Assert.Equal(new[] { "text", "boolean", "date", "rangedate", "rangeint", "select" }, questions.Items
                 .Where((q, i) => !(widgets[i].IsOptional && string.IsNullOrWhiteSpace(widgets[i].GetAnswer())) && !widgets[i].IsInputValid())
                 .Select(q => q.AnswerTemplateKey.Type).ToArray());
-            Assert.Equal("Select an option", Text(widgets[2], "_errorMessageUI"));
+            Assert.Equal("Select an option", SceneBuilder.Text(widgets[2], "_errorMessageUI"));
 
             ((EADQuestionText)widgets[0]).SetValue("  Slept well  ");
             SceneBuilder.Get<TMP_InputField>(widgets[1], "_answer").text = "7";
@@ -1068,7 +1068,7 @@ namespace SyleRio.Tests
             string[] answers = widgets.Select(w => w.GetAnswer()).ToArray();
             Assert.Equal(new[] { "Slept well", "7", "1", "02/14/2025", "02/01/2025,02/14/2025", "6", "2", "2", "1", "0,2", "1", "None" }, answers);
             Assert.True(widgets.All(w => w.IsInputValid()));
-            Assert.Equal("", Text(widgets[2], "_errorMessageUI"));
+            Assert.Equal("", SceneBuilder.Text(widgets[2], "_errorMessageUI"));
 
             EADSection prefilled = Section(questions);
             System.Collections.Generic.Dictionary<string, string> saved = questions.Items.Select((q, i) => (q.Instance, answers[i])).ToDictionary(a => a.Instance, a => a.Item2);
@@ -1102,7 +1102,7 @@ namespace SyleRio.Tests
             ((EADQuestionDate)widgets[3]).SetValue("14/02/2025");
             Assert.Equal("", widgets[3].GetAnswer());
             Assert.False(widgets[3].IsInputValid());
-            Assert.StartsWith("Select a date (e.g. ", Text(widgets[3], "_errorMessageUI"));
+            Assert.StartsWith("Select a date (e.g. ", SceneBuilder.Text(widgets[3], "_errorMessageUI"));
 
             System.Collections.Generic.Dictionary<string, string> stale = questions.Items.ToDictionary(q => q.Instance, q => "9");
             foreach (EADQuestionWidget widget in widgets)
@@ -1123,7 +1123,7 @@ namespace SyleRio.Tests
 
             date.ShowCalendar();
             CalendarPopup calendar = canvas.GetComponentInChildren<CalendarPopup>();
-            Assert.Equal(DateTime.Now.ToString("MMMM yyyy"), Text(calendar, "_monthYearUI"));
+            Assert.Equal(DateTime.Now.ToString("MMMM yyyy"), SceneBuilder.Text(calendar, "_monthYearUI"));
             Assert.False(SceneBuilder.Get<Button>(calendar, "_confirm").interactable);
             UnityEngine.Object.Destroy(calendar.gameObject);
             FrameLoop.Run(1);
@@ -1132,13 +1132,13 @@ namespace SyleRio.Tests
             date.ShowCalendar();
             calendar = canvas.GetComponentInChildren<CalendarPopup>();
             Button[] days = SceneBuilder.Get<Button[]>(calendar, "_dayButtons");
-            Assert.Equal("February 2025", Text(calendar, "_monthYearUI"));
+            Assert.Equal("February 2025", SceneBuilder.Text(calendar, "_monthYearUI"));
             Assert.Equal(new[] { "26", "27", "28", "29", "30", "31", "1" }, days.Take(7).Select(d => d.GetComponentInChildren<TMP_Text>().text).ToArray());
             Assert.True(SceneBuilder.Get<Button>(calendar, "_confirm").interactable);
             Assert.Equal(new Color(1f, 0.65882355f, 0f), days[19].colors.normalColor);
 
             calendar.NextMonth();
-            Assert.Equal("March 2025", Text(calendar, "_monthYearUI"));
+            Assert.Equal("March 2025", SceneBuilder.Text(calendar, "_monthYearUI"));
             days.First(d => d.GetComponentInChildren<TMP_Text>().text == "3").onClick.Invoke();
             calendar.ConfirmSelection();
             FrameLoop.Run(1);
@@ -1211,20 +1211,20 @@ namespace SyleRio.Tests
             SceneBuilder.Get<PlayUIAnimation>(list, "_arrowAnimation").gameObject.AddComponent<Animation>();
             archive.isOn = false;
             TabSelector pages = SceneBuilder.Get<TabSelector>(list, "PagesTabSelector");
-            pages.TabGameObjects = new[] { "Organization", "Stats", "Home", "Programs" }.Select(n => Child<RectTransform>(pages.transform, n).gameObject).ToArray();
+            pages.TabGameObjects = new[] { "Organization", "Stats", "Home", "Programs" }.Select(n => SceneBuilder.Child<RectTransform>(pages.transform, n).gameObject).ToArray();
             pages.CurrentTab = 3;
             OrgTableSelector tables = SceneBuilder.Get<OrgTableSelector>(list, "OrgTableSelector");
             TableUsers users = SceneBuilder.Screen<TableUsers>(t => UseSingletons(t), pages.TabGameObjects[0].transform);
             SceneBuilder.Set(tables, "_tableUsers", users);
-            Child<TextMeshProUGUI>(SceneBuilder.Get<Transform>(list, "_usedByPopupListContainer"), "UserName");
+            SceneBuilder.Child<TextMeshProUGUI>(SceneBuilder.Get<Transform>(list, "_usedByPopupListContainer"), "UserName");
         }
 
         private static object Header(Transform parent, string name)
         {
             Type type = typeof(ProgramList).GetNestedType("TableHeader", System.Reflection.BindingFlags.NonPublic);
             object header = Activator.CreateInstance(type);
-            type.GetField("Button").SetValue(header, Child<Button>(parent, name + "Header"));
-            type.GetField("Arrow").SetValue(header, Child<RectTransform>(parent, name + "Arrow"));
+            type.GetField("Button").SetValue(header, SceneBuilder.Child<Button>(parent, name + "Header"));
+            type.GetField("Arrow").SetValue(header, SceneBuilder.Child<RectTransform>(parent, name + "Arrow"));
             return header;
         }
 
@@ -1236,9 +1236,9 @@ namespace SyleRio.Tests
             template.transform.SetParent(grid.OptionContainer, false);
             Toggle toggle = template.AddComponent<Toggle>();
             toggle.group = group;
-            Child<TextMeshProUGUI>(template.transform, "Title");
-            Child<TextMeshProUGUI>(template.transform, "Description");
-            Child<TMP_InputField>(template.transform, "InputField");
+            SceneBuilder.Child<TextMeshProUGUI>(template.transform, "Title");
+            SceneBuilder.Child<TextMeshProUGUI>(template.transform, "Description");
+            SceneBuilder.Child<TMP_InputField>(template.transform, "InputField");
         }
 
         private void BuildPhaseManager(PhaseManager phases)
@@ -1255,7 +1255,7 @@ namespace SyleRio.Tests
             }).gameObject);
             PopupCreateEditPhase popup = SceneBuilder.Get<PopupCreateEditPhase>(phases, "_createEditPhasePopup");
             popup.NameInput.gameObject.AddComponent<CustomOutline>();
-            Child<TextMeshProUGUI>(popup.SubmitButton.transform, "Label");
+            SceneBuilder.Child<TextMeshProUGUI>(popup.SubmitButton.transform, "Label");
             popup.gameObject.SetActive(false);
         }
 
@@ -1291,7 +1291,7 @@ namespace SyleRio.Tests
 
         private static Pill Pill(Transform list, string title)
         {
-            return list.GetComponentsInChildren<Pill>().Single(p => Text(p, "_text") == title);
+            return list.GetComponentsInChildren<Pill>().Single(p => SceneBuilder.Text(p, "_text") == title);
         }
 
         private static PhaseSlot[] PhaseSlots(PhaseManager phases)
@@ -1382,7 +1382,7 @@ namespace SyleRio.Tests
 
         private static QuestionnaireRow QuestionnaireRowOf(QuestionnaireList list, string title)
         {
-            return SceneBuilder.Get<Transform>(list, "_container").GetComponentsInChildren<QuestionnaireRow>().Single(r => Text(r, "_previewText") == title);
+            return SceneBuilder.Get<Transform>(list, "_container").GetComponentsInChildren<QuestionnaireRow>().Single(r => SceneBuilder.Text(r, "_previewText") == title);
         }
 
         /// <summary>
@@ -1449,7 +1449,7 @@ namespace SyleRio.Tests
         private static void ChooseType(EADBuilderQuestionItem question, string label)
         {
             SceneBuilder.Get<DropdownAction>(question, "_typeDropdown").GetComponentsInChildren<DropdownActionItem>(true)
-                .Single(i => Text(i, "_text") == label).GetComponentInChildren<Button>(true).onClick.Invoke();
+                .Single(i => SceneBuilder.Text(i, "_text") == label).GetComponentInChildren<Button>(true).onClick.Invoke();
         }
 
         /// <summary>
@@ -1466,7 +1466,7 @@ namespace SyleRio.Tests
         {
             Transform rows = SceneBuilder.Get<Transform>(list, "_container");
             return Enumerable.Range(0, rows.childCount).Select(i => rows.GetChild(i)).Where(t => t.gameObject.activeSelf)
-                .Select(t => Text(t.GetComponent<QuestionnaireRow>(), "_previewText")).ToArray();
+                .Select(t => SceneBuilder.Text(t.GetComponent<QuestionnaireRow>(), "_previewText")).ToArray();
         }
 
         private static InputFieldNumber Number(SessionCreate create, string field)
@@ -1483,12 +1483,12 @@ namespace SyleRio.Tests
 
         private static string[] ModeTitles(SessionList list, string container)
         {
-            return ModeRows(list, container).Select(r => Text(r, "_title")).ToArray();
+            return ModeRows(list, container).Select(r => SceneBuilder.Text(r, "_title")).ToArray();
         }
 
         private static SessionRow ModeRow(SessionList list, string title)
         {
-            return ModeRows(list, "_defaultContainer").Concat(ModeRows(list, "_customContainer")).Single(r => Text(r, "_title") == title);
+            return ModeRows(list, "_defaultContainer").Concat(ModeRows(list, "_customContainer")).Single(r => SceneBuilder.Text(r, "_title") == title);
         }
 
         private static ProgramRow[] Rows(ProgramList list)
@@ -1500,13 +1500,9 @@ namespace SyleRio.Tests
 
         private static string[] RowTitles(ProgramList list)
         {
-            return Rows(list).Select(r => Text(r, "_nameText")).ToArray();
+            return Rows(list).Select(r => SceneBuilder.Text(r, "_nameText")).ToArray();
         }
 
-        private static string Text(object screen, string field)
-        {
-            return SceneBuilder.Get<TMP_Text>(screen, field).text;
-        }
 
         /// <summary>
         /// Clicks a table header of the program list.
@@ -1641,11 +1637,11 @@ namespace SyleRio.Tests
                         SceneBuilder.Set(section, "_eadBuilderQuestionItem", Prefab<EADBuilderQuestionItem>(item =>
                             DropdownTemplate(SceneBuilder.Get<DropdownAction>(item, "_typeDropdown"))).gameObject);
                         SceneBuilder.Set(section, "_questionTypes", QuestionTypes());
-                        SceneBuilder.Get<ScrollRect>(section, "_scrollRect").verticalScrollbar = Child<Scrollbar>(section.transform, "Scrollbar");
+                        SceneBuilder.Get<ScrollRect>(section, "_scrollRect").verticalScrollbar = SceneBuilder.Child<Scrollbar>(section.transform, "Scrollbar");
                     }, b.transform));
-                    SceneBuilder.Get<ScrollRect>(pages, "_scrollRect").horizontalScrollbar = Child<Scrollbar>(pages.transform, "Scrollbar");
+                    SceneBuilder.Get<ScrollRect>(pages, "_scrollRect").horizontalScrollbar = SceneBuilder.Child<Scrollbar>(pages.transform, "Scrollbar");
                     PopupCreateEditEADItem popup = SceneBuilder.Get<PopupCreateEditEADItem>(pages, "_popupCreateEditEADItem");
-                    Child<TextMeshProUGUI>(popup.SubmitButton.transform, "Label");
+                    SceneBuilder.Child<TextMeshProUGUI>(popup.SubmitButton.transform, "Label");
                     popup.gameObject.SetActive(false);
                 }, b.transform));
             }, manager.transform);
@@ -1691,7 +1687,7 @@ namespace SyleRio.Tests
                 SceneBuilder.Set(section, "_eadQuestionDate", Widget<EADQuestionDate>(w => SceneBuilder.Set(w, "_calendarPopup", CalendarPrefab())));
                 SceneBuilder.Set(section, "_eadQuestionRangeDate", Widget<EADQuestionRangeDate>(w => SceneBuilder.Set(w, "_calendarPopup", CalendarPrefab())));
                 SceneBuilder.Set(section, "_eadQuestionRange", Widget<EADQuestionRange>(w =>
-                    SceneBuilder.Set(w, "_sliderSteps", Enumerable.Range(0, 3).Select(i => Child<TextMeshProUGUI>(w.transform, "Step" + i)).ToArray())));
+                    SceneBuilder.Set(w, "_sliderSteps", Enumerable.Range(0, 3).Select(i => SceneBuilder.Child<TextMeshProUGUI>(w.transform, "Step" + i)).ToArray())));
                 SceneBuilder.Set(section, "_eadQuestionRangeInt", Widget<EADQuestionRangeInt>(w => SceneBuilder.Set(w, "_eadQuestionRangeIntOptionGO", Prefab<EADQuestionSelectSimpleOption>().gameObject)));
                 SceneBuilder.Set(section, "_eadQuestionRangeSelect", Widget<EADQuestionRangeSelect>(w => SceneBuilder.Set(w, "_eadQuestionRangeSelectOptionGO", Prefab<EADQuestionRangeSelectOption>(o =>
                 {
@@ -1699,7 +1695,7 @@ namespace SyleRio.Tests
                     o.gameObject.AddComponent<Button>();
                 }).gameObject)));
                 SceneBuilder.Set(section, "_eadQuestionRangeSelectMeter", Prefab<EADQuestionRangeSelectMeter>(m =>
-                    SceneBuilder.Set(m, "_eadQuestionRangeSelectMeterNumberGO", Child<TextMeshProUGUI>(m.transform, "Number").gameObject)).gameObject);
+                    SceneBuilder.Set(m, "_eadQuestionRangeSelectMeterNumberGO", SceneBuilder.Child<TextMeshProUGUI>(m.transform, "Number").gameObject)).gameObject);
                 SceneBuilder.Set(section, "_eadQuestionSelect", Widget<EADQuestionSelectSimple>(w => SceneBuilder.Set(w, "_eadQuestionSelectSimpleOptionGO", Prefab<EADQuestionSelectSimpleOption>().gameObject)));
                 SceneBuilder.Set(section, "_eadQuestionSelectMulti", Widget<EADQuestionSelectMulti>(w => SceneBuilder.Set(w, "_eadQuestionSelectMultiOptionGO", Prefab<EADQuestionSelectMultiOption>().gameObject)));
                 SceneBuilder.Set(section, "_eadQuestionList", Widget<EADQuestionList>());
@@ -1721,7 +1717,7 @@ namespace SyleRio.Tests
         /// </summary>
         private static void Options(Component widget, params string[] fields)
         {
-            Transform container = Child<RectTransform>(widget.transform, "Options");
+            Transform container = SceneBuilder.Child<RectTransform>(widget.transform, "Options");
             foreach (string field in fields)
             {
                 SceneBuilder.Get<Component>(widget, field).transform.SetParent(container, false);
@@ -1730,7 +1726,7 @@ namespace SyleRio.Tests
 
         private static void NumberText(TMP_InputField field)
         {
-            field.textComponent = Child<TextMeshProUGUI>(field.transform, "Text");
+            field.textComponent = SceneBuilder.Child<TextMeshProUGUI>(field.transform, "Text");
         }
 
         /// <summary>
@@ -1742,8 +1738,8 @@ namespace SyleRio.Tests
             {
                 SceneBuilder.Set(c, "_dayButtons", Enumerable.Range(0, 42).Select(i =>
                 {
-                    Button day = Child<Button>(c.transform, "Day" + i);
-                    Child<TextMeshProUGUI>(day.transform, "Label");
+                    Button day = SceneBuilder.Child<Button>(c.transform, "Day" + i);
+                    SceneBuilder.Child<TextMeshProUGUI>(day.transform, "Label");
                     return day;
                 }).ToArray());
                 SceneBuilder.Get<Button>(c, "_confirm").gameObject.AddComponent<HoverStyling>().GraphicsToTransition = new HoverStyling.GraphicStyling[0];
@@ -1786,7 +1782,7 @@ namespace SyleRio.Tests
         /// </summary>
         private static void NumberField(InputFieldNumber field, NumberType type)
         {
-            field.Answer.textComponent = Child<TextMeshProUGUI>(field.Answer.transform, "Text");
+            field.Answer.textComponent = SceneBuilder.Child<TextMeshProUGUI>(field.Answer.transform, "Text");
             field.Answer.onEndEdit.AddListener(_ => field.UpdateValue());
             field.SetNumberType(type);
         }
@@ -1866,13 +1862,6 @@ namespace SyleRio.Tests
                 page.transform.SetParent(parent, false);
                 return page;
             }).ToArray();
-        }
-
-        private static T Child<T>(Transform parent, string name) where T : Component
-        {
-            GameObject child = new GameObject(name, typeof(RectTransform));
-            child.transform.SetParent(parent, false);
-            return typeof(T) == typeof(RectTransform) ? child.GetComponent<T>() : child.AddComponent<T>();
         }
     }
 }

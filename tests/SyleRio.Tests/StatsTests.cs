@@ -48,26 +48,26 @@ namespace SyleRio.Tests
             RunUntilIdle();
 
             Assert.False(Get<GameObject>(stats, "_loader").activeSelf);
-            Assert.Equal("Core", Text(stats, "_infoName"));
-            Assert.Equal("4 targets", Text(stats, "_infoTargets"));
-            Assert.Equal("8 seconds", Text(stats, "_infoDuration"));
-            Assert.Equal("Score: <b>1.25</b>", Text(stats, "_altStatsScore"));
-            Assert.Equal("1.20", Text(stats, "_altStatsFastestSuccess"));
-            Assert.Equal("0.80", Text(stats, "_altStatsLowestFailure"));
+            Assert.Equal("Core", SceneBuilder.Text(stats, "_infoName"));
+            Assert.Equal("4 targets", SceneBuilder.Text(stats, "_infoTargets"));
+            Assert.Equal("8 seconds", SceneBuilder.Text(stats, "_infoDuration"));
+            Assert.Equal("Score: <b>1.25</b>", SceneBuilder.Text(stats, "_altStatsScore"));
+            Assert.Equal("1.20", SceneBuilder.Text(stats, "_altStatsFastestSuccess"));
+            Assert.Equal("0.80", SceneBuilder.Text(stats, "_altStatsLowestFailure"));
             Assert.Equal(new[] { 2, 1, 1 }, Get<TrialSuccessMeter[]>(stats, "_trialSuccessMeters").Select(m => int.Parse(Get<TMP_Text>(m, "_value").text)));
             Assert.Equal(new[] { 0.6f, 1.4f, 2.2f, 0.8f }, Points(Get<PopulateGraphResponseTime>(stats, "_graphExerciseResponseTime"), "ResponseTime0"));
-            Assert.Equal("Average 1.25s", Text(stats, "_exerciseAverageResponseText"));
+            Assert.Equal("Average 1.25s", SceneBuilder.Text(stats, "_exerciseAverageResponseText"));
 
             Get<Toggle>(stats, "_nearMissesToggle").isOn = true;
-            Assert.Equal("Average 1.40s", Text(stats, "_exerciseAverageResponseText"));
+            Assert.Equal("Average 1.40s", SceneBuilder.Text(stats, "_exerciseAverageResponseText"));
             Assert.Equal(new[] { 1.4f }, Points(Get<PopulateGraphResponseTime>(stats, "_graphExerciseResponseTime"), "ResponseTimeFiltered"));
 
             AchievementBox[] boxes = Get<AchievementBox[]>(stats, "_achievementBoxes");
-            Assert.Equal("Personal Best", Text(boxes[0], "_title"));
+            Assert.Equal("Personal Best", SceneBuilder.Text(boxes[0], "_title"));
             Assert.False(Get<TMP_Text>(boxes[2], "_title").gameObject.activeSelf);
             Transform blocks = Get<Transform>(stats, "_questionnaireBlockContainer");
-            Assert.Equal("7", Text(blocks.GetChild(0).GetComponent<IndividualStatsQuestionnaireBlock>(), "_answerNumber"));
-            Assert.Equal("Tired", Text(blocks.GetChild(1).GetComponent<IndividualStatsQuestionnaireBlock>(), "_answerText"));
+            Assert.Equal("7", SceneBuilder.Text(blocks.GetChild(0).GetComponent<IndividualStatsQuestionnaireBlock>(), "_answerNumber"));
+            Assert.Equal("Tired", SceneBuilder.Text(blocks.GetChild(1).GetComponent<IndividualStatsQuestionnaireBlock>(), "_answerText"));
             Assert.True(Get<GameObject>(stats, "_questionnaireDownload").activeSelf);
             AssertNoException();
         }
@@ -84,9 +84,9 @@ namespace SyleRio.Tests
             RunUntilIdle();
 
             Assert.True(Get<GameObject>(stats, "_dualTaskSection").activeSelf);
-            Assert.Equal("+React", Text(stats, "_infoDualTask"));
-            Assert.Equal("75% success", Text(stats, "_dualTaskSuccessRateText"));
-            Assert.Equal("Average 0.50s", Text(stats, "_dualTaskAverageResponseText"));
+            Assert.Equal("+React", SceneBuilder.Text(stats, "_infoDualTask"));
+            Assert.Equal("75% success", SceneBuilder.Text(stats, "_dualTaskSuccessRateText"));
+            Assert.Equal("Average 0.50s", SceneBuilder.Text(stats, "_dualTaskAverageResponseText"));
             Assert.Equal(new[] { 0.5f }, Points(Get<PopulateGraphResponseTime>(stats, "_graphDualTaskResponseTime"), "ResponseTime0"));
             Assert.Equal(new[] { 0.5f, 0.5f }, Points(Get<PopulateGraphResponseTime>(stats, "_graphDualTaskResponseTime"), "ResponseTime1"));
             AssertNoException();
@@ -104,7 +104,7 @@ namespace SyleRio.Tests
             stats.GetSessionStats(2);
             RunUntilIdle();
 
-            Assert.Equal("1.30", Text(stats, "_statsScore"));
+            Assert.Equal("1.30", SceneBuilder.Text(stats, "_statsScore"));
             Assert.False(Get<GameObject>(stats, "_loader").activeSelf);
         }
 
@@ -211,12 +211,12 @@ namespace SyleRio.Tests
             stats.GetSessionStats(1);
             RunUntilIdle();
             PopupEditTrainerComment popup = Get<PopupEditTrainerComment>(stats, "_trainerCommentPopup");
-            Assert.Equal("Leave a comment", Text(stats, "_trainerCommentLabel"));
+            Assert.Equal("Leave a comment", SceneBuilder.Text(stats, "_trainerCommentLabel"));
             Assert.False(Get<GameObject>(stats, "_trainerCommentArrow").activeSelf);
 
             WriteComment(stats, "Great focus today.", "_visibleToUserButton");
             Assert.Equal(("Great focus today.", "unread"), StoredComment(id));
-            Assert.Equal("Modify your comment", Text(stats, "_trainerCommentLabel"));
+            Assert.Equal("Modify your comment", SceneBuilder.Text(stats, "_trainerCommentLabel"));
             Assert.Equal("Comment has been saved.", NotificationsManager.Notifications.Last().Message);
             Assert.False(popup.gameObject.activeSelf);
 
@@ -226,7 +226,7 @@ namespace SyleRio.Tests
 
             WriteComment(stats, "  ", null);
             Assert.Equal(("", ""), StoredComment(id));
-            Assert.Equal("Leave a comment", Text(stats, "_trainerCommentLabel"));
+            Assert.Equal("Leave a comment", SceneBuilder.Text(stats, "_trainerCommentLabel"));
             Assert.Equal("Comment has been deleted.", NotificationsManager.Notifications.Last().Message);
             AssertNoException();
         }
@@ -241,8 +241,8 @@ namespace SyleRio.Tests
             stats.GetSessionStats(1);
             RunUntilIdle();
 
-            Assert.Equal("Trainer Comment", Text(stats, "_trainerCommentLabel"));
-            Assert.Equal("Keep your eyes on the centre.", Text(stats, "_trainerCommentPanelText"));
+            Assert.Equal("Trainer Comment", SceneBuilder.Text(stats, "_trainerCommentLabel"));
+            Assert.Equal("Keep your eyes on the centre.", SceneBuilder.Text(stats, "_trainerCommentPanelText"));
             Assert.Equal("unread", Get<Image>(stats, "_trainerCommentIcon").sprite.name);
 
             Get<Button>(stats, "_trainerCommentButton").onClick.Invoke();
@@ -326,10 +326,10 @@ namespace SyleRio.Tests
             RunUntilIdle();
             FrameLoop.Run(150);
 
-            Assert.Equal("1 New Comment", Text(comments, "_trainerCommentLabel"));
+            Assert.Equal("1 New Comment", SceneBuilder.Text(comments, "_trainerCommentLabel"));
             Assert.True(Get<AlertChild>(comments, "_alert").IsActive);
             HeaderTrainerCommentItem[] items = Get<Transform>(comments, "_trainerCommentSubItemContainer").GetComponentsInChildren<HeaderTrainerCommentItem>();
-            Assert.Equal(new[] { "In Session #3", "In Session #1" }, items.Select(i => Text(i, "_label")));
+            Assert.Equal(new[] { "In Session #3", "In Session #1" }, items.Select(i => SceneBuilder.Text(i, "_label")));
             Assert.Equal(new[] { false, true }, items.Select(i => i.IsRead));
 
             dash.Pages_TabSelector.SwitchPage(EnduserDashboardPage.Help);
@@ -343,7 +343,7 @@ namespace SyleRio.Tests
             Assert.True(tooltip.TrainerCommentTab.activeSelf && tooltip.TabSectionItems[3].Section.activeSelf);
             Assert.Equal(("Try the next level.", "read"), StoredComment(third));
             Assert.True(items[0].IsRead);
-            Assert.Equal("Trainer Comments", Text(comments, "_trainerCommentLabel"));
+            Assert.Equal("Trainer Comments", SceneBuilder.Text(comments, "_trainerCommentLabel"));
             Assert.False(Get<AlertChild>(comments, "_alert").IsActive);
             AssertNoException();
         }
@@ -384,8 +384,8 @@ namespace SyleRio.Tests
             RunUntilIdle();
 
             AchievementBox[] boxes = Get<AchievementBox[]>(stats, "_achievementBoxes");
-            Assert.Equal(new[] { "Personal Best", "Perfect Session", "5 Sessions" }, boxes.Select(b => Text(b, "_title")));
-            Assert.Equal("Within 5% of your best score of 1.30.", Text(boxes[0], "_description"));
+            Assert.Equal(new[] { "Personal Best", "Perfect Session", "5 Sessions" }, boxes.Select(b => SceneBuilder.Text(b, "_title")));
+            Assert.Equal("Within 5% of your best score of 1.30.", SceneBuilder.Text(boxes[0], "_description"));
             Assert.Equal(new[] { "personal_best", "perfect_session", "sessions" }, boxes.Select(b => Get<Image>(b, "_icon").sprite.name));
 
             stats.GetSessionStats(2);
@@ -404,16 +404,16 @@ namespace SyleRio.Tests
             near.Show(new Achievement { Name = "5 Sessions", Description = "One session to go.", Icon = "sessions", IsNear = true });
             reached.Show(new Achievement { Name = "Personal Best", Description = "New best score: 1.30 (previous 1.20).", Icon = "personal_best" });
 
-            Assert.Equal("One session to go.", Text(near, "_label"));
+            Assert.Equal("One session to go.", SceneBuilder.Text(near, "_label"));
             Assert.True(Get<GameObject>(near, "_nearIcon").activeSelf && !Get<Image>(near, "_icon").gameObject.activeSelf);
             Assert.Equal(180f, Get<UIGradient>(near, "_backgroundGradient").transform.localRotation.eulerAngles.z, 1);
-            Assert.Equal("Personal Best", Text(reached, "_label"));
+            Assert.Equal("Personal Best", SceneBuilder.Text(reached, "_label"));
             Assert.Equal("personal_best", Get<Image>(reached, "_icon").sprite.name);
             reached.OnPointerEnter(null);
-            Assert.Equal("New best score: 1.30 (previous 1.20).", Text(reached, "_label"));
+            Assert.Equal("New best score: 1.30 (previous 1.20).", SceneBuilder.Text(reached, "_label"));
             Assert.Equal(new Color(0, 0, 0, 0.5f), Get<UIGradient>(reached, "_backgroundGradient").m_color1);
             reached.OnPointerExit(null);
-            Assert.Equal("Personal Best", Text(reached, "_label"));
+            Assert.Equal("Personal Best", SceneBuilder.Text(reached, "_label"));
         }
 
         // ---- J106: the leaderboard ----
@@ -435,18 +435,18 @@ namespace SyleRio.Tests
             Leaderboard board = dash.Home_Leaderboard;
             LeaderboardRow[] rows = Get<LeaderboardRow[]>(board, "_leaderboardRows");
 
-            Assert.Equal(new[] { "Tom T.", "Eve U.", "---" }, rows.Take(3).Select(r => Text(r, "_user")));
-            Assert.Equal(new[] { "<b>1.50</b>", "<b>1.30</b>" }, rows.Take(2).Select(r => Text(r, "_score")));
-            Assert.Equal("4T / 8S", Text(rows[0], "_difficulty"));
+            Assert.Equal(new[] { "Tom T.", "Eve U.", "---" }, rows.Take(3).Select(r => SceneBuilder.Text(r, "_user")));
+            Assert.Equal(new[] { "<b>1.50</b>", "<b>1.30</b>" }, rows.Take(2).Select(r => SceneBuilder.Text(r, "_score")));
+            Assert.Equal("4T / 8S", SceneBuilder.Text(rows[0], "_difficulty"));
             Assert.True(rows[1]._selfRow.activeSelf && !rows[0]._selfRow.activeSelf);
             Assert.Equal("month", PeriodTabs(board).Tabs[PeriodTabs(board).GetSelectedIndex()].name);
 
             PressTab(PeriodTabs(board), "week");
-            Assert.Equal(new[] { "Eve U.", "---" }, rows.Take(2).Select(r => Text(r, "_user")));
+            Assert.Equal(new[] { "Eve U.", "---" }, rows.Take(2).Select(r => SceneBuilder.Text(r, "_user")));
             Assert.Equal("week", File.ReadAllText(Path.Combine(PersistentDataPath, "LeaderboardState.txt")));
 
             PressTab(TabManager(board, "_typeTabs"), "frequency");
-            Assert.Equal("<b>3</b>   <color=#ffffffbf>Sessions</color>", Text(rows[0], "_score"));
+            Assert.Equal("<b>3</b>   <color=#ffffffbf>Sessions</color>", SceneBuilder.Text(rows[0], "_score"));
             Assert.False(Get<GameObject>(board, "_headerScore").activeSelf);
 
             Get<Button>(board, "_collapseButton").onClick.Invoke();
@@ -480,7 +480,7 @@ namespace SyleRio.Tests
             dash = EndUserDashboard();
             RunUntilIdle();
             Assert.Equal("year", PeriodTabs(dash.Home_Leaderboard).Tabs[PeriodTabs(dash.Home_Leaderboard).GetSelectedIndex()].name);
-            Assert.Equal("Eve U.", Text(Get<LeaderboardRow[]>(dash.Home_Leaderboard, "_leaderboardRows")[0], "_user"));
+            Assert.Equal("Eve U.", SceneBuilder.Text(Get<LeaderboardRow[]>(dash.Home_Leaderboard, "_leaderboardRows")[0], "_user"));
         }
 
         private static TabActionManager PeriodTabs(Leaderboard board)
@@ -512,12 +512,12 @@ namespace SyleRio.Tests
             SyleRio.WeeklyGoal.WeeklyGoal goal = WeeklyGoalScreen();
             FrameLoop.Run(1);
 
-            Assert.Equal("<color=#3266B7>1</color> / 3", Text(goal, "_progressHeaderText"));
+            Assert.Equal("<color=#3266B7>1</color> / 3", SceneBuilder.Text(goal, "_progressHeaderText"));
             Assert.Equal(1 / 3f, Get<Image>(goal, "_progressMeter").fillAmount, 3);
-            Assert.Equal("Keep at it!\nYou are nearly at your training goal!", Text(goal, "_progressDescription"));
-            Assert.Equal("1", Text(goal, "_streakText"));
+            Assert.Equal("Keep at it!\nYou are nearly at your training goal!", SceneBuilder.Text(goal, "_progressDescription"));
+            Assert.Equal("1", SceneBuilder.Text(goal, "_streakText"));
             Assert.False(Get<GameObject>(goal, "_streakFrozenBody").activeSelf);
-            Assert.Equal("Congratulations, you are off to a great start! Keep it up!", Text(goal, "_streakDescription"));
+            Assert.Equal("Congratulations, you are off to a great start! Keep it up!", SceneBuilder.Text(goal, "_streakDescription"));
             Assert.Equal("progress", Get<Image>(goal, "_progressHeaderIcon").sprite.name);
 
             Get<Toggle>(goal, "_toggle").isOn = true;
@@ -525,8 +525,8 @@ namespace SyleRio.Tests
             RunUntilIdle();
 
             Assert.Equal(6, Server.Store.FindUserByEmail(EndUser).WeeklyGoalTotal);
-            Assert.Equal("<color=#3266B7>1</color> / 6", Text(goal, "_progressMeterText"));
-            Assert.Equal("Great start!\nKeep training to stay on track and meet this week's goal!", Text(goal, "_progressDescription"));
+            Assert.Equal("<color=#3266B7>1</color> / 6", SceneBuilder.Text(goal, "_progressMeterText"));
+            Assert.Equal("Great start!\nKeep training to stay on track and meet this week's goal!", SceneBuilder.Text(goal, "_progressDescription"));
             Assert.False(Get<Toggle>(goal, "_toggle").isOn);
             AssertNoException();
         }
@@ -545,17 +545,17 @@ namespace SyleRio.Tests
             Login(EndUser);
             SyleRio.WeeklyGoal.WeeklyGoal goal = WeeklyGoalScreen();
             FrameLoop.Run(1);
-            Assert.Equal("0", Text(goal, "_streakText"));
+            Assert.Equal("0", SceneBuilder.Text(goal, "_streakText"));
 
             Get<SyleRio.WeeklyGoal.WeeklyGoalOption>(goal, "_optionCasual").Button.onClick.Invoke();
             RunUntilIdle();
-            Assert.Equal("1", Text(goal, "_streakText"));
-            Assert.Equal("Great work!\nYou have achieved your weekly goal!", Text(goal, "_progressDescription"));
+            Assert.Equal("1", SceneBuilder.Text(goal, "_streakText"));
+            Assert.Equal("Great work!\nYou have achieved your weekly goal!", SceneBuilder.Text(goal, "_progressDescription"));
             Assert.Equal("done", Get<Image>(goal, "_progressHeaderIcon").sprite.name);
 
             Get<SyleRio.WeeklyGoal.WeeklyGoalOption>(goal, "_optionDetermined").Button.onClick.Invoke();
             RunUntilIdle();
-            Assert.Equal("0", Text(goal, "_streakText"));
+            Assert.Equal("0", SceneBuilder.Text(goal, "_streakText"));
             Assert.Equal(10, Server.Store.FindUserByEmail(EndUser).WeeklyGoalTotal);
         }
 
@@ -576,7 +576,7 @@ namespace SyleRio.Tests
             RunUntilIdle();
 
             Assert.True(Get<GameObject>(goal, "_mainGoalHeader").activeSelf && !Get<GameObject>(goal, "_initialGoalHeader").activeSelf);
-            Assert.Equal("Get started on your weekly training goal!", Text(goal, "_progressDescription"));
+            Assert.Equal("Get started on your weekly training goal!", SceneBuilder.Text(goal, "_progressDescription"));
             Assert.Equal(3, Server.Store.FindUserByEmail(EndUser).WeeklyGoalTotal);
         }
 
@@ -917,8 +917,8 @@ namespace SyleRio.Tests
                 }
                 g.Graph.GetComponent<RectTransform>().sizeDelta = new Vector2(900, 400);
                 Transform point = Container(g.UserPointsContainer, "UserPoint");
-                Child<Image>(point, "Background");
-                Child<TextMeshProUGUI>(point, "Label");
+                SceneBuilder.Child<Image>(point, "Background");
+                SceneBuilder.Child<TextMeshProUGUI>(point, "Label");
                 g.SelectedUsersLegend.text = "Users: %1% to %2%";
                 g.AllGroupsLegend.text = "All groups: %1% to %2%";
                 g.UserPointsSelectedColor = new Color(1f, 0.8f, 0.2f);
@@ -1208,7 +1208,7 @@ namespace SyleRio.Tests
             {
                 TabSelector tabs = d.Pages_TabSelector;
                 tabs.TabGameObjects = new[] { "UpdateProfile", "Home", "Billing", "Help", "FamilyAccount", "IndividualStats", "OpenTraining", "Coach", "LiteHome", "LiteHelp" }
-                    .Select(n => Child<RectTransform>(tabs, n).gameObject).ToArray();
+                    .Select(n => SceneBuilder.Child<RectTransform>(tabs, n).gameObject).ToArray();
                 Replace(d, "Home_PopulateGraph", graph);
                 DashboardModeEnduser mode = SceneBuilder.Screen<DashboardModeEnduser>(m =>
                 {
@@ -1223,14 +1223,14 @@ namespace SyleRio.Tests
                     carousel.gameObject.AddComponent<HorizontalLayoutGroup>();
                     Transform slide = Container(carousel.transform, "Slide");
                     slide.gameObject.AddComponent<Canvas>();
-                    Child<TextMeshProUGUI>(slide, "Title");
-                    Child<TextMeshProUGUI>(slide, "SubTitle");
-                    Child<TextMeshProUGUI>(Child<RectTransform>(Child<RectTransform>(Child<Slider>(slide, "Slider"), "SliderMask"), "Overlay"), "Text");
+                    SceneBuilder.Child<TextMeshProUGUI>(slide, "Title");
+                    SceneBuilder.Child<TextMeshProUGUI>(slide, "SubTitle");
+                    SceneBuilder.Child<TextMeshProUGUI>(SceneBuilder.Child<RectTransform>(SceneBuilder.Child<RectTransform>(SceneBuilder.Child<Slider>(slide, "Slider"), "SliderMask"), "Overlay"), "Text");
                 }
                 Transform square = Container(d.Help_HelpSquares.ContentParent, "Square");
-                Child<Image>(square, "Icon");
-                Child<TextMeshProUGUI>(square, "Text");
-                Child<Button>(square, "Button");
+                SceneBuilder.Child<Image>(square, "Icon");
+                SceneBuilder.Child<TextMeshProUGUI>(square, "Text");
+                SceneBuilder.Child<Button>(square, "Button");
                 Leaderboard(d.Home_Leaderboard);
                 d.DashboardMode = mode;
                 graph.DashboardMode = mode;
@@ -1250,11 +1250,11 @@ namespace SyleRio.Tests
                 GraphChart chart = g.gameObject.AddComponent<GraphChart>();
                 chart.DataSource.AddCategory("Baseline0", Material("Line0"), 2, new MaterialTiling(), Material("Fill0"), false, Material("Point0"), 20);
                 chart.DataSource.AddCategory("Baseline1", Material("Line1"), 2, new MaterialTiling(), Material("Fill1"), false, Material("Point1"), 20);
-                Child<RectTransform>(g.HighlightedPointTemplate.transform, "Circle");
+                SceneBuilder.Child<RectTransform>(g.HighlightedPointTemplate.transform, "Circle");
                 SceneBuilder.Set(g.HighlightSelector, "_categoryContents", new[] { "Targets", "Exercise", "Phase" }.Select(n =>
                 {
-                    Transform column = Child<RectTransform>(g.HighlightSelector, n);
-                    Child<TextMeshProUGUI>(Child<Button>(column, "Item"), "Label");
+                    Transform column = SceneBuilder.Child<RectTransform>(g.HighlightSelector, n);
+                    SceneBuilder.Child<TextMeshProUGUI>(SceneBuilder.Child<Button>(column, "Item"), "Label");
                     return column;
                 }).ToArray());
                 LinkAll(g, g);
@@ -1282,8 +1282,8 @@ namespace SyleRio.Tests
                 manager.Tabs = items.Cast<object>().Select(t => (TabActionItem)keyType.GetField("TabItem").GetValue(t)).ToArray();
                 return items;
             };
-            SceneBuilder.Set(board, "_typeTabs", tabs(Child<TabActionManager>(board, "TypeTabs"), new[] { "performance", "frequency", "improvement" }));
-            SceneBuilder.Set(board, "_periodTabs", tabs(Child<TabActionManager>(board, "PeriodTabs"), new[] { "week", "month", "year", "alltime" }));
+            SceneBuilder.Set(board, "_typeTabs", tabs(SceneBuilder.Child<TabActionManager>(board, "TypeTabs"), new[] { "performance", "frequency", "improvement" }));
+            SceneBuilder.Set(board, "_periodTabs", tabs(SceneBuilder.Child<TabActionManager>(board, "PeriodTabs"), new[] { "week", "month", "year", "alltime" }));
             SceneBuilder.Set(board, "_leaderboardRows", Enumerable.Range(0, 5).Select(i => SceneBuilder.Screen<LeaderboardRow>(null, Get<GameObject>(board, "_table").transform)).ToArray());
         }
 
@@ -1297,7 +1297,7 @@ namespace SyleRio.Tests
             {
                 part.SetParent(list.parent, false);
             }
-            return Child<RectTransform>(list, templateName);
+            return SceneBuilder.Child<RectTransform>(list, templateName);
         }
 
         /// <summary>
@@ -1335,13 +1335,13 @@ namespace SyleRio.Tests
                 Transform row = Container(g.UsersListContainer, "Row");
                 row.gameObject.AddComponent<TextMeshProUGUI>();
                 row.gameObject.AddComponent<HoverEvents>();
-                Child<Toggle>(row, "EyeIcon");
-                Child<Button>(row, "StatsIcon");
+                SceneBuilder.Child<Toggle>(row, "EyeIcon");
+                SceneBuilder.Child<Button>(row, "StatsIcon");
                 SortButtons(g.DropdownSortUsersWrapper, "TitleText");
-                Transform header = Child<RectTransform>(g, "UsersHeader");
-                Child<Toggle>(header, "All");
+                Transform header = SceneBuilder.Child<RectTransform>(g, "UsersHeader");
+                SceneBuilder.Child<Toggle>(header, "All");
                 g.UsersTitle.transform.SetParent(header, false);
-                Child<Toggle>(g.UsersSubtitle, "Average");
+                SceneBuilder.Child<Toggle>(g.UsersSubtitle, "Average");
                 setup(g);
             });
         }
@@ -1356,7 +1356,7 @@ namespace SyleRio.Tests
             Toggles(filters.AgeToggleGroup, "All", "<16", "16-18", "19-21", "22-35", "35-65", ">65");
             Toggles(filters.TimeFilterToggleGroup, "All time", "This week", "Last two weeks", "This month", "Custom time period");
             Toggles(filters.OrgDataToggleGroup, "All groups");
-            Transform custom = Child<RectTransform>(filters, "CustomDates");
+            Transform custom = SceneBuilder.Child<RectTransform>(filters, "CustomDates");
             filters.CalendarFromInput.transform.SetParent(custom, false);
             filters.CalendarToInput.transform.SetParent(custom, false);
             filters.gameObject.SetActive(false);
@@ -1366,8 +1366,8 @@ namespace SyleRio.Tests
         {
             foreach (string label in labels)
             {
-                Toggle toggle = Child<Toggle>(group, label);
-                Child<Text>(toggle, "Label").text = label;
+                Toggle toggle = SceneBuilder.Child<Toggle>(group, label);
+                SceneBuilder.Child<Text>(toggle, "Label").text = label;
                 toggle.isOn = label == labels[0];
                 toggle.group = group;
             }
@@ -1393,7 +1393,7 @@ namespace SyleRio.Tests
             chip.gameObject.AddComponent<Button>();
             Transform option = Container(users.AutoCompleteWrapper, "Option");
             option.gameObject.AddComponent<TextMeshProUGUI>();
-            Child<Button>(option, "Button");
+            SceneBuilder.Child<Button>(option, "Button");
             SortButtons(users.DropdownSortUsersWrapper, null);
             users.gameObject.SetActive(false);
         }
@@ -1405,15 +1405,15 @@ namespace SyleRio.Tests
         private static void SortButtons(Transform wrapper, string labelName)
         {
             Transform parent = wrapper.parent;
-            Transform dropdown = labelName == null ? Child<TextMeshProUGUI>(parent, "Sort").transform : Child<RectTransform>(parent, "Sort");
+            Transform dropdown = labelName == null ? SceneBuilder.Child<TextMeshProUGUI>(parent, "Sort").transform : SceneBuilder.Child<RectTransform>(parent, "Sort");
             wrapper.SetParent(dropdown, false);
             if (labelName != null)
             {
-                Child<TextMeshProUGUI>(dropdown, labelName);
+                SceneBuilder.Child<TextMeshProUGUI>(dropdown, labelName);
             }
             foreach (string sort in new[] { "Open", "HighToLow", "LowToHigh", "AToZ", "ZToA" })
             {
-                Child<Button>(wrapper, sort);
+                SceneBuilder.Child<Button>(wrapper, sort);
             }
         }
 
@@ -1438,9 +1438,9 @@ namespace SyleRio.Tests
                 GameObject chooser = Get<GameObject>(c, "_selectSessionTooltip");
                 foreach (string part in new[] { "Title", "Close", "Separator" })
                 {
-                    Child<RectTransform>(chooser.transform, part);
+                    SceneBuilder.Child<RectTransform>(chooser.transform, part);
                 }
-                Child<TextMeshProUGUI>(Child<Button>(chooser.transform, "Item"), "Label");
+                SceneBuilder.Child<TextMeshProUGUI>(SceneBuilder.Child<Button>(chooser.transform, "Item"), "Label");
             });
         }
 
@@ -1460,7 +1460,7 @@ namespace SyleRio.Tests
                 SceneBuilder.Set(s, "_trialSuccessMeters", Enumerable.Range(0, 3).Select(i => SceneBuilder.Screen<TrialSuccessMeter>(m =>
                 {
                     Slider slider = Get<Slider>(m, "_slider");
-                    slider.fillRect = Child<Image>(slider, "Fill").rectTransform;
+                    slider.fillRect = SceneBuilder.Child<Image>(slider, "Fill").rectTransform;
                 }, s.transform)).ToArray());
                 SceneBuilder.Screen<IndividualStatsQuestionnaireBlock>(null, Get<Transform>(s, "_questionnaireBlockContainer")).gameObject.SetActive(false);
                 Radar(Get<CustomRadarGraph>(s, "_radarGraph"));
@@ -1498,12 +1498,12 @@ namespace SyleRio.Tests
                 Replace(tooltip, "PopulateGraph", dash.Home_PopulateGraph);
                 Replace(tooltip, "Graph", chart);
                 Replace(tooltip, "TrainerCommentManager", m);
-                TabActionManager tabs = Child<TabActionManager>(tooltip, "Tabs");
+                TabActionManager tabs = SceneBuilder.Child<TabActionManager>(tooltip, "Tabs");
                 tooltip.TabSectionItems = new[] { "Questionnaire", "UserComment", "Info", "TrainerComment" }.Select(n => new SessionTooltip.TabSectionItem
                 {
                     TabItem = SceneBuilder.Screen<TabActionItem>(null, tabs.transform),
-                    Section = Child<RectTransform>(tooltip, n).gameObject,
-                    ScrollRect = Child<ScrollRect>(tooltip, n + "Scroll"),
+                    Section = SceneBuilder.Child<RectTransform>(tooltip, n).gameObject,
+                    ScrollRect = SceneBuilder.Child<ScrollRect>(tooltip, n + "Scroll"),
                 }).ToArray();
                 tabs.Tabs = tooltip.TabSectionItems.Select(t => t.TabItem).ToArray();
             }, dash.transform);
@@ -1551,8 +1551,8 @@ namespace SyleRio.Tests
             for (int i = 0; i < fields.Length; i++)
             {
                 object point = Activator.CreateInstance(pointType);
-                Slider slider = Child<Slider>(radar, fields[i]);
-                slider.handleRect = Child<RectTransform>(slider, "Handle");
+                Slider slider = SceneBuilder.Child<Slider>(radar, fields[i]);
+                slider.handleRect = SceneBuilder.Child<RectTransform>(slider, "Handle");
                 slider.handleRect.gameObject.AddComponent<SyleRio.Tooltip.TooltipHoverItem>();
                 pointType.GetField("FieldName").SetValue(point, fields[i]);
                 pointType.GetField("Slider").SetValue(point, slider);
@@ -1570,7 +1570,7 @@ namespace SyleRio.Tests
             GraphChart graph = chart.gameObject.AddComponent<GraphChart>();
             graph.DataSource.AddCategory("ResponseTime", null, 2, new MaterialTiling(),  null, false, Material("Point"), 10);
             graph.DataSource.AddCategory("ResponseTimeFiltered", null, 0, new MaterialTiling(),  null, false, Material("Point"), 12);
-            Child<GraphHighlight>(Get<Transform>(chart, "HighlightLinesParent"), "Highlight").Value = Child<TextMeshProUGUI>(chart, "Value");
+            SceneBuilder.Child<GraphHighlight>(Get<Transform>(chart, "HighlightLinesParent"), "Highlight").Value = SceneBuilder.Child<TextMeshProUGUI>(chart, "Value");
         }
 
         // ---- Past sessions, as the server holds them ----
@@ -1669,10 +1669,6 @@ namespace SyleRio.Tests
             return data.Where((p, i) => !curve || i % 3 == 0).Select(p => (float)Math.Round(p.y, 3)).ToArray();
         }
 
-        private static string Text(object target, string field)
-        {
-            return Get<TMP_Text>(target, field).text;
-        }
 
         private static T Get<T>(object target, string field)
         {
@@ -1698,13 +1694,6 @@ namespace SyleRio.Tests
         private static Material Material(string name)
         {
             return new Material(Shader.Find("UI/Default")) { name = name };
-        }
-
-        private static T Child<T>(Component parent, string name) where T : Component
-        {
-            GameObject child = new GameObject(name, typeof(RectTransform));
-            child.transform.SetParent(parent.transform, false);
-            return child.GetComponent<T>() ?? child.AddComponent<T>();
         }
     }
 }

@@ -253,7 +253,7 @@ namespace SyleRio.Tests
         private static void NumberField(InputFieldNumber field, NumberType type)
         {
             field.SetNumberType(type);
-            field.Answer.textComponent = Child<TextMeshProUGUI>(field.Answer.transform, "Text");
+            field.Answer.textComponent = SceneBuilder.Child<TextMeshProUGUI>(field.Answer.transform, "Text");
             field.Answer.onEndEdit.AddListener(_ => field.UpdateValue());
         }
 
@@ -263,12 +263,6 @@ namespace SyleRio.Tests
             field.Answer.onEndEdit.Invoke(text);
         }
 
-        private static T Child<T>(Transform parent, string name) where T : Component
-        {
-            GameObject child = new GameObject(name, typeof(RectTransform));
-            child.transform.SetParent(parent, false);
-            return child.AddComponent<T>();
-        }
 
         /// <summary>
         /// The warm-up settings popup with its session toggles and number fields.
@@ -282,7 +276,7 @@ namespace SyleRio.Tests
                 ToggleGroup group = SceneBuilder.Get<ToggleGroup>(popup, "_toggleSessionsGroup");
                 foreach (string name in new[] { "Core", "Dynamic", "Optic Flow", "Selective", "Distribute" })
                 {
-                    Toggle toggle = Child<Toggle>(group.transform, name);
+                    Toggle toggle = SceneBuilder.Child<Toggle>(group.transform, name);
                     toggle.group = group;
                     toggle.isOn = name == "Core";
                     toggle.onValueChanged.AddListener(popup.OnSessionToggleChanged);
@@ -1029,7 +1023,7 @@ namespace SyleRio.Tests
                 SceneBuilder.Set(ntta, "correctAnswerColor", new Color(0f, 1f, 0f));
                 SceneBuilder.Set(ntta, "wrongAnswerColor", new Color(1f, 0f, 0f));
                 // The continue button sits in the popup's button row.
-                SceneBuilder.Get<Button>(ntta, "uiContinueButton").transform.SetParent(Child<RectTransform>(ntta.transform, "Buttons"), false);
+                SceneBuilder.Get<Button>(ntta, "uiContinueButton").transform.SetParent(SceneBuilder.Child<RectTransform>(ntta.transform, "Buttons"), false);
                 EADSection section = ntta.gameObject.AddComponent<EADSection>();
                 SceneBuilder.Set(section, "_questionContainer", SceneBuilder.Get<GameObject>(ntta, "uiAnswerWrapper").transform);
                 SceneBuilder.Set(section, "_eadQuestionSelect", select.gameObject);
@@ -1169,11 +1163,11 @@ namespace SyleRio.Tests
                 foreach ((string title, int targets) in new[] { ("Core", 4), ("Dynamic", 3) })
                 {
                     // The option prefab: background, title, icon and description, in that order.
-                    Toggle toggle = Child<Toggle>(group.transform, title);
-                    Child<Image>(toggle.transform, "Background");
-                    Child<Text>(toggle.transform, "Title");
-                    Child<Image>(toggle.transform, "Icon").sprite = Resources.Load<Sprite>("Sprites/LoadedIcons/Normal/" + title.ToLower());
-                    Child<Text>(toggle.transform, "Description");
+                    Toggle toggle = SceneBuilder.Child<Toggle>(group.transform, title);
+                    SceneBuilder.Child<Image>(toggle.transform, "Background");
+                    SceneBuilder.Child<Text>(toggle.transform, "Title");
+                    SceneBuilder.Child<Image>(toggle.transform, "Icon").sprite = Resources.Load<Sprite>("Sprites/LoadedIcons/Normal/" + title.ToLower());
+                    SceneBuilder.Child<Text>(toggle.transform, "Description");
                     toggle.group = group;
                     toggle.onValueChanged.AddListener(_ => ui.ToggleValueChanged());
                     ButtonEventHandler exercise = toggle.gameObject.AddComponent<ButtonEventHandler>();
@@ -1224,8 +1218,8 @@ namespace SyleRio.Tests
             item.transform.SetParent(parent, false);
             item.AddComponent<HoverStyling>().GraphicsToTransition = new HoverStyling.GraphicStyling[0];
             ToggleHoverStyling toggle = item.AddComponent<ToggleHoverStyling>();
-            SceneBuilder.Set(toggle, "_label", Child<TextMeshProUGUI>(item.transform, "Label"));
-            SceneBuilder.Set(toggle, "_tooltip", Child<SyleRio.Tooltip.TooltipHoverItem>(item.transform, "Tooltip"));
+            SceneBuilder.Set(toggle, "_label", SceneBuilder.Child<TextMeshProUGUI>(item.transform, "Label"));
+            SceneBuilder.Set(toggle, "_tooltip", SceneBuilder.Child<SyleRio.Tooltip.TooltipHoverItem>(item.transform, "Tooltip"));
             toggle.group = group;
             item.SetActive(true);
             return toggle;
@@ -1237,13 +1231,13 @@ namespace SyleRio.Tests
         /// </summary>
         private static LabelInputField RadioField(Transform parent, string name)
         {
-            LabelInputField field = Child<LabelInputField>(parent, name);
-            InputFieldRadioInt radio = Child<InputFieldRadioInt>(field.transform, "Radio");
-            Transform options = Child<RectTransform>(radio.transform, "Options");
-            HoverToggle(options, "Option", Child<ToggleGroup>(radio.transform, "Group"));
+            LabelInputField field = SceneBuilder.Child<LabelInputField>(parent, name);
+            InputFieldRadioInt radio = SceneBuilder.Child<InputFieldRadioInt>(field.transform, "Radio");
+            Transform options = SceneBuilder.Child<RectTransform>(radio.transform, "Options");
+            HoverToggle(options, "Option", SceneBuilder.Child<ToggleGroup>(radio.transform, "Group"));
             SceneBuilder.Set(radio, "_container", options);
             SceneBuilder.Set(field, "_inputField", radio);
-            SceneBuilder.Set(field, "_label", Child<TextMeshProUGUI>(field.transform, "Label"));
+            SceneBuilder.Set(field, "_label", SceneBuilder.Child<TextMeshProUGUI>(field.transform, "Label"));
             return field;
         }
 
@@ -1279,18 +1273,18 @@ namespace SyleRio.Tests
                 SceneBuilder.Set(screen, "_exerciseInputField", inputs);
 
                 Transform exercises = SceneBuilder.Get<Transform>(screen, "_exerciseContainer");
-                ToggleGroup exerciseGroup = Child<ToggleGroup>(screen.transform, "ExerciseGroup");
+                ToggleGroup exerciseGroup = SceneBuilder.Child<ToggleGroup>(screen.transform, "ExerciseGroup");
                 SceneBuilder.Set(screen, "_exerciseItem", HoverToggle(exercises, "Exercise", exerciseGroup).gameObject);
                 Replace(screen, "_standaloneAssessment", HoverToggle(screen.transform, "Standalone Assessment", exerciseGroup));
 
                 ToggleGroup dualTasks = SceneBuilder.Get<ToggleGroup>(screen, "_dualTaskToggleGroup");
-                DualTaskRow row = Child<DualTaskRow>(screen.transform, "DualTaskRow");
+                DualTaskRow row = SceneBuilder.Child<DualTaskRow>(screen.transform, "DualTaskRow");
                 row.FirstToggle = HoverToggle(row.transform, "First", dualTasks);
                 row.SecondToggle = HoverToggle(row.transform, "Second", dualTasks);
-                row.Spacing = Child<RectTransform>(row.transform, "Spacing").gameObject;
+                row.Spacing = SceneBuilder.Child<RectTransform>(row.transform, "Spacing").gameObject;
                 SceneBuilder.Set(screen, "_dualTaskDoubleItemRow", row.gameObject);
                 ToggleHoverStyling custom = HoverToggle(screen.transform, "Custom", dualTasks);
-                Child<TMP_SelectionCaret>(custom.transform, "Caret");
+                SceneBuilder.Child<TMP_SelectionCaret>(custom.transform, "Caret");
                 Replace(screen, "_dualTaskCustomToggle", custom);
 
                 Replace(screen, "_targetInputfield", RadioField(screen.transform, "Targets"));
