@@ -196,11 +196,12 @@ public class APIUtils
 
         watch.Stop();
 
-        // Responses from before a logout or re-login invoke no callbacks and are not removed from
+        // Responses from before a logout or re-login invoke no callbacks but still leave
         // RunningAPICallsDict.
         if (dataManager != null && initialLoginCount != dataManager.LoginCount)
         {
             Debug.Log("[" + endPoint + "]: User logged out. Ignoring API callback");
+            RunningAPICallsDict.Remove(currentCallId);
         }
         else if (!dontHandleResponse)
         {

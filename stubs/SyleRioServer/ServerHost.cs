@@ -1,8 +1,10 @@
 // Stands in for the SyleRio web service's host: builds the minimal API over the store, for the program and for tests.
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -22,6 +24,12 @@ namespace SyleRioServer
         public WebApplication App;
         public Store Store;
         public string Url;
+
+        /// <summary>
+        /// Paths (matched at their end) whose next request is answered only after the given time,
+        /// as a slow web service answers; the delay is used up by that request.
+        /// </summary>
+        public readonly ConcurrentDictionary<string, TimeSpan> SlowNextAnswer = new ConcurrentDictionary<string, TimeSpan>();
 
         /// <summary>
         /// Starts the server with command-line arguments (--urls http://127.0.0.1:port) and the
@@ -58,12 +66,21 @@ namespace SyleRioServer
             builder.Services.AddSingleton(store);
 
             WebApplication app = builder.Build();
+            ServerHost host = new ServerHost { App = app, Store = store };
+            app.Use(async (ctx, next) =>
+            {
+                string path = host.SlowNextAnswer.Keys.FirstOrDefault(p => ctx.Request.Path.Value.EndsWith(p, StringComparison.Ordinal));
+                if (path != null && host.SlowNextAnswer.TryRemove(path, out TimeSpan delay))
+                {
+                    await Task.Delay(delay);
+                }
+                await next();
+            });
             app.Use(Json.BufferBody);
             Auth.Map(app);
             MapAll(app);
             app.Start();
 
-            ServerHost host = new ServerHost { App = app, Store = store };
             IServerAddressesFeature addresses = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>();
             host.Url = addresses?.Addresses.FirstOrDefault() ?? url;
             return host;

@@ -49,5 +49,24 @@ namespace SyleRio.Tests
             Assert.Equal("The e-mail or password is incorrect.", error.text);
             Assert.Equal("LoginScene", SceneManager.GetActiveScene().name);
         }
+
+        [Fact]
+        public void J8_LoggedOutDuringASlowAnswerTheNextLoginStillReachesTheDashboard()
+        {
+            DataManager dataManager = Login("admin@example.com");
+            Server.SlowNextAnswer["/Account/GetUserPrograms"] = System.TimeSpan.FromSeconds(2.5);
+            SceneBuilder.Screen<OrgMyTraining>().UpdateProgramQueue();
+            Assert.True(FrameLoop.RunUntil(() => APIUtils.RunningAPICallsDict.ContainsValue("Account/GetUserPrograms"), 10));
+
+            // The login screen the logout opens types the same e-mail and password again at once.
+            new GameObject("LogoutHelper").AddComponent<LogoutHelper>().Logout();
+            Assert.True(FrameLoop.RunUntil(() => dataManager.LoginCount == 2, 10));
+
+            Assert.True(FrameLoop.RunUntil(() => SceneManager.GetActiveScene().name == "OrganizationDashBoardScene", 10), SceneManager.GetActiveScene().name);
+            Assert.Contains("[Account/GetUserPrograms]: User logged out", EngineLog);
+            Assert.Equal("admin@example.com", dataManager.AllUserInfo.Data.sEmail);
+            Assert.NotNull(dataManager.OrganizationInfo);
+            Assert.Equal(0, APIUtils.RunningAPICalls);
+        }
     }
 }
