@@ -567,6 +567,9 @@ public class SessionsGraph: StatsGraph {
             if(selectedUser >= userPoints.Count) {
                 selectedUser = userPoints.Count - 1;
             }
+            // The selected row is mapped to the user's position in the response by id, because
+            // userPoints follows response order.
+            int selectedUserPoints = System.Array.FindIndex(sessionsDataResponse.Data.Users, e => e.sVelvoLioUserId == RenderedUsers[selectedUser].sVelvoLioUserId);
             float pointMargin = 0.4f;
 
             Graph.MouseToClient(out double realX, out double realY);
@@ -575,10 +578,10 @@ public class SessionsGraph: StatsGraph {
             // sessions, and to the current Y range.
             if(realX >= Graph.HorizontalScrolling && realX <= Graph.HorizontalScrolling + maxX.y && realY >= maxY.x && realY <= maxY.y) {
                 int newHover = -1;
-                for(int i = 0; i < userPoints[selectedUser].Count; i++) {
+                for(int i = 0; i < userPoints[selectedUserPoints].Count; i++) {
                     // A point counts as hovered when the cursor is within 0.4 units of it on both
                     // axes. The first match along the line wins.
-                    if(ArePointsClose((float)realX, i+1, pointMargin) && ArePointsClose((float)realY, userPoints[selectedUser][i].Score, pointMargin)) {
+                    if(ArePointsClose((float)realX, i+1, pointMargin) && ArePointsClose((float)realY, userPoints[selectedUserPoints][i].Score, pointMargin)) {
                         newHover = i+1;
                         break;
                     }
@@ -589,9 +592,9 @@ public class SessionsGraph: StatsGraph {
                 if(newHover != pointHover) {
                     if(newHover > -1) {
                         Vector3 dataPos;
-                        Graph.PointToWorldSpace(out dataPos, newHover, userPoints[selectedUser][newHover - 1].Score);
+                        Graph.PointToWorldSpace(out dataPos, newHover, userPoints[selectedUserPoints][newHover - 1].Score);
                         tooltip.gameObject.transform.position = dataPos;
-                        tooltip.FillTooltip(userPoints[selectedUser][newHover - 1]);
+                        tooltip.FillTooltip(userPoints[selectedUserPoints][newHover - 1]);
                         tooltip.gameObject.SetActive(true);
 
                         SelectedPointCircle.transform.position = dataPos;

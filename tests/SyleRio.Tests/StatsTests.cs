@@ -823,6 +823,31 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J112_HoveringTheSelectedUsersPointsShowsHerScoresWhereverTheListPutsHer()
+        {
+            OrgWithUsers();
+            PastSession("bob@example.com", 0.5f, 0, Trial(true, 4, 0.5, 0.8f));
+            Login(Admin);
+            SessionsGraph graph = SessionsWidget();
+            StatsLock(graph, false);
+            RunUntilIdle();
+            // High to low lists Cara second; the response, and so the lines, hold her third.
+            Assert.Equal("Cara", graph.RenderedUsers[1].FirstName);
+            Assert.Equal(new[] { 0.8f, 1.3f }, Points(graph.Graph, "User3"));
+
+            graph.UsersListContainer.GetChild(2).GetComponent<HoverEvents>().PointerClick.Invoke();
+            string[] scores = { "0.80", "1.30" };
+            for (int session = 1; session <= 2; session++)
+            {
+                graph.Graph.PointToWorldSpace(out Vector3 point, session, double.Parse(scores[session - 1], System.Globalization.CultureInfo.InvariantCulture));
+                Input.SetMousePosition(point);
+                FrameLoop.Run(2);
+                Assert.True(graph.tooltip.gameObject.activeSelf);
+                Assert.Equal("Score:  <b>" + scores[session - 1], graph.tooltip.Score.text);
+            }
+        }
+
+        [Fact]
         public void J112_BeyondTheNormativeTableTheBandsFollowItsLogarithmicTrend()
         {
             OrgWithUsers();
