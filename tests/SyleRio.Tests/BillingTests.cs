@@ -250,8 +250,10 @@ namespace SyleRio.Tests
             Assert.Equal("Shipping Address", popup.Addr_Title.text);
             Assert.Equal(("Canada", "Quebec"), (Shown(popup.Addr_Country), Shown(popup.Addr_State)));
             popup.Addr_SameAs.isOn = false;
+            Assert.Equal((249, 13), (popup.Addr_Country.options.Count, popup.Addr_State.options.Count));
             popup.Addr_Country.value = 1;
-            popup.Addr_State.value = 1;
+            Assert.Equal(51, popup.Addr_State.options.Count);
+            popup.Addr_State.value = popup.Addr_State.options.FindIndex(o => o.text == "New York");
             popup.Addr_Line1.text = "5 Broadway";
             popup.Addr_City.text = "New York";
             popup.Addr_PostalCode.text = "10004";
@@ -318,6 +320,7 @@ namespace SyleRio.Tests
             Assert.Equal("United States", Utils.CountryHelper.GetCountryByCode("US").CountryName);
             Assert.Equal("New York", Utils.CountryHelper.GetUSStateByCode("NY").StateName);
             Assert.Equal("Quebec", Utils.CountryHelper.GetCAStateByCode("QC").StateName);
+            Assert.Equal(("Germany", "Florida", "Alberta"), (Utils.CountryHelper.GetCountryByCode("DE").CountryName, Utils.CountryHelper.GetUSStateByCode("FL").StateName, Utils.CountryHelper.GetCAStateByCode("AB").StateName));
             Assert.Null(Utils.CountryHelper.GetCountryByCode("us"));
             Assert.Null(Utils.CountryHelper.GetCAStateByCode("NY"));
         }
