@@ -215,6 +215,47 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J44_TwoDraggedGroupsAreSavedWithOneSessionEachAndPreviewAsTwoSessions()
+        {
+            ProgramCreationManager manager = OpenProgramsPage();
+            StoredNTp saved = SaveFocusPlanWithTwoDraggedGroups(manager);
+
+            Assert.Equal(new[] { 1, 1 }, Server.Store.PhasesOfProgram(saved)[2].Item.SessionGroups.Select(g => g.NumSessions));
+            manager.ShowPreviewProgram(manager.Data.NTp.Single(p => p.sTitle == "Focus Plan"));
+            PhaseSlot extra = PhaseSlots(manager.PreviewPhaseManager).Last();
+            Assert.Equal(new[] { "Extra", "[2 Sessions]" }, new[] { SceneBuilder.Text(extra, "_phaseName"), SceneBuilder.Text(extra, "_phaseDetail") });
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void J44_ADuplicateRenamedAndWithItsPhaseEditedLeavesTheOriginalsPhasesAsTheyWere()
+        {
+            ProgramCreationManager manager = OpenProgramsPage();
+            StoredNTp original = SaveFocusPlanWithTwoDraggedGroups(manager);
+            string[] originalPhases = original.Item.NTPPh.ToArray();
+
+            ProgramRow row = Rows(manager.ProgramList).Single(r => SceneBuilder.Text(r, "_nameText") == "Focus Plan");
+            SceneBuilder.Get<Button>(row, "_editButton").onClick.Invoke();
+            SceneBuilder.Get<Button>(manager.PopupEditProgram, "_duplicateButton").onClick.Invoke();
+            manager.ProgramName.text = "Focus Plan B";
+            PhaseSlot extra = PhaseSlots(manager.ProgramPhaseManager).Last();
+            SceneBuilder.Get<Button>(extra.GetComponentsInChildren<ProgramManager.SessionGroup>()[1], "_removeButton").onClick.Invoke();
+            SceneBuilder.Get<Button>(extra, "_editButton").onClick.Invoke();
+            PopupCreateEditPhase phasePopup = SceneBuilder.Get<PopupCreateEditPhase>(manager.ProgramPhaseManager, "_createEditPhasePopup");
+            phasePopup.NameInput.text = "Extra B";
+            phasePopup.SubmitButton.onClick.Invoke();
+            manager.SaveProgram();
+            RunUntilIdle();
+
+            StoredNTp copy = Server.Store.NTps.Single(p => p.Item.sTitle == "Focus Plan B");
+            Assert.Equal(("Extra B", 1), (Server.Store.PhasesOfProgram(copy)[2].Item.sTitle, Server.Store.PhasesOfProgram(copy)[2].Item.SessionGroups.Length));
+            Assert.Empty(copy.Item.NTPPh.Intersect(originalPhases));
+            Assert.Equal(originalPhases, original.Item.NTPPh);
+            Assert.Equal(("Extra", 2), (Server.Store.PhasesOfProgram(original)[2].Item.sTitle, Server.Store.PhasesOfProgram(original)[2].Item.SessionGroups.Length));
+            AssertNoExceptions();
+        }
+
+        [Fact]
         public void J44_TheWizardRefusesABadNameNoPurposeOrNoPhase()
         {
             ProgramCreationManager manager = OpenProgramsPage();
@@ -1303,6 +1344,29 @@ namespace SyleRio.Tests
         {
             return manager.PurposesGrid.OptionContainer.GetComponentsInChildren<Toggle>()
                 .Single(t => t.transform.Find("Title").GetComponent<TMP_Text>().text == title);
+        }
+
+        /// <summary>
+        /// Creates "Focus Plan" in the wizard, as the admin does: the default phases and a phase
+        /// "Extra" holding two dragged Quick Core groups; saved and returned from the store.
+        /// </summary>
+        private StoredNTp SaveFocusPlanWithTwoDraggedGroups(ProgramCreationManager manager)
+        {
+            SceneBuilder.Get<Button>(manager.ProgramList, "_createProgramButton").onClick.Invoke();
+            manager.ProgramName.text = "Focus Plan";
+            Purpose(manager, "Wellness").isOn = true;
+            manager.ValidateProgramNameAndPurpose();
+            SceneBuilder.Get<Button>(manager.ProgramPhaseManager, "_addPhaseButton").onClick.Invoke();
+            PopupCreateEditPhase phasePopup = SceneBuilder.Get<PopupCreateEditPhase>(manager.ProgramPhaseManager, "_createEditPhasePopup");
+            phasePopup.NameInput.text = "Extra";
+            phasePopup.SubmitButton.onClick.Invoke();
+            PhaseSlot extra = PhaseSlots(manager.ProgramPhaseManager).Last();
+            Drag(Pill(manager.ProgramDefaultSessionList, "Quick Core"), SceneBuilder.Get<AddSessionGroupSlot>(extra, "_sessionGroupSlot"));
+            Drag(Pill(manager.ProgramDefaultSessionList, "Quick Core"), SceneBuilder.Get<AddSessionGroupSlot>(extra, "_sessionGroupSlot"));
+            Assert.Equal("[2 Sessions]", SceneBuilder.Text(extra, "_phaseDetail"));
+            manager.SaveProgram();
+            RunUntilIdle();
+            return Server.Store.NTps.Single(p => p.Item.sTitle == "Focus Plan");
         }
 
         private void AddProgram(string instance, string title, string category, bool archived, string phase = "ph-core")

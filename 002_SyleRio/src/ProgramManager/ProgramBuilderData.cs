@@ -38,7 +38,10 @@ namespace ProgramManager
     public class NTPPhSG
     {
         public GetOrgProgramsResponseNTe[] Options;
-        public int NumSessions;
+        /// <summary>
+        /// A new group runs one session, as the edit view counts it.
+        /// </summary>
+        public int NumSessions = 1;
 
         /// <summary>
         /// "" means no questionnaire. They start as "" rather than null, because the slots look

@@ -240,8 +240,9 @@ namespace SyleRioServer.Endpoints
 
         /// <summary>
         /// Programs/NTp (PUT creates, POST &amp;instance= updates). NTPPh is the builder's JSON: its
-        /// phases with their session groups; a phase of the organisation named by Instance is
-        /// updated, any other becomes a new phase of the organisation.
+        /// phases with their session groups. On an update, a phase of the organisation named by
+        /// Instance is updated; any other phase, and every phase of a new program (a duplicate
+        /// sends its source's phases), becomes a new phase of the organisation.
         /// </summary>
         private static IResult SaveProgram(Caller c)
         {
@@ -281,7 +282,7 @@ namespace SyleRioServer.Endpoints
             List<string> phaseIds = new List<string>();
             foreach (ProgramManager.NTPPh phase in phases.Phases)
             {
-                StoredPhase stored = c.Store.FindPhase(phase.Instance);
+                StoredPhase stored = ntp == null ? null : c.Store.FindPhase(phase.Instance);
                 if (stored == null || stored.OrgId != c.User.OrgId)
                 {
                     stored = new StoredPhase { OrgId = c.User.OrgId, Item = new GetOrgProgramsResponseNTPPh { Instance = Store.NewId() } };
