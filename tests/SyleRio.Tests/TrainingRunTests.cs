@@ -291,6 +291,22 @@ namespace SyleRio.Tests
         }
 
         /// <summary>
+        /// The demo's closing popup, given to the exercise as the scene gives it.
+        /// </summary>
+        private static PostDemo BuildPostDemo(ExecuteProtocol protocol, GameObject popups)
+        {
+            PostDemo postDemo = SceneBuilder.Screen<PostDemo>(popup =>
+            {
+                popup.PopupParent = popups;
+                Replace(popup, "_executeProtocol", protocol);
+                SceneBuilder.Set(popup, "_exercise", protocol.gameObject);
+            }, popups.transform);
+            postDemo.gameObject.SetActive(false);
+            SceneBuilder.Set(protocol, "_postDemo", postDemo);
+            return postDemo;
+        }
+
+        /// <summary>
         /// The scene's popup canvas; it always holds its background fade beside the popups.
         /// </summary>
         private static GameObject Popups()
@@ -960,17 +976,8 @@ namespace SyleRio.Tests
                     Replace(popup, "_executeProtocol", p);
                     SceneBuilder.Set(popup, "_exercise", p.gameObject);
                 }, popups.transform);
-                postDemo = SceneBuilder.Screen<PostDemo>(popup =>
-                {
-                    popup.PopupParent = popups;
-                    Replace(popup, "_executeProtocol", p);
-                    SceneBuilder.Set(popup, "_exercise", p.gameObject);
-                }, popups.transform);
-                postDemo.gameObject.SetActive(false);
-                SceneBuilder.Set(p, "_postDemo", postDemo);
+                postDemo = BuildPostDemo(p, popups);
             }, isStarted: false);
-            bool isStarted = false;
-            postDemo.OnSubmit = () => isStarted = true;
             preDemo.ShowPopup();
 
             preDemo.SubmitButton.onClick.Invoke();
@@ -988,13 +995,33 @@ namespace SyleRio.Tests
             Assert.True(FrameLoop.RunUntil(() => postDemo.gameObject.activeInHierarchy, 30));
             Assert.Equal(1, protocol.CurrentTrialCount);
 
-            postDemo.SubmitButton.onClick.Invoke();
-            Assert.False(postDemo.gameObject.activeSelf);
-            Assert.True(isStarted);
-            Assert.Empty(Server.Store.Trials);
-
             postDemo.CancelFlow();
             Assert.True(FrameLoop.RunUntil(() => SceneManager.GetActiveScene().name == "EndUserDashBoardScene", 30));
+        }
+
+        [Fact]
+        public void J84_ReadyAfterTheDemoStartsTheProgramsSessionWhichIsStoredWhenPlayedToItsEnd()
+        {
+            PrepareSession(trials: 2, sceneType: TrainingSceneType.Demo);
+            PostDemo postDemo = null;
+            ExecuteProtocol demo = StartExercise(TrainingSceneType.Demo, p => postDemo = BuildPostDemo(p, Popups()));
+            Assert.True(FrameLoop.RunUntil(() => postDemo.gameObject.activeInHierarchy, 30));
+
+            postDemo.SubmitButton.onClick.Invoke();
+            FrameLoop.Step();
+            Assert.Equal(TrainingSceneType.Training, DataManager.TrainingSceneType);
+            Assert.True(demo == null, "the training scene was not loaded again");
+            Assert.Empty(Server.Store.Sessions);
+
+            // The training scene as it loads for the session, with the program's exercise that
+            // PrepareSession made the upcoming one, as the pre-session screen does.
+            ExecuteProtocol protocol = StartExercise(TrainingSceneType.Training, p => BuildAssessment(p));
+            RunSession(protocol);
+            RunUntilIdle();
+            Assert.True(protocol.IsAssessment);
+            SessionTrialData saved = Server.Store.Sessions.Single().Captured.Session;
+            Assert.True(saved.IsAssessment);
+            Assert.Equal(2, saved.iTrials);
         }
 
         /// <summary>

@@ -7,6 +7,7 @@ using System.Linq;
 using Recognissimo.Components;
 using SyleRio.Assessment;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 /// <summary>
@@ -215,6 +216,17 @@ public class ExecuteProtocol : MonoBehaviour
     private void Start()
     {
         LoadSettings();
+
+        // The demo's "begin the session" does what the intro's other choice does: the training
+        // scene is loaded again for the session of the user's program.
+        if (_postDemo != null)
+        {
+            _postDemo.OnSubmit = () =>
+            {
+                _dataManager.TrainingSceneType = TrainingSceneType.Training;
+                SceneManager.LoadScene("Scenes/TrainingScene");
+            };
+        }
 
         // Warm-up waits for its settings popup; each submit restarts the session with its values.
         if (_dataManager.TrainingSceneType == TrainingSceneType.WarmUp && _warmUp != null)
