@@ -137,11 +137,7 @@ namespace SyleRio.Tests
             manager.ValidateProgramNameAndPurpose();
             Assert.Equal(1, manager.ProgramWizard.SelectedTab);
 
-            SceneBuilder.Get<Button>(manager.ProgramPhaseManager, "_addPhaseButton").onClick.Invoke();
-            PopupCreateEditPhase phasePopup = SceneBuilder.Get<PopupCreateEditPhase>(manager.ProgramPhaseManager, "_createEditPhasePopup");
-            phasePopup.NameInput.text = "Extra";
-            phasePopup.SubmitButton.onClick.Invoke();
-            PhaseSlot extra = PhaseSlots(manager.ProgramPhaseManager).Last();
+            PhaseSlot extra = AddPhase(manager, "Extra");
             Drag(Pill(manager.ProgramDefaultSessionList, "Quick Core"), SceneBuilder.Get<AddSessionGroupSlot>(extra, "_sessionGroupSlot"));
             Assert.Equal("[1 Session]", SceneBuilder.Text(extra, "_phaseDetail"));
             Drag(Pill(manager.ProgramDefaultQuestionnaireList, "Wellbeing"), manager.QuestionnaireAllSlotPre);
@@ -1347,6 +1343,18 @@ namespace SyleRio.Tests
         }
 
         /// <summary>
+        /// Adds a phase of that name through the phase popup; returns its slot, the last one.
+        /// </summary>
+        private static PhaseSlot AddPhase(ProgramCreationManager manager, string name)
+        {
+            SceneBuilder.Get<Button>(manager.ProgramPhaseManager, "_addPhaseButton").onClick.Invoke();
+            PopupCreateEditPhase phasePopup = SceneBuilder.Get<PopupCreateEditPhase>(manager.ProgramPhaseManager, "_createEditPhasePopup");
+            phasePopup.NameInput.text = name;
+            phasePopup.SubmitButton.onClick.Invoke();
+            return PhaseSlots(manager.ProgramPhaseManager).Last();
+        }
+
+        /// <summary>
         /// Creates "Focus Plan" in the wizard, as the admin does: the default phases and a phase
         /// "Extra" holding two dragged Quick Core groups; saved and returned from the store.
         /// </summary>
@@ -1356,11 +1364,7 @@ namespace SyleRio.Tests
             manager.ProgramName.text = "Focus Plan";
             Purpose(manager, "Wellness").isOn = true;
             manager.ValidateProgramNameAndPurpose();
-            SceneBuilder.Get<Button>(manager.ProgramPhaseManager, "_addPhaseButton").onClick.Invoke();
-            PopupCreateEditPhase phasePopup = SceneBuilder.Get<PopupCreateEditPhase>(manager.ProgramPhaseManager, "_createEditPhasePopup");
-            phasePopup.NameInput.text = "Extra";
-            phasePopup.SubmitButton.onClick.Invoke();
-            PhaseSlot extra = PhaseSlots(manager.ProgramPhaseManager).Last();
+            PhaseSlot extra = AddPhase(manager, "Extra");
             Drag(Pill(manager.ProgramDefaultSessionList, "Quick Core"), SceneBuilder.Get<AddSessionGroupSlot>(extra, "_sessionGroupSlot"));
             Drag(Pill(manager.ProgramDefaultSessionList, "Quick Core"), SceneBuilder.Get<AddSessionGroupSlot>(extra, "_sessionGroupSlot"));
             Assert.Equal("[2 Sessions]", SceneBuilder.Text(extra, "_phaseDetail"));

@@ -836,14 +836,13 @@ namespace SyleRio.Tests
             Assert.Equal(new[] { 0.8f, 1.3f }, Points(graph.Graph, "User3"));
 
             graph.UsersListContainer.GetChild(2).GetComponent<HoverEvents>().PointerClick.Invoke();
-            string[] scores = { "0.80", "1.30" };
-            for (int session = 1; session <= 2; session++)
+            foreach ((int session, double score, string shown) in new[] { (1, 0.8, "0.80"), (2, 1.3, "1.30") })
             {
-                graph.Graph.PointToWorldSpace(out Vector3 point, session, double.Parse(scores[session - 1], System.Globalization.CultureInfo.InvariantCulture));
+                graph.Graph.PointToWorldSpace(out Vector3 point, session, score);
                 Input.SetMousePosition(point);
                 FrameLoop.Run(2);
                 Assert.True(graph.tooltip.gameObject.activeSelf);
-                Assert.Equal("Score:  <b>" + scores[session - 1], graph.tooltip.Score.text);
+                Assert.Equal("Score:  <b>" + shown, graph.tooltip.Score.text);
             }
         }
 
