@@ -223,7 +223,9 @@ namespace SyleRio.Tests
             AddTheme();
             DataManager data = Login(User);
             TargetSettingManager header = HeaderThemes();
-            FrameLoop.Run(2);
+            // The group switches the Default row on as it starts, which saves "default"; that
+            // answer comes back before the user picks a theme.
+            RunUntilIdle();
             Transform rows = SceneBuilder.Get<Transform>(header, "_subMenuContent");
             Assert.Equal(new[] { "Default", "Classic", "Forest" }, Rows(rows).Select(r => SceneBuilder.Get<TMP_Text>(r, "_label").text));
             Assert.True(SceneBuilder.Get<Toggle>(Rows(rows)[0], "_toggle").isOn);
