@@ -574,9 +574,9 @@ public class SessionsGraph: StatsGraph {
 
             Graph.MouseToClient(out double realX, out double realY);
 
-            // Hit testing is limited to the visible window, from the scroll offset across maxX.y
-            // sessions, and to the current Y range.
-            if(realX >= Graph.HorizontalScrolling && realX <= Graph.HorizontalScrolling + maxX.y && realY >= maxY.x && realY <= maxY.y) {
+            // Hit testing is limited to the visible window, from the view origin plus the scroll
+            // offset across maxX.y sessions, and to the current Y range.
+            if(realX >= maxX.x + Graph.HorizontalScrolling && realX <= maxX.x + Graph.HorizontalScrolling + maxX.y && realY >= maxY.x && realY <= maxY.y) {
                 int newHover = -1;
                 for(int i = 0; i < userPoints[selectedUserPoints].Count; i++) {
                     // A point counts as hovered when the cursor is within 0.4 units of it on both
@@ -618,9 +618,9 @@ public class SessionsGraph: StatsGraph {
         if(Input.GetMouseButtonDown(0)) {
             if(hoveringLine != null) {
                 // Line categories are named "User" + n, so the text after the first four
-                // characters is the 1-based user number.
+                // characters is the user's 1-based position in the response, mapped to her row by id.
                 if(int.TryParse(hoveringLine.Substring(4), out int userId)) {
-                    OnUserClick(userId - 1, false);
+                    OnUserClick(System.Array.FindIndex(RenderedUsers, e => e.sVelvoLioUserId == sessionsDataResponse.Data.Users[userId - 1].sVelvoLioUserId), false);
                 }
             }
         }

@@ -823,23 +823,32 @@ namespace SyleRio.Tests
         }
 
         [Fact]
-        public void J112_HoveringTheSelectedUsersPointsShowsHerScoresWhereverTheListPutsHer()
+        public void J112_ClickingAUsersLineSelectsHisRowAndHoveringEachOfHisPointsShowsHisScoresWhereverTheListPutsHim()
         {
             OrgWithUsers();
-            PastSession("bob@example.com", 0.5f, 0, Trial(true, 4, 0.5, 0.8f));
+            PastSession("bob@example.com", 1.0f, 0, Trial(true, 4, 1.0, 0.8f));
             Login(Admin);
             SessionsGraph graph = SessionsWidget();
             StatsLock(graph, false);
             RunUntilIdle();
-            // High to low lists Cara second; the response, and so the lines, hold her third.
-            Assert.Equal("Cara", graph.RenderedUsers[1].FirstName);
-            Assert.Equal(new[] { 0.8f, 1.3f }, Points(graph.Graph, "User3"));
+            // High to low lists Bob last; the response, and so the lines, hold him first.
+            Assert.Equal("Bob", graph.RenderedUsers[2].FirstName);
+            Assert.Equal(new[] { 1.5f, 1.7f, 1.0f }, Points(graph.Graph, "User1"));
 
-            graph.UsersListContainer.GetChild(2).GetComponent<HoverEvents>().PointerClick.Invoke();
-            foreach ((int session, double score, string shown) in new[] { (1, 0.8, "0.80"), (2, 1.3, "1.30") })
+            graph.Graph.PointToWorldSpace(out Vector3 onHisLine, 1.5, 1.6);
+            Input.SetMousePosition(onHisLine);
+            FrameLoop.Run(1);
+            Input.PressKey(KeyCode.Mouse0);
+            FrameLoop.Run(2);
+            Assert.Equal(new[] { "UserLineSelected", "UserLineDimmed", "UserLineDimmed" }, new[] { "User1", "User2", "User3" }.Select(c => graph.Graph.DataSource.GetCategoryData(c).LineMaterial.name));
+            Assert.Equal(graph.SelectedUserColor, graph.UsersListContainer.GetChild(3).GetComponent<TextMeshProUGUI>().color);
+
+            // His first and last sessions lie on the view's edges: the mouse goes a pixel from each
+            // point towards the middle, inside the chart.
+            foreach ((int session, double score, string shown) in new[] { (1, 1.5, "1.50"), (2, 1.7, "1.70"), (3, 1.0, "1.00") })
             {
                 graph.Graph.PointToWorldSpace(out Vector3 point, session, score);
-                Input.SetMousePosition(point);
+                Input.SetMousePosition(point + new Vector3(session == 3 ? -1 : 1, 0, 0));
                 FrameLoop.Run(2);
                 Assert.True(graph.tooltip.gameObject.activeSelf);
                 Assert.Equal("Score:  <b>" + shown, graph.tooltip.Score.text);
@@ -1161,6 +1170,8 @@ namespace SyleRio.Tests
                 g.UserLineHighlight = Material("UserLineHighlight");
                 g.UserLineSelected = Material("UserLineSelected");
                 g.Graph.GetComponent<RectTransform>().sizeDelta = new Vector2(900, 400);
+                g.Graph.LineHovered.AddListener(g.OnLineHovered);
+                g.Graph.NonHovered.AddListener(g.OnLineUnhovered);
                 g.OrgDataUsersCount.text = "%1% users";
                 g.OrgDataGroupsCount.text = "%1% groups";
                 g.OrgDataTrainersCount.text = "%1% trainers";
