@@ -1306,64 +1306,12 @@ namespace SyleRio.Tests
                     }
                     else if (part is TableColumn column)
                     {
-                        Cells(column, table);
+                        SceneBuilder.ColumnRows(column, table, table.ItemsPerPage);
                     }
                 }
             }
             SceneBuilder.Set(dash.OrgTableSelector, "_tableUsers", dash.TableUsers);
             SceneBuilder.Set(dash.OrgTableSelector, "_tableAdmins", dash.TableAdmins);
-        }
-
-        /// <summary>
-        /// A table column's cells, one per row slot of the table, and its table reference.
-        /// </summary>
-        private static void Cells(TableColumn column, Table table)
-        {
-            for (Type type = column.GetType(); type != typeof(TableColumn); type = type.BaseType)
-            {
-                foreach (System.Reflection.FieldInfo field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
-                {
-                    if (typeof(Table).IsAssignableFrom(field.FieldType))
-                    {
-                        field.SetValue(column, table);
-                    }
-                    else if (field.FieldType.IsArray && ((Array)field.GetValue(column)).Length == 0)
-                    {
-                        Array cells = Array.CreateInstance(field.FieldType.GetElementType(), table.ItemsPerPage);
-                        for (int i = 0; i < cells.Length; i++)
-                        {
-                            cells.SetValue(Cell(field.FieldType.GetElementType(), column.transform), i);
-                        }
-                        field.SetValue(column, cells);
-                    }
-                }
-            }
-            if (column is TableColumnActivity)
-            {
-                UserActivity activity = ScriptableObject.CreateInstance<UserActivity>();
-                activity.Data = Enum.GetNames(typeof(UserActivityEnum)).Select(e => new UserActivityData { Text = e }).ToArray();
-                SceneBuilder.Set(column, "_userActivity", activity);
-                foreach (TMP_Text text in column.GetComponentsInChildren<TMP_Text>(true))
-                {
-                    text.gameObject.AddComponent<SyleRio.Tooltip.TooltipHoverItem>();
-                }
-            }
-        }
-
-        private static object Cell(Type type, Transform parent)
-        {
-            if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
-            {
-                GameObject cell = new GameObject("Cell", typeof(RectTransform));
-                cell.transform.SetParent(parent, false);
-                return type == typeof(GameObject) ? cell : cell.AddComponent(type == typeof(TMP_Text) ? typeof(TextMeshProUGUI) : type);
-            }
-            object set = Activator.CreateInstance(type, true);
-            foreach (System.Reflection.FieldInfo field in type.GetFields())
-            {
-                field.SetValue(set, Cell(field.FieldType, parent));
-            }
-            return set;
         }
 
         /// <summary>

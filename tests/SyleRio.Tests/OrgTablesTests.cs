@@ -679,7 +679,7 @@ namespace SyleRio.Tests
                 GameObject page = new GameObject("OrganizationDashboard", typeof(RectTransform));
                 page.SetActive(false);
                 PopulateOrganizationDashboard dashboard = page.AddComponent<PopulateOrganizationDashboard>();
-                menuName = (TextMeshProUGUI)MakeCell(typeof(TextMeshProUGUI), page.transform, "OrgName");
+                menuName = (TextMeshProUGUI)SceneBuilder.MakeCell(typeof(TextMeshProUGUI), page.transform, "OrgName");
                 dashboard.Menu_OrgNames = new[] { menuName };
                 Link(f, "_populateOrgDashboard", dashboard);
                 Part<Outline>(SceneBuilder.Get<TMP_InputField>(f, "_inputName"));
@@ -919,10 +919,10 @@ namespace SyleRio.Tests
         {
             GameObject template = new GameObject("Row", typeof(RectTransform));
             template.transform.SetParent(content, false);
-            MakeCell(typeof(TMP_Text), template.transform, "Text");
+            SceneBuilder.MakeCell(typeof(TMP_Text), template.transform, "Text");
             for (int i = 0; i < buttons; i++)
             {
-                MakeCell(typeof(Button), template.transform, "Button" + i);
+                SceneBuilder.MakeCell(typeof(Button), template.transform, "Button" + i);
             }
             foreach (TMP_Text label in template.GetComponentsInChildren<Button>().SelectMany(b => b.GetComponentsInChildren<TMP_Text>()))
             {
@@ -1023,10 +1023,10 @@ namespace SyleRio.Tests
             GameObject template = new GameObject("Tile", typeof(RectTransform));
             template.transform.SetParent(SceneBuilder.Get<Transform>(table.PopupManageTableColumns, "_content"), false);
             TableColumnTile tile = template.AddComponent<TableColumnTile>();
-            SceneBuilder.Set(tile, "_name", MakeCell(typeof(TMP_Text), template.transform, "Name"));
-            SceneBuilder.Set(tile, "_toggle", MakeCell(typeof(Toggle), template.transform, "Toggle"));
-            SceneBuilder.Set(tile, "_leftDropZone", MakeCell(typeof(GameObject), template.transform, "LeftDropZone"));
-            SceneBuilder.Set(tile, "_rightDropZone", MakeCell(typeof(GameObject), template.transform, "RightDropZone"));
+            SceneBuilder.Set(tile, "_name", SceneBuilder.MakeCell(typeof(TMP_Text), template.transform, "Name"));
+            SceneBuilder.Set(tile, "_toggle", SceneBuilder.MakeCell(typeof(Toggle), template.transform, "Toggle"));
+            SceneBuilder.Set(tile, "_leftDropZone", SceneBuilder.MakeCell(typeof(GameObject), template.transform, "LeftDropZone"));
+            SceneBuilder.Set(tile, "_rightDropZone", SceneBuilder.MakeCell(typeof(GameObject), template.transform, "RightDropZone"));
         }
 
         private static List<TableColumnTile> Tiles(Table table)
@@ -1042,7 +1042,7 @@ namespace SyleRio.Tests
         private static void GivePageInput(PopupPageNavigation popup)
         {
             InputFieldNumber number = SceneBuilder.Screen<InputFieldNumber>(null, popup.transform);
-            number.Answer.textComponent = (TMP_Text)MakeCell(typeof(TMP_Text), number.Answer.transform, "Text");
+            number.Answer.textComponent = (TMP_Text)SceneBuilder.MakeCell(typeof(TMP_Text), number.Answer.transform, "Text");
             number.Answer.onEndEdit.AddListener(_ => number.UpdateValue());
             SceneBuilder.Set(popup, "_input", number);
         }
@@ -1106,7 +1106,7 @@ namespace SyleRio.Tests
                     object value = field.GetValue(table);
                     if (value is TableColumn column)
                     {
-                        GiveRows(column, table, rows);
+                        SceneBuilder.ColumnRows(column, table, rows);
                         string instance = field.Name.Replace("TableColumn", "");
                         if (column != table.TableColumnSelect && instance != "UserLines")
                         {
@@ -1124,70 +1124,6 @@ namespace SyleRio.Tests
                 }
                 beforeAwake?.Invoke(table);
             });
-        }
-
-        /// <summary>
-        /// Fills a column's per-row arrays (texts, toggles, button sets) with one entry per row
-        /// slot and points its table reference at the table.
-        /// </summary>
-        private static void GiveRows(Component column, Table table, int rows)
-        {
-            for (Type type = column.GetType(); type != typeof(TableColumn); type = type.BaseType)
-            {
-                foreach (FieldInfo field in type.GetFields(AllFields))
-                {
-                    if (typeof(Table).IsAssignableFrom(field.FieldType))
-                    {
-                        field.SetValue(column, table);
-                    }
-                    else if (field.FieldType.IsArray && ((Array)field.GetValue(column)).Length == 0)
-                    {
-                        Array cells = Array.CreateInstance(field.FieldType.GetElementType(), rows);
-                        for (int i = 0; i < rows; i++)
-                        {
-                            cells.SetValue(MakeCell(field.FieldType.GetElementType(), column.transform, field.Name + i), i);
-                        }
-                        field.SetValue(column, cells);
-                    }
-                }
-            }
-
-            if (column is TableColumnActivity)
-            {
-                UserActivity activity = ScriptableObject.CreateInstance<UserActivity>();
-                activity.Data = Enum.GetNames(typeof(UserActivityEnum)).Select(e => new UserActivityData { Text = e }).ToArray();
-                SceneBuilder.Set(column, "_userActivity", activity);
-                foreach (TMP_Text text in column.GetComponentsInChildren<TMP_Text>(true))
-                {
-                    text.gameObject.AddComponent<SyleRio.Tooltip.TooltipHoverItem>();
-                }
-            }
-        }
-
-        private static object MakeCell(Type type, Transform parent, string name)
-        {
-            if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
-            {
-                GameObject cell = new GameObject(name, typeof(RectTransform));
-                cell.transform.SetParent(parent, false);
-                if (type == typeof(GameObject))
-                {
-                    return cell;
-                }
-                Component made = cell.AddComponent(type == typeof(TMP_Text) ? typeof(TextMeshProUGUI) : type);
-                if (made is Button)
-                {
-                    new GameObject("Text", typeof(RectTransform)).AddComponent<TextMeshProUGUI>().transform.SetParent(cell.transform, false);
-                }
-                return made;
-            }
-
-            object set = Activator.CreateInstance(type, true);
-            foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public))
-            {
-                field.SetValue(set, MakeCell(field.FieldType, parent, name + field.Name));
-            }
-            return set;
         }
 
         /// <summary>

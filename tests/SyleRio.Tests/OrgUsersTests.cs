@@ -729,7 +729,7 @@ namespace SyleRio.Tests
                         }
                         else if (value is TableColumn column)
                         {
-                            FillRows(column);
+                            SceneBuilder.ColumnRows(column, column.GetComponentInParent<Table>(true), Rows);
                         }
                         else if (value is TableFilter filter)
                         {
@@ -743,70 +743,6 @@ namespace SyleRio.Tests
                     }
                 }
             }, parent);
-        }
-
-        /// <summary>
-        /// Gives each empty row array of a column its ten row slots, and the column its table.
-        /// </summary>
-        private static void FillRows(TableColumn column)
-        {
-            for (Type type = column.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
-            {
-                foreach (FieldInfo field in type.GetFields(Fields))
-                {
-                    if (field.FieldType.IsArray && ((Array)field.GetValue(column)).Length == 0)
-                    {
-                        Type element = field.FieldType.GetElementType();
-                        Array rows = Array.CreateInstance(element, Rows);
-                        for (int i = 0; i < Rows; i++)
-                        {
-                            rows.SetValue(RowPart(element, field.Name + i, column.transform), i);
-                        }
-                        field.SetValue(column, rows);
-                    }
-                    else if (typeof(Table).IsAssignableFrom(field.FieldType))
-                    {
-                        field.SetValue(column, column.GetComponentInParent<Table>(true));
-                    }
-                }
-            }
-            if (column is TableColumnActivity)
-            {
-                UserActivity activity = ScriptableObject.CreateInstance<UserActivity>();
-                activity.Data = Enum.GetNames(typeof(UserActivityEnum)).Select(n => new UserActivityData { Text = n }).ToArray();
-                SceneBuilder.Set(column, "_userActivity", activity);
-                foreach (TMP_Text text in column.GetComponentsInChildren<TMP_Text>(true))
-                {
-                    text.gameObject.AddComponent<TooltipHoverItem>();
-                }
-            }
-        }
-
-        private static object RowPart(Type type, string name, Transform parent)
-        {
-            if (type == typeof(GameObject))
-            {
-                return SceneBuilder.Child<RectTransform>(parent, name).gameObject;
-            }
-            if (typeof(Component).IsAssignableFrom(type))
-            {
-                return Child(parent, name, type == typeof(TMP_Text) ? typeof(TextMeshProUGUI) : type);
-            }
-            object row = Activator.CreateInstance(type);
-            Transform holder = SceneBuilder.Child<RectTransform>(parent, name);
-            foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public))
-            {
-                field.SetValue(row, RowPart(field.FieldType, field.Name, holder));
-            }
-            return row;
-        }
-
-
-        private static Component Child(Transform parent, string name, Type type)
-        {
-            GameObject child = new GameObject(name, typeof(RectTransform));
-            child.transform.SetParent(parent, false);
-            return type == typeof(RectTransform) ? child.transform : child.AddComponent(type);
         }
 
         /// <summary>
