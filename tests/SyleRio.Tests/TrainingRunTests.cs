@@ -195,6 +195,29 @@ namespace SyleRio.Tests
         }
 
         /// <summary>
+        /// A training session of two 6 s trials with the React task, the cube's edges blinking
+        /// that many times a trial.
+        /// </summary>
+        private ExecuteProtocol StartReactExercise(int exposures, out BlinkingEffect blink)
+        {
+            CurrentExerciseData data = PrepareSession(trials: 2);
+            data.iReactExposure = exposures;
+            data.fTrialDuration = 6;
+            BlinkingEffect cubeBlink = null;
+            ExecuteProtocol protocol = StartExercise(TrainingSceneType.Training, p =>
+            {
+                cubeBlink = CubeBlink(p);
+                DualTask<ReactTest>(p, "_reactTest", react =>
+                {
+                    Replace(react, "_exerciseManager", p.ExerciseManager);
+                    Replace(react, "_blinkingEffect", cubeBlink);
+                });
+            });
+            blink = cubeBlink;
+            return protocol;
+        }
+
+        /// <summary>
         /// The blinking effect on the cube's edges (two line renderers).
         /// </summary>
         private static BlinkingEffect CubeBlink(ExecuteProtocol protocol)
@@ -614,19 +637,7 @@ namespace SyleRio.Tests
         [Fact]
         public void J73_ReactTaskTimesEachKeyPressAfterABlinkAndUploadsTheResponseTimes()
         {
-            CurrentExerciseData data = PrepareSession(trials: 2);
-            data.iReactExposure = 2;
-            data.fTrialDuration = 6;
-            BlinkingEffect blink = null;
-            ExecuteProtocol protocol = StartExercise(TrainingSceneType.Training, p =>
-            {
-                blink = CubeBlink(p);
-                DualTask<ReactTest>(p, "_reactTest", react =>
-                {
-                    Replace(react, "_exerciseManager", p.ExerciseManager);
-                    Replace(react, "_blinkingEffect", blink);
-                });
-            });
+            ExecuteProtocol protocol = StartReactExercise(2, out BlinkingEffect blink);
             Assert.True(FrameLoop.RunUntil(() => protocol.CurrentState != null, 30));
             ExerciseManager exercise = protocol.ExerciseManager;
 
@@ -661,19 +672,7 @@ namespace SyleRio.Tests
         [Fact]
         public void J73_ALatePressOrPressingBeforeTheBlinkLocksInputAndTheBlinkCountsAsMissed()
         {
-            CurrentExerciseData data = PrepareSession(trials: 2);
-            data.iReactExposure = 1;
-            data.fTrialDuration = 6;
-            BlinkingEffect blink = null;
-            ExecuteProtocol protocol = StartExercise(TrainingSceneType.Training, p =>
-            {
-                blink = CubeBlink(p);
-                DualTask<ReactTest>(p, "_reactTest", react =>
-                {
-                    Replace(react, "_exerciseManager", p.ExerciseManager);
-                    Replace(react, "_blinkingEffect", blink);
-                });
-            });
+            ExecuteProtocol protocol = StartReactExercise(1, out BlinkingEffect blink);
             LineRenderer edge = blink.GetComponentInChildren<LineRenderer>();
 
             // Trial 1: the press comes 1.2 s after the blink.
