@@ -250,6 +250,14 @@ public class AdvancedTrainingPreferencePopup : MonoBehaviour
                     // before training starts. Otherwise the user goes to advanced training.
                     DataManager.Instance.RunCoroutine(DataEditManager.Instance.SetAlternativeTrainingPhase(null, "", (bool b, NextSessionInfo nextSessionInfo) =>
                     {
+                        if (!b || nextSessionInfo == null)
+                        {
+                            NotificationsManager.ShowNotification(NotificationType.ERROR, "Oops, something went wrong. Please try again later.");
+                            _submitLoader.SetActive(false);
+                            _submitButton.interactable = true;
+                            return;
+                        }
+
                         // Set NextSessionInfo
                         DataManager.Instance.NextSessionInfo = nextSessionInfo;
 
