@@ -159,6 +159,12 @@ public class BaselineGraph : StatsGraph
 
                 // userPoints is rebuilt from scratch; pooled point objects are hidden rather than
                 // destroyed and reused by AddUserPoint.
+                hoveredUserPoints.Clear();
+                LabelHoverPointX.gameObject.SetActive(false);
+                LabelHoverPointY.gameObject.SetActive(false);
+                Graph.DataSource.ClearCategory("HoverPointX");
+                Graph.DataSource.ClearCategory("HoverPointY");
+
                 userPoints.Clear();
 
                 foreach (Transform child in UserPointsContainer)
@@ -497,6 +503,7 @@ public class BaselineGraph : StatsGraph
 
         point.Find("Label").GetComponent<TextMeshProUGUI>().text = index.ToString();
         point.name = "UserPoint" + index.ToString();
+        point.Find("Background").GetComponent<Image>().color = UserPointsUnhoverColor;
 
         Graph.PointToLocalSpace(out Vector3 pos, x, y);
 
