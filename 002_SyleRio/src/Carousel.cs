@@ -105,6 +105,7 @@ public class Carousel : MonoBehaviour
         // Clear keeps the first slide object active but resets the count, so the next AddSlide
         // reuses it as slide 0.
         TotalSlides = 0;
+        SetSlide(0);
     }
 
     public void AddSlide(string text, int sessionsComplete, int sessionsTotal, string description, bool textOnly = false)
@@ -140,6 +141,7 @@ public class Carousel : MonoBehaviour
             if (!string.IsNullOrWhiteSpace(description))
             {
                 tooltipHoverItem.GetComponent<TooltipHoverItem>().Text = description;
+                tooltipHoverItem.gameObject.SetActive(true);
             }
             else
             {
@@ -152,6 +154,7 @@ public class Carousel : MonoBehaviour
         {
             if (!string.IsNullOrWhiteSpace(description))
             {
+                seeMoreButton.gameObject.SetActive(true);
                 Button button = seeMoreButton.GetComponent<Button>();
                 // Listeners are cleared first because reused slide objects would otherwise pile up
                 // popups on each set.
