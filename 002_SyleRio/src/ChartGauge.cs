@@ -38,8 +38,8 @@ public class ChartGauge : MonoBehaviour
         
         _steps.Clear();
 
-        // Steps are rebuilt from scratch on every SetFill, so earlier colours are lost and the
-        // animation starts from the base colour.
+        // Steps are rebuilt from scratch on every SetFill; SetFill repaints the steps below the
+        // previous fill, and the animation runs from there.
         _stepContainer.ClearAllChildren();
 
         for (int i = 0; i < _numberOfSteps; i++)
@@ -64,16 +64,20 @@ public class ChartGauge : MonoBehaviour
 
             bool isRDecrease = _currentStep > _targetStep;
             
-            // The lerp always goes from lower to higher step; when decreasing, the order is
-            // swapped so the int cast truncates the same way.
-            int currentStepOnAnimation = isRDecrease ? (int)Mathf.Lerp(_targetStep, _currentStep, Mathf.SmoothStep(0f, 1f, Mathf.Min(1f, _elapsedTimeSinceStart))) : (int)Mathf.Lerp(_currentStep, _targetStep, Mathf.SmoothStep(0f, 1f, Mathf.Min(1f, _elapsedTimeSinceStart)));
+            // The lerp always goes from the previous step toward the target; when decreasing, it
+            // is kept at or below the last step shown so the loop only moves down, clearing the
+            // steps above the target.
+            int currentStepOnAnimation = isRDecrease ? Math.Min(_lastStepShown, (int)Mathf.Lerp(_currentStep, _targetStep, Mathf.SmoothStep(0f, 1f, Mathf.Min(1f, _elapsedTimeSinceStart)))) : (int)Mathf.Lerp(_currentStep, _targetStep, Mathf.SmoothStep(0f, 1f, Mathf.Min(1f, _elapsedTimeSinceStart)));
             int step = isRDecrease ? -1 : 1;
             
             for (int i = _lastStepShown; i != currentStepOnAnimation; i += step)
             {
                 // Colour position is relative to the target step, so the last lit step reaches the
                 // gradient's end whatever the fill.
-                _steps[i].SetColor(_meterGradient.Evaluate(_targetStep > 0 ? (float)i / (float)_targetStep : 0));
+                if (isRDecrease)
+                    _steps[i - 1].SetColor(_meterBaseColor);
+                else
+                    _steps[i].SetColor(_meterGradient.Evaluate(_targetStep > 0 ? (float)i / (float)_targetStep : 0));
                 // Position is passed on a 0..1 scale over all steps, and the flag is true on the
                 // frame the animation ends.
                 _onStep?.Invoke((float)i / (_numberOfSteps - 1), _elapsedTimeSinceStart >= 1);
@@ -113,5 +117,10 @@ public class ChartGauge : MonoBehaviour
         _lastStepShown      = Math.Min(_numberOfSteps - 1, _currentStep); // set last step to stop
         _playAnimation      = isPlayAnimation;
         _elapsedTimeSinceStart = 0f;
+
+        for (int i = 0; i < _lastStepShown; i++)
+        {
+            _steps[i].SetColor(_meterGradient.Evaluate(_targetStep > 0 ? (float)i / (float)_targetStep : 0));
+        }
     }
 }
