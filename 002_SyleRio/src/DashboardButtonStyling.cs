@@ -20,6 +20,9 @@ public class DashboardButtonStyling : MonoBehaviour
 
 	public Sprite FrameButtonSprite;
 
+	private Color enabledBackgroundColor;
+	private bool enabledBackgroundColorStored = false;
+
 	public StylingType ButtonStyling;
 
 	public enum StylingType
@@ -60,6 +63,12 @@ public class DashboardButtonStyling : MonoBehaviour
 
 		buttonComponent.interactable = !isDisabled;
 
+		if (!enabledBackgroundColorStored)
+		{
+			enabledBackgroundColor = background.color;
+			enabledBackgroundColorStored = true;
+		}
+
 		if (isDisabled)
 		{
 			background.color = DisabledColor;
@@ -69,6 +78,8 @@ public class DashboardButtonStyling : MonoBehaviour
 			// The disabled look always uses the frame sprite and overrides the chosen style.
 			return;
 		}
+
+		background.color = enabledBackgroundColor;
 
 		switch (ButtonStyling)
 		{
