@@ -1201,7 +1201,7 @@ public class DataEditManager : Singleton<DataEditManager>
 
     public IEnumerator InviteSubAccounts(List<string> emails, Action<bool> callbackSuccess, Action<string[]> callbackFail)
     {
-        string strEmails = string.Join(",", emails);
+        string strEmails = string.Join(",", emails.Select(e => UnityWebRequest.EscapeURL(e)));
 
         yield return StartCoroutine(APIUtils.POST_API_Call<GenericResponse>(DataManager.Instance, "Account/InviteSubAccounts" + "&emails=" + strEmails, JsonUtility.ToJson(""), null,
             (GenericResponse result) =>

@@ -181,7 +181,7 @@ public class TableAdmins : Table
         // Pending invites are requested only when status "2" (Awaiting Registration) is among the
         // selected statuses.
         string showPending = "&ShowPending=" + (Filters.ContainsKey("Status") && Filters["Status"].Contains("2") ? "1" : "0");
-        string queryParam = searchString.Length > 0 ? "&Name=" + searchString : "";
+        string queryParam = searchString.Length > 0 ? "&Name=" + UnityWebRequest.EscapeURL(searchString) : "";
         return groupsSelected + programsSelected + activitySelected + lastSessionDateSelected + statusSelected + sessionCountSelected + queryParam + showPending;
     }
 

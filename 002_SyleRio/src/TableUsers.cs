@@ -238,7 +238,7 @@ public class TableUsers : Table
         string limitAPIFetchesAppend = "&ShowPending=" + ((Filters.ContainsKey("Status") && Filters["Status"].Contains("2")) ? "1" : "0");
 
         // searchString is appended as it is, without URL escaping.
-        string nameSearch = (searchString.Length > 0) ? "&Name=" + searchString : "";
+        string nameSearch = (searchString.Length > 0) ? "&Name=" + UnityWebRequest.EscapeURL(searchString) : "";
 
         return groups + admins + programs + activity + lastSessionDate + userType + status + sessionNumber + nameSearch + limitAPIFetchesAppend;
     }
