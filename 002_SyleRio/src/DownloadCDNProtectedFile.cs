@@ -53,6 +53,11 @@ public class DownloadCDNProtectedFile : MonoBehaviour
 				Debug.LogError(error.error);
 				callback(false, null);
 			}, true, false));
-		}, null, false));
+		},
+		error =>
+		{
+			Debug.LogError(error.error);
+			callback(false, null);
+		}, false));
 	}
 }
