@@ -136,8 +136,8 @@ public class DropdownApply : MonoBehaviour
          obj.SetActive(true);
       }
 
-      // This runs after the loop, so the list is rebuilt from the defaults, replacing the
-      // additions made by the toggle events.
+      // This runs after the loop, so the list is rebuilt from the defaults and the selected value,
+      // replacing the additions made by the toggle events.
       if (Multiple)
       {
          if (DefaultValue)
@@ -147,6 +147,11 @@ public class DropdownApply : MonoBehaviour
          else
          {
             SelectedFilters = new List<string>();
+
+            if (selectedValue != null && items.Contains(selectedValue))
+            {
+               SelectedFilters.Add(selectedValue);
+            }
          }
       }
    }
@@ -199,6 +204,16 @@ public class DropdownApply : MonoBehaviour
    {
       if (Multiple)
       {
+         for (int i = 1; i < Content.transform.childCount; i++)
+         {
+            Toggle itemToggle = Content.transform.GetChild(i).GetComponentInChildren<Toggle>();
+
+            if (itemToggle != null)
+            {
+               itemToggle.isOn = false;
+            }
+         }
+
          SelectedFilters.Clear();
       }
       else
