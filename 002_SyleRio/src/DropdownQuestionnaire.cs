@@ -50,6 +50,8 @@ public class DropdownQuestionnaire : MonoBehaviour
 
     private bool isInitialized;
 
+    private bool _isExpanded;
+
     public int SelectedIndex { get; private set; }
 
     /// <summary>
@@ -62,7 +64,13 @@ public class DropdownQuestionnaire : MonoBehaviour
         isInitialized = true;
         
         _sectionContainer = _sectionCanvasGroup.GetComponent<RectTransform>();
-        _toggleButton.onClick.AddListener(OnExpand);
+        _toggleButton.onClick.AddListener(() =>
+        {
+            if (_isExpanded)
+                OnCollapse(() => _sectionCanvasGroup.gameObject.SetActive(false));
+            else
+                OnExpand();
+        });
         _sectionCanvasGroup.alpha = 0;
     }
 
@@ -122,10 +130,13 @@ public class DropdownQuestionnaire : MonoBehaviour
         _label.text = name;
         _label.gameObject.SetActive(true);
         _placeholder.gameObject.SetActive(false);
+
+        OnCollapse(() => _sectionCanvasGroup.gameObject.SetActive(false));
     }
 
     private void OnExpand()
     {
+        _isExpanded = true;
         // The section opens away from the screen edge. When the dropdown is at or above mid-height
         // in screen pixels (y counts up from the bottom), the section hangs below it. Otherwise it
         // opens upward.
@@ -147,6 +158,7 @@ public class DropdownQuestionnaire : MonoBehaviour
 
     private void OnCollapse(Action callback = null)
     {
+        _isExpanded = false;
         _arrow.localRotation = Quaternion.Euler(0,0,90);
         if (_fadeCoroutine != null)
             StopCoroutine(_fadeCoroutine);
