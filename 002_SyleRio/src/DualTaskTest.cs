@@ -72,6 +72,14 @@ public abstract class DualTaskTest : MonoBehaviour
         gameObject.SetActive(false);
     }
 
+    private void OnDestroy()
+    {
+        if (microphoneClip != null && Microphone.devices.Length > _micDeviceIndex)
+        {
+            Microphone.End(Microphone.devices[_micDeviceIndex]);
+        }
+    }
+
     protected virtual void Update()
     {
         if (_isSupportVoiceControls && _executeProtocol.IsAutoplay == false)
