@@ -17,6 +17,8 @@ public class FadeBetweenGraphicsOnHover : MonoBehaviour, IPointerEnterHandler, I
     /// </summary>
     void OnEnable()
     {
+        if (Graphic1 != null)
+            Graphic1.CrossFadeAlpha(1.0f, 0.0f, true);
         if (Graphic2 != null)
             Graphic2.CrossFadeAlpha(0.0f, 0.0f, true);
     }
