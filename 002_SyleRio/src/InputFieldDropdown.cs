@@ -55,6 +55,8 @@ public class InputFieldDropdown : InputFieldBase
         {
             _dropdown.value = 0;
         }
+
+        _dropdown.RefreshShownValue();
     }
 
     public override void SetValue(string value)
