@@ -133,7 +133,7 @@ public static class MediaHelper
                     }
                     else
                     {
-                        // On this path the callback is not invoked.
+                        callback?.Invoke(null);
                         Debug.LogError("Error downloading '" + URL + "' from CDN");
                     }
                 }, true);
