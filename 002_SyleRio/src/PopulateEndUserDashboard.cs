@@ -362,8 +362,8 @@ public class PopulateEndUserDashboard : MonoBehaviour
         Home_Tab_Coach.SetActive(_dataManager.AllUserInfo.Data.UserPackage.CoachAccess);
 
         // A user guide value that starts with '{' is read as JSON for help squares; otherwise the
-        // squares are not set here. Indexing the first character throws on an empty string.
-        if (_dataManager.AllUserInfo.Data.UserGuideURL[0] == '{') // Check if it's JSON, then it's new user guide format
+        // squares are not set here. An empty value leaves the squares unset.
+        if (!string.IsNullOrEmpty(_dataManager.AllUserInfo.Data.UserGuideURL) && _dataManager.AllUserInfo.Data.UserGuideURL[0] == '{') // Check if it's JSON, then it's new user guide format
         {
             Help_HelpSquares.SetSquares(_dataManager.AllUserInfo.Data.UserGuideURL, "enduser");
         }
