@@ -419,7 +419,7 @@ public class PopulateGraphSession : MonoBehaviour
 
         if (highlightProperty != null)
         {
-            HighlightPoints(highlightProperty, highlightValue, false);
+            HighlightPoints(highlightProperty, highlightValue, true);
         }
 
         // Answer labels are rebuilt because point indexes change whenever the filter changes.
