@@ -179,7 +179,7 @@ public class PopulateOrganizationDashboard : MonoBehaviour {
         );
 
         //Show user guide part
-        if (dataManager.AllUserInfo.Data.UserGuideURL[0] == '{') {
+        if (!string.IsNullOrEmpty(dataManager.AllUserInfo.Data.UserGuideURL) && dataManager.AllUserInfo.Data.UserGuideURL[0] == '{') {
             Help_HelpSquares.SetSquares(dataManager.AllUserInfo.Data.UserGuideURL, "admin");
         }
 
