@@ -549,8 +549,9 @@ public class PopupCreateEnduser : PopupCreateUser
                                 (value) =>
                                 {
                                     Debug.LogError("Error invite user: " + value);
-                                    // The error callback logs only and shows no notification to
-                                    // the admin.
+                                    // The error callback logs the error and hides the loader;
+                                    // APIUtils has already notified the admin.
+                                    _loaderManualInput.SetActive(false);
                                     PostSubmit();
                                 }));
                     }
