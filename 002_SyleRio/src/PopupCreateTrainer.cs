@@ -311,6 +311,7 @@ public class PopupCreateTrainer : PopupCreateUser
                     }, (error) =>
                     {
                         Debug.LogError("Error invite trainer: " + error);
+                        _loaderManualInput.SetActive(false);
                         PostSubmit();
                     }));
                 }
