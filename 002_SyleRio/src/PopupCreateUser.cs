@@ -306,6 +306,9 @@ public abstract class PopupCreateUser : PopupManager
             _emailInput.transform.parent.gameObject.SetActive(false);
             _downloadTemplateText.text = "1. Download the .xlxs template below.";
         }
+
+        // Submit state follows the freshly reset fields once page 1 is shown.
+        ValidateInput();
     }
     #endregion
 
