@@ -36,6 +36,7 @@ public class PopupDualTaskInstructions : PopupManager
 
     private Action _onSubmit;
     private Color _defaultFadeColor;
+    private bool _titlePaddingAdded;
 
     public void ShowPopup(DualTaskInstructions setup, Action onSubmit)
     {
@@ -45,13 +46,26 @@ public class PopupDualTaskInstructions : PopupManager
         _dualTaskName.text = setup.Name;
         _instructions.text = setup.InstructionText;
 
-        if (setup.ShowAnswerMethodTitle) _answerMethodTitle.text = setup.AnswerMethodTitle;
+        if (setup.ShowAnswerMethodTitle)
+        {
+            _answerMethodTitle.text = setup.AnswerMethodTitle;
+            _answerMethodTitle.gameObject.SetActive(true);
+            if (_titlePaddingAdded)
+            {
+                _answerMethodTitle.transform.parent.GetComponent<VerticalLayoutGroup>().padding.top -= 45;
+                _titlePaddingAdded = false;
+            }
+        }
         if (!setup.ShowAnswerMethodTitle)
         {
             _answerMethodTitle.gameObject.SetActive(false);
-            // Adds 45 to the top padding in place of the hidden title; the change persists on
-            // later shows.
-            _answerMethodTitle.transform.parent.GetComponent<VerticalLayoutGroup>().padding.top += 45;
+            // Adds 45 to the top padding in place of the hidden title, once; it is removed when
+            // the title is shown again.
+            if (!_titlePaddingAdded)
+            {
+                _answerMethodTitle.transform.parent.GetComponent<VerticalLayoutGroup>().padding.top += 45;
+                _titlePaddingAdded = true;
+            }
         }
 
         _textInstructions.gameObject.SetActive(!string.IsNullOrWhiteSpace(setup.AnswerMethodText));
