@@ -32,6 +32,7 @@ public class PopupExportData : PopupManager
     private EADListResponseData[] EADs;
  
     private bool isQuestionnaireSectionOpen;
+    private bool isFetchingEADs;
     public override void Start()
     {
         //add listener for toggling the questionnaire section
@@ -42,14 +43,23 @@ public class PopupExportData : PopupManager
         //load all questionnaires
         if (!areEADsFetched)
         {
-            // The questionnaire list is fetched only once per instance. Until it arrives or fails,
-            // the questionnaire loader shown by ShowPopup stays visible.
+            // The questionnaire list is kept once it arrives; a failed fetch is retried on the next
+            // open. Until it arrives or fails, the questionnaire loader shown by ShowPopup stays visible.
+            FetchEADs();
+        }
+    }
+
+    private void FetchEADs()
+    {
+        if (areEADsFetched || isFetchingEADs) return;
+        isFetchingEADs = true;
             Singleton<DataManager>.Instance.RunCoroutine(
             APIUtils.GET_API_Call<EADListResponse>(
                 Singleton<DataManager>.Instance,
                 "Admin/GetOrgEADs",
                 value =>
                 {
+                    isFetchingEADs = false;
                     // EADs keeps the server order, and the list is filled in that same order.
                     // Submit relies on this when it maps list row c to EADs[c-1].
                     EADs = value.Data;
@@ -62,11 +72,11 @@ public class PopupExportData : PopupManager
                 req =>
                 {
                     //GENERAL ERROR
+                    isFetchingEADs = false;
                     LoaderQuestionnaire.SetActive(false);
                 }
             )
         );
-        }
     }
 
     //true is open, false is closed
@@ -94,7 +104,7 @@ public class PopupExportData : PopupManager
     )
     {
         // The loader is shown on every open. It is hidden below if the questionnaires are cached,
-        // or otherwise by the fetch callback in Start.
+        // or otherwise by the fetch callback.
         LoaderQuestionnaire.SetActive(true);
         LoaderSubmit.SetActive(false);
         SubmitButton.interactable=true;
@@ -117,6 +127,10 @@ public class PopupExportData : PopupManager
         {
             QuestionnaireList.FillItems(EADs.Select(e => e.Title.en).ToList());
             LoaderQuestionnaire.SetActive(false);
+        }
+        else
+        {
+            FetchEADs();
         }
 
         ShowPopup();
