@@ -17,8 +17,9 @@ public class PostDemo : PopupManager
 
     public override void ShowPopup()
     {
-        // A listener is added on every show and never removed, so each show adds another ShowAgain
-        // call per click.
+        // The listener is removed before it is added on each show, so each click calls ShowAgain
+        // once.
+        _showAgain.onClick.RemoveListener(ShowAgain);
         _showAgain.onClick.AddListener(ShowAgain);
 
         // Assessment programs, or the HowToAssessment debug sequence, get text explaining adaptive
