@@ -440,7 +440,10 @@ public class PreTraining : TrainingPopup
         }
 
         // Select first exercise by default
-        _dataManager.SelectedNTeInstance = ExercisesAvailableList.Count > 0 ? ExercisesAvailableList[0].Instance : null;
+        if (_dataManager.SelectedNTeInstance == null || !ExercisesAvailableList.Any(x => x.Instance == _dataManager.SelectedNTeInstance))
+        {
+            _dataManager.SelectedNTeInstance = ExercisesAvailableList.Count > 0 ? ExercisesAvailableList[0].Instance : null;
+        }
         GameObject go = Instantiate(_preTrainingExerciseSelect, _eadQuestionContainer);
         PreTrainingExerciseSelect eadSelectRadioGroup = go.GetComponent<PreTrainingExerciseSelect>();
         eadSelectRadioGroup.Init(ExercisesAvailableList, _dataManager.SelectedNTeInstance, dualTaskEAD, (int itemID, bool isOn) =>
