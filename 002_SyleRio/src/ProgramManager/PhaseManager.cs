@@ -128,9 +128,10 @@ namespace ProgramManager
 
             var phaseSlotGO = Instantiate(_phaseSlotPrefab, _phaseSlotContainer);
             var phaseSlot = phaseSlotGO.GetComponent<PhaseSlot>();
+            var phaseId = _phaseCounter;
             phaseSlot.Init(_programManager, _phaseCounter, phase, _isPreview, (phaseText) =>
             {
-                ShowCreateEditPhasePopup(phase, phaseText);
+                ShowCreateEditPhasePopup(Data.PhaseDict[phaseId], phaseText);
             });
             _phaseSlots.Add(phaseSlot);
         }
@@ -149,7 +150,19 @@ namespace ProgramManager
                     phaseText.text = newPhase.Title;
                 }
             };
-            _createEditPhasePopup.ShowPopup(phase, -1);
+            var phaseCounterKey = -1;
+            if (phase != null)
+            {
+                foreach (var pair in Data.PhaseDict)
+                {
+                    if (pair.Value == phase)
+                    {
+                        phaseCounterKey = pair.Key;
+                        break;
+                    }
+                }
+            }
+            _createEditPhasePopup.ShowPopup(phase, phaseCounterKey);
         }
     }
 }
