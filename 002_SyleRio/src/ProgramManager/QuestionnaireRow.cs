@@ -94,7 +94,9 @@ namespace ProgramManager
 
                 //Populate programs
                 Dictionary<string, GetOrgProgramsResponseNTP> ntps = _programCreationManager.Data.
-                    NTp.Where(p => ead.UsedInNTp.Contains(p.Instance)).ToDictionary(p => p.sTitle);
+                    NTp.Where(p => ead.UsedInNTp.Contains(p.Instance)).GroupBy(p => p.sTitle)
+                    .SelectMany(g => g.Select((p, i) => new { Key = i == 0 ? g.Key : $"{g.Key} ({i + 1})", Program = p }))
+                    .ToDictionary(e => e.Key, e => e.Program);
                 _programsAssignedDropdown.Fill(ntps, (_, program) =>
                 {
                     _programCreationManager.ShowPreviewProgram(program);
