@@ -358,7 +358,11 @@ public class RecordedDataManager : MonoBehaviour {
                     TryDataReupload();
                 }
             },
-            response => TryDataReupload(), false));
+            response =>
+            {
+                _isUploadInProgress = false;
+                TryDataReupload();
+            }, false));
     }
 
     /// <summary>
