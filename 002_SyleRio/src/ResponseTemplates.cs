@@ -108,6 +108,11 @@ public class IndividualStatData
             return MemoryResults;
         }
 
+        if (DistractionResults != null && DistractionResults.Length > 0)
+        {
+            return DistractionResults;
+        }
+
         // This never returns null, so callers can iterate the result without a null check.
         return new DualTaskTrialResults[0]; //empty array
     }
