@@ -162,8 +162,11 @@ public class SessionTooltip : PointTooltipSession, IPointerEnterHandler, IPointe
                 _sessionData.TrainerComment = TrainerCommentManager.TrainerCommentsChanged[_sessionData.SessionID].TrainerComment;
                 _sessionData.TrainerCommentState = TrainerCommentManager.TrainerCommentsChanged[_sessionData.SessionID].TrainerCommentState;
             }
-            // A state other than "hidden" counts as shown to the user.
+            // A state other than "hidden" counts as shown to the user. The loaded state is kept as
+            // it is, since nothing was saved here.
+            var loadedCommentState = _sessionData.TrainerCommentState;
             RenderTrainerCommentTrainerView(_sessionData.TrainerComment, _sessionData.TrainerCommentState != "hidden");
+            _sessionData.TrainerCommentState = loadedCommentState;
         }
         else if (_sessionData.TrainerCommentState != "hidden" && !string.IsNullOrWhiteSpace(_sessionData.TrainerComment))
         {
