@@ -66,6 +66,8 @@ public class StatsFilters : MonoBehaviour
     private Toggle SelectedToggleOrgFilter;
     private DataManager dataManager;
     private string dateFormat = "MM/dd/yyyy";
+    private bool started;
+    private bool orgFilterReady;
     
     /// <summary>
     /// Runs as a coroutine so the group toggles are only built once OrganizationInfo has loaded;
@@ -147,6 +149,12 @@ public class StatsFilters : MonoBehaviour
         this.CalendarRangeTo.OnDateClicked.AddListener((id,date) => this.OnDateClicked(1, date));
 
         // Org Filter
+        this.started = true;
+        yield return this.SetupOrgFilter();
+    }
+
+    private IEnumerator SetupOrgFilter()
+    {
         yield return new WaitUntil(() => dataManager.OrganizationInfo != null);
         
         this.FillOrgDataGroups();
@@ -184,6 +192,7 @@ public class StatsFilters : MonoBehaviour
                 this.CurrentToggleOrgFilter = childToggle;
             }
         }
+        this.orgFilterReady = true;
     }
     
     private void FillOrgDataGroups()
@@ -233,8 +242,11 @@ public class StatsFilters : MonoBehaviour
         this.CurrentToggleGenderFilter.isOn = false;
         this.SelectedToggleGenderFilter.isOn = true;
         
-        this.CurrentToggleOrgFilter.isOn = false;
-        this.SelectedToggleOrgFilter.isOn = true;
+        if (this.CurrentToggleOrgFilter != null)
+        {
+            this.CurrentToggleOrgFilter.isOn = false;
+            this.SelectedToggleOrgFilter.isOn = true;
+        }
     }
 
     /// <summary>
@@ -243,6 +255,12 @@ public class StatsFilters : MonoBehaviour
     private void OnDisable()
     {
         this.ClearAllFilters();
+    }
+
+    private void OnEnable()
+    {
+        if (this.started && !this.orgFilterReady)
+            StartCoroutine(this.SetupOrgFilter());
     }
 
     /// <summary>
