@@ -243,7 +243,7 @@ public class StatsUsers : MonoBehaviour
         UserListLoader.SetActive(true);
         currentGroupInstance = group;
         currentGroupName = groupName;
-        availableUsersInGroup.Clear();
+        availableUsersInGroup = new List<GetUsersInGroupUser>();
 
         System.Action<List<GetUsersInGroupUser>> callback = (List<GetUsersInGroupUser> users) =>
         {
@@ -385,7 +385,7 @@ public class StatsUsers : MonoBehaviour
         if (group == "all")
         {
             UserListLoader.SetActive(false);
-            callback.Invoke(allUsers);
+            if (allUsers != null) callback.Invoke(allUsers);
         }
         else
         {
@@ -505,7 +505,7 @@ public class StatsUsers : MonoBehaviour
         SelectUsersPaneAnim.SetActive(false);
         StartCoroutine(RefreshFullLayout());
 
-        FillGroupList(DataManager.Instance.OrganizationInfo.OrgGroups.ToDictionary(e => e.Instance, e => e.GroupName));
+        if (DataManager.Instance.OrganizationInfo != null) FillGroupList(DataManager.Instance.OrganizationInfo.OrgGroups.ToDictionary(e => e.Instance, e => e.GroupName));
     }
 
     public string GetAppliedUsersForAPI()
