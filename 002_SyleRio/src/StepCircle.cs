@@ -52,7 +52,7 @@ public class StepCircle : MonoBehaviour
         // _onClick and _index are read at click time, so an Init after enabling still applies.
         // Clicks only come through when Init supplied a callback, because the button is
         // non-interactable otherwise.
-        _button.onClick.AddListener(() => _onClick(_index));
+        _button.onClick.AddListener(HandleButtonClick);
 
         if (!_isActive)
         {
@@ -62,6 +62,16 @@ public class StepCircle : MonoBehaviour
             _dotShadow.CrossFadeAlpha(0, 0, true);
         }
 
+    }
+
+    private void OnDisable()
+    {
+        _button.onClick.RemoveListener(HandleButtonClick);
+    }
+
+    private void HandleButtonClick()
+    {
+        _onClick(_index);
     }
 
     /// <summary>
