@@ -74,6 +74,7 @@ public class StreamVideo : MonoBehaviour
         VideoPlayer.source = source;
         VideoPlayer.url = path;
         VideoPlayer.SetTargetAudioSource(0, AudioSource);
+        AudioSource.mute = false;
         VideoPlayer.Prepare();
 
         // Up to 20 checks of 0.2 s realtime, about 4 s in total; once prepared the remaining
