@@ -75,6 +75,8 @@ public class LoginManager : MonoBehaviour
     {
         // A new login count makes any response still pending from an earlier login be dropped.
         _dataManager.LoginCount++;
+        // Their onboarding calls are dropped with no callback, so none of them is still running.
+        SyleRio.Onboarding.EventSequenceManager.RunningOnboardingCalls = 0;
         _dataManager.SetAuthUserData(authData);
         _dataManager.SHA1Password = sha1Password;
 

@@ -25,8 +25,8 @@ namespace SyleRio.Onboarding
                 // This is here to avoid multiple PopupEventQueue onboarding requests upon re-login
                 if (initialLoginCount != DataManager.Instance.LoginCount)
                 {
-                    // A stale reply returns before the decrement, so RunningOnboardingCalls stays
-                    // raised for it.
+                    // The login that made this reply stale has reset RunningOnboardingCalls, so
+                    // it returns before the decrement.
                     return;
                 }
 
