@@ -60,7 +60,10 @@ namespace SyleRio.Onboarding
 
             // The clickable area is shown only when IsAreaClickable is set, so a target without it
             // reacts only through its button.
-            Area.SetActive(IsAreaClickable);
+            if (Area != null)
+            {
+                Area.SetActive(IsAreaClickable);
+            }
             
             // With an alert child present, the purple circle starts hidden and the alert child
             // carries the visible state.
