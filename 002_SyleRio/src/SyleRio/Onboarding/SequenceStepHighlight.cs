@@ -236,11 +236,11 @@ public class SequenceStepHighlight : SequenceStepUI
 
         if(isPopupNearEdge == true)
         {
-            offsetY += _popup.rect.height / 4;
+            offsetY += isTargetOnTheTop == true ? -_popup.rect.height / 4 : _popup.rect.height / 4;
         }
         else
         {
-            offsetX += _popup.rect.width / 4;
+            offsetX += isTargetOnTheRight == true ? -_popup.rect.width / 4 : _popup.rect.width / 4;
         }
 
         // The popup is first moved onto the target in world space, then shifted by the offsets in
