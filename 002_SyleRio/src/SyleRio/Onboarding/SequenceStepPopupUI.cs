@@ -118,8 +118,7 @@ public class SequenceStepPopupUI : SequenceStepUI
         // Turns the two-character sequence backslash-n from step data into real line breaks.
         _title.text = sequenceStep.Title.GetCurrentLangText().Replace("\\n", "\n");
         _description.text = sequenceStep.Description.GetCurrentLangText().Replace("\\n", "\n");
-        // Unknown alignment values leave the previous alignment in place; a null TextAlign throws
-        // inside SetTextAlignment.
+        // Unknown or null alignment values leave the previous alignment in place.
         SetTextAlignment(_description, sequenceStep.TextAlign);
         _textScrollRect.ScrollToTop();
 
@@ -414,6 +413,9 @@ public class SequenceStepPopupUI : SequenceStepUI
                 // CDN videos are fetched first and played from the returned path. On failure only
                 // an error is logged, and the popup appears when the load timeout passes.
                 DataManager.Instance.CDNWrapper.GetObject(URL, (success, path) => {
+                    if(currentRequestCounter != _totalRequestCounter) {
+                        return;
+                    }
                     if(success) {
                         _video.gameObject.SetActive(true);
                         DataManager.Instance.RunCoroutine(_video.PlayVideo(UnityEngine.Video.VideoSource.Url, path, enableControls: true, callback: () => {
@@ -470,7 +472,7 @@ public class SequenceStepPopupUI : SequenceStepUI
     }
 
     private void SetTextAlignment(TextMeshProUGUI textMeshPro, string alignment) {
-        alignment = alignment.Trim().ToLower();
+        alignment = alignment != null ? alignment.Trim().ToLower() : "";
         if (alignment == "left") {
             textMeshPro.alignment = TextAlignmentOptions.TopLeft;
         } else if (alignment == "center") {
