@@ -97,10 +97,10 @@ public class SequenceStepPopupUINewFeature : SequenceStepUI
 
         float fade = isPlayAnimation ? _fadeDuration : 0f;
 
-        DataManager.Instance.RunCoroutine(FadePopup(1f, fade, true));
-        // Forces full alpha right away, so the FadePopup started above only affects the overlay
-        // visibly.
+        // Forces full alpha before the FadePopup starts, so it lerps from full alpha and only
+        // affects the overlay visibly.
         _canvasGroup.alpha = 1f;
+        DataManager.Instance.RunCoroutine(FadePopup(1f, fade, true));
     } 
 
     // PlayEnd, RenderEnd
