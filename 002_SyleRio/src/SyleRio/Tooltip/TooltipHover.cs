@@ -153,7 +153,7 @@ namespace SyleRio.Tooltip
                 _pointer.rotation = Quaternion.Euler(pointerRotationEuler.x, pointerRotationEuler.y, 90f);
                 if (originalOffset == 0f)
                 {
-                    originalOffset = 0.2f;
+                    originalOffset = -0.2f;
                 }
                 offsetX = originalOffset;
             }
