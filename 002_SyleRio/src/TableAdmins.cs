@@ -239,10 +239,10 @@ public class TableAdmins : Table
         // session count column).
         Dictionary<string, string> sessionCountFilters = new Dictionary<string, string>() { { "ALL", "ALL" }, { "=1", "0" }, { "<=6", "≤ 5" }, { ">=6", "≥ 5" }, { "<=21", "≤ 20" }, { ">=21", "≥ 20" } };
 
-        // Dates are local midnight converted to UTC and formatted "yyyy-MM-dd". They are computed
+        // Dates are local calendar dates formatted "yyyy-MM-dd". They are computed
         // when the filters are filled, so they do not move on to the next day until FillFilters
         // runs again.
-        Dictionary<string, string> lastSessionDateFilters = new Dictionary<string, string>() { { "ALL", "ALL" }, { "=" + DateTime.Today.ToUniversalTime().ToString("yyyy-MM-dd"), "Today" }, { "=" + DateTime.Today.AddDays(-1).ToUniversalTime().ToString("yyyy-MM-dd"), "Yesterday" }, { ">=" + DateTime.Today.AddDays(-7).ToUniversalTime().ToString("yyyy-MM-dd"), "Last 7 days" }, { ">=" + DateTime.Today.AddDays(-30).ToUniversalTime().ToString("yyyy-MM-dd"), "Last 30 days" }, { ">=" + DateTime.Today.AddDays(-90).ToUniversalTime().ToString("yyyy-MM-dd"), "Last 90 days" } };
+        Dictionary<string, string> lastSessionDateFilters = new Dictionary<string, string>() { { "ALL", "ALL" }, { "=" + DateTime.Today.ToString("yyyy-MM-dd"), "Today" }, { "=" + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), "Yesterday" }, { ">=" + DateTime.Today.AddDays(-7).ToString("yyyy-MM-dd"), "Last 7 days" }, { ">=" + DateTime.Today.AddDays(-30).ToString("yyyy-MM-dd"), "Last 30 days" }, { ">=" + DateTime.Today.AddDays(-90).ToString("yyyy-MM-dd"), "Last 90 days" } };
 
         foreach (OrgInfoGroup orgGroup in dataManager.OrganizationInfo.OrgGroups.OrderBy(e => e.GroupName))
         {

@@ -340,11 +340,11 @@ public class TableUsers : Table
         // Last Session Date
         var filterLastSessionDateValues = new Dictionary<string, string>() {
             {"ALL", "ALL" },
-            {"=" + DateTime.Today.ToUniversalTime().ToString("yyyy-MM-dd"), "Today" },
-            {"=" + DateTime.Today.AddDays(-1).ToUniversalTime().ToString("yyyy-MM-dd"), "Yesterday" },
-            {">=" + DateTime.Today.AddDays(-7).ToUniversalTime().ToString("yyyy-MM-dd"), "Last 7 days" },
-            {">=" + DateTime.Today.AddDays(-30).ToUniversalTime().ToString("yyyy-MM-dd"), "Last 30 days" },
-            {">=" + DateTime.Today.AddDays(-90).ToUniversalTime().ToString("yyyy-MM-dd"), "Last 90 days" },
+            {"=" + DateTime.Today.ToString("yyyy-MM-dd"), "Today" },
+            {"=" + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), "Yesterday" },
+            {">=" + DateTime.Today.AddDays(-7).ToString("yyyy-MM-dd"), "Last 7 days" },
+            {">=" + DateTime.Today.AddDays(-30).ToString("yyyy-MM-dd"), "Last 30 days" },
+            {">=" + DateTime.Today.AddDays(-90).ToString("yyyy-MM-dd"), "Last 90 days" },
         };
 
         var groupsByName = dataManager.OrganizationInfo.OrgGroups.OrderBy(e => e.GroupName);
