@@ -49,6 +49,11 @@ public class TrainingPreview : MonoBehaviour
 
         SceneManager.sceneLoaded -= OnPreviewLoaded;
 
+        if(_previewSceneAsyncOperation == null)
+        {
+            return;
+        }
+
         // A held-back scene cannot be unloaded; activation is allowed and unloading happens once
         // sceneLoaded fires.
         if(!_isPreviewLoaded)
@@ -137,6 +142,7 @@ public class TrainingPreview : MonoBehaviour
 
         _executeProtocol = null;
         _isPreviewLoaded = false;
+        _previewSceneAsyncOperation = null;
         SceneManager.UnloadSceneAsync("Scenes/TrainingScene");
     }
 
