@@ -44,7 +44,7 @@ public class UpdateOrgUserPrograms : MonoBehaviour
         bool enableButton = false;
         // With "select all" the rows behind the filter are not all loaded, so their
         // HasCustomizableProgram cannot be checked and the button stays disabled.
-        if (!areAllSelected)
+        if (!areAllSelected && items.Count > 0)
         {
             // The exact type is compared, so a subclass of TableAdmins would be cast as
             // TableItemUser and fail.
