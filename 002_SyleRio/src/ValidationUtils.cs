@@ -13,7 +13,7 @@ public class ValidationUtils : MonoBehaviour
 {
     public static bool ValidateEmail(string email)
     {
-        var regexEmailValidation = @"^(.+)@(.+){2,}\.(.+){2,}$";
+        var regexEmailValidation = @"^(.+)@(.{2,})\.(.{2,})$";
         return email != null && Regex.IsMatch(email, regexEmailValidation);
     }
 
