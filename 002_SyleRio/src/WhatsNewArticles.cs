@@ -148,6 +148,20 @@ public class WhatsNewArticles : MonoBehaviour
     {
         if (string.IsNullOrWhiteSpace(_articles[index].MediaURL))
         {
+            // The first article still marks the carousel loaded when it has no image.
+            if (index == 0)
+            {
+                _isArtcleLoaded = true;
+                if (gameObject.activeInHierarchy)
+                {
+                    StartCoroutine(SetArticle(_currentArticleIndex, true));
+                }
+                else
+                {
+                    _articleOverlay.CrossFadeAlpha(1, 0, true);
+                    DisplayArticle(_articles[index], 0);
+                }
+            }
             return;
         }
         Singleton<DataManager>.Instance.RunGetCoroutineNonAPI<Texture2D>(_articles[index].MediaURL, (Texture2D response) =>
