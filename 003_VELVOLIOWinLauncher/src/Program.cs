@@ -36,7 +36,7 @@ namespace VELVOLIOWinLauncher
                 if (pname.Length == 0)
                 {
                     string VELVOLIO_loc = launcher_dir + @"\SyleRioX.exe";
-                    Process.Start(VELVOLIO_loc, arg);
+                    Process.Start(VELVOLIO_loc, "\"" + arg + "\"");
 
                     // A fresh instance gets the argument on its command line, so the shared file
                     // is left untouched.
