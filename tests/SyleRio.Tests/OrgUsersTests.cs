@@ -273,6 +273,22 @@ namespace SyleRio.Tests
             Assert.Equal("2 Gone", error);
         }
 
+        [Fact]
+        public void J22_TypingAnAddressUpToALongDomainWithoutADotIsRejectedPromptly()
+        {
+            Login("admin@example.com");
+            OpenOrgSection();
+            PopupCreateEnduser popup = OpenCreateEnduser();
+            Click(SceneBuilder.Get<TabActionItem>(popup, "_methodInvite").GetComponentInChildren<Button>());
+
+            // Each keystroke of the e-mail field validates the address typed so far.
+            string typed = "ann@" + new string('e', 40);
+            Assert.True(System.Threading.Tasks.Task.Run(() => Field(popup, "_emailInput").text = typed).Wait(TimeSpan.FromSeconds(5)),
+                "validating the e-mail field did not finish within 5 seconds");
+            Assert.True(Field(popup, "_emailInput").GetComponent<Outline>().enabled);
+            Assert.False(popup.SubmitButton.interactable);
+        }
+
         // ----- J23: edit an end user -----
 
         [Fact]
