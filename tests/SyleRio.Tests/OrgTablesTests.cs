@@ -392,6 +392,21 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J35_TheUpdateProgramsButtonIsDisabledOnceNoUserIsSelected()
+        {
+            Login("admin@example.com");
+            TableUsers users = OpenTable<TableUsers>();
+            UpdateOrgUserPrograms programs = ProgramsButton(users, out _, out _);
+            FrameLoop.Run(1);
+            Button button = programs.GetComponent<Button>();
+            SelectRow(users, "Eve User");
+            Assert.True(button.interactable);
+
+            users.SelectAllItems(false);
+            Assert.False(button.interactable);
+        }
+
+        [Fact]
         public void J35_SkipSavesTheQueueFirstAndDoesNotSkipWhenTheSaveIsRefused()
         {
             AddProgram("ntp-focus", "Focus", "core");
