@@ -47,6 +47,22 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J126_AnAddressWithAPlusSignIsInvitedAsTyped()
+        {
+            User eve = Eve(u => u.SubAccountSeats = 1);
+            Login("user@example.com");
+            PopupSubAccounts popup = FamilyPopup();
+            popup.ShowPopup(1, true);
+
+            Type(Fields(popup)[0].EmailInput, "kid+1@example.com");
+            Click(popup.SubmitButton);
+            RunUntilIdle();
+
+            Assert.Equal("The invitation(s) have been sent.", LastNotification(NotificationType.SUCCESS));
+            Assert.Equal(new[] { "kid+1@example.com" }, eve.SubAccountsPending.Select(s => s.Email));
+        }
+
+        [Fact]
         public void J126_LaterAsksFirstThenClosesAndMarksTheReminderSeen()
         {
             User eve = Eve(u => u.SubAccountSeats = 1);
