@@ -291,6 +291,30 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J88_WithoutAUserGuideTheDashboardStillFetchesTheTip()
+        {
+            Server.Store.Orgs[0].UserGuide = "";
+            DataManager data = Login("user@example.com");
+            EnduserDashboard();
+            RunUntilIdle();
+
+            Assert.NotNull(data.ExerciseTip);
+            AssertNoExceptionIn("PopulateEndUserDashboard");
+        }
+
+        [Fact]
+        public void J91_WithoutAUserGuideTheAdminDashboardStillShowsTheBillingAlert()
+        {
+            Server.Store.Orgs[0].UserGuide = "";
+            Login("admin@example.com");
+            PopulateOrganizationDashboard dash = OrgDashboard();
+            RunUntilIdle();
+
+            Assert.True(dash.BillingAlertNotification.IsActive);
+            AssertNoExceptionIn("PopulateOrganizationDashboard");
+        }
+
+        [Fact]
         public void J91_ATrainerSeesItsGroupWithoutTheAdminWidgets()
         {
             Login("trainer@example.com");
