@@ -913,6 +913,24 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J110_ApplyingFiltersAfterSelectingAUserClearsTheSelectedColourAndCrosshair()
+        {
+            OrgWithUsers();
+            Login(Admin);
+            BaselineGraph graph = BaselineWidget();
+            StatsLock(graph, false);
+            RunUntilIdle();
+
+            graph.UsersListContainer.GetChild(2).GetComponent<HoverEvents>().PointerClick.Invoke();
+            graph.Filters.Apply();
+            RunUntilIdle();
+
+            Assert.DoesNotContain(graph.UserPointsContainer.Cast<Transform>(), p => p.Find("Background").GetComponent<Image>().color == graph.UserPointsSelectedColor);
+            Assert.Empty(graph.Graph.DataSource.GetCategoryData("HoverPointX").Data);
+            AssertNoException(StatsClasses);
+        }
+
+        [Fact]
         public void J110_HoveringTheAverageLineShowsItsValues()
         {
             OrgWithUsers();
