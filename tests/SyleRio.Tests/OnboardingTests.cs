@@ -7,6 +7,7 @@ using SyleRioServer;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.Video;
 using Xunit;
@@ -220,6 +221,27 @@ namespace SyleRio.Tests
             StatsLock();
             Settle();
             Assert.Equal("Your users' statistics", SceneBuilder.Text(Popup(onboarding), "_title"));
+        }
+
+        [Fact]
+        public void J132_ATourRequestPendingAtAReLoginDoesNotHoldBackTheNextTour()
+        {
+            DataManager dataManager = Login(Admin);
+            Server.SlowNextAnswer["/Account/GetOnboardingSequence"] = TimeSpan.FromSeconds(2.5);
+            StatsLock();
+            Assert.True(FrameLoop.RunUntil(() => APIUtils.RunningAPICallsDict.Values.Any(v => v.StartsWith("Account/GetOnboardingSequence")), 10));
+
+            // The login screen the logout opens types the same e-mail and password again at once.
+            new GameObject("LogoutHelper").AddComponent<LogoutHelper>().Logout();
+            Assert.True(FrameLoop.RunUntil(() => dataManager.LoginCount == 2, 10));
+            Assert.True(FrameLoop.RunUntil(() => SceneManager.GetActiveScene().name == "OrganizationDashBoardScene", 10));
+            RunUntilIdle();
+
+            OnboardingManager onboarding = Manager();
+            StatsLock();
+            Settle();
+            Assert.Equal("Your users' statistics", SceneBuilder.Text(Popup(onboarding), "_title"));
+            AssertNoException();
         }
 
         // ---- J133: the debug panel ----
