@@ -644,6 +644,22 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J51_TwoProgramsOfTheSameTitleUsingAModeAreBothListedInItsDetails()
+        {
+            AddMode("nte-sprint", "Focus Sprint", "2025-05-02T10:00:00");
+            AddProgram("ntp-zen", "Zen Plan", "core", false, "ph-sprint");
+            AddProgram("ntp-zen-restored", "Zen Plan", "core", false, "ph-sprint");
+            ProgramCreationManager manager = OpenProgramsPage();
+            SessionList list = OpenSessionModes(manager);
+
+            ModeRow(list, "Focus Sprint").Button.onClick.Invoke();
+            Assert.Equal("Used in <b>2</b> Programs", SceneBuilder.Text(list, "_usedInText"));
+            DropdownActionItem[] items = SceneBuilder.Get<DropdownAction>(list, "_usedInDropdown").GetComponentsInChildren<DropdownActionItem>(true).Where(i => i.gameObject.activeSelf).ToArray();
+            Assert.Equal(new[] { "Zen Plan", "Zen Plan (2)" }, items.Select(i => SceneBuilder.Text(i, "_text")));
+            AssertNoExceptions();
+        }
+
+        [Fact]
         public void J52_ACustomSessionModeIsCreated()
         {
             ProgramCreationManager manager = OpenProgramsPage();
