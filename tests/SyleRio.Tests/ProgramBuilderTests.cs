@@ -791,6 +791,20 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J53_TwoProgramsOfTheSameTitleUsingAQuestionnaireAreBothListedInItsRow()
+        {
+            AddProgram("ntp-foundations-restored", "Foundations", "core", false);
+            ProgramCreationManager manager = OpenProgramsPage();
+            QuestionnaireList list = OpenQuestionnaires(manager);
+
+            QuestionnaireRow row = QuestionnaireRowOf(list, "Wellbeing");
+            Assert.Equal("Used in 2 programs", SceneBuilder.Text(row, "_programsAssignedText"));
+            Assert.Equal(new[] { "Foundations", "Foundations (2)" }, SceneBuilder.Get<DropdownAction>(row, "_programsAssignedDropdown").GetComponentsInChildren<DropdownActionItem>(true)
+                .Where(i => i.gameObject.activeSelf).Select(i => SceneBuilder.Text(i, "_text")));
+            AssertNoExceptions();
+        }
+
+        [Fact]
         public void J53_APagePopupRenamesAndDeletesPagesAndTheLastPageIsReplaced()
         {
             AddQuestionnaire("ead-intake", "Intake", "2025-04-01T09:00:00", ("Sleep", "Hours slept?"), ("Mood", "How do you feel?"));
