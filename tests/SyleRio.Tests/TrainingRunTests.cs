@@ -516,6 +516,35 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J81_WhenOnlyTheSessionUploadFailsAfterTheTrialsTheFailedSubmitPopupShows()
+        {
+            PrepareSession(trials: 2);
+            AssessmentManager assessment = null;
+            ExecuteProtocol protocol = StartExercise(TrainingSceneType.Training, p => assessment = BuildAssessment(p));
+            // The server answers the last trial slowly; the device is offline by the time the session is sent.
+            RunSession(protocol, trial =>
+            {
+                if (trial == 2 && FrameLoop.RunUntil(() => Server.Store.Trials.Count(t => !t.InProgress) == 1, 10))
+                    Server.SlowNextAnswer["/enduser/SaveTrialResults"] = TimeSpan.FromSeconds(3);
+                return true;
+            });
+            Assert.True(FrameLoop.RunUntil(() => !Server.SlowNextAnswer.ContainsKey("/enduser/SaveTrialResults"), 10));
+            SetOnline(false);
+            FrameLoop.Run(2);
+            Button next = SceneBuilder.Get<Button>(assessment, "_nextPageButton");
+            for (int i = 0; i < 3; i++)
+            {
+                next.onClick.Invoke();
+                FrameLoop.Run(10);
+            }
+
+            PopupHandleFailedSessionSubmit failed = SceneBuilder.Get<PopupHandleFailedSessionSubmit>(assessment, "_failedSessionSubmitPopup");
+            Assert.True(FrameLoop.RunUntil(() => failed.gameObject.activeInHierarchy, 30), "the failed-submit popup did not show");
+            Assert.Equal(2, Server.Store.Trials.Count(t => !t.InProgress));
+            Assert.Empty(Server.Store.Sessions);
+        }
+
+        [Fact]
         public void J80_ABetaTesterExportsTheSessionAsCsvFromTheAssessmentResults()
         {
             string home = Environment.GetEnvironmentVariable("HOME");
