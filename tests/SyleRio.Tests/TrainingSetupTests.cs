@@ -986,6 +986,22 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J66_HidingTheScreenWhileATrainingSceneIsStillLoadedThrowsNothing()
+        {
+            Login("admin@example.com");
+            SceneManager.LoadScene("Scenes/TrainingScene", LoadSceneMode.Additive);
+            FrameLoop.Step();
+            TrainingPreview screen = Part<TrainingPreview>(new GameObject("SessionList", typeof(RectTransform)).transform);
+            FrameLoop.Run(2);
+            // The preload waits for the loaded training scene to go.
+            Assert.False(SceneBuilder.Get<Button>(screen, "_previewButton").interactable);
+
+            screen.gameObject.SetActive(false);
+            FrameLoop.Run(2);
+            Assert.Empty(LoggedExceptions("TrainingPreview"));
+        }
+
+        [Fact]
         public void J67_TheInvalidExerciseWarningRaisesReturnOrTryAgainAndTryAgainCloses()
         {
             GameObject popups = new GameObject("Popups", typeof(RectTransform));
