@@ -154,6 +154,35 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J59_WithDualTasksOffAFailedMoveToTheAlternativePhaseLetsTheUserRetry()
+        {
+            lock (Server.Store.Lock)
+            {
+                AddDualTaskPhase();
+            }
+            DataManager dataManager = LoginAs(TrainingSceneType.AdvancedTrainingPreference);
+            TrainingScene scene = OpenTrainingScene(false);
+            AdvancedTrainingPreferencePopup popup = PreferencePopup(scene);
+            FrameLoop.Run(2);
+            // The program is taken off the user meanwhile, so the server cannot give a next session.
+            lock (Server.Store.Lock)
+            {
+                Server.Store.FindUserByEmail(EndUser).Programs.Clear();
+            }
+            Func<int> loads = CountTrainingSceneLoads();
+            SceneBuilder.Get<ToggleHoverStyling>(popup, "VariedOn").isOn = true;
+            SceneBuilder.Get<ToggleHoverStyling>(popup, "DualTaskOff").isOn = true;
+            Button submit = SceneBuilder.Get<Button>(popup, "_submitButton");
+            submit.onClick.Invoke();
+            RunUntilIdle();
+
+            Assert.Equal("Oops, something went wrong. Please try again later.", LastNotification());
+            Assert.True(submit.interactable);
+            Assert.False(SceneBuilder.Get<GameObject>(popup, "_submitLoader").activeSelf);
+            Assert.Equal(0, loads());
+        }
+
+        [Fact]
         public void J59_WithDualTasksOnTheSessionGoesToTheDualTaskStepAndAFailedSaveLetsTheUserRetry()
         {
             lock (Server.Store.Lock)
