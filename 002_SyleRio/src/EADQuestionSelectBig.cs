@@ -89,16 +89,16 @@ public class EADQuestionSelectBig : EADQuestionWidget
 
     public override bool IsInputValid()
     {
-        int isValid = -1;
+        int selectedIndex = -1;
         for (int i = 0; i < _options.Count; i++)
         {
             if (_options[i].IsOn)
             {
-                isValid = i;
+                selectedIndex = i;
                 break;
             }
         }
-        return isValid >= 0;
+        return selectedIndex >= 0;
     }
 
     /// <summary>
