@@ -21,8 +21,8 @@ public class DeleteOrgUserData : DeleteOrgData
         base.Submit();
 
         string text = "";
-        string goodname = "";
-        string badname = "";
+        string continueText = "";
+        string cancelText = "";
 
         var users = new List<OrgUser>();
         bool areAllSelected = false;
@@ -50,8 +50,8 @@ public class DeleteOrgUserData : DeleteOrgData
         if (areAllSelected)
         {
             text = "The users you are attempting to delete may have an activated licensed that has already been used. Deleting the account will disable their training.\n\nAre you sure you want to deactivate and delete these users?";
-            goodname = "Delete the users";
-            badname = "Keep the users";
+            continueText = "Delete the users";
+            cancelText = "Keep the users";
         }
         else if (users.Count == 1)
         {
@@ -60,8 +60,8 @@ public class DeleteOrgUserData : DeleteOrgData
                 text = "The user you are attempting to delete has an activated license that has already been used. Deleting the account will disable their training.\n\nAre you sure you want to deactivate and delete this user?";
             else
                 text = "Deleting the account will disable their training.\n\nAre you sure you want to delete this user?";
-            goodname = "Delete the user";
-            badname = "Keep the user";
+            continueText = "Delete the user";
+            cancelText = "Keep the user";
         }
         else if (users.Count >= 1)
         {
@@ -69,8 +69,8 @@ public class DeleteOrgUserData : DeleteOrgData
                 text = "One or more users you are attempting to delete have an activated license that has already been used. Deleting the accounts will disable their training.\n\nAre you sure you want to deactivate and delete these users?";
             else
                 text = "Deleting the accounts will disable their training.\n\nAre you sure you want to delete these users?";
-            goodname = "Delete the users";
-            badname = "Keep the users";
+            continueText = "Delete the users";
+            cancelText = "Keep the users";
         }
         else
         {
@@ -78,7 +78,7 @@ public class DeleteOrgUserData : DeleteOrgData
             NotificationsManager.ShowNotification(NotificationType.ERROR, "No users have been selected.");
             return;
         }
-        PopupConfirm.ShowPopup(text, WarningColor.Red, goodname, badname, false, PopupEditUser != null);
+        PopupConfirm.ShowPopup(text, WarningColor.Red, continueText, cancelText, false, PopupEditUser != null);
         PopupConfirm.OnContinue.RemoveAllListeners();
         PopupConfirm.OnContinue.AddListener(() => DeleteItems(users, areAllSelected, allSelectedFilters));
     }
