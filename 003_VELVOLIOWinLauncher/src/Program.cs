@@ -30,10 +30,10 @@ namespace VELVOLIOWinLauncher
                 string launcher_dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
 
                 // Get number of running VELVOLIO processes
-                Process[] pname = Process.GetProcessesByName("SyleRioX");
+                Process[] runningProcesses = Process.GetProcessesByName("SyleRioX");
 
                 // No VELVOLIO processes currently exist, so we launch one with command-line args
-                if (pname.Length == 0)
+                if (runningProcesses.Length == 0)
                 {
                     string VELVOLIO_loc = launcher_dir + @"\SyleRioX.exe";
                     Process.Start(VELVOLIO_loc, "\"" + arg + "\"");
