@@ -174,8 +174,7 @@ public static class MediaHelper
             FileData = File.ReadAllBytes(FilePath);
             Tex2D = new Texture2D(1, 1);
 
-            bool test = Tex2D.LoadImage(FileData);
-            if (test)
+            if (Tex2D.LoadImage(FileData))
             {
                 return Tex2D;
             }
