@@ -229,7 +229,7 @@ public class ImprovementGraph : StatsGraph
                             float average = 0;
                             foreach (GetImprovementStatsResponseUsers user in renderData.Users)
                             {
-                                average += (float)user.fUserImprovement;
+                                average += user.fUserImprovement;
                             }
 
                             // A plain mean of the returned users. Example: 10, 20 and -6 give 8.0.

@@ -737,7 +737,7 @@ public class IndividualStats : MonoBehaviour
                 List<float> dualRunTimes = new List<float>();
                 for (int j = 0; j < trialResults[i].Data.Length; j++)
                 {
-                    dualRunTimes.Add((float)trialResults[i].Data[j].fResponseTime);
+                    dualRunTimes.Add(trialResults[i].Data[j].fResponseTime);
                 }
                 // Each successful trial is plotted as the mean of its individual response times,
                 // e.g. 0.4 and 0.6 give 0.5.

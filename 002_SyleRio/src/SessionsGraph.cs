@@ -484,7 +484,7 @@ public class SessionsGraph: StatsGraph {
             HorizontalScrollbar.value = 0;
             // The thumb size is the visible share of the history. For example, with 38 sessions
             // the thumb covers 19/38 = 0.5 of the bar.
-            HorizontalScrollbar.size = 19f / (float)maxXSessions;
+            HorizontalScrollbar.size = 19f / maxXSessions;
             // Listeners are cleared first because DisplayData runs on every fetch. Without this,
             // each refresh would add another listener capturing an older maxXSessions.
             HorizontalScrollbar.onValueChanged.RemoveAllListeners();
