@@ -20,7 +20,7 @@ namespace SyleRioServer.Endpoints
 
         public static void Map(WebApplication app)
         {
-            app.Services.GetRequiredService<Store>().LoadJobsSeed(Path.Combine(AppContext.BaseDirectory, "seed.jobs.json"));
+            app.Services.GetRequiredService<Store>().LoadContentSeed(Path.Combine(AppContext.BaseDirectory, "seed.content.json"));
 
             app.MapPost("/api/Account/LogEvent", (HttpContext ctx) => Auth.Handle(ctx, LogEvent));
             app.MapPost("/api/Account/SubmitContactForm", (HttpContext ctx) => Auth.Handle(ctx, SubmitContactForm));

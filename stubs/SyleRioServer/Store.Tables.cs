@@ -123,7 +123,7 @@ namespace SyleRioServer
         /// Fills the content tables (onboarding sequences, news, files, terms) from a second seed
         /// file where the main seed left them empty.
         /// </summary>
-        public void LoadJobsSeed(string path)
+        public void LoadContentSeed(string path)
         {
             if (!File.Exists(path))
             {
