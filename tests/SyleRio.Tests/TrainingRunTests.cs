@@ -159,16 +159,26 @@ namespace SyleRio.Tests
         }
 
         /// <summary>
-        /// Runs an assessment session with the device offline and steps past its last results
-        /// page, which saves the session; returns the failed-submit popup that this shows.
+        /// Runs an assessment session with the device offline (or only once its trials are sent)
+        /// and steps past its last results page, which saves the session; returns the
+        /// failed-submit popup that this shows.
         /// </summary>
-        private PopupHandleFailedSessionSubmit RunAssessmentOffline()
+        private PopupHandleFailedSessionSubmit RunAssessmentOffline(bool afterTrials = false)
         {
             PrepareSession(trials: 2);
             AssessmentManager assessment = null;
             ExecuteProtocol protocol = StartExercise(TrainingSceneType.Training, p => assessment = BuildAssessment(p));
+            SetOnline(afterTrials);
+            // After the trials: the server answers the last trial slowly, so the device is offline
+            // by the time the session is sent.
+            RunSession(protocol, trial =>
+            {
+                if (afterTrials && trial == 2 && FrameLoop.RunUntil(() => Server.Store.Trials.Count(t => !t.InProgress) == 1, 10))
+                    Server.SlowNextAnswer["/enduser/SaveTrialResults"] = TimeSpan.FromSeconds(3);
+                return true;
+            });
+            Assert.True(FrameLoop.RunUntil(() => !Server.SlowNextAnswer.ContainsKey("/enduser/SaveTrialResults"), 10));
             SetOnline(false);
-            RunSession(protocol);
             FrameLoop.Run(2);
             Button next = SceneBuilder.Get<Button>(assessment, "_nextPageButton");
             for (int i = 0; i < 3; i++)
@@ -518,30 +528,8 @@ namespace SyleRio.Tests
         [Fact]
         public void J81_WhenOnlyTheSessionUploadFailsAfterTheTrialsTheFailedSubmitPopupShows()
         {
-            PrepareSession(trials: 2);
-            AssessmentManager assessment = null;
-            ExecuteProtocol protocol = StartExercise(TrainingSceneType.Training, p => assessment = BuildAssessment(p));
-            // The server answers the last trial slowly; the device is offline by the time the session is sent.
-            RunSession(protocol, trial =>
-            {
-                if (trial == 2 && FrameLoop.RunUntil(() => Server.Store.Trials.Count(t => !t.InProgress) == 1, 10))
-                    Server.SlowNextAnswer["/enduser/SaveTrialResults"] = TimeSpan.FromSeconds(3);
-                return true;
-            });
-            Assert.True(FrameLoop.RunUntil(() => !Server.SlowNextAnswer.ContainsKey("/enduser/SaveTrialResults"), 10));
-            SetOnline(false);
-            FrameLoop.Run(2);
-            Button next = SceneBuilder.Get<Button>(assessment, "_nextPageButton");
-            for (int i = 0; i < 3; i++)
-            {
-                next.onClick.Invoke();
-                FrameLoop.Run(10);
-            }
-
-            PopupHandleFailedSessionSubmit failed = SceneBuilder.Get<PopupHandleFailedSessionSubmit>(assessment, "_failedSessionSubmitPopup");
-            Assert.True(FrameLoop.RunUntil(() => failed.gameObject.activeInHierarchy, 30), "the failed-submit popup did not show");
+            RunAssessmentOffline(afterTrials: true);
             Assert.Equal(2, Server.Store.Trials.Count(t => !t.InProgress));
-            Assert.Empty(Server.Store.Sessions);
         }
 
         [Fact]
