@@ -156,14 +156,7 @@ namespace SyleRio.Tests
         [Fact]
         public void J59_WithDualTasksOffAFailedMoveToTheAlternativePhaseLetsTheUserRetry()
         {
-            lock (Server.Store.Lock)
-            {
-                AddDualTaskPhase();
-            }
-            DataManager dataManager = LoginAs(TrainingSceneType.AdvancedTrainingPreference);
-            TrainingScene scene = OpenTrainingScene(false);
-            AdvancedTrainingPreferencePopup popup = PreferencePopup(scene);
-            FrameLoop.Run(2);
+            AdvancedTrainingPreferencePopup popup = OpenPreferencePopup(out _);
             // The program is taken off the user meanwhile, so the server cannot give a next session.
             lock (Server.Store.Lock)
             {
@@ -185,14 +178,7 @@ namespace SyleRio.Tests
         [Fact]
         public void J59_WithDualTasksOnTheSessionGoesToTheDualTaskStepAndAFailedSaveLetsTheUserRetry()
         {
-            lock (Server.Store.Lock)
-            {
-                AddDualTaskPhase();
-            }
-            DataManager dataManager = LoginAs(TrainingSceneType.AdvancedTrainingPreference);
-            TrainingScene scene = OpenTrainingScene(false);
-            AdvancedTrainingPreferencePopup popup = PreferencePopup(scene);
-            FrameLoop.Run(2);
+            AdvancedTrainingPreferencePopup popup = OpenPreferencePopup(out DataManager dataManager);
             SceneBuilder.Get<ToggleHoverStyling>(popup, "VariedOff").isOn = true;
             SceneBuilder.Get<ToggleHoverStyling>(popup, "DualTaskOn").isOn = true;
             Button submit = SceneBuilder.Get<Button>(popup, "_submitButton");
@@ -282,6 +268,22 @@ namespace SyleRio.Tests
                 FrameLoop.Run(2);
                 return count;
             };
+        }
+
+        /// <summary>
+        /// Logs in a user whose next phase is a dual-task phase and opens the preference popup on
+        /// the training scene.
+        /// </summary>
+        private AdvancedTrainingPreferencePopup OpenPreferencePopup(out DataManager dataManager)
+        {
+            lock (Server.Store.Lock)
+            {
+                AddDualTaskPhase();
+            }
+            dataManager = LoginAs(TrainingSceneType.AdvancedTrainingPreference);
+            AdvancedTrainingPreferencePopup popup = PreferencePopup(OpenTrainingScene(false));
+            FrameLoop.Run(2);
+            return popup;
         }
 
         private static AdvancedTrainingPreferencePopup PreferencePopup(TrainingScene scene)
