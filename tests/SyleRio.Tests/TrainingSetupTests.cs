@@ -388,6 +388,32 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J61_GoingBackFromTheQuestionnaireKeepsThePickedExercise()
+        {
+            lock (Server.Store.Lock)
+            {
+                GiveBaseline(1.0f);
+                AddPreSessionQuestionnaire();
+            }
+            DataManager dataManager = LoginAs(TrainingSceneType.Training);
+            TrainingScene scene = OpenTrainingScene(false);
+            PreTraining popup = PreTrainingPopup(scene);
+            FrameLoop.Run(2);
+            Options(popup, "_sessionRadioGroup").GetChild(2).GetComponent<Toggle>().isOn = true;
+
+            SceneBuilder.Get<Button>(popup, "_nextPageButton").onClick.Invoke();
+            Assert.Equal("Your goal", SceneBuilder.Get<TMP_Text>(popup, "_headerText").text);
+            SceneBuilder.Get<Button>(popup, "_previousPageArrowBtn").onClick.Invoke();
+            FrameLoop.Run(1);
+
+            Assert.Equal("Your Exercise", SceneBuilder.Get<TMP_Text>(popup, "_headerText").text);
+            Assert.Equal("nte-quick", dataManager.SelectedNTeInstance);
+            Transform sessions = Options(popup, "_sessionRadioGroup");
+            Assert.False(sessions.GetChild(1).GetComponent<Toggle>().isOn);
+            Assert.True(sessions.GetChild(2).GetComponent<Toggle>().isOn);
+        }
+
+        [Fact]
         public void J61_AGuidedAssessmentAsksAboutTheUserFirstThenStartsItsExercise()
         {
             lock (Server.Store.Lock)
