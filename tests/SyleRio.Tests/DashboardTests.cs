@@ -559,6 +559,22 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J96_AHighlightStaysOnWhenTheGraphIsFilteredByDate()
+        {
+            AddSession("user@example.com", 10, 2.4f, 2.0f);
+            AddSession("user@example.com", 1, 3.2f, 3.6f, s => s.iTargets = 3);
+            Login("user@example.com");
+            PopulateGraphSession graph = EnduserDashboard().Home_PopulateGraph;
+            RunUntilIdle();
+
+            HighlightItems(graph)[1].GetComponentInChildren<Button>().onClick.Invoke();
+            Assert.Equal(2, Circles(graph));
+            graph.FilterPointsByDate(DateTime.Today.AddDays(-30), DateTime.Today);
+            Assert.Equal(2, Points(graph, "Baseline1").Length);
+            Assert.Equal(2, Circles(graph));
+        }
+
+        [Fact]
         public void J96_HoveringAPointShowsItsSessionAnswersAndCommentUnlessSomethingCoversTheGraph()
         {
             AddSession("user@example.com", 3, 2.5f, 2.1f);
