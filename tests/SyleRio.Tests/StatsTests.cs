@@ -766,6 +766,21 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J109_PressingAllUsersBeforeTheUsersHaveArrivedDoesNotBreakTheList()
+        {
+            OrgWithUsers();
+            Login(Admin);
+            SessionsGraph graph = SessionsWidget();
+            graph.UserFilters.gameObject.SetActive(true);
+            Press(graph.UserFilters.GroupListWrapper, "All Users");
+            RunUntilIdle();
+
+            Press(graph.UserFilters.GroupListWrapper, "All Users");
+            Assert.Equal(new[] { "ALL ", "Bob Baker", "Eve User", "Cara Cole" }, Labels(graph.UserFilters.UserListWrapper));
+            AssertNoException(StatsClasses);
+        }
+
+        [Fact]
         public void J109_WithoutAnyBaselineTheGraphsShowSampleDataBehindABlocker()
         {
             Login(Admin);
