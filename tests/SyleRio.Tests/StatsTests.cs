@@ -715,6 +715,27 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J109_FiltersClosedBeforeTheOrgHasLoadedGetTheGroupsOnceItHas()
+        {
+            OrgWithUsers();
+            Login(Admin);
+            SceneBuilder.Set(DataManager, "<OrganizationInfo>k__BackingField", null);
+            SessionsGraph graph = SessionsWidget();
+            graph.Filters.gameObject.SetActive(true);
+            FrameLoop.Run(2);
+            graph.Filters.gameObject.SetActive(false);
+            AssertNoException(StatsClasses);
+
+            DataManager.LoadOrganizationInfo();
+            RunUntilIdle();
+            graph.Filters.gameObject.SetActive(true);
+            FrameLoop.Run(2);
+            Choose(graph.Filters.OrgDataToggleGroup, "Evening Group");
+            Assert.Equal("• Evening Group", graph.Filters.OrgDataDisplay.text);
+            AssertNoException(StatsClasses);
+        }
+
+        [Fact]
         public void J109_ACustomPeriodPickedOnTheCalendarsLimitsTheSessions()
         {
             OrgWithUsers();
