@@ -628,6 +628,32 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J38_AQuestionnaireListThatFailedToLoadIsFetchedAgainOnTheNextOpening()
+        {
+            Login("admin@example.com");
+            TableUsers users = OpenTable<TableUsers>();
+            PopupExportData popup = ExportPopup();
+            ExportData export = SceneBuilder.Screen<ExportData>(e =>
+            {
+                Link(e, "Table", users);
+                Link(e, "PopupExportData", popup);
+                Link(e, "MyTraining", null);
+            });
+            SelectRow(users, "Eve User");
+            string webserviceURL = DataManager.ConfigData.WebserviceURL;
+            DataManager.ConfigData.WebserviceURL = "http://127.0.0.1:9";
+            export.Submit();
+            RunUntilIdle();
+            Click(popup.CancelButton);
+            DataManager.ConfigData.WebserviceURL = webserviceURL;
+
+            export.Submit();
+            RunUntilIdle();
+            Assert.False(popup.LoaderQuestionnaire.activeSelf);
+            Assert.Equal(new[] { "Wellbeing" }, Shown(popup.QuestionnaireList.Content.transform));
+        }
+
+        [Fact]
         public void J39_JoinRequestsAreAcceptedOrDeniedOneByOneOrAllAtOnceWithinTheRemotePool()
         {
             Org org = Server.Store.FindOrg("org-1");
