@@ -553,12 +553,7 @@ namespace SyleRio.Tests
             Login("admin@example.com");
             TableUsers users = OpenTable<TableUsers>();
             PopupExportData popup = ExportPopup();
-            ExportData export = SceneBuilder.Screen<ExportData>(e =>
-            {
-                Link(e, "Table", users);
-                Link(e, "PopupExportData", popup);
-                Link(e, "MyTraining", null);
-            });
+            ExportData export = ExportScreen(users, popup);
             SelectRow(users, "Eve User");
             string home = Environment.GetEnvironmentVariable("HOME");
             string downloads = System.IO.Path.Combine(PersistentDataPath, "Downloads");
@@ -606,12 +601,7 @@ namespace SyleRio.Tests
             Login("admin@example.com");
             TableGroups groups = OpenTable<TableGroups>();
             PopupExportData popup = ExportPopup();
-            ExportData export = SceneBuilder.Screen<ExportData>(e =>
-            {
-                Link(e, "Table", groups);
-                Link(e, "PopupExportData", popup);
-                Link(e, "MyTraining", null);
-            });
+            ExportData export = ExportScreen(groups, popup);
             object select = Cells(groups, "TableColumnSelect", "_rowSelects").GetValue(RowOf(groups, "TableColumnName", "Evening Group"));
             Click((Toggle)select.GetType().GetField("Toggle").GetValue(select));
 
@@ -633,12 +623,7 @@ namespace SyleRio.Tests
             Login("admin@example.com");
             TableUsers users = OpenTable<TableUsers>();
             PopupExportData popup = ExportPopup();
-            ExportData export = SceneBuilder.Screen<ExportData>(e =>
-            {
-                Link(e, "Table", users);
-                Link(e, "PopupExportData", popup);
-                Link(e, "MyTraining", null);
-            });
+            ExportData export = ExportScreen(users, popup);
             SelectRow(users, "Eve User");
             string webserviceURL = DataManager.ConfigData.WebserviceURL;
             DataManager.ConfigData.WebserviceURL = "http://127.0.0.1:9";
@@ -844,6 +829,19 @@ namespace SyleRio.Tests
         /// toggles in one group (sessions only on), the time dropdown with its presets and the
         /// section's animation.
         /// </summary>
+        /// <summary>
+        /// The export button's screen, exporting what is selected in the table through the popup.
+        /// </summary>
+        private static ExportData ExportScreen(Table table, PopupExportData popup)
+        {
+            return SceneBuilder.Screen<ExportData>(e =>
+            {
+                Link(e, "Table", table);
+                Link(e, "PopupExportData", popup);
+                Link(e, "MyTraining", null);
+            });
+        }
+
         private static PopupExportData ExportPopup()
         {
             return Popup<PopupExportData>(p =>
