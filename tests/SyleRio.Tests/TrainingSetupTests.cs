@@ -338,6 +338,24 @@ namespace SyleRio.Tests
             GiveBaseline(1.0f);
         }
 
+        /// <summary>
+        /// Logs in a user with a baseline and a pre-session questionnaire and opens the pre-training
+        /// popup on the training scene.
+        /// </summary>
+        private PreTraining OpenPreTraining(out DataManager dataManager, out TrainingScene scene)
+        {
+            lock (Server.Store.Lock)
+            {
+                GiveBaseline(1.0f);
+                AddPreSessionQuestionnaire();
+            }
+            dataManager = LoginAs(TrainingSceneType.Training);
+            scene = OpenTrainingScene(false);
+            PreTraining popup = PreTrainingPopup(scene);
+            FrameLoop.Run(2);
+            return popup;
+        }
+
         private GetOrgProgramsResponseNTPPh Phase(string instance)
         {
             return Server.Store.FindPhase(instance).Item;
@@ -346,15 +364,7 @@ namespace SyleRio.Tests
         [Fact]
         public void J61_BeforeASessionTheUserPicksTheExerciseAndDualTaskAnswersTheQuestionnaireAndStarts()
         {
-            lock (Server.Store.Lock)
-            {
-                GiveBaseline(1.0f);
-                AddPreSessionQuestionnaire();
-            }
-            DataManager dataManager = LoginAs(TrainingSceneType.Training);
-            TrainingScene scene = OpenTrainingScene(false);
-            PreTraining popup = PreTrainingPopup(scene);
-            FrameLoop.Run(2);
+            PreTraining popup = OpenPreTraining(out DataManager dataManager, out TrainingScene scene);
 
             Assert.Equal("Your Exercise", SceneBuilder.Get<TMP_Text>(popup, "_headerText").text);
             Assert.Equal(new[] { "nte-core", "nte-quick" }, popup.ExercisesAvailableList.Select(e => e.Instance));
@@ -390,15 +400,7 @@ namespace SyleRio.Tests
         [Fact]
         public void J61_GoingBackFromTheQuestionnaireKeepsThePickedExercise()
         {
-            lock (Server.Store.Lock)
-            {
-                GiveBaseline(1.0f);
-                AddPreSessionQuestionnaire();
-            }
-            DataManager dataManager = LoginAs(TrainingSceneType.Training);
-            TrainingScene scene = OpenTrainingScene(false);
-            PreTraining popup = PreTrainingPopup(scene);
-            FrameLoop.Run(2);
+            PreTraining popup = OpenPreTraining(out DataManager dataManager, out _);
             Options(popup, "_sessionRadioGroup").GetChild(2).GetComponent<Toggle>().isOn = true;
 
             SceneBuilder.Get<Button>(popup, "_nextPageButton").onClick.Invoke();
