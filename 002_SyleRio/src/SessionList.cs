@@ -457,9 +457,7 @@ public class SessionList : MonoBehaviour
         _usedInText.text = $"Used in <b>{nte.UsedInNTp.Count}</b> {programWord}";
 
         // Keyed by program title; programs sharing a title get a numbered suffix after the first.
-        var nteUsedInNTps = _programCreationManager.Data.NTp.Where(p => nte.UsedInNTp.Contains(p.Instance)).GroupBy(p => p.sTitle)
-            .SelectMany(g => g.Select((p, i) => new { Key = i == 0 ? g.Key : $"{g.Key} ({i + 1})", Program = p }))
-            .ToDictionary(e => e.Key, e => e.Program);
+        var nteUsedInNTps = _programCreationManager.ProgramsByTitle(nte.UsedInNTp);
         _usedInDropdown.Fill(nteUsedInNTps, (_, program) =>
         {
             _programCreationManager.ShowPreviewProgram(program);

@@ -575,6 +575,17 @@ namespace ProgramManager
             }
         }
 
+        /// <summary>
+        /// The programs among the given instances, keyed by title; programs sharing a title get a
+        /// numbered suffix after the first, e.g. "Plan" and "Plan (2)".
+        /// </summary>
+        public Dictionary<string, GetOrgProgramsResponseNTP> ProgramsByTitle(List<string> instances)
+        {
+            return Data.NTp.Where(p => instances.Contains(p.Instance)).GroupBy(p => p.sTitle)
+                .SelectMany(g => g.Select((p, i) => new { Key = i == 0 ? g.Key : $"{g.Key} ({i + 1})", Program = p }))
+                .ToDictionary(e => e.Key, e => e.Program);
+        }
+
         public void ShowPreviewProgram(GetOrgProgramsResponseNTP program)
         {
             // Without a program, the current tab stays as it is.

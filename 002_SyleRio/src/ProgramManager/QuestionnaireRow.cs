@@ -93,10 +93,7 @@ namespace ProgramManager
                 _programsAssignedText.text = $"Used in {ead.UsedInNTp.Count} {programString}";
 
                 //Populate programs
-                Dictionary<string, GetOrgProgramsResponseNTP> ntps = _programCreationManager.Data.
-                    NTp.Where(p => ead.UsedInNTp.Contains(p.Instance)).GroupBy(p => p.sTitle)
-                    .SelectMany(g => g.Select((p, i) => new { Key = i == 0 ? g.Key : $"{g.Key} ({i + 1})", Program = p }))
-                    .ToDictionary(e => e.Key, e => e.Program);
+                Dictionary<string, GetOrgProgramsResponseNTP> ntps = _programCreationManager.ProgramsByTitle(ead.UsedInNTp);
                 _programsAssignedDropdown.Fill(ntps, (_, program) =>
                 {
                     _programCreationManager.ShowPreviewProgram(program);
