@@ -131,16 +131,17 @@ namespace ProgramManager
             var phaseId = _phaseCounter;
             phaseSlot.Init(_programManager, _phaseCounter, phase, _isPreview, (phaseText) =>
             {
-                ShowCreateEditPhasePopup(Data.PhaseDict[phaseId], phaseText);
+                ShowCreateEditPhasePopup(Data.PhaseDict[phaseId], phaseText, phaseId);
             });
             _phaseSlots.Add(phaseSlot);
         }
 
         /// <summary>
         /// With no phase this opens the popup in create mode, which submits through OnSubmitCreate.
-        /// Each call replaces OnSubmitEdit so the edit updates this slot's title text.
+        /// Each call replaces OnSubmitEdit so the edit updates this slot's title text, and the
+        /// slot's key in Data.PhaseDict is passed on so the edit replaces that entry.
         /// </summary>
-        private void ShowCreateEditPhasePopup(NTPPh phase = null, TextMeshProUGUI phaseText = null)
+        private void ShowCreateEditPhasePopup(NTPPh phase = null, TextMeshProUGUI phaseText = null, int phaseCounterKey = -1)
         {
             _createEditPhasePopup.OnSubmitEdit = (phaseCounterId, newPhase) =>
             {
@@ -150,18 +151,6 @@ namespace ProgramManager
                     phaseText.text = newPhase.Title;
                 }
             };
-            var phaseCounterKey = -1;
-            if (phase != null)
-            {
-                foreach (var pair in Data.PhaseDict)
-                {
-                    if (pair.Value == phase)
-                    {
-                        phaseCounterKey = pair.Key;
-                        break;
-                    }
-                }
-            }
             _createEditPhasePopup.ShowPopup(phase, phaseCounterKey);
         }
     }
