@@ -39,6 +39,13 @@ public class DownloadCDNProtectedFile : MonoBehaviour
 			}	
 		}
 
+		// Either step failing reports the file as unavailable.
+		Action<UnityWebRequest> onError = error =>
+		{
+			Debug.LogError(error.error);
+			callback(false, null);
+		};
+
 		// Two steps: the API returns a URL in Data, and the bytes are fetched from it and written
 		// to the cache path.
 		DataManager.Instance.RunCoroutine(APIUtils.GET_API_Call<GenericResponse>(DataManager.Instance, "EndUser/GetS3File&path=" + fileName, (value) =>
@@ -47,17 +54,7 @@ public class DownloadCDNProtectedFile : MonoBehaviour
 			{
 				File.WriteAllBytes(filePath, data);
 				callback(true, filePath);
-			},
-			error =>
-			{
-				Debug.LogError(error.error);
-				callback(false, null);
-			}, true, false));
-		},
-		error =>
-		{
-			Debug.LogError(error.error);
-			callback(false, null);
-		}, false));
+			}, onError, true, false));
+		}, onError, false));
 	}
 }
