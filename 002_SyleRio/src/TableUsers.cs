@@ -237,7 +237,7 @@ public class TableUsers : Table
         // filter, including the default with ALL.
         string limitAPIFetchesAppend = "&ShowPending=" + ((Filters.ContainsKey("Status") && Filters["Status"].Contains("2")) ? "1" : "0");
 
-        // searchString is appended as it is, without URL escaping.
+        // searchString is URL-escaped, so an address with '+' or '&' is searched as typed.
         string nameSearch = (searchString.Length > 0) ? "&Name=" + UnityWebRequest.EscapeURL(searchString) : "";
 
         return groups + admins + programs + activity + lastSessionDate + userType + status + sessionNumber + nameSearch + limitAPIFetchesAppend;
