@@ -825,11 +825,6 @@ namespace SyleRio.Tests
         }
 
         /// <summary>
-        /// The export popup: its left list and questionnaire list templates, the three data-kind
-        /// toggles in one group (sessions only on), the time dropdown with its presets and the
-        /// section's animation.
-        /// </summary>
-        /// <summary>
         /// The export button's screen, exporting what is selected in the table through the popup.
         /// </summary>
         private static ExportData ExportScreen(Table table, PopupExportData popup)
@@ -842,6 +837,11 @@ namespace SyleRio.Tests
             });
         }
 
+        /// <summary>
+        /// The export popup: its left list and questionnaire list templates, the three data-kind
+        /// toggles in one group (sessions only on), the time dropdown with its presets and the
+        /// section's animation.
+        /// </summary>
         private static PopupExportData ExportPopup()
         {
             return Popup<PopupExportData>(p =>
