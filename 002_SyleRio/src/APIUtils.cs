@@ -170,8 +170,8 @@ public class APIUtils
 
         }
 
-        // Form posts keep the content type UnityWebRequest sets for the form.
-        if (form == null && contentTypeJson)
+        // Form and multipart posts keep the content type UnityWebRequest sets for the form.
+        if (form == null && multipartForm == null && contentTypeJson)
         {
             request.SetRequestHeader("Content-Type", "application/json");
         }

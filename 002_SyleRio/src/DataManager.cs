@@ -608,11 +608,11 @@ public class DataManager : Singleton<DataManager>
 				var ntedEADId = currentSession.aNTe[i].sEADId;
 
 				// The key check only sees responses that have already come back. Two exercises
-				// with the same id can both start a request, and then the second Add throws.
-				if (!ExerciseEADs.ContainsKey(ntedEADId) && !string.IsNullOrWhiteSpace(ntedEADId))
+				// with the same id can both start a request; the second answer replaces the first.
+				if (!string.IsNullOrWhiteSpace(ntedEADId) && !ExerciseEADs.ContainsKey(ntedEADId))
 				{
 					RunCoroutine(APIUtils.GET_API_Call<NextEADInfo>(this, "account/GetEAD&Instance=" + ntedEADId + "&type=none",
-						(NextEADInfo ead) => { ExerciseEADs.Add(ntedEADId, ead); }));
+						(NextEADInfo ead) => { ExerciseEADs[ntedEADId] = ead; }));
 				}
 			}
 		}

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -80,6 +81,24 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J2_TwoExercisesOfTheSessionSharingAQuestionnaireLoadItOnce()
+        {
+            lock (Server.Store.Lock)
+            {
+                Server.Store.FindNTe("nte-core").Item.sEADId = "ead-wellbeing";
+                Server.Store.FindNTe("nte-quick").Item.sEADId = "ead-wellbeing";
+                Server.Store.FindPhase("ph-assessment").Item.SessionGroups[0].Option2 = "nte-quick";
+            }
+
+            DataManager dataManager = SignIn("user@example.com");
+            RunUntilIdle();
+
+            Assert.Equal(new[] { "nte-core", "nte-quick" }, dataManager.NextSessionInfo.Data.CurrentSessionGroup[0].aNTe.Select(e => e.Instance));
+            Assert.Equal("ead-wellbeing", dataManager.ExerciseEADs.Single().Key);
+            Assert.Empty(LoggedExceptions());
+        }
+
+        [Fact]
         public void J3_AdminLoginLoadsTheOrganizationItsStatsAndLicences()
         {
             DataManager dataManager = SignIn("admin@example.com");
@@ -157,6 +176,36 @@ namespace SyleRio.Tests
             Assert.Null(dataManager.AccessToken);
             Assert.Equal("Servers are too busy. Please try again later.", NotificationsManager.Notifications.Last().Message);
             Assert.Equal(NotificationType.WARNING, NotificationsManager.Notifications.Last().Type);
+        }
+
+        [Fact]
+        public void J4_AMultipartPostReachesTheServerAsAForm()
+        {
+            DataManager dataManager = SignIn("trainer@example.com");
+            List<UnityEngine.Networking.IMultipartFormSection> form = new List<UnityEngine.Networking.IMultipartFormSection>
+            {
+                new FormField("UserName", "trainer@example.com"), new FormField("Password", dataManager.SHA1Password), new FormField("grant_type", "password")
+            };
+            AuthData auth = null;
+
+            dataManager.RunCoroutine(APIUtils.POST_MULTIPART_API_Call<AuthData>(dataManager, "/authenticate?version=" + dataManager.AppVersion, null, form, value => auth = value));
+            RunUntilIdle();
+
+            Assert.False(string.IsNullOrEmpty(auth?.access_token));
+        }
+
+        private class FormField : UnityEngine.Networking.IMultipartFormSection
+        {
+            public FormField(string name, string value)
+            {
+                sectionName = name;
+                sectionData = Encoding.UTF8.GetBytes(value);
+            }
+
+            public string sectionName { get; }
+            public byte[] sectionData { get; }
+            public string fileName => null;
+            public string contentType => null;
         }
 
         [Fact]
