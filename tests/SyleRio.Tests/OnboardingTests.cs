@@ -162,6 +162,7 @@ namespace SyleRio.Tests
             SceneBuilder.Get<Button>(news, "_closeButton").onClick.Invoke();
             Settle();
             Assert.Equal("All set", SceneBuilder.Text(popup, "_title"));
+            Assert.True(SceneBuilder.Get<Graphic>(onboarding, "_fadeBackground").gameObject.activeSelf);
             StreamVideo video = SceneBuilder.Get<StreamVideo>(popup, "_video");
             Assert.True(video.gameObject.activeSelf && !video.isPaused);
             Assert.Equal(3.0, video.GetDuration());
@@ -179,8 +180,26 @@ namespace SyleRio.Tests
             Assert.Equal(new[] { "shown", "option 0", "option 1" }, calls.Take(3));
             Assert.Equal("closed", calls.Last());
             Assert.DoesNotContain("onb-steps", Seen(Admin));
-            // The action step moves on before its own Open is logged, so that one reads the next step.
+            // The action step moves on at once and logs no Open of its own; going back to it opens step 3 again.
             Assert.Equal(new[] { 0, 1, 3, 3 }, Events("user-admin", "onboarding").Take(4).Select(e => JsonUtility.FromJson<AnalyticsEvents.OnboardingEvent>(e).Step));
+            AssertNoException();
+        }
+
+        [Fact]
+        public void J132_ATourEndingOnAnActionStepWithoutACallbackClosesAfterItsLastPopup()
+        {
+            Sequence tour = Tour("LoadPage", "stats", "popup", "onb-last-action", Step("popup", "One more thing"), Step("action", ""));
+            Login(Admin);
+            OnboardingManager onboarding = Manager();
+            List<string> calls = new List<string>();
+            FrameLoop.Run(1);
+            onboarding.StartCoroutine(onboarding.ShowSequence(tour, false, null, seen => calls.Add("closed")));
+            Settle();
+
+            SceneBuilder.Get<Button>(Popup(onboarding), "_nextButton").onClick.Invoke();
+            Settle();
+            Assert.Equal(new[] { "closed" }, calls);
+            Assert.Contains("onb-last-action", Seen(Admin));
             AssertNoException();
         }
 

@@ -352,6 +352,11 @@ namespace SyleRio.Onboarding
                 GoToNextStep();
             }
 
+            // An action or skipped step that has already moved on, or closed the tour, leaves the
+            // opening and the fade to the step it loaded.
+            if (_sequence == null || _currentStep != step)
+                yield break;
+
             AnalyticsManager.LogOnboarding(new AnalyticsEvents.OnboardingEvent()
             {
                 Trigger = _sequence.Instance,
