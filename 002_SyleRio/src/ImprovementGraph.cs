@@ -257,8 +257,10 @@ public class ImprovementGraph : StatsGraph
                             // Uses barValues.Count, which RenderSelectedUsers has just refilled
                             // from RenderedUsers.
                             barWidth = 130 * (barValues.Count - 5);
-                            // Resets from the original offsets rather than adding, unlike the
-                            // fake-data path.
+                            // A scrolled area goes back to its start through the scrollbar's
+                            // listener; then it resets from the original offsets rather than
+                            // adding, unlike the fake-data path.
+                            HorizontalScrollbar.value = 0;
                             BarChartRect.offsetMax = originalBarWidth + new Vector2(barWidth, 0);
 
                             barOffsets = new Vector2(BarChartRect.offsetMin.y, BarChartRect.offsetMax.y);
@@ -321,12 +323,13 @@ public class ImprovementGraph : StatsGraph
 
         int currBar = 0;
 
+        enabledUsers.Clear();
+
         //Render data
 
         foreach (BarUserData user in barValues)
         {
-            // enabledUsers is appended to and never cleared, so entries from earlier renders stay
-            // in front. RedrawLegend and OnToggleUser index it by bar position.
+            // RedrawLegend and OnToggleUser index enabledUsers by bar position.
             enabledUsers.Add(true);
 
             if (!Bar.DataSource.HasCategory("Bar" + currBar.ToString()))
@@ -352,6 +355,13 @@ public class ImprovementGraph : StatsGraph
                 if (Bar.DataSource.HasCategory("Bar" + i.ToString()))
                 {
                     Bar.DataSource.RemoveCategory("Bar" + i.ToString());
+                }
+
+                // A removed bar can no longer be the selected one.
+                if (selectedCategory == "Bar" + i.ToString())
+                {
+                    selectedBarValue.color = DefaultUserColor;
+                    selectedCategory = "";
                 }
             }
         }

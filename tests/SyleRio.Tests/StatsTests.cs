@@ -1065,6 +1065,43 @@ namespace SyleRio.Tests
             AssertNoException(StatsClasses);
         }
 
+        [Fact]
+        public void J111_ARefetchAfterScrollingAndSelectingTheLastBarShowsTheBarsFromTheStartAndEachStaysSelectable()
+        {
+            OrgWithUsers();
+            for (int i = 0; i < 3; i++)
+            {
+                lock (Server.Store.Lock)
+                {
+                    OrgUser("user-" + i, "Member" + i, "Test", "group-1", "F", "1990-01-01");
+                }
+                PastSession("member" + i + "@example.com", 1.0f, 10, Trial(true, 4, 1.0, 0.8f));
+                PastSession("member" + i + "@example.com", 1.1f + i, 5, Trial(true, 4, 1.1 + i, 0.8f));
+            }
+            Login(Admin);
+            ImprovementGraph graph = ImprovementWidget();
+            StatsLock(graph, false);
+            RunUntilIdle();
+            FrameLoop.Run(3);
+            RectTransform area = graph.Bar.transform.parent.GetComponent<RectTransform>();
+            graph.HorizontalScrollbar.value = 1f;
+            Assert.Equal(-130f, area.offsetMin.x);
+            graph.UsersListContainer.GetChild(6).GetComponent<HoverEvents>().PointerClick.Invoke();
+            string last = UserRows(graph).Last();
+            lock (Server.Store.Lock)
+            {
+                Server.Store.Users.RemoveAll(u => u.FullName == last);
+            }
+
+            graph.FetchData();
+            RunUntilIdle();
+            FrameLoop.Run(3);
+            Assert.Equal(0f, area.offsetMin.x);
+            graph.UsersListContainer.GetChild(1).GetComponent<HoverEvents>().PointerClick.Invoke();
+            Assert.Equal("BarSelected", graph.Bar.GetComponentsInChildren<ChartBarPointerHandler>()[0].GetComponent<Image>().material.name);
+            AssertNoException(StatsClasses);
+        }
+
         /// <summary>
         /// The improvement widget: the line chart with the zero, average and group lines, the bar
         /// chart with its one group and its bar item (which reports hover and press), and the
