@@ -221,6 +221,8 @@ public class DataManager : Singleton<DataManager>
 		}
 
 		UserAuthData = null;
+		// A pending organisation fetch is dropped with no callback after a new login.
+		_isFetchingGetOrgDetails = false;
 
 		AllUserInfo = null;
 		AllUserStats = null;
@@ -322,7 +324,8 @@ public class DataManager : Singleton<DataManager>
 					_isFetchingGetOrgDetails = false;
 					OrganizationInfo = value.Data;
 					RunCoroutine(PostGetOrgDetails(callback));
-				}));
+				},
+				(UnityWebRequest request) => { _isFetchingGetOrgDetails = false; }));
 
 
 		//This is being called because _OrganizationData means different things on different screens

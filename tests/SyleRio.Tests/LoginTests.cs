@@ -68,5 +68,19 @@ namespace SyleRio.Tests
             Assert.NotNull(dataManager.OrganizationInfo);
             Assert.Equal(0, APIUtils.RunningAPICalls);
         }
+
+        [Fact]
+        public void J8_LoggedOutWhileTheOrganisationLoadsTheNextLoginStillReachesTheDashboard()
+        {
+            DataManager dataManager = Login("admin@example.com");
+            Server.SlowNextAnswer["/admin/GetOrgDetails"] = System.TimeSpan.FromSeconds(2.5);
+            dataManager.LoadOrganizationInfo(true);
+            Assert.True(FrameLoop.RunUntil(() => APIUtils.RunningAPICallsDict.ContainsValue("admin/GetOrgDetails"), 10));
+
+            new GameObject("LogoutHelper").AddComponent<LogoutHelper>().Logout();
+            Assert.True(FrameLoop.RunUntil(() => dataManager.LoginCount == 2, 10));
+
+            Assert.True(FrameLoop.RunUntil(() => SceneManager.GetActiveScene().name == "OrganizationDashBoardScene", 10), SceneManager.GetActiveScene().name);
+        }
     }
 }

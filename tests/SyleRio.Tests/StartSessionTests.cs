@@ -131,6 +131,15 @@ namespace SyleRio.Tests
             RunUntilIdle();
             Assert.Equal(3, callbacks);
             Assert.Equal("Renamed Organisation", dataManager.OrganizationInfo.OrgDetails.OrgName);
+
+            string url = dataManager.ConfigData.WebserviceURL;
+            dataManager.ConfigData.WebserviceURL = Unreachable;
+            dataManager.LoadOrganizationInfo(true);
+            RunUntilIdle();
+            dataManager.ConfigData.WebserviceURL = url;
+            dataManager.LoadOrganizationInfo(true, () => callbacks++);
+            RunUntilIdle();
+            Assert.Equal(4, callbacks);
         }
 
         [Fact]
