@@ -204,6 +204,21 @@ namespace SyleRio.Tests
         }
 
         [Fact]
+        public void J132_AStepWhoseMediaCannotBeDownloadedStillShowsWithoutIt()
+        {
+            SequenceStep step = Step("popup", "Your users' progress");
+            step.MediaURL = "https://media.example/public/onboarding/missing.png";
+            Sequence tour = Tour("LoadPage", "stats", "popup", "onb-missing-media", step);
+            Login(Admin);
+            OnboardingManager onboarding = Manager();
+            FrameLoop.Run(1);
+            onboarding.StartCoroutine(onboarding.ShowSequence(tour));
+
+            Assert.True(FrameLoop.RunUntil(() => SceneBuilder.Get<CanvasGroup>(Popup(onboarding), "_canvasGroup").alpha == 1f, 10));
+            Assert.Equal("Your users' progress", SceneBuilder.Text(Popup(onboarding), "_title"));
+        }
+
+        [Fact]
         public void J132_ATourWithOptionsFromAPageTriggerShowsAndKeepsTheChoiceWithoutACallback()
         {
             SequenceStep choice = Step("popup", "What brings you here?");

@@ -513,10 +513,10 @@ namespace SyleRio.Onboarding
             string fileName = Path.GetFileName(url);
             string filePath = Path.Combine(_mediaCacheDir, fileName);
 
-            yield return MediaHelper.CacheMedia(url, filePath, () =>
-            {
-                callback(stepIndex, filePath);
-            });
+            // A failed download calls back too, so its step still shows (without the media, once
+            // the popup's load timeout passes) instead of waiting for good.
+            yield return MediaHelper.CacheMedia(url, filePath, null);
+            callback(stepIndex, filePath);
         }
 
         private void ClearOnboardingCache()
