@@ -54,15 +54,8 @@ namespace SyleRio.Tests
         public void J8_LoggedOutDuringASlowAnswerTheNextLoginStillReachesTheDashboard()
         {
             DataManager dataManager = Login("admin@example.com");
-            Server.SlowNextAnswer["/Account/GetUserPrograms"] = System.TimeSpan.FromSeconds(2.5);
-            SceneBuilder.Screen<OrgMyTraining>().UpdateProgramQueue();
-            Assert.True(FrameLoop.RunUntil(() => APIUtils.RunningAPICallsDict.ContainsValue("Account/GetUserPrograms"), 10));
+            LogOutAndInAgainDuringASlowAnswer(dataManager, "Account/GetUserPrograms", () => SceneBuilder.Screen<OrgMyTraining>().UpdateProgramQueue());
 
-            // The login screen the logout opens types the same e-mail and password again at once.
-            new GameObject("LogoutHelper").AddComponent<LogoutHelper>().Logout();
-            Assert.True(FrameLoop.RunUntil(() => dataManager.LoginCount == 2, 10));
-
-            Assert.True(FrameLoop.RunUntil(() => SceneManager.GetActiveScene().name == "OrganizationDashBoardScene", 10), SceneManager.GetActiveScene().name);
             Assert.Contains("[Account/GetUserPrograms]: User logged out", EngineLog);
             Assert.Equal("admin@example.com", dataManager.AllUserInfo.Data.sEmail);
             Assert.NotNull(dataManager.OrganizationInfo);
@@ -73,10 +66,20 @@ namespace SyleRio.Tests
         public void J8_LoggedOutWhileTheOrganisationLoadsTheNextLoginStillReachesTheDashboard()
         {
             DataManager dataManager = Login("admin@example.com");
-            Server.SlowNextAnswer["/admin/GetOrgDetails"] = System.TimeSpan.FromSeconds(2.5);
-            dataManager.LoadOrganizationInfo(true);
-            Assert.True(FrameLoop.RunUntil(() => APIUtils.RunningAPICallsDict.ContainsValue("admin/GetOrgDetails"), 10));
+            LogOutAndInAgainDuringASlowAnswer(dataManager, "admin/GetOrgDetails", () => dataManager.LoadOrganizationInfo(true));
+        }
 
+        /// <summary>
+        /// Makes the endpoint's next answer slow, starts the call, logs out while it is pending and
+        /// waits until the admin is back on the dashboard.
+        /// </summary>
+        private void LogOutAndInAgainDuringASlowAnswer(DataManager dataManager, string endPoint, System.Action startCall)
+        {
+            Server.SlowNextAnswer["/" + endPoint] = System.TimeSpan.FromSeconds(2.5);
+            startCall();
+            Assert.True(FrameLoop.RunUntil(() => APIUtils.RunningAPICallsDict.ContainsValue(endPoint), 10));
+
+            // The login screen the logout opens types the same e-mail and password again at once.
             new GameObject("LogoutHelper").AddComponent<LogoutHelper>().Logout();
             Assert.True(FrameLoop.RunUntil(() => dataManager.LoginCount == 2, 10));
 
